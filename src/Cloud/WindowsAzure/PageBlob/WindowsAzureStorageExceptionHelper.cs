@@ -1,0 +1,19 @@
+using Replay.Common.Contracts.Cloud;
+using Replay.Common.Contracts.Cloud.WindowsAzure;
+using Microsoft.WindowsAzure.Storage;
+using Microsoft.WindowsAzure.Storage.Blob;
+using Replay.Common.Contracts.Cloud.WindowsAzure;
+
+namespace Replay.Common.Implementation.Cloud.WindowsAzure.PageBlob
+{
+	public static class WindowsAzureStorageExceptionHelper
+	{
+		public static WindowsAzureStorageException CreateWindowsAzureStorageException(string message, StorageException exception)
+		{
+            // Appends the service's extended error text to the caller's message; this expects the
+            // storage exception to carry request information with extended error details.
+            message += Localization.Base.Contracts.SafeFormatter.Format(CloudLocalization.Culture, CloudLocalization.WindowsAzureErrorDetails, exception.RequestInformation.ExtendedErrorInformation.ErrorMessage);
+            return new WindowsAzureStorageException(message, exception);
+		}
+	}
+}

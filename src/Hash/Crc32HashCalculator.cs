@@ -1,0 +1,63 @@
+using System;
+using System.Globalization;
+using System.Text;
+
+namespace Replay.Common.Implementation.Hash {
+    /// <summary>
+    /// Wraps a single Crc32 instance. Its calls share state, so one calculator must not be used
+    /// from several threads at once.
+    /// </summary>
+    public sealed class Crc32HashCalculator : Contracts.Hash.IHashCalculator, IDisposable {
+        readonly Crc32 _crc32;
+
+        public Crc32HashCalculator() {
+            _crc32 = new Crc32();
+        }
+
+        public uint HashBufferLength {
+            // The CRC-32 digest is 4 bytes.
+            get { return sizeof(UInt32); }
+        }
+
+        public string ComputeHashStringForStream(System.IO.Stream stream) {
+            var hashStringBuilder = new StringBuilder();
+            // Hashes from the stream's current position, with no seek. Callers must position the
+            // stream first.
+            byte[] hashBytes = _crc32.ComputeHash(stream);
+            foreach (byte b in hashBytes) {
+                hashStringBuilder.Append(b.ToString("x2", CultureInfo.InvariantCulture));
+            }
+            return hashStringBuilder.ToString();
+        }
+
+        /// <summary>
+        /// Calculates the hashsum for the whole file
+        /// </summary>
+        public byte[] ComputeHashForStream(System.IO.Stream stream) {
+            // Rewinds first, so the whole stream is hashed. The stream must be seekable.
+            stream.Seek(0, System.IO.SeekOrigin.Begin);
+            byte[] hash = _crc32.ComputeHash(stream);
+            return hash;
+        }
+
+        public string ComputeHashForFile(string path) {
+            using (System.IO.FileStream fileStream = System.IO.File.OpenRead(path)) {
+                return ComputeHashStringForStream(fileStream);
+            }
+        }
+
+        /// <summary>
+        /// Calculates the hashsum for the part of the buffer starting at the offset and length byte long
+        /// </summary>
+        public byte[] ComputeHashForBuffer(byte[] buffer, uint offset, uint length) {
+            // The offset and length are cast to int, so values above int.MaxValue turn negative
+            // and the call fails.
+            var hash = _crc32.ComputeHash(buffer, (int)offset, (int)length);
+            return hash;
+        }
+
+        public void Dispose() {
+            _crc32.Dispose();
+        }
+    }
+}
