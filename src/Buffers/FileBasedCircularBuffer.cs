@@ -95,7 +95,10 @@ namespace Replay.Common.Implementation.Buffers
             // 100, Position 90 and count 20, the bytes go to 90–109 and the next append starts at
             // 0.
             if (Position >= Size)
+            {
                 Position = 0;
+                _positionRefersToTheTail = false;
+            }
 
             if (!_positionRefersToTheTail)
             {

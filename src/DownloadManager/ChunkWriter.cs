@@ -279,8 +279,11 @@ namespace Replay.Common.Implementation.DownloadManager
 			var targetFileName = extension != null 
 				? _fileName.Substring(0, _fileName.Length - extension.Length) 
 				: _fileName;
-			// Any existing file with the target name is replaced.
-			File.Delete(targetFileName);
+			// Any existing file with the target name is replaced. A name without an extension is
+			// completed in place.
+			var rename = targetFileName != _fileName;
+			if (rename)
+				File.Delete(targetFileName);
 
 			lock (_fileStreamLock)
 			{
@@ -292,7 +295,8 @@ namespace Replay.Common.Implementation.DownloadManager
 				Dispose();
 			}
 
-			File.Move(_fileName, targetFileName);
+			if (rename)
+				File.Move(_fileName, targetFileName);
 
 			return targetFileName;
 		}

@@ -48,9 +48,9 @@ namespace Replay.Common.Implementation.PathExtensions
             rootPath = RemoveDirPathSeparator(rootPath);
             fullPath = RemoveDirPathSeparator(fullPath);
 
-            // The match is a plain prefix test, so root "C:\a" also matches "C:\ab", and the first
-            // character after the root is then dropped.
-            if (!fullPath.StartsWith(rootPath, StringComparison.OrdinalIgnoreCase))
+            // The root must be followed by a separator, so root "C:\a" does not match "C:\ab".
+            if (!fullPath.StartsWith(rootPath, StringComparison.OrdinalIgnoreCase)
+                || (fullPath.Length > rootPath.Length && fullPath[rootPath.Length] != '\\' && fullPath[rootPath.Length] != '/'))
             {
                 throw new ArgumentException(SafeFormatter.Format(CultureInfo.InvariantCulture,
                     "Could not find root path '{0}' in full path '{1}' when calculating relative path.",

@@ -142,9 +142,9 @@ namespace Replay.Common.Implementation.Utilities
         public bool IsReserved(string ip)
         {
             uint ipnumber = IpAddressBlock.ConvertIpToNumber(ip);
-            // Ranges come from FirstUsable and LastUsable, so the network and broadcast addresses
-            // of each block are not matched, except for /32 entries.
-            return this.invalidIPAddressRanges.AsParallel().Any(w => (ipnumber >= w.FirstUsableIpNumber) && !(ipnumber > w.LastUsableIpNumber));
+            // A block spans from its network address (first usable - 1) to its broadcast address
+            // (last usable + 1); a /32 entry is the single address.
+            return this.invalidIPAddressRanges.AsParallel().Any(w => w.CidrPrefixLength == 32 ? ipnumber == w.FirstUsableIpNumber : (ipnumber >= w.FirstUsableIpNumber - 1) && !(ipnumber > w.LastUsableIpNumber + 1));
         }
 
         /// <summary>
