@@ -11,7 +11,7 @@ namespace Replay.Common.Implementation.FileTransferring {
 		const int DefaultNumberOfRetries = 3;
 		const int BlockSize = 8192;
 
-		public static void BlockCopyFile(string sourceFile, string destinationFile, int numberOfRetries = DefaultNumberOfRetries) {
+		public static void BlockCopyFile(this string sourceFile, string destinationFile, int numberOfRetries = DefaultNumberOfRetries) {
 		    // The destination is deleted first, so a longer old file cannot leave trailing bytes
 		    // behind the copy.
 		    if (File.Exists(destinationFile)) {
@@ -40,7 +40,7 @@ namespace Replay.Common.Implementation.FileTransferring {
 		}
 
 		/// <summary>
-		/// Retries the same offset recursively. With numberOfRetries of 3, up to five attempts
+		/// Retries the same offset recursively. With numberOfRetries of 3, up to four attempts
 		/// happen in total before the exception is rethrown.
 		/// </summary>
 		private static void CopyBlockWithRetry(Stream sourceStream, Stream destinationStream, ref long bytesProcessed, int numberOfRetries, int blockSize = BlockSize) {
@@ -55,7 +55,7 @@ namespace Replay.Common.Implementation.FileTransferring {
 			}
 			catch (System.Exception e) {
                 if (
-					numberOfRetries < 0
+					numberOfRetries <= 0
 				) {
 					throw;
 				} else {

@@ -1,0 +1,7 @@
+namespace Replay.Common.Contracts
+{
+    /// <summary>
+    /// Reports how many of the total bytes are done.
+    /// </summary>
+    public delegate void ProgressCallback(ulong bytesDone, ulong bytesTotal);
+}
