@@ -250,13 +250,15 @@ namespace Replay.Common.Implementation.DriverPackageValidation
             }
 
             // Disks from every SourceDisksNames section are pooled, so a file may refer to a disk
-            // declared in any of them. This query is deferred and re-evaluated for each file
-            // below.
-            var sourceDisks = this._sectionsSourceDiskNames.SelectMany(diskNames => diskNames.SourceDisks);
+            // declared in any of them; those of the section decorated like this SourceDisksFiles
+            // section (.x86 with .x86) come first. This query is deferred and re-evaluated for each
+            // file below.
+            var decoration = infSectionSourceDiskFiles.Name.Substring(infSectionSourceDiskFiles.Name.IndexOf('.') + 1);
+            var sourceDisks = this._sectionsSourceDiskNames.OrderBy(diskNames => !decoration.Equals(diskNames.Name.Substring(diskNames.Name.IndexOf('.') + 1), System.StringComparison.OrdinalIgnoreCase)).SelectMany(diskNames => diskNames.SourceDisks);
 
             foreach (var sourceDiskFile in infSectionSourceDiskFiles.SourceDiskFiles)
             {
-                // The first disk with a matching id wins when ids repeat across sections.
+                // When ids repeat across sections, the first disk in that order wins.
                 var sourceDisk = sourceDisks.FirstOrDefault(x => x.DiskId == sourceDiskFile.DiskId);
                 if (sourceDisk == null)
                 {

@@ -293,8 +293,8 @@ namespace Replay.Common.Implementation.DriverPackageValidation.InfAnalysis
 
         private static PeFilePlatform ExtractPlatformFromSectionName(IRawInfSection section)
         {
-            // Section name pattern: SourceDisksFiles.x86
-            if (IsPlatformTypePresentInSectionName(section.Name, PeFilePlatform.X64))
+            // Section name pattern: SourceDisksFiles.x86; x64 is usually decorated as amd64.
+            if (IsPlatformTypePresentInSectionName(section.Name, PeFilePlatform.X64) || section.Name.ToUpperInvariant().Contains("AMD64"))
             {
                 return PeFilePlatform.X64;
             }

@@ -24,6 +24,11 @@ namespace Replay.Common.Implementation.DriverPackageValidation.InfAnalysis.RawIn
 			GC.SuppressFinalize(this);
 		}
 
+		protected T GetInfItem<T>() where T : InfError
+		{
+			return (T)_infItem;
+		}
+
 		protected void ThrowIfError()
 		{
 			// Both 0 and 0x80070103 count as success; any other LastError raises
