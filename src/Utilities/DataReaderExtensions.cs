@@ -26,9 +26,8 @@ namespace Replay.Common.Implementation.Utilities
                 throw new ArgumentNullException("dataReader");
             }
 
-            // A database NULL comes back as DBNull.Value, not null, so it yields DBNull's string
-            // form (empty) rather than null.
-            return dataReader[columnName] != null ? dataReader[columnName].ToString() : null;
+            // A database NULL comes back as DBNull.Value, not null, and gives null as documented.
+            return dataReader[columnName] != null && !Convert.IsDBNull(dataReader[columnName]) ? dataReader[columnName].ToString() : null;
         }
 
         /// <summary>
@@ -83,9 +82,8 @@ namespace Replay.Common.Implementation.Utilities
                 throw new ArgumentNullException("dataReader");
             }
 
-            // The null test does not catch DBNull.Value, which Convert.ToBoolean cannot convert,
-            // so a NULL column throws here instead of returning null.
-            return dataReader[columnName] == null ? (bool?)null : Convert.ToBoolean(dataReader[columnName], CultureInfo.InvariantCulture);
+            // A NULL column (DBNull.Value, which Convert.ToBoolean cannot convert) gives null.
+            return dataReader[columnName] == null || Convert.IsDBNull(dataReader[columnName]) ? (bool?)null : Convert.ToBoolean(dataReader[columnName], CultureInfo.InvariantCulture);
         }
     }
 }

@@ -96,6 +96,24 @@ namespace Replay.Common.Implementation.Utilities {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Process '{0}' exited with code {1}..
+        /// </summary>
+        public static string ProcessExitedWithCode {
+            get {
+                return ResourceManager.GetString("ProcessExitedWithCode", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Process '{0}' wrote to its error output..
+        /// </summary>
+        public static string ProcessWroteErrorOutput {
+            get {
+                return ResourceManager.GetString("ProcessWroteErrorOutput", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Value '{0}' of {1} must be one of the following: {2}..
         /// </summary>
         public static string ValueMustBeElementOfSet {
