@@ -7,7 +7,7 @@ namespace Replay.Common.Ioc
     /// The process-wide service container. The library registers nothing itself: the program that
     /// hosts it registers the implementations it wants before the first Resolve.
     /// </summary>
-    public class Container
+    public class Container : IContainer
     {
         private readonly ConcurrentDictionary<Type, Func<object>> _factories = new ConcurrentDictionary<Type, Func<object>>();
 

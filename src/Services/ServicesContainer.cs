@@ -1,4 +1,3 @@
-using Replay.Common.Constants;
 using Replay.Common.Diag.Exceptions;
 using Replay.Common.Ioc;
 using Replay.Logging;
