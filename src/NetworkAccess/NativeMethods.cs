@@ -5,7 +5,7 @@ namespace Replay.Common.Implementation.NetworkAccess
     /// <summary>
     /// Multiple provider router native methods
     /// </summary>
-    internal static class NativeMethods
+    internal static partial class NativeMethods
     {
         /// <summary>
         /// The resource is a disk resource.

@@ -19,6 +19,11 @@ namespace Replay.Common.Implementation.Utilities
             return Convert.IsDBNull(value) ? 0 : Convert.ToInt32(value, CultureInfo.InvariantCulture);
         }
 
+        public static ushort ToUInt16(this object value)
+        {
+            return Convert.IsDBNull(value) ? (ushort)0 : Convert.ToUInt16(value, CultureInfo.InvariantCulture);
+        }
+
         public static long ToInt64(this object value)
         {
             return Convert.IsDBNull(value) ? 0 : Convert.ToInt64(value, CultureInfo.InvariantCulture);

@@ -76,7 +76,7 @@ namespace Replay.Common.Implementation.WmiApi
         /// </summary>
         public Wmi(string remoteHost, string userName, string password, string rootPath, AuthenticationLevel authenticationLevel, bool logExceptions = true)
         {
-            HostName = string.IsNullOrWhiteSpace(remoteHost) ? Environment.MachineName : remoteHost;
+            HostName = string.IsNullOrWhiteSpace(remoteHost) ? System.Environment.MachineName : remoteHost;
             _timeoutInSeconds = 0;
             _cancellationToken = CancellationToken.None;
             _rootPath = rootPath;
@@ -115,13 +115,13 @@ namespace Replay.Common.Implementation.WmiApi
             get
             {
                 return SafeFormatter.Format(WmiApiLocalization.Culture, WmiApiLocalization.CannotConnectToRemoteMachine, HostName)
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.ErrorCouldBeCausedByOneOfFollowing
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.TheRemoteComputerBlockedByFirewall
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.HostNameOrIpWrongOrRemouteCompOff
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.RPCNotRunOnRemoteComp;
             }
         }
@@ -137,11 +137,11 @@ namespace Replay.Common.Implementation.WmiApi
             get
             {
                 return WmiApiLocalization.RPCServiceNotRunOnLocalMachine
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.ErrorCouldBeCausedByOneOfFollowing
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.RPCServiceIsDown2
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.RPCServiceFailedAfterInit;
             }
         }
@@ -157,13 +157,13 @@ namespace Replay.Common.Implementation.WmiApi
             get
             {
                 return SafeFormatter.Format(WmiApiLocalization.Culture, WmiApiLocalization.RemoteProcedureCallFailed, HostName)
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.ErrorCouldBeCausedByOneOfFollowing
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.TheRemoteComputerBlockedByFirewall
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.HostNameOrIpWrongOrRemouteCompOff
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.TheRemoteProcedureCall;
             }
         }
@@ -179,12 +179,12 @@ namespace Replay.Common.Implementation.WmiApi
             get
             {
                 return WmiApiLocalization.LocalProcedureCallFailed
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.ErrorCouldBeCausedByOneOfFollowing
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.RPCServiceFailedToInit
-                    + Environment.NewLine + WmiApiLocalization.WinManagementInstrServiceFailedToInit
-                    + Environment.NewLine + WmiApiLocalization.WinManagementInstrProviderIsntRegCorrect;
+                    + System.Environment.NewLine + WmiApiLocalization.WinManagementInstrServiceFailedToInit
+                    + System.Environment.NewLine + WmiApiLocalization.WinManagementInstrProviderIsntRegCorrect;
             }
         }
 
@@ -199,13 +199,13 @@ namespace Replay.Common.Implementation.WmiApi
             get
             {
                 return WmiApiLocalization.RPCDisconnected
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.ErrorCouldBeCausedByOneOfFollowing
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + SafeFormatter.Format(WmiApiLocalization.Culture, WmiApiLocalization.RemoteProcedureCallFailed, HostName)
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.RPCNotEnoughStorageAvailable
-                    + Environment.NewLine;
+                    + System.Environment.NewLine;
             }
         }
 
@@ -220,11 +220,11 @@ namespace Replay.Common.Implementation.WmiApi
             get
             {
                 return WmiApiLocalization.CantObtainAccessToSpecWMIData
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.ErrorCouldBeCausedByOneOfFollowing
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.UserDoesntHaveAccessToWMIData
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.WinManagementInstrProviderIsntRegCorrect;
             }
         }
@@ -240,13 +240,13 @@ namespace Replay.Common.Implementation.WmiApi
             get
             {
                 return SafeFormatter.Format(WmiApiLocalization.Culture, WmiApiLocalization.CannotObtainAccessToRemoteMachine, HostName)
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.ErrorCouldBeCausedByOneOfFollowing
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.UserNameOrPasswordIncorrect
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.SpecUserDoesntHaveAdminPrevilOnRemoteMachine
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.SpecUserDoesntHaveAccessOnMachineViaWMI;
             }
         }
@@ -262,13 +262,13 @@ namespace Replay.Common.Implementation.WmiApi
             get
             {
                 return SafeFormatter.Format(WmiApiLocalization.Culture, WmiApiLocalization.WMIServiceIsntStarted, HostName)
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.ErrorCouldBeCausedByOneOfFollowing
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.TheWindowsManagement
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.WMIServiceDisable
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.WinManagementInstrServiceFailedToInit;
             }
         }
@@ -284,13 +284,13 @@ namespace Replay.Common.Implementation.WmiApi
             get
             {
                 return WmiApiLocalization.SpecifiedWmiClassNotFound
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.ErrorCouldBeCausedByOneOfFollowing
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.WNIProviderIsntCorrectRegistration
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.UserDoesntHavePermissionToAccessWMIData
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.WMIProviderBlockedByLocalDomainSecurPolitics;
             }
         }
@@ -306,13 +306,13 @@ namespace Replay.Common.Implementation.WmiApi
             get
             {
                 return WmiApiLocalization.WMIClassOrMethodNotFound
-                       + Environment.NewLine
+                       + System.Environment.NewLine
                        + WmiApiLocalization.ErrorCouldBeCausedByOneOfFollowing
-                       + Environment.NewLine
+                       + System.Environment.NewLine
                        + WmiApiLocalization.WNIProviderIsntCorrectRegistration
-                       + Environment.NewLine
+                       + System.Environment.NewLine
                        + WmiApiLocalization.UserDoesntHavePermissionToAccessWMIData
-                       + Environment.NewLine
+                       + System.Environment.NewLine
                        + WmiApiLocalization.WMIProviderBlockedByLocalDomainSecurPolitics;
             }
         }
@@ -322,13 +322,13 @@ namespace Replay.Common.Implementation.WmiApi
             get
             {
                 return WmiApiLocalization.WMIClassOrPropertiesNotFound
-                       + Environment.NewLine
+                       + System.Environment.NewLine
                        + WmiApiLocalization.ErrorCouldBeCausedByOneOfFollowing
-                       + Environment.NewLine
+                       + System.Environment.NewLine
                        + WmiApiLocalization.WNIProviderIsntCorrectRegistration
-                       + Environment.NewLine
+                       + System.Environment.NewLine
                        + WmiApiLocalization.UserDoesntHavePermissionToAccessWMIData
-                       + Environment.NewLine
+                       + System.Environment.NewLine
                        + WmiApiLocalization.WMIProviderBlockedByLocalDomainSecurPolitics;
             }
         }
@@ -344,13 +344,13 @@ namespace Replay.Common.Implementation.WmiApi
             get
             {
                 return SafeFormatter.Format(WmiApiLocalization.Culture, WmiApiLocalization.WmiClassNotFound, HostName)
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.ErrorCouldBeCausedByOneOfFollowing
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.WNIProviderIsntCorrectRegistration
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.UserDoesntHavePermissionToAccessWMIData
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + WmiApiLocalization.WMIProviderBlockedByLocalDomainSecurPolitics;
             }
         }
@@ -1178,7 +1178,7 @@ namespace Replay.Common.Implementation.WmiApi
             if (!string.IsNullOrEmpty(wmiQuery))
             {
                 errorMessage = errorMessage
-                    + Environment.NewLine
+                    + System.Environment.NewLine
                     + SafeFormatter.Format(WmiApiLocalization.Culture, WmiApiLocalization.WMIQuery, wmiQuery, _scope.Path.NamespacePath);
             }
 

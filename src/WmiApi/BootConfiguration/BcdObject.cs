@@ -200,7 +200,7 @@ namespace Replay.Common.Implementation.WmiApi.BootConfiguration
             inputResult["Type"] = deviceElementType;
             inputResult["DiskSignature"] = diskGuid;
             inputResult["PartitionIdentifier"] = partitionGuid;
-            // Example: if Gpt is 1 in the enum it is sent as 0, and Mbr as 2 is sent as 1.
+            // Example: Mbr (1 in the enum) is sent as 0 and Gpt (2) as 1, the store's MBR 0 and GPT 1.
             inputResult["PartitionStyle"] = (int) partitionStyle - 1; // PartitionStyle is 1-based.
 
             var outputResult = WmiObject.InvokeMethod("SetQualifiedPartitionDeviceElement", inputResult, null);

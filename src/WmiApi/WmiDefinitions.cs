@@ -1,4 +1,4 @@
-namespace Miverex.Common.Implementation.WmiApi
+namespace Replay.Common.Implementation.WmiApi
 {
     using System.CodeDom.Compiler;
     using System.ComponentModel.DataAnnotations;

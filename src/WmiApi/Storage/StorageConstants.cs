@@ -1,4 +1,4 @@
-namespace Miverex.Common.Implementation.WmiApi.Storage
+namespace Replay.Common.Implementation.WmiApi.Storage
 {
     internal static class StorageConstants
     {

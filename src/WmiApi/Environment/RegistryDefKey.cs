@@ -1,4 +1,4 @@
-namespace Miverex.Common.Implementation.WmiApi.Environment
+namespace Replay.Common.Implementation.WmiApi.Environment
 {
     using System.Diagnostics.CodeAnalysis;
 

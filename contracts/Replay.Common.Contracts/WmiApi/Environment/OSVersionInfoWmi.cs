@@ -1,0 +1,15 @@
+namespace Replay.Common.Contracts.WmiApi.Environment
+{
+    /// <summary>
+    /// Operating system information read over WMI.
+    /// </summary>
+    public class OSVersionInfoWmi
+    {
+        public OSVersionInfoWmi(OSInfo osInfo)
+        {
+            OSInfo = osInfo;
+        }
+
+        public OSInfo OSInfo { get; }
+    }
+}
