@@ -8,6 +8,7 @@ namespace Replay.Common.Implementation.Win32Api
     using Microsoft.Win32.SafeHandles;
     using Replay.Common.Contracts.Win32Api.NativeTypes;
     using Replay.Common.Implementation.Win32Api.NativeTypes;
+    using VhdApi = Replay.Common.Contracts.Win32Api.NativeTypes.VhdApi;
 
     /// <summary>
     /// Declarations for VirtDisk.dll. Every call returns a Win32 error code as UInt32 rather than

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 
 namespace Replay.Common.Contracts.Win32Api
 {
@@ -10,6 +11,20 @@ namespace Replay.Common.Contracts.Win32Api
         public Win32ApiFailedException(string message, Exception innerException)
             : base(message, innerException)
         {
+            ErrorCode = (innerException as Win32Exception)?.NativeErrorCode ?? 0;
         }
+
+        /// <summary>
+        /// The failed call's Win32 error code; the inner exception is a Win32Exception with it.
+        /// </summary>
+        public Win32ApiFailedException(string message, int errorCode)
+            : this(message, new Win32Exception(errorCode))
+        {
+        }
+
+        /// <summary>
+        /// The Win32 error code of the failed call, 0 when the cause was no Win32 error.
+        /// </summary>
+        public int ErrorCode { get; }
     }
 }

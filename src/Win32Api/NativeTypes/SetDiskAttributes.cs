@@ -1,9 +1,9 @@
-namespace Miverex.Common.Implementation.Win32Api.NativeTypes
+namespace Replay.Common.Implementation.Win32Api.NativeTypes
 {
     using System.CodeDom.Compiler;
     using System.Runtime.InteropServices;
 
-    using Miverex.Common.Contracts.Win32Api.NativeTypes;
+    using Replay.Common.Contracts.Win32Api.NativeTypes;
 
     [GeneratedCode("Manually", "N/A")]
     public struct SetDiskAttributes

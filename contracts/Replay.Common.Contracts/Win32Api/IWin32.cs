@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using System.ServiceProcess;
+using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Storage.Win32Api;
+using Replay.Common.Contracts.Win32Api.NativeTypes;
+using Replay.Common.Implementation.Win32Api.NativeTypes;
+
+namespace Replay.Common.Contracts.Win32Api
+{
+    /// <summary>
+    /// The operating system calls of the library. Failures throw
+    /// <see cref="Win32ApiFailedException"/>. Volume names are GUID paths (\\?\Volume{...}\),
+    /// disk names device paths (\\.\PhysicalDrive0).
+    /// </summary>
+    public interface IWin32
+    {
+        /// <summary>A second handle to the same object, owned by the SafeHandle that createHandle makes.</summary>
+        T DuplicateHandle<T>(SafeHandle handle, Func<IntPtr, T> createHandle) where T : SafeHandle;
+
+        IEnumerable<string> EnumVolumes();
+
+        VolumeGeneralInfo GetVolumeGeneralInformation(string volumeName);
+
+        DriveType GetVolumeType(string volumeName);
+
+        bool IsVolumeReadOnly(string volumeName);
+
+        bool IsVolumeHidden(string volumeName);
+
+        string GetVolumeDeviceName(string volumeName);
+
+        /// <summary>The first mount point of the volume, an empty string when it has none.</summary>
+        string GetVolumeMountPoint(VolumeName volumeName);
+
+        IEnumerable<string> GetVolumeMountPoints(VolumeName volumeName);
+
+        void SetVolumeMountPoint(string volumeName, string mountPoint);
+
+        void DeleteVolumeMountPoint(string mountPoint);
+
+        /// <summary>The volume holding a path (mount point, directory or file).</summary>
+        VolumeName GetVolumeNameForVolumeMountPoint(string path);
+
+        VolumeName GetVolumeNameForVolumeDeviceName(string deviceName);
+
+        IFileHandle OpenVolume(VolumeName volumeName);
+
+        IFileHandle OpenVolumeReadOnly(VolumeName volumeName);
+
+        NtfsVolumeDataBuffer GetNtfsVolumeData(IFileHandle volumeHandle);
+
+        void AllowExtendedVolumeIO(IFileHandle volumeHandle);
+
+        IVolumeDiskExtents GetVolumeDiskExtents(string volumeName);
+
+        IVolumePhysicalOffsets GetVolumePhysicalOffsets(string volumeName, VolumeLogicalOffset logicalOffset);
+
+        /// <summary>The volume offset of a disk offset, null when the volume does not hold it.</summary>
+        VolumeLogicalOffset GetVolumeLogicalOffsets(string volumeName, VolumePhysicalOffset physicalOffset);
+
+        DiskGeometryInfo GetDiskGeometryInformation(string diskName);
+
+        DiskAttributes GetDiskAttributes(string diskName);
+
+        NativeTypes.FileAttributes GetFileAttributes(string path);
+
+        string GetFinalPathName(string path);
+
+        void DeleteFile(string path);
+
+        Version GetVersionInfo(string filePath);
+
+        ulong GetTotalPhysicalMemory();
+
+        /// <summary>The executable of a service, null when no service has that name.</summary>
+        string GetServicePathByName(string serviceName);
+
+        ServiceControllerStatus GetServiceStatusByName(string serviceName);
+
+        DomainControllerInfo DsGetDcName(string domainName);
+    }
+}

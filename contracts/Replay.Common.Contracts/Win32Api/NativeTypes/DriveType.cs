@@ -1,0 +1,16 @@
+namespace Replay.Common.Contracts.Win32Api.NativeTypes
+{
+    /// <summary>
+    /// Values returned by GetDriveType.
+    /// </summary>
+    public enum DriveType : uint
+    {
+        DRIVE_UNKNOWN = 0,
+        DRIVE_NO_ROOT_DIR = 1,
+        DRIVE_REMOVABLE = 2,
+        DRIVE_FIXED = 3,
+        DRIVE_REMOTE = 4,
+        DRIVE_CDROM = 5,
+        DRIVE_RAMDISK = 6,
+    }
+}

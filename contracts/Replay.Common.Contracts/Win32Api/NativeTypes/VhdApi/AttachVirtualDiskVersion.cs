@@ -1,0 +1,7 @@
+namespace Replay.Common.Contracts.Win32Api.NativeTypes.VhdApi
+{
+    public enum AttachVirtualDiskVersion : uint
+    {
+        AttachVirtualDiskVersion1 = 1,
+    }
+}

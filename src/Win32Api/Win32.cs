@@ -1,0 +1,731 @@
+namespace Replay.Common.Implementation.Win32Api
+{
+    using System;
+    using System.Collections.Generic;
+    using System.ComponentModel;
+    using System.Diagnostics;
+    using System.Linq;
+    using System.Runtime.InteropServices;
+    using System.ServiceProcess;
+    using System.Text;
+    using System.Threading;
+    using Miverex.Common.Implementation.Win32Api.NativeTypes;
+    using Replay.Common.Contracts.Metadata.Storage;
+    using Replay.Common.Contracts.Storage.Win32Api;
+    using Replay.Common.Contracts.Win32Api;
+    using Replay.Common.Contracts.Win32Api.NativeTypes;
+    using Replay.Common.Implementation.Win32Api.NativeTypes;
+    using Replay.Localization.Base.Contracts;
+    using FileAccess = Replay.Common.Implementation.Win32Api.NativeTypes.FileAccess;
+    using FileAttributes = Replay.Common.Contracts.Win32Api.NativeTypes.FileAttributes;
+    using FileShare = Replay.Common.Implementation.Win32Api.NativeTypes.FileShare;
+
+    /// <summary>
+    /// The operating system calls the library makes, over kernel32, advapi32, netapi32 and
+    /// version information. Failed calls throw <see cref="Win32ApiFailedException"/> with the
+    /// Win32 error code. Volume names are GUID paths with a trailing backslash
+    /// (\\?\Volume{...}\); disks are device paths (\\.\PhysicalDrive0).
+    /// </summary>
+    public class Win32 : IWin32
+    {
+        private const int ErrorInsufficientBuffer = 122;
+        private const int ErrorIoPending = 997;
+        private const int ErrorNoMoreFiles = 18;
+        private const int ErrorNotFound = 1168;
+        private const int ErrorServiceDoesNotExist = 1060;
+        private const uint DuplicateSameAccess = 2;
+        private const uint ServiceQueryConfig = 0x1;
+        private const uint ServiceQueryStatus = 0x4;
+        private const uint InvalidFileAttributes = 0xFFFFFFFF;
+        private const ulong GptAttributeReadOnly = 0x1000000000000000;
+        private const ulong GptAttributeHidden = 0x4000000000000000;
+        private const int MaxPath = 1024;
+        private const int DiskExtentSize = 24;
+        private const int VolumePhysicalOffsetSize = 16;
+
+        #region Static helpers
+
+        /// <summary>
+        /// The structure's marshalled bytes, as a DeviceIoControl input buffer takes them.
+        /// </summary>
+        public static byte[] Serialize<T>(T structure) where T : struct
+        {
+            int size = Marshal.SizeOf(typeof(T));
+            var bytes = new byte[size];
+            IntPtr buffer = Marshal.AllocHGlobal(size);
+            try
+            {
+                Marshal.StructureToPtr(structure, buffer, false);
+                Marshal.Copy(buffer, bytes, 0, size);
+                Marshal.DestroyStructure(buffer, typeof(T));
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(buffer);
+            }
+
+            return bytes;
+        }
+
+        /// <summary>
+        /// A domain controller of the domain; empty names mean this computer and its own domain.
+        /// </summary>
+        public static DomainControllerInfo GetDomainInfo(string computerName, string domainName)
+        {
+            return GetDomainController(computerName, domainName, DsGetDcNameFlags.DS_DIRECTORY_SERVICE_REQUIRED);
+        }
+
+        #endregion
+
+        #region Handles and processes
+
+        public T DuplicateHandle<T>(SafeHandle handle, Func<IntPtr, T> createHandle) where T : SafeHandle
+        {
+            IntPtr currentProcess = NativeMethods.GetCurrentProcess();
+            IntPtr duplicate;
+            if (!NativeMethods.DuplicateHandle(currentProcess, handle, currentProcess, out duplicate, 0, false, DuplicateSameAccess))
+            {
+                throw Failure(Win32ApiLocalization.InputOutputOperationFailed);
+            }
+
+            return createHandle(duplicate);
+        }
+
+        #endregion
+
+        #region Volumes
+
+        public IEnumerable<string> EnumVolumes()
+        {
+            var volumes = new List<string>();
+            var name = new StringBuilder(MaxPath);
+            IntPtr find = NativeMethods.FindFirstVolume(name, (uint)name.Capacity);
+            if (find == new IntPtr(-1))
+            {
+                throw Failure(Win32ApiLocalization.InputOutputOperationFailed);
+            }
+
+            try
+            {
+                do
+                {
+                    volumes.Add(name.ToString());
+                }
+                while (NativeMethods.FindNextVolume(find, name, (uint)name.Capacity));
+
+                if (Marshal.GetLastWin32Error() != ErrorNoMoreFiles)
+                {
+                    throw Failure(Win32ApiLocalization.InputOutputOperationFailed);
+                }
+            }
+            finally
+            {
+                NativeMethods.FindVolumeClose(find);
+            }
+
+            return volumes;
+        }
+
+        public VolumeGeneralInfo GetVolumeGeneralInformation(string volumeName)
+        {
+            var label = new StringBuilder(MaxPath);
+            var fileSystemName = new StringBuilder(MaxPath);
+            uint serialNumber, maximumComponentLength, fileSystemFlags;
+            if (!NativeMethods.GetVolumeInformation(WithTrailingBackslash(volumeName), label, label.Capacity,
+                out serialNumber, out maximumComponentLength, out fileSystemFlags, fileSystemName, fileSystemName.Capacity))
+            {
+                throw Failure(Win32ApiLocalization.GetVolumeDeviceNameFailedd, volumeName);
+            }
+
+            return new VolumeGeneralInfo
+            {
+                Label = label.ToString(),
+                FileSystemName = fileSystemName.ToString(),
+                FileSystemFlags = (FileSystemFlags)fileSystemFlags
+            };
+        }
+
+        public DriveType GetVolumeType(string volumeName)
+        {
+            return (DriveType)NativeMethods.GetDriveType(WithTrailingBackslash(volumeName));
+        }
+
+        public bool IsVolumeReadOnly(string volumeName)
+        {
+            return (GetGptAttributes(volumeName) & GptAttributeReadOnly) != 0;
+        }
+
+        public bool IsVolumeHidden(string volumeName)
+        {
+            return (GetGptAttributes(volumeName) & GptAttributeHidden) != 0;
+        }
+
+        /// <summary>
+        /// The kernel device of the volume in a form CreateFile opens:
+        /// \\?\GLOBALROOT\Device\HarddiskVolume1.
+        /// </summary>
+        public string GetVolumeDeviceName(string volumeName)
+        {
+            return @"\\?\GLOBALROOT" + QueryDosDevice(volumeName);
+        }
+
+        /// <summary>
+        /// The first path the volume is mounted at, an empty string when it has none.
+        /// </summary>
+        public string GetVolumeMountPoint(VolumeName volumeName)
+        {
+            return GetVolumeMountPoints(volumeName).FirstOrDefault() ?? string.Empty;
+        }
+
+        public IEnumerable<string> GetVolumeMountPoints(VolumeName volumeName)
+        {
+            string name = WithTrailingBackslash(volumeName.GuidName);
+            var buffer = new char[MaxPath];
+            uint length;
+            if (!NativeMethods.GetVolumePathNamesForVolumeName(name, buffer, (uint)buffer.Length, out length))
+            {
+                if (Marshal.GetLastWin32Error() != ErrorMoreData)
+                {
+                    throw Failure(Win32ApiLocalization.UnableToGetVolPathNamesForVol, name);
+                }
+
+                buffer = new char[length];
+                if (!NativeMethods.GetVolumePathNamesForVolumeName(name, buffer, (uint)buffer.Length, out length))
+                {
+                    throw Failure(Win32ApiLocalization.UnableToGetVolPathNamesForVol, name);
+                }
+            }
+
+            return new string(buffer, 0, (int)length).Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        public void SetVolumeMountPoint(string volumeName, string mountPoint)
+        {
+            if (!NativeMethods.SetVolumeMountPoint(WithTrailingBackslash(mountPoint), WithTrailingBackslash(volumeName)))
+            {
+                throw Failure(Win32ApiLocalization.UnableToGetVolPathForThis, mountPoint);
+            }
+        }
+
+        public void DeleteVolumeMountPoint(string mountPoint)
+        {
+            if (!NativeMethods.DeleteVolumeMountPoint(WithTrailingBackslash(mountPoint)))
+            {
+                throw Failure(Win32ApiLocalization.UnableToGetVolPathForThis, mountPoint);
+            }
+        }
+
+        /// <summary>
+        /// The volume holding the path (a mount point, a directory or a file), named by its GUID
+        /// path and shown by its mount point.
+        /// </summary>
+        public VolumeName GetVolumeNameForVolumeMountPoint(string path)
+        {
+            var mountPoint = new StringBuilder(MaxPath);
+            if (!NativeMethods.GetVolumePathName(path, mountPoint, (uint)mountPoint.Capacity))
+            {
+                throw Failure(Win32ApiLocalization.UnableToGetVolPathForThis, path);
+            }
+
+            var volumeName = new StringBuilder(MaxPath);
+            if (!NativeMethods.GetVolumeNameForVolumeMountPoint(WithTrailingBackslash(mountPoint.ToString()), volumeName, (uint)volumeName.Capacity))
+            {
+                throw Failure(Win32ApiLocalization.UnableToGetVolumeNameForThis);
+            }
+
+            return new VolumeName(volumeName.ToString(), mountPoint.ToString());
+        }
+
+        /// <summary>
+        /// The volume whose kernel device is deviceName (\Device\HarddiskVolume3).
+        /// </summary>
+        public VolumeName GetVolumeNameForVolumeDeviceName(string deviceName)
+        {
+            foreach (string volume in EnumVolumes())
+            {
+                if (string.Equals(QueryDosDevice(volume), deviceName, StringComparison.OrdinalIgnoreCase))
+                {
+                    return new VolumeName(volume);
+                }
+            }
+
+            throw new Win32ApiFailedException(
+                SafeFormatter.Format(Win32ApiLocalization.Culture, Win32ApiLocalization.UnableToObtainVolNameForDev, deviceName),
+                ErrorNotFound);
+        }
+
+        /// <summary>
+        /// Opens the volume device for reading and writing, for overlapped I/O.
+        /// </summary>
+        public IFileHandle OpenVolume(VolumeName volumeName)
+        {
+            return OpenDevice(volumeName.GuidName, FileAccess.GenericRead | FileAccess.GenericWrite);
+        }
+
+        public IFileHandle OpenVolumeReadOnly(VolumeName volumeName)
+        {
+            return OpenDevice(volumeName.GuidName, FileAccess.GenericRead);
+        }
+
+        public NtfsVolumeDataBuffer GetNtfsVolumeData(IFileHandle volumeHandle)
+        {
+            byte[] output = DeviceIoControl(volumeHandle.SafeFileHandle, volumeHandle.Name, IOControlCode.FsctlGetNtfsVolumeData, null,
+                Marshal.SizeOf(typeof(NtfsVolumeDataBuffer)));
+            var pinned = GCHandle.Alloc(output, GCHandleType.Pinned);
+            try
+            {
+                return (NtfsVolumeDataBuffer)Marshal.PtrToStructure(pinned.AddrOfPinnedObject(), typeof(NtfsVolumeDataBuffer));
+            }
+            finally
+            {
+                pinned.Free();
+            }
+        }
+
+        /// <summary>
+        /// Lets reads and writes through the handle reach the sectors past the file system's end.
+        /// </summary>
+        public void AllowExtendedVolumeIO(IFileHandle volumeHandle)
+        {
+            DeviceIoControl(volumeHandle.SafeFileHandle, volumeHandle.Name, IOControlCode.FsctlAllowExtendedDasdIo, null, 0);
+        }
+
+        /// <summary>
+        /// The volume's disk runs (VOLUME_DISK_EXTENTS: a count, then 24-byte DISK_EXTENTs from
+        /// offset 8).
+        /// </summary>
+        public IVolumeDiskExtents GetVolumeDiskExtents(string volumeName)
+        {
+            byte[] output = VolumeIoControl(volumeName, IOControlCode.IoctlVolumeGetVolumeDiskExtents, null,
+                8 + DiskExtentSize * VolumeDiskExtentsConstants.MaxNumberOfExtents);
+            int count = BitConverter.ToInt32(output, 0);
+            var extents = new List<IDiskExtent>(count);
+            for (int i = 0; i < count; i++)
+            {
+                int offset = 8 + i * DiskExtentSize;
+                extents.Add(new DiskExtent
+                {
+                    DiskNumber = BitConverter.ToUInt32(output, offset),
+                    StartingOffset = BitConverter.ToUInt64(output, offset + 8),
+                    ExtentLength = BitConverter.ToUInt64(output, offset + 16)
+                });
+            }
+
+            return new VolumeDiskExtents(extents);
+        }
+
+        /// <summary>
+        /// Where a volume offset lies on the disks (VOLUME_PHYSICAL_OFFSETS: a count, then 16-byte
+        /// entries of disk number and offset from byte 8).
+        /// </summary>
+        public IVolumePhysicalOffsets GetVolumePhysicalOffsets(string volumeName, VolumeLogicalOffset logicalOffset)
+        {
+            byte[] output = VolumeIoControl(volumeName, IOControlCode.IoctlVolumeLogicalToPhysical,
+                BitConverter.GetBytes(logicalOffset.LogicalOffset),
+                8 + VolumePhysicalOffsetSize * VolumePhysicalOffsetsConstants.MaxNumberOfPhysicalOffsets);
+            int count = BitConverter.ToInt32(output, 0);
+            var offsets = new List<VolumePhysicalOffset>(count);
+            for (int i = 0; i < count; i++)
+            {
+                int offset = 8 + i * VolumePhysicalOffsetSize;
+                offsets.Add(new VolumePhysicalOffset
+                {
+                    DiskNumber = BitConverter.ToUInt32(output, offset),
+                    Offset = BitConverter.ToUInt64(output, offset + 8)
+                });
+            }
+
+            return new VolumePhysicalOffsets(offsets);
+        }
+
+        /// <summary>
+        /// The volume offset of a disk offset, null when the disk offset is not in the volume.
+        /// </summary>
+        public VolumeLogicalOffset GetVolumeLogicalOffsets(string volumeName, VolumePhysicalOffset physicalOffset)
+        {
+            var input = new byte[VolumePhysicalOffsetSize];
+            BitConverter.GetBytes(physicalOffset.DiskNumber).CopyTo(input, 0);
+            BitConverter.GetBytes(physicalOffset.Offset).CopyTo(input, 8);
+            try
+            {
+                byte[] output = VolumeIoControl(volumeName, IOControlCode.IoctlVolumePhysicalToLogical, input, 8);
+                return new VolumeLogicalOffset { LogicalOffset = BitConverter.ToUInt64(output, 0) };
+            }
+            catch (Win32ApiFailedException)
+            {
+                return null;
+            }
+        }
+
+        #endregion
+
+        #region Disks
+
+        /// <summary>
+        /// DISK_GEOMETRY_EX: Cylinders, MediaType, TracksPerCylinder, SectorsPerTrack,
+        /// BytesPerSector at 0, 8, 12, 16, 20, then DiskSize at 24.
+        /// </summary>
+        public DiskGeometryInfo GetDiskGeometryInformation(string diskName)
+        {
+            byte[] output = DiskIoControl(diskName, IOControlCode.IoctlDiskGetDriveGeometryEx, 256);
+            return new DiskGeometryInfo
+            {
+                Cylinders = BitConverter.ToInt64(output, 0),
+                MediaType = (MediaType)BitConverter.ToInt32(output, 8),
+                TracksPerCylinder = BitConverter.ToUInt32(output, 12),
+                SectorsPerTrack = BitConverter.ToUInt32(output, 16),
+                BytesPerSector = BitConverter.ToUInt32(output, 20),
+                Capacity = BitConverter.ToUInt64(output, 24)
+            };
+        }
+
+        /// <summary>
+        /// GET_DISK_ATTRIBUTES: Version, Reserved1, then the attributes at offset 8.
+        /// </summary>
+        public DiskAttributes GetDiskAttributes(string diskName)
+        {
+            byte[] output = DiskIoControl(diskName, IOControlCode.IoctlDiskGetAttributes, 16);
+            return (DiskAttributes)BitConverter.ToUInt64(output, 8);
+        }
+
+        #endregion
+
+        #region Files
+
+        public FileAttributes GetFileAttributes(string path)
+        {
+            uint attributes = NativeMethods.GetFileAttributes(path);
+            if (attributes == InvalidFileAttributes)
+            {
+                throw Failure(Win32ApiLocalization.FailedToOpenFile, path);
+            }
+
+            return (FileAttributes)attributes;
+        }
+
+        /// <summary>
+        /// The path with junctions and mount points resolved, in drive-letter form (C:\data\); a
+        /// trailing backslash of the input is kept.
+        /// </summary>
+        public string GetFinalPathName(string path)
+        {
+            using (SaferFileHandle handle = NativeMethods.CreateFile(path, 0, FileShare.Read | FileShare.Write | FileShare.Delete,
+                IntPtr.Zero, CreationDisposition.OpenExisting, FileAttributes.FileFlagBackupSemantics, IntPtr.Zero))
+            {
+                if (handle.IsInvalid)
+                {
+                    throw Failure(Win32ApiLocalization.FailedToOpenFile, path);
+                }
+
+                var finalPath = new StringBuilder(MaxPath);
+                uint length = NativeMethods.GetFinalPathNameByHandle(handle, finalPath, (uint)finalPath.Capacity, 0);
+                if (length >= finalPath.Capacity)
+                {
+                    finalPath.Capacity = (int)length + 1;
+                    length = NativeMethods.GetFinalPathNameByHandle(handle, finalPath, (uint)finalPath.Capacity, 0);
+                }
+
+                if (length == 0)
+                {
+                    throw Failure(Win32ApiLocalization.FailedToOpenFile, path);
+                }
+
+                string result = finalPath.ToString();
+                if (result.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase))
+                {
+                    result = @"\\" + result.Substring(8);
+                }
+                else if (result.StartsWith(@"\\?\", StringComparison.Ordinal))
+                {
+                    result = result.Substring(4);
+                }
+
+                return path.EndsWith(@"\", StringComparison.Ordinal) ? WithTrailingBackslash(result) : result;
+            }
+        }
+
+        public void DeleteFile(string path)
+        {
+            if (!NativeMethods.DeleteFile(path))
+            {
+                throw Failure(Win32ApiLocalization.FailedToOpenFile, path);
+            }
+        }
+
+        /// <summary>
+        /// The file version of an executable or library (major.minor.build.private).
+        /// </summary>
+        public Version GetVersionInfo(string filePath)
+        {
+            FileVersionInfo info = FileVersionInfo.GetVersionInfo(filePath);
+            return new Version(info.FileMajorPart, info.FileMinorPart, info.FileBuildPart, info.FilePrivatePart);
+        }
+
+        #endregion
+
+        #region System
+
+        public ulong GetTotalPhysicalMemory()
+        {
+            var status = new MemoryStatusEx { Length = (uint)Marshal.SizeOf(typeof(MemoryStatusEx)) };
+            if (!NativeMethods.GlobalMemoryStatusEx(ref status))
+            {
+                throw Failure(Win32ApiLocalization.InputOutputOperationFailed);
+            }
+
+            return status.TotalPhys;
+        }
+
+        /// <summary>
+        /// The executable of an installed service, without quotes and arguments; null when no
+        /// service has that name.
+        /// </summary>
+        public string GetServicePathByName(string serviceName)
+        {
+            return WithService(serviceName, ServiceQueryConfig, service =>
+            {
+                uint needed;
+                NativeMethods.QueryServiceConfig(service, IntPtr.Zero, 0, out needed);
+                if (Marshal.GetLastWin32Error() != ErrorInsufficientBuffer)
+                {
+                    throw Failure(Win32ApiLocalization.InputOutputOperationFailed);
+                }
+
+                IntPtr config = Marshal.AllocHGlobal((int)needed);
+                try
+                {
+                    if (!NativeMethods.QueryServiceConfig(service, config, needed, out needed))
+                    {
+                        throw Failure(Win32ApiLocalization.InputOutputOperationFailed);
+                    }
+
+                    // QUERY_SERVICE_CONFIG: three DWORDs, then lpBinaryPathName at pointer alignment.
+                    string commandLine = Marshal.PtrToStringUni(Marshal.ReadIntPtr(config, IntPtr.Size == 8 ? 16 : 12));
+                    if (commandLine.StartsWith("\"", StringComparison.Ordinal))
+                    {
+                        int end = commandLine.IndexOf('"', 1);
+                        return end < 0 ? commandLine.Substring(1) : commandLine.Substring(1, end - 1);
+                    }
+
+                    return commandLine;
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(config);
+                }
+            }, true);
+        }
+
+        public ServiceControllerStatus GetServiceStatusByName(string serviceName)
+        {
+            return WithService(serviceName, ServiceQueryStatus, service =>
+            {
+                var status = new uint[7];
+                if (!NativeMethods.QueryServiceStatus(service, status))
+                {
+                    throw Failure(Win32ApiLocalization.InputOutputOperationFailed);
+                }
+
+                return (ServiceControllerStatus)status[1];
+            }, false);
+        }
+
+        /// <summary>
+        /// A domain controller of the domain, with its address in IP form (\\192.168.0.1).
+        /// </summary>
+        public DomainControllerInfo DsGetDcName(string domainName)
+        {
+            return GetDomainController(null, domainName,
+                DsGetDcNameFlags.DS_DIRECTORY_SERVICE_REQUIRED | DsGetDcNameFlags.DS_IP_REQUIRED);
+        }
+
+        #endregion
+
+        #region Private helpers
+
+        private const int ErrorMoreData = 234;
+
+        private static DomainControllerInfo GetDomainController(string computerName, string domainName, DsGetDcNameFlags flags)
+        {
+            IntPtr info;
+            int error = NativeMethods.DsGetDcName(
+                string.IsNullOrEmpty(computerName) ? null : computerName,
+                string.IsNullOrEmpty(domainName) ? null : domainName,
+                IntPtr.Zero,
+                null,
+                flags,
+                out info);
+            if (error != 0)
+            {
+                throw new Win32ApiFailedException(Win32ApiLocalization.UnableToGetServerInfo, error);
+            }
+
+            try
+            {
+                return (DomainControllerInfo)Marshal.PtrToStructure(info, typeof(DomainControllerInfo));
+            }
+            finally
+            {
+                NativeMethods.NetApiBufferFree(info);
+            }
+        }
+
+        private static T WithService<T>(string serviceName, uint access, Func<IntPtr, T> query, bool missingIsNull)
+        {
+            IntPtr manager = NativeMethods.OpenSCManager(null, null, ScmAccessMask.Connect);
+            if (manager == IntPtr.Zero)
+            {
+                throw Failure(Win32ApiLocalization.InputOutputOperationFailed);
+            }
+
+            try
+            {
+                IntPtr service = NativeMethods.OpenService(manager, serviceName, access);
+                if (service == IntPtr.Zero)
+                {
+                    if (missingIsNull && Marshal.GetLastWin32Error() == ErrorServiceDoesNotExist)
+                    {
+                        return default(T);
+                    }
+
+                    throw Failure(Win32ApiLocalization.InputOutputOperationFailed);
+                }
+
+                try
+                {
+                    return query(service);
+                }
+                finally
+                {
+                    NativeMethods.CloseServiceHandle(service);
+                }
+            }
+            finally
+            {
+                NativeMethods.CloseServiceHandle(manager);
+            }
+        }
+
+        private ulong GetGptAttributes(string volumeName)
+        {
+            byte[] output = VolumeIoControl(volumeName, IOControlCode.IoctlVolumeGetGptAttributes, null, 8);
+            return BitConverter.ToUInt64(output, 0);
+        }
+
+        /// <summary>
+        /// The kernel device a volume GUID path links to (\Device\HarddiskVolume1).
+        /// </summary>
+        private static string QueryDosDevice(string volumeName)
+        {
+            // QueryDosDevice takes the name without the \\?\ prefix and the trailing backslash.
+            string dosName = volumeName.TrimEnd('\\');
+            if (dosName.StartsWith(@"\\?\", StringComparison.Ordinal))
+            {
+                dosName = dosName.Substring(4);
+            }
+
+            var target = new StringBuilder(MaxPath);
+            if (NativeMethods.QueryDosDevice(dosName, target, target.Capacity) == 0)
+            {
+                throw Failure(Win32ApiLocalization.FailedToGetQueryMountPointsForDev, volumeName);
+            }
+
+            return target.ToString();
+        }
+
+        private static IFileHandle OpenDevice(string name, FileAccess access)
+        {
+            // A trailing backslash would open the root directory instead of the device.
+            string path = name.TrimEnd('\\');
+            SaferFileHandle handle = NativeMethods.CreateFile(path, access, FileShare.Read | FileShare.Write,
+                IntPtr.Zero, CreationDisposition.OpenExisting, FileAttributes.FileFlagOverlapped, IntPtr.Zero);
+            if (handle.IsInvalid)
+            {
+                var failure = Failure(Win32ApiLocalization.FailedToOpenFile, path);
+                handle.Dispose();
+                throw failure;
+            }
+
+            return new FileHandle(handle, path);
+        }
+
+        private static byte[] VolumeIoControl(string volumeName, IOControlCode code, byte[] input, int outputSize)
+        {
+            using (IFileHandle volume = OpenDevice(volumeName, 0))
+            {
+                return DeviceIoControl(volume.SafeFileHandle, volume.Name, code, input, outputSize);
+            }
+        }
+
+        private static byte[] DiskIoControl(string diskName, IOControlCode code, int outputSize)
+        {
+            using (IFileHandle disk = OpenDevice(diskName, 0))
+            {
+                return DeviceIoControl(disk.SafeFileHandle, disk.Name, code, null, outputSize);
+            }
+        }
+
+        /// <summary>
+        /// One control request on a handle opened for overlapped I/O, waited for here. The event's
+        /// low bit is set so that no completion packet reaches the thread pool the handle is bound
+        /// to. The OVERLAPPED and the buffers stay fixed until the request completes.
+        /// </summary>
+        private static byte[] DeviceIoControl(SafeHandle device, string name, IOControlCode code, byte[] input, int outputSize)
+        {
+            var output = new byte[outputSize];
+            GCHandle pinnedInput = GCHandle.Alloc(input ?? new byte[0], GCHandleType.Pinned);
+            GCHandle pinnedOutput = GCHandle.Alloc(output, GCHandleType.Pinned);
+            IntPtr overlapped = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NativeOverlapped)));
+            try
+            {
+                using (var completed = new ManualResetEvent(false))
+                {
+                    var request = new NativeOverlapped
+                    {
+                        EventHandle = new IntPtr(completed.SafeWaitHandle.DangerousGetHandle().ToInt64() | 1)
+                    };
+                    Marshal.StructureToPtr(request, overlapped, false);
+
+                    uint returned;
+                    bool done = NativeMethods.DeviceIoControl(device, code,
+                        input == null ? IntPtr.Zero : pinnedInput.AddrOfPinnedObject(), input == null ? 0 : (uint)input.Length,
+                        outputSize == 0 ? IntPtr.Zero : pinnedOutput.AddrOfPinnedObject(), (uint)outputSize,
+                        out returned, overlapped);
+                    if (!done && Marshal.GetLastWin32Error() == ErrorIoPending)
+                    {
+                        done = NativeMethods.GetOverlappedResult(device, overlapped, out returned, true);
+                    }
+
+                    if (!done)
+                    {
+                        throw Failure(Win32ApiLocalization.IOCTLSpecTypeFailed, name);
+                    }
+                }
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(overlapped);
+                pinnedOutput.Free();
+                pinnedInput.Free();
+            }
+
+            return output;
+        }
+
+        private static string WithTrailingBackslash(string path)
+        {
+            return path.EndsWith(@"\", StringComparison.Ordinal) ? path : path + @"\";
+        }
+
+        /// <summary>
+        /// The exception for the call that just failed; reads the last Win32 error first.
+        /// </summary>
+        private static Win32ApiFailedException Failure(string format, params object[] args)
+        {
+            int error = Marshal.GetLastWin32Error();
+            return new Win32ApiFailedException(SafeFormatter.Format(Win32ApiLocalization.Culture, format, args), error);
+        }
+
+        #endregion
+    }
+}
