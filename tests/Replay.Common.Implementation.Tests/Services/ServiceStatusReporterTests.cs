@@ -6,21 +6,27 @@ using Replay.Common.Contracts.Win32Api;
 using Replay.Common.Contracts.Win32Api.NativeTypes;
 using Replay.Common.Implementation.ServiceExtension;
 using Replay.Common.Implementation.Services;
+using Moq;
 using Xunit;
 
 namespace Replay.Common.Implementation.Tests.Services
 {
     public class ServiceStatusReporterTests
     {
-        private sealed class FakeWin32 : IWin32
+        private sealed class FakeWin32
         {
             public readonly List<ServiceStatus> Reported = new List<ServiceStatus>();
+            public readonly Mock<IWin32> Mock = new Mock<IWin32>();
 
-            public void SetServiceStatus(IntPtr serviceHandle, ServiceStatus serviceStatus)
+            public FakeWin32()
             {
-                Assert.Equal(new IntPtr(7), serviceHandle);
-                lock (Reported)
-                    Reported.Add(serviceStatus);
+                Mock.Setup(w => w.SetServiceStatus(It.IsAny<IntPtr>(), It.IsAny<ServiceStatus>()))
+                    .Callback<IntPtr, ServiceStatus>((serviceHandle, serviceStatus) =>
+                    {
+                        Assert.Equal(new IntPtr(7), serviceHandle);
+                        lock (Reported)
+                            Reported.Add(serviceStatus);
+                    });
             }
 
             public bool WaitFor(ServiceState state)
@@ -33,7 +39,7 @@ namespace Replay.Common.Implementation.Tests.Services
         public void ReportsPendingStatesUntilTheFinalOne()
         {
             var win32 = new FakeWin32();
-            using (var reporter = new ServiceStatusReporter(win32, new IntPtr(7)))
+            using (var reporter = new ServiceStatusReporter(win32.Mock.Object, new IntPtr(7)))
             {
                 reporter.OnServiceStarting();
                 Assert.True(win32.WaitFor(ServiceState.StartPending));
@@ -54,10 +60,10 @@ namespace Replay.Common.Implementation.Tests.Services
         [Fact]
         public void RefusesToPollWithoutAHandleOrAfterDispose()
         {
-            using (var reporter = new ServiceStatusReporter(new FakeWin32(), IntPtr.Zero))
+            using (var reporter = new ServiceStatusReporter(new FakeWin32().Mock.Object, IntPtr.Zero))
                 Assert.Equal("The service handle is invalid.", Assert.Throws<InvalidOperationException>(() => reporter.OnServiceStarting()).Message);
 
-            var disposed = new ServiceStatusReporter(new FakeWin32(), new IntPtr(7));
+            var disposed = new ServiceStatusReporter(new FakeWin32().Mock.Object, new IntPtr(7));
             disposed.Dispose();
             Assert.Equal("The object has been disposed.", Assert.Throws<InvalidOperationException>(() => disposed.OnServiceStopping()).Message);
         }
