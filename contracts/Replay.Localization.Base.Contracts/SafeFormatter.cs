@@ -24,5 +24,13 @@ namespace Replay.Localization.Base.Contracts
                 return args == null || args.Length == 0 ? format : format + " " + string.Join(" ", args);
             }
         }
+
+        /// <summary>
+        /// <see cref="Format"/> called on the culture, e.g. <c>Localization.Culture.SafeFormat(text, arg)</c>.
+        /// </summary>
+        public static string SafeFormat(this IFormatProvider provider, string format, params object[] args)
+        {
+            return Format(provider, format, args);
+        }
     }
 }

@@ -5,6 +5,7 @@ namespace Replay.Common.Implementation.Metadata
     using System.IO;
     using Replay.Common.Contracts.Metadata.Storage;
     using Replay.Common.Contracts.Win32Api;
+    using NativeTypes = Replay.Common.Contracts.Win32Api.NativeTypes;
     using Replay.Logging;
 
     /// <summary>

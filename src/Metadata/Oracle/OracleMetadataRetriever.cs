@@ -65,8 +65,8 @@ namespace Replay.Common.Implementation.Metadata.Oracle
             @"select sum(blocks * block_size)/1024/1024 from v$archived_log";
 
         /// <summary>
-        /// Compared as a string prefix against the instance version, so only versions whose text
-        /// starts with "12" pass.
+        /// The first major version with the multitenant architecture; the instance version's
+        /// major number is compared with it, so 12c, 18c, 19c and later pass.
         /// </summary>
         private const string MultitenantArchitectureMinSupportedVersion = "12";
 
@@ -611,9 +611,9 @@ namespace Replay.Common.Implementation.Metadata.Oracle
             bool isCdb = false;
             try
             {
-                // For versions whose text does not start with "12", no query is made and the
-                // method reports false.
-                bool isOracle12C = version.StartsWith(MultitenantArchitectureMinSupportedVersion, StringComparison.OrdinalIgnoreCase);
+                // For versions before 12, no query is made and the method reports false.
+                bool isOracle12C = int.TryParse(version.Split('.')[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int major)
+                    && major >= int.Parse(MultitenantArchitectureMinSupportedVersion, CultureInfo.InvariantCulture);
                 if (isOracle12C)
                 {
                     using (var command = new OracleCommand("SELECT CDB FROM V$DATABASE", oracleConnection))
