@@ -6,6 +6,7 @@ namespace Replay.Common.Contracts.Storage
     public enum PartitionStyle
     {
         Mbr = 1,
-        Gpt = 2
+        Gpt = 2,
+        GuidPartitionTable = Gpt
     }
 }
