@@ -6,6 +6,7 @@ namespace Replay.Common.Implementation.Metadata
     using Replay.Common.Contracts.Metadata.Storage;
     using Replay.Common.Contracts.Win32Api;
     using Replay.Logging;
+    using NativeTypes = Replay.Common.Contracts.Win32Api.NativeTypes;
 
     /// <summary>
     /// Metadata path helper class.

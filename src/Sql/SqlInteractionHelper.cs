@@ -5,7 +5,7 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
@@ -385,7 +385,7 @@ namespace Replay.Common.Implementation.Sql
                     // calling thread, so Databases.Add is single-threaded. Without AsOrdered the
                     // database order is not preserved.
                     var databases = _sqlMetadataRetriever.GetDatabases(_sqlInstance.Value)
-                        .AsParallel(new ParallelLinqOptions {MaxDegreeOfParallelism = Environment.ProcessorCount*2})
+                        .AsParallel().WithDegreeOfParallelism(Environment.ProcessorCount*2)
                         .Select(db => GetDatabaseMetadata(instanceMetadata, db)).Where(databaseMetadata => databaseMetadata != null);
 
                     foreach (var databaseMetadata in databases)

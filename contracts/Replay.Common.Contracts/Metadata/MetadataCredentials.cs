@@ -1,3 +1,5 @@
+using Replay.Common.Contracts.Metadata.Sql;
+
 namespace Replay.Common.Contracts.Metadata
 {
     /// <summary>
@@ -6,5 +8,7 @@ namespace Replay.Common.Contracts.Metadata
     public class MetadataCredentials
     {
         public BaseCredentials DefaultCredentials { get; set; }
+
+        public SqlCredentials SqlCredentials { get; set; }
     }
 }

@@ -5,6 +5,7 @@ using Replay.Common.Contracts.Metadata.Sql.Base;
 using DataFile = Replay.Common.Contracts.Metadata.Sql.Base.DataFile;
 using LogFile = Replay.Common.Contracts.Metadata.Sql.Base.LogFile;
 using Role = Replay.Common.Contracts.Metadata.Sql.Base.Role;
+using FileGroup = Microsoft.SqlServer.Management.Smo.FileGroup;
 
 namespace Replay.Common.Implementation.Metadata.Sql
 {

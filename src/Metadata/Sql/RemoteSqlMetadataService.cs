@@ -369,6 +369,9 @@ namespace Replay.Common.Implementation.Metadata.Sql
                 }
             }
 
+            // Per-instance credentials name the local machine; the target is the host, or the
+            // virtual server set below for a clustered instance.
+            connectionInfo.ServerName = host;
             if (sqlClusterMetadata != null && sqlClusterMetadata.HasVirtualInstances)
             {
                 // SingleOrDefault throws if two virtual instances map to the same local instance
@@ -385,9 +388,6 @@ namespace Replay.Common.Implementation.Metadata.Sql
             }
 
             connectionInfo.Version = instance.Version;
-            // The server name is always reset to host here, so the virtual server name set above
-            // affects only the Instance fields, not the connection target.
-            connectionInfo.ServerName = host;
             connectionInfo.IsRemote = true;
             return connectionInfo;
         }

@@ -82,7 +82,7 @@ namespace Replay.Common.Implementation.Metadata.Sql
             // Reached both when no entry is cached yet and when every cached protocol failed.
             // Either way the list is read again from WMI, so a protocol enabled or disabled since
             // the last call is picked up.
-            var determinedProtocolInfos = DetermineProtocolInformation(connectionInfo);
+            var determinedProtocolInfos = DetermineProtocolInformation(connectionInfo, reestablishWmiConnection);
 
             // update cache and try to connect
             string cacheKey = GetCacheKey(connectionInfo);
@@ -156,7 +156,7 @@ namespace Replay.Common.Implementation.Metadata.Sql
         /// Never returns an empty list. Even when WMI is unreachable, the result holds "default",
         /// plus "Tcp" for a remote instance.
         /// </summary>
-        private NetworkProtocolInfoCollection DetermineProtocolInformation(ConnectionInfo connectionInfo)
+        private NetworkProtocolInfoCollection DetermineProtocolInformation(ConnectionInfo connectionInfo, bool reestablishWmiConnection)
         {
             var sqlConnectionInfo = string.Format(CultureInfo.InvariantCulture, SelectServerNetworkProtocolQuery, connectionInfo.InstanceName);
 
@@ -166,7 +166,7 @@ namespace Replay.Common.Implementation.Metadata.Sql
             {
                 // Only WmiException is caught here. Any other exception from the provider or the
                 // query escapes to the caller of Create.
-                var wmi = _wmiSqlServerProvider.GetWmiObject(connectionInfo);
+                var wmi = _wmiSqlServerProvider.GetWmiObject(connectionInfo, reestablishWmiConnection);
 
                 var enabledProtocols = wmi.ExecuteQuery(sqlConnectionInfo,
                                                         x => x.GetPropertyValue(ProtocolNameProperty).ToString());

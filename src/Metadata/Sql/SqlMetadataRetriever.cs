@@ -8,6 +8,8 @@ using Replay.Common.Contracts.Metadata.Sql.Base;
 using Replay.Logging;
 using DataFile = Replay.Common.Contracts.Metadata.Sql.Base.DataFile;
 using LogFile = Replay.Common.Contracts.Metadata.Sql.Base.LogFile;
+using FileGroup = Microsoft.SqlServer.Management.Smo.FileGroup;
+using FullTextCatalog = Microsoft.SqlServer.Management.Smo.FullTextCatalog;
 
 namespace Replay.Common.Implementation.Metadata.Sql
 {

@@ -3,12 +3,8 @@ namespace Replay.Common.Contracts.Metadata.Sql
     /// <summary>
     /// Credentials of one SQL Server instance on a cluster's virtual server.
     /// </summary>
-    public class VirtualInstanceCredentials : BaseCredentials
+    public class VirtualInstanceCredentials : InstanceCredentials
     {
-        public string InstanceName { get; set; }
-
         public string VirtualServerName { get; set; }
-
-        public bool UseWindowsAuthentication { get; set; }
     }
 }

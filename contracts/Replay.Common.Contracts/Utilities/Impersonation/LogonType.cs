@@ -8,6 +8,11 @@ namespace Replay.Common.Contracts.Utilities.Impersonation
         /// <summary>
         /// LOGON32_LOGON_BATCH.
         /// </summary>
-        Batch = 4
+        Batch = 4,
+
+        /// <summary>
+        /// LOGON32_LOGON_NEW_CREDENTIALS: the given credentials are used for network access only.
+        /// </summary>
+        NewCredentials = 9
     }
 }

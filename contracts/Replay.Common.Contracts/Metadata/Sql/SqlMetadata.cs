@@ -1,0 +1,15 @@
+using System.Collections.ObjectModel;
+using WCFClientBase;
+
+namespace Replay.Common.Contracts.Metadata.Sql
+{
+    /// <summary>
+    /// The SQL Server instances of a machine. MetadataError holds what stopped the list being read.
+    /// </summary>
+    public class SqlMetadata
+    {
+        public Collection<Instance> Instances { get; set; } = new Collection<Instance>();
+
+        public ServerError MetadataError { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+namespace Replay.Common.Contracts.Sql
+{
+    /// <summary>
+    /// What a start or stop of an instance's service came to.
+    /// </summary>
+    public enum SqlInteractionAction
+    {
+        None,
+        ServiceStarted,
+        ServiceNotStarted,
+        ServiceMountBackModeDone,
+        ServiceStopped,
+        ServiceStoppingFailed
+    }
+}
