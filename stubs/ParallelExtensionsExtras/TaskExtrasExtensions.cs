@@ -1,10 +1,15 @@
-// Stands in for ParallelExtensionsExtras' TaskExtrasExtensions (not served on NuGet): IgnoreExceptions
-// observes a task's fault so it never surfaces as an unobserved exception, and returns the task.
+// Stands in for TaskExtrasExtensions.IgnoreExceptions of Microsoft's ParallelExtensionsExtras
+// (samples for .NET 4), which no registry serves.
+using System.Threading;
 
 namespace System.Threading.Tasks
 {
     public static class TaskExtrasExtensions
     {
+        /// <summary>
+        /// Observes the task's exception, if it fails, so it is never rethrown as unobserved;
+        /// returns the task itself.
+        /// </summary>
         public static Task IgnoreExceptions(this Task task)
         {
             task.ContinueWith(t => { var ignored = t.Exception; }, CancellationToken.None,

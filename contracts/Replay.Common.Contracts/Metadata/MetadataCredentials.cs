@@ -1,4 +1,5 @@
 using Replay.Common.Contracts.Metadata.Oracle;
+using Replay.Common.Contracts.Metadata.Sql;
 
 namespace Replay.Common.Contracts.Metadata
 {
@@ -10,5 +11,7 @@ namespace Replay.Common.Contracts.Metadata
         public BaseCredentials DefaultCredentials { get; set; }
 
         public OracleCredentials OracleCredentials { get; set; }
+
+        public SqlCredentials SqlCredentials { get; set; }
     }
 }

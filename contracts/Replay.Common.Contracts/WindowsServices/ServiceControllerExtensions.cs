@@ -1,37 +1,24 @@
 using System;
 using System.ServiceProcess;
 using Microsoft.Win32;
+using Replay.Common.Contracts.Utilities;
 
 namespace Replay.Common.Contracts.WindowsServices
 {
-    /// <summary>
-    /// Reads what the service control manager keeps of a service.
-    /// </summary>
     public static class ServiceControllerExtensions
     {
+        private const string ServicesKey = @"SYSTEM\CurrentControlSet\Services\";
+
         /// <summary>
-        /// The service's executable: the registry's ImagePath with environment variables expanded,
-        /// without quotes and arguments; null when the service has none.
+        /// The path of the service's executable, read from its ImagePath in the registry with
+        /// environment variables expanded and arguments removed; null when the service has none.
         /// </summary>
         public static string GetImagePath(this ServiceController service)
         {
-            using (var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + service.ServiceName))
+            using (var key = Registry.LocalMachine.OpenSubKey(ServicesKey + service.ServiceName))
             {
-                var value = key?.GetValue("ImagePath") as string;
-                if (string.IsNullOrWhiteSpace(value))
-                {
-                    return null;
-                }
-
-                value = Environment.ExpandEnvironmentVariables(value).Trim();
-                if (value.StartsWith("\"", StringComparison.Ordinal))
-                {
-                    var end = value.IndexOf('"', 1);
-                    return end < 0 ? value.Substring(1) : value.Substring(1, end - 1);
-                }
-
-                var exe = value.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-                return exe < 0 ? value : value.Substring(0, exe + 4);
+                var imagePath = key?.GetValue("ImagePath") as string;
+                return imagePath == null ? null : PathWrapper.ExtractPath(Environment.ExpandEnvironmentVariables(imagePath));
             }
         }
     }
