@@ -75,7 +75,7 @@ namespace Replay.Common.Implementation.Storage
 
         public Replay.Common.Contracts.Metadata.Storage.StorageBusType BusType
         {
-            get { return VdsDisk.BusType; }
+            get { return (Replay.Common.Contracts.Metadata.Storage.StorageBusType)VdsDisk.BusType; }
         }
 
         public bool IsOnline
@@ -157,7 +157,7 @@ namespace Replay.Common.Implementation.Storage
 
         public Replay.Common.Contracts.Storage.PartitionStyle PartitionStyle
         {
-            get { return VdsDisk.PartitionStyle; }
+            get { return (Replay.Common.Contracts.Storage.PartitionStyle)VdsDisk.PartitionStyle; }
         }
 
         public IBitmap MetadataSectors

@@ -9,7 +9,7 @@ namespace Replay.Common.Implementation.Storage
         /// <param name="volume">Stateful volume metadata (because of the volume allocation bitmap).</param>
         /// <param name="disks">Order important.</param>
         /// <returns>Translator. State: logical to physical translations.</returns>
-        ILogicalToPhysicalTranslator Create(Volume volume, IEnumerable<IDiskMetadata> disks,
+        ILogicalToPhysicalTranslator Create(Contracts.Metadata.Storage.Volume volume, IEnumerable<IDiskMetadata> disks,
             IEnumerable<LogicalToPhysicalMapping> volumeMappings, uint volumeAllocationUnitSize);
     }
 }

@@ -22,7 +22,7 @@ namespace Replay.Common.Implementation.Storage
         /// the striped translator if any segment is striped, and the LVM translator otherwise.
         /// Everything else picks by mapping count.
         /// </summary>
-        public ILogicalToPhysicalTranslator Create(Volume volume, IEnumerable<IDiskMetadata> disks, IEnumerable<LogicalToPhysicalMapping> volumeMappings, uint volumeAllocationUnitSize)
+        public ILogicalToPhysicalTranslator Create(Contracts.Metadata.Storage.Volume volume, IEnumerable<IDiskMetadata> disks, IEnumerable<LogicalToPhysicalMapping> volumeMappings, uint volumeAllocationUnitSize)
         {
             ILogicalToPhysicalTranslator translator = null;
 

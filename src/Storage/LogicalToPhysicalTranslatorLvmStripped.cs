@@ -14,11 +14,11 @@ namespace Replay.Common.Implementation.Storage
         /// LVM metadata counts stripe sizes and extents in 512-byte sectors.
         /// </summary>
         private const uint BlockSize = 512u;
-        private readonly Volume _volume;
+        private readonly Contracts.Metadata.Storage.Volume _volume;
         private readonly LogicalVolume _logicalVolume;
         private readonly PhysicalVolumeGroup _physicalVolumeGroup;
 
-        public LogicalToPhysicalTranslatorLvmStripped(Volume volume, LvmMetadata lvmMetadata)
+        public LogicalToPhysicalTranslatorLvmStripped(Contracts.Metadata.Storage.Volume volume, LvmMetadata lvmMetadata)
         {
             _volume = volume;
 

@@ -8,8 +8,6 @@ using System.Linq;
 using System.Text;
 using Replay.Common.Containers.Implementation.Buffers;
 using Replay.Common.Contracts.Metadata.Storage;
-using Replay.Common.Contracts.Native;
-using Replay.Common.Contracts.Native.Disk;
 using Replay.Common.Contracts.Storage;
 using Replay.Common.Contracts.Storage.Win32Api;
 using Replay.Common.Contracts.TevoLib;

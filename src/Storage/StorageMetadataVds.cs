@@ -1,4 +1,5 @@
 using Microsoft.Storage.Vds;
+using FileSystemType = Microsoft.Storage.Vds.FileSystemType;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Storage;
 using Replay.Common.Contracts.TevoLib;

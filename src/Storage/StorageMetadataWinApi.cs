@@ -6,7 +6,6 @@ using System.Globalization;
 using System.Linq;
 using System.Management;
 using Microsoft.Storage.Vds;
-using Replay.Common.Constants.Backup;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Storage;
 using Replay.Common.Contracts.TevoLib;
@@ -15,6 +14,9 @@ using Replay.Common.Contracts.WmiApi;
 using Replay.Common.Implementation.Storage.WinApiWrapper;
 using Replay.Common.NativeWrapper.Metadata;
 using Replay.Logging;
+using FileSystemType = Microsoft.Storage.Vds.FileSystemType;
+using NativeTypes = Replay.Common.Contracts.Win32Api.NativeTypes;
+using PartitionStyle = Replay.Common.Contracts.Storage.PartitionStyle;
 
 namespace Replay.Common.Implementation.Storage
 {

@@ -1,10 +1,8 @@
 using Microsoft.Storage.Vds;
 using Replay.Common.Contracts.Storage;
 using Replay.Common.Contracts.TevoLib;
-using Replay.Common.Contracts.Volumes;
 using Replay.Common.Contracts.WmiApi;
 using Replay.Common.Contracts.Win32Api;
-using Replay.Common.Implementation.RetryOperations;
 using Replay.Common.Implementation.Storage.VdsWrapper;
 using Replay.Common.Implementation.Storage.VdsWrapper.DiskArea;
 using Replay.Common.Implementation.Storage.VdsWrapper.DiskChange;
@@ -103,7 +101,7 @@ namespace Replay.Common.Implementation.Storage
         }
 
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "i want to here")]
-        public void InitializeDisk(IVdsDisk vdsDisk, PartitionStyle partitionStyle, IStorageMetadataVds storageMetadata)
+        public void InitializeDisk(IVdsDisk vdsDisk, Microsoft.Storage.Vds.PartitionStyle partitionStyle, IStorageMetadataVds storageMetadata)
         {
             _logger.Debug("Initializing disk '{0}' with partition style '{1}'", vdsDisk.Name, partitionStyle);
 

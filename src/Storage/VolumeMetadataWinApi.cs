@@ -336,8 +336,8 @@ namespace Replay.Common.Implementation.Storage
             ILogicalToPhysicalTranslator translator = this._logicalToPhysicalTranslatorFactory.Create(
                 volume: null,
                 disks: this.Disks,
-                offsetMapping: offsetsMapping,
-                allocationUnitSize: (uint)this.AllocationUnitSize);
+                volumeMappings: offsetsMapping,
+                volumeAllocationUnitSize: (uint)this.AllocationUnitSize);
 
             return translator.TranslateLogicalRangeToPhysical(clusterOffset, clusterLength);
         }

@@ -10,6 +10,11 @@ namespace Replay.Common.Implementation.Win32Api
     using System.Text;
     using System.Threading;
     using Miverex.Common.Implementation.Win32Api.NativeTypes;
+    using Replay.Common.Containers.Contracts.Buffers;
+    using Replay.Common.Containers.Contracts.Collections;
+    using Replay.Common.Containers.Implementation.Collections;
+    using Replay.Common.Contracts.Metadata;
+    using Replay.Common.Contracts.Metadata.System;
     using Replay.Common.Contracts.Metadata.Storage;
     using Replay.Common.Contracts.Storage.Win32Api;
     using Replay.Common.Contracts.Win32Api;
@@ -42,6 +47,10 @@ namespace Replay.Common.Implementation.Win32Api
         private const int MaxPath = 1024;
         private const int DiskExtentSize = 24;
         private const int VolumePhysicalOffsetSize = 16;
+        private const int ErrorHandleEof = 38;
+        private const int PartitionInformationExSize = 144;
+        private const int DriveLayoutHeaderSize = 48;
+        private const uint FileReadAttributes = 0x80;
 
         #region Static helpers
 
@@ -267,6 +276,16 @@ namespace Replay.Common.Implementation.Win32Api
             return OpenDevice(volumeName.GuidName, FileAccess.GenericRead);
         }
 
+        /// <summary>
+        /// Opens for overlapped reading; handleIsAsync adds FILE_FLAG_NO_BUFFERING. Volume names
+        /// lose their trailing backslash so that the device, not its root directory, is opened.
+        /// </summary>
+        public INativeIOReader OpenFileForRead(string fileName, bool handleIsAsync)
+        {
+            FileAttributes flags = FileAttributes.FileFlagOverlapped | (handleIsAsync ? FileAttributes.FileFlagNoBuffering : 0);
+            return new NativeIOReader(OpenDevice(fileName, FileAccess.GenericRead, flags));
+        }
+
         public NtfsVolumeDataBuffer GetNtfsVolumeData(IFileHandle volumeHandle)
         {
             byte[] output = DeviceIoControl(volumeHandle.SafeFileHandle, volumeHandle.Name, IOControlCode.FsctlGetNtfsVolumeData, null,
@@ -288,6 +307,66 @@ namespace Replay.Common.Implementation.Win32Api
         public void AllowExtendedVolumeIO(IFileHandle volumeHandle)
         {
             DeviceIoControl(volumeHandle.SafeFileHandle, volumeHandle.Name, IOControlCode.FsctlAllowExtendedDasdIo, null, 0);
+        }
+
+        /// <summary>
+        /// FSCTL_GET_VOLUME_BITMAP from cluster 0 on. VOLUME_BITMAP_BUFFER: StartingLcn (rounded
+        /// down to a byte), BitmapSize (clusters from StartingLcn), then the bits, lowest cluster in
+        /// the lowest bit; ERROR_MORE_DATA asks for the next call.
+        /// </summary>
+        public IBitmap GetVolumeBitmap(IFileHandle volumeHandle)
+        {
+            SparseBitmap bitmap = null;
+            long startingLcn = 0;
+            var output = new byte[16 + 64 * 1024];
+            while (true)
+            {
+                uint returned;
+                int error = IoControl(volumeHandle.SafeFileHandle, IOControlCode.FsctlGetVolumeBitmap, BitConverter.GetBytes(startingLcn), output, out returned);
+                if (error != 0 && error != ErrorMoreData)
+                {
+                    throw Failure(error, Win32ApiLocalization.IOCTLFsctlgetVolumeBitmapFailed, volumeHandle.Name);
+                }
+
+                long start = BitConverter.ToInt64(output, 0);
+                long size = BitConverter.ToInt64(output, 8);
+                if (bitmap == null)
+                {
+                    bitmap = new SparseBitmap((ulong)(start + size));
+                }
+
+                long bits = Math.Min(size, ((long)returned - 16) * 8);
+                long runStart = -1;
+                for (long bit = 0; bit <= bits; bit++)
+                {
+                    bool set = bit < bits && (output[16 + bit / 8] & (1 << (int)(bit % 8))) != 0;
+                    if (set && runStart < 0)
+                    {
+                        runStart = bit;
+                    }
+                    else if (!set && runStart >= 0)
+                    {
+                        bitmap.SetRange((ulong)(start + runStart), (ulong)(bit - runStart), true);
+                        runStart = -1;
+                    }
+                }
+
+                if (error == 0 || bits == 0)
+                {
+                    return bitmap;
+                }
+
+                startingLcn = start + bits;
+            }
+        }
+
+        /// <summary>
+        /// IOCTL_DISK_GET_LENGTH_INFO: GET_LENGTH_INFORMATION holds the length at offset 0.
+        /// </summary>
+        public ulong GetPartitionSize(IFileHandle handle)
+        {
+            byte[] output = DeviceIoControl(handle.SafeFileHandle, handle.Name, IOControlCode.IoctlDiskGetLengthInfo, null, 8);
+            return BitConverter.ToUInt64(output, 0);
         }
 
         /// <summary>
@@ -388,6 +467,79 @@ namespace Replay.Common.Implementation.Win32Api
             return (DiskAttributes)BitConverter.ToUInt64(output, 8);
         }
 
+        /// <summary>
+        /// IOCTL_DISK_GET_DRIVE_LAYOUT_EX. DRIVE_LAYOUT_INFORMATION_EX: PartitionStyle (0 MBR,
+        /// 1 GPT, 2 RAW) at 0, PartitionCount at 4, then the MBR (Signature at 8) or GPT (DiskId at
+        /// 8, StartingUsableOffset at 24, UsableLength at 32, MaxPartitionCount at 40) header and,
+        /// from 48, 144-byte PARTITION_INFORMATION_EX entries. Unused entries are left out.
+        /// </summary>
+        public DiskLayoutInfo GetDiskLayoutInformationEx(string diskName)
+        {
+            byte[] output;
+            using (IFileHandle disk = OpenDevice(diskName, 0))
+            {
+                for (int entries = 128; ; entries *= 2)
+                {
+                    output = new byte[DriveLayoutHeaderSize + entries * PartitionInformationExSize];
+                    uint returned;
+                    int error = IoControl(disk.SafeFileHandle, IOControlCode.IoctlDiskGetDriveLayoutEx, null, output, out returned);
+                    if (error == 0)
+                    {
+                        break;
+                    }
+
+                    if (error != ErrorInsufficientBuffer)
+                    {
+                        throw Failure(error, Win32ApiLocalization.IOCTLSpecTypeFailed, diskName);
+                    }
+                }
+            }
+
+            DiskLayoutInfo layout;
+            switch (BitConverter.ToInt32(output, 0))
+            {
+                case 0:
+                    layout = new DiskLayoutInfoMbr { Signature = BitConverter.ToUInt32(output, 8) };
+                    break;
+                case 1:
+                    layout = new DiskLayoutInfoGpt
+                    {
+                        DiskId = ReadGuid(output, 8),
+                        StartingUsableOffset = BitConverter.ToUInt64(output, 24),
+                        UsableLength = BitConverter.ToUInt64(output, 32),
+                        MaxPartitionCount = BitConverter.ToUInt32(output, 40)
+                    };
+                    break;
+                default:
+                    return null;
+            }
+
+            int count = BitConverter.ToInt32(output, 4);
+            for (int i = 0; i < count; i++)
+            {
+                PartitionInfo partition = ReadPartitionInformationEx(output, DriveLayoutHeaderSize + i * PartitionInformationExSize);
+                if (partition != null)
+                {
+                    layout.Partitions.Add(partition);
+                }
+            }
+
+            return layout;
+        }
+
+        /// <summary>
+        /// IOCTL_STORAGE_QUERY_PROPERTY for StorageDeviceProperty (STORAGE_PROPERTY_QUERY: PropertyId
+        /// 0, QueryType 0). STORAGE_DEVICE_DESCRIPTOR holds BusType at offset 28.
+        /// </summary>
+        public StorageBusType GetDeviceControllerBusType(string diskName)
+        {
+            using (IFileHandle disk = OpenDevice(diskName, 0))
+            {
+                byte[] output = DeviceIoControl(disk.SafeFileHandle, disk.Name, IOControlCode.IoctlStorageQueryProperty, new byte[12], 1024);
+                return (StorageBusType)BitConverter.ToInt32(output, 28);
+            }
+        }
+
         #endregion
 
         #region Files
@@ -474,6 +626,52 @@ namespace Replay.Common.Implementation.Win32Api
             }
 
             return status.TotalPhys;
+        }
+
+        /// <summary>
+        /// RtlGetVersion, then the family by version and product type (1 workstation, 2 domain
+        /// controller, 3 server); Windows Server 2016, 2019 and 2022 share 10.0 and differ by build.
+        /// </summary>
+        public OSVersionInfo GetVersionEx()
+        {
+            var info = new OSVersionInfoEx { dwOSVersionInfoSize = (uint)Marshal.SizeOf(typeof(OSVersionInfoEx)) };
+            int status = NativeMethods.RtlGetVersion(ref info);
+            if (status != 0)
+            {
+                throw new Win32ApiFailedException(Win32ApiLocalization.FailedToGetOsVersionInfo, status);
+            }
+
+            bool workstation = info.wProductType == 1;
+            OperatingSystemFamily family;
+            switch (info.dwMajorVersion * 10 + info.dwMinorVersion)
+            {
+                case 50: family = OperatingSystemFamily.Windows2000; break;
+                case 51: family = OperatingSystemFamily.WindowsXP; break;
+                case 52: family = workstation ? OperatingSystemFamily.WindowsXP : OperatingSystemFamily.WindowsServer2003; break;
+                case 60: family = workstation ? OperatingSystemFamily.WindowsVista : OperatingSystemFamily.WindowsServer2008; break;
+                case 61: family = workstation ? OperatingSystemFamily.Windows7 : OperatingSystemFamily.WindowsServer2008R2; break;
+                case 62: family = workstation ? OperatingSystemFamily.Windows8 : OperatingSystemFamily.WindowsServer2012; break;
+                case 63: family = workstation ? OperatingSystemFamily.Windows81 : OperatingSystemFamily.WindowsServer2012R2; break;
+                default:
+                    if (info.dwMajorVersion < 5)
+                    {
+                        family = OperatingSystemFamily.Unknown;
+                    }
+                    else if (workstation)
+                    {
+                        family = OperatingSystemFamily.Windows10;
+                    }
+                    else
+                    {
+                        family = info.dwBuildNumber >= 20348 ? OperatingSystemFamily.WindowsServer2022
+                            : info.dwBuildNumber >= 17763 ? OperatingSystemFamily.WindowsServer2019
+                            : OperatingSystemFamily.WindowsServer2016;
+                    }
+
+                    break;
+            }
+
+            return new OSVersionInfo { OsFamily = family };
         }
 
         /// <summary>
@@ -650,12 +848,12 @@ namespace Replay.Common.Implementation.Win32Api
             return target.ToString();
         }
 
-        private static IFileHandle OpenDevice(string name, FileAccess access)
+        private static IFileHandle OpenDevice(string name, FileAccess access, FileAttributes flags = FileAttributes.FileFlagOverlapped)
         {
             // A trailing backslash would open the root directory instead of the device.
             string path = name.TrimEnd('\\');
             SaferFileHandle handle = NativeMethods.CreateFile(path, access, FileShare.Read | FileShare.Write,
-                IntPtr.Zero, CreationDisposition.OpenExisting, FileAttributes.FileFlagOverlapped, IntPtr.Zero);
+                IntPtr.Zero, CreationDisposition.OpenExisting, flags, IntPtr.Zero);
             if (handle.IsInvalid)
             {
                 var failure = Failure(Win32ApiLocalization.FailedToOpenFile, path);
@@ -683,15 +881,57 @@ namespace Replay.Common.Implementation.Win32Api
         }
 
         /// <summary>
-        /// One control request on a handle opened for overlapped I/O, waited for here. The event's
-        /// low bit is set so that no completion packet reaches the thread pool the handle is bound
-        /// to. The OVERLAPPED and the buffers stay fixed until the request completes.
+        /// One control request on a handle opened for overlapped I/O, waited for here; throws
+        /// unless it succeeds.
         /// </summary>
         private static byte[] DeviceIoControl(SafeHandle device, string name, IOControlCode code, byte[] input, int outputSize)
         {
             var output = new byte[outputSize];
+            uint returned;
+            int error = IoControl(device, code, input, output, out returned);
+            if (error != 0)
+            {
+                throw Failure(error, Win32ApiLocalization.IOCTLSpecTypeFailed, name);
+            }
+
+            return output;
+        }
+
+        /// <summary>
+        /// One control request; returns the Win32 error, 0 on success (ERROR_MORE_DATA leaves
+        /// returned bytes in output). The buffers stay fixed until the request completes.
+        /// </summary>
+        private static int IoControl(SafeHandle device, IOControlCode code, byte[] input, byte[] output, out uint returned)
+        {
             GCHandle pinnedInput = GCHandle.Alloc(input ?? new byte[0], GCHandleType.Pinned);
-            GCHandle pinnedOutput = GCHandle.Alloc(output, GCHandleType.Pinned);
+            GCHandle pinnedOutput = GCHandle.Alloc(output ?? new byte[0], GCHandleType.Pinned);
+            try
+            {
+                return WaitOverlapped(device, 0, overlapped =>
+                {
+                    uint ignored;
+                    return NativeMethods.DeviceIoControl(device, code,
+                        input == null ? IntPtr.Zero : pinnedInput.AddrOfPinnedObject(), input == null ? 0 : (uint)input.Length,
+                        output == null || output.Length == 0 ? IntPtr.Zero : pinnedOutput.AddrOfPinnedObject(), output == null ? 0 : (uint)output.Length,
+                        out ignored, overlapped);
+                }, out returned);
+            }
+            finally
+            {
+                pinnedOutput.Free();
+                pinnedInput.Free();
+            }
+        }
+
+        /// <summary>
+        /// Starts one overlapped request at a file offset and waits for it. The event's low bit is
+        /// set so that no completion packet reaches the thread pool the handle is bound to; the
+        /// OVERLAPPED stays in native memory until the request completes. Returns the Win32 error,
+        /// 0 on success.
+        /// </summary>
+        private static int WaitOverlapped(SafeHandle device, long fileOffset, Func<IntPtr, bool> start, out uint transferred)
+        {
+            transferred = 0;
             IntPtr overlapped = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NativeOverlapped)));
             try
             {
@@ -699,34 +939,176 @@ namespace Replay.Common.Implementation.Win32Api
                 {
                     var request = new NativeOverlapped
                     {
+                        OffsetLow = unchecked((int)fileOffset),
+                        OffsetHigh = (int)(fileOffset >> 32),
                         EventHandle = new IntPtr(completed.SafeWaitHandle.DangerousGetHandle().ToInt64() | 1)
                     };
                     Marshal.StructureToPtr(request, overlapped, false);
 
-                    uint returned;
-                    bool done = NativeMethods.DeviceIoControl(device, code,
-                        input == null ? IntPtr.Zero : pinnedInput.AddrOfPinnedObject(), input == null ? 0 : (uint)input.Length,
-                        outputSize == 0 ? IntPtr.Zero : pinnedOutput.AddrOfPinnedObject(), (uint)outputSize,
-                        out returned, overlapped);
-                    if (!done && Marshal.GetLastWin32Error() == ErrorIoPending)
+                    if (!start(overlapped))
                     {
-                        done = NativeMethods.GetOverlappedResult(device, overlapped, out returned, true);
+                        int error = Marshal.GetLastWin32Error();
+                        if (error != ErrorIoPending)
+                        {
+                            return error;
+                        }
                     }
 
-                    if (!done)
-                    {
-                        throw Failure(Win32ApiLocalization.IOCTLSpecTypeFailed, name);
-                    }
+                    return NativeMethods.GetOverlappedResult(device, overlapped, out transferred, true) ? 0 : Marshal.GetLastWin32Error();
                 }
             }
             finally
             {
                 Marshal.FreeHGlobal(overlapped);
-                pinnedOutput.Free();
-                pinnedInput.Free();
+            }
+        }
+
+        /// <summary>
+        /// Reads length bytes at a file offset into the buffer; returns the bytes read (fewer at the
+        /// end of a file).
+        /// </summary>
+        internal static ulong Read(IFileHandle file, IBuffer<byte> buffer, uint offsetInBuffer, ulong readOffset, ulong length)
+        {
+            if ((ulong)offsetInBuffer + length > buffer.Length)
+            {
+                throw new ArgumentException(Win32ApiLocalization.TheSumOfOffsetintoBufferAndLengthExceedSizeOfBuf);
             }
 
-            return output;
+            GCHandle pinned = GCHandle.Alloc(buffer.Block, GCHandleType.Pinned);
+            try
+            {
+                IntPtr address = new IntPtr(pinned.AddrOfPinnedObject().ToInt64() + buffer.StartingOffset + offsetInBuffer);
+                uint read;
+                int error = WaitOverlapped(file.SafeFileHandle, (long)readOffset, overlapped =>
+                {
+                    uint ignored;
+                    return NativeMethods.ReadFile(file.SafeFileHandle, address, (uint)length, out ignored, overlapped);
+                }, out read);
+                if (error != 0 && error != ErrorHandleEof)
+                {
+                    throw Failure(error, Win32ApiLocalization.OperationOnBytesFailed, length, error);
+                }
+
+                return read;
+            }
+            finally
+            {
+                pinned.Free();
+            }
+        }
+
+        /// <summary>
+        /// The bad clusters of an NTFS volume: the allocated runs of its $BadClus:$Bad stream
+        /// (FSCTL_GET_RETRIEVAL_POINTERS; RETRIEVAL_POINTERS_BUFFER: ExtentCount at 0, StartingVcn
+        /// at 8, then NextVcn/Lcn pairs from 16, Lcn -1 for unallocated runs). None when the stream
+        /// cannot be opened (no NTFS).
+        /// </summary>
+        internal static IEnumerable<ClusterExtent> GetBadClusters(IFileHandle volume)
+        {
+            var extents = new List<ClusterExtent>();
+            IFileHandle badClusters;
+            try
+            {
+                badClusters = OpenDevice(volume.Name + @"\$BadClus:$Bad:$DATA", (FileAccess)FileReadAttributes);
+            }
+            catch (Win32ApiFailedException)
+            {
+                return extents;
+            }
+
+            using (badClusters)
+            {
+                long vcn = 0;
+                var output = new byte[16 + 16 * 1024];
+                while (true)
+                {
+                    uint returned;
+                    int error = IoControl(badClusters.SafeFileHandle, IOControlCode.FsctlGetRetrievalPointers, BitConverter.GetBytes(vcn), output, out returned);
+                    if (error == ErrorHandleEof)
+                    {
+                        return extents;
+                    }
+
+                    if (error != 0 && error != ErrorMoreData)
+                    {
+                        throw Failure(error, Win32ApiLocalization.IOCTLSpecTypeFailed, badClusters.Name);
+                    }
+
+                    int count = BitConverter.ToInt32(output, 0);
+                    long runVcn = BitConverter.ToInt64(output, 8);
+                    for (int i = 0; i < count; i++)
+                    {
+                        long nextVcn = BitConverter.ToInt64(output, 16 + i * 16);
+                        long lcn = BitConverter.ToInt64(output, 24 + i * 16);
+                        if (lcn != -1)
+                        {
+                            extents.Add(new ClusterExtent { ClusterOffset = (ulong)lcn, ClusterLength = (ulong)(nextVcn - runVcn) });
+                        }
+
+                        runVcn = nextVcn;
+                    }
+
+                    if (error == 0 || count == 0)
+                    {
+                        return extents;
+                    }
+
+                    vcn = runVcn;
+                }
+            }
+        }
+
+        /// <summary>
+        /// One PARTITION_INFORMATION_EX: PartitionStyle at 0, StartingOffset at 8, PartitionLength
+        /// at 16, PartitionNumber at 24, then from 32 the MBR part (PartitionType, BootIndicator,
+        /// RecognizedPartition, HiddenSectors at 36) or the GPT part (PartitionType, PartitionId,
+        /// Attributes at 64, 36-character Name at 72). Null for an unused entry.
+        /// </summary>
+        private static PartitionInfo ReadPartitionInformationEx(byte[] data, int offset)
+        {
+            PartitionInfo partition;
+            if (BitConverter.ToInt32(data, offset) == 0)
+            {
+                if (data[offset + 32] == 0)
+                {
+                    return null;
+                }
+
+                partition = new PartitionInfoMbr
+                {
+                    PartitionType = (PartitionType)data[offset + 32],
+                    BootIndicator = data[offset + 33] != 0,
+                    HiddenSectors = BitConverter.ToUInt32(data, offset + 36)
+                };
+            }
+            else
+            {
+                Guid type = ReadGuid(data, offset + 32);
+                if (type == Guid.Empty)
+                {
+                    return null;
+                }
+
+                partition = new PartitionInfoGpt
+                {
+                    PartitionType = type,
+                    PartitionId = ReadGuid(data, offset + 48),
+                    Attributes = BitConverter.ToUInt64(data, offset + 64),
+                    Name = Encoding.Unicode.GetString(data, offset + 72, 72).TrimEnd('\0')
+                };
+            }
+
+            partition.StartingOffset = BitConverter.ToUInt64(data, offset + 8);
+            partition.PartitionLength = BitConverter.ToUInt64(data, offset + 16);
+            partition.PartitionNumber = BitConverter.ToUInt32(data, offset + 24);
+            return partition;
+        }
+
+        private static Guid ReadGuid(byte[] data, int offset)
+        {
+            var bytes = new byte[16];
+            Array.Copy(data, offset, bytes, 0, 16);
+            return new Guid(bytes);
         }
 
         private static string WithTrailingBackslash(string path)
@@ -739,7 +1121,11 @@ namespace Replay.Common.Implementation.Win32Api
         /// </summary>
         private static Win32ApiFailedException Failure(string format, params object[] args)
         {
-            int error = Marshal.GetLastWin32Error();
+            return Failure(Marshal.GetLastWin32Error(), format, args);
+        }
+
+        private static Win32ApiFailedException Failure(int error, string format, params object[] args)
+        {
             return new Win32ApiFailedException(SafeFormatter.Format(Win32ApiLocalization.Culture, format, args), error);
         }
 

@@ -1,11 +1,18 @@
 namespace Replay.Common.Contracts.Storage
 {
     /// <summary>
-    /// Partition table style, numbered as VDS numbers it (VDS_PST_MBR 1, VDS_PST_GPT 2).
+    /// Partition table style, numbered as VDS numbers it (VDS_PST_UNKNOWN 0, VDS_PST_MBR 1,
+    /// VDS_PST_GPT 2); a disk without a table is Raw. Lvm and Raid mark disks whose space a Linux
+    /// volume manager or a RAID set owns.
     /// </summary>
     public enum PartitionStyle
     {
+        Raw = 0,
         Mbr = 1,
-        Gpt = 2
+        Gpt = 2,
+        Lvm = 3,
+        Raid = 4,
+        MasterBootRecord = Mbr,
+        GuidPartitionTable = Gpt
     }
 }

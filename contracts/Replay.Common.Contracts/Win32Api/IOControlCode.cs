@@ -11,6 +11,15 @@ namespace Replay.Common.Contracts.Win32Api
         /// <summary>CTL_CODE(IOCTL_DISK_BASE, 0x003d, METHOD_BUFFERED, FILE_READ_ACCESS | FILE_WRITE_ACCESS).</summary>
         IoctlDiskSetAttributes = 0x0007C0F4,
 
+        /// <summary>CTL_CODE(IOCTL_DISK_BASE, 0x0014, METHOD_BUFFERED, FILE_ANY_ACCESS).</summary>
+        IoctlDiskGetDriveLayoutEx = 0x00070050,
+
+        /// <summary>CTL_CODE(IOCTL_DISK_BASE, 0x0017, METHOD_BUFFERED, FILE_READ_ACCESS).</summary>
+        IoctlDiskGetLengthInfo = 0x0007405C,
+
+        /// <summary>CTL_CODE(IOCTL_STORAGE_BASE, 0x0500, METHOD_BUFFERED, FILE_ANY_ACCESS).</summary>
+        IoctlStorageQueryProperty = 0x002D1400,
+
         /// <summary>CTL_CODE(IOCTL_DISK_BASE, 0x0028, METHOD_BUFFERED, FILE_ANY_ACCESS).</summary>
         IoctlDiskGetDriveGeometryEx = 0x000700A0,
 
@@ -28,6 +37,12 @@ namespace Replay.Common.Contracts.Win32Api
 
         /// <summary>CTL_CODE(FILE_DEVICE_FILE_SYSTEM, 25, METHOD_BUFFERED, FILE_ANY_ACCESS).</summary>
         FsctlGetNtfsVolumeData = 0x00090064,
+
+        /// <summary>CTL_CODE(FILE_DEVICE_FILE_SYSTEM, 27, METHOD_NEITHER, FILE_ANY_ACCESS).</summary>
+        FsctlGetVolumeBitmap = 0x0009006F,
+
+        /// <summary>CTL_CODE(FILE_DEVICE_FILE_SYSTEM, 28, METHOD_NEITHER, FILE_ANY_ACCESS).</summary>
+        FsctlGetRetrievalPointers = 0x00090073,
 
         /// <summary>CTL_CODE(FILE_DEVICE_FILE_SYSTEM, 32, METHOD_NEITHER, FILE_ANY_ACCESS).</summary>
         FsctlAllowExtendedDasdIo = 0x00090083,

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
+using Replay.Common.Containers.Contracts.Collections;
+using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Storage.Win32Api;
 using Replay.Common.Contracts.Win32Api.NativeTypes;
@@ -47,11 +49,23 @@ namespace Replay.Common.Contracts.Win32Api
 
         IFileHandle OpenVolume(VolumeName volumeName);
 
+        /// <summary>
+        /// Opens a file, disk or volume for raw reading, for overlapped I/O; with handleIsAsync the
+        /// handle is also unbuffered (FILE_FLAG_NO_BUFFERING), so reads must be whole sectors.
+        /// </summary>
+        INativeIOReader OpenFileForRead(string fileName, bool handleIsAsync);
+
         IFileHandle OpenVolumeReadOnly(VolumeName volumeName);
 
         NtfsVolumeDataBuffer GetNtfsVolumeData(IFileHandle volumeHandle);
 
         void AllowExtendedVolumeIO(IFileHandle volumeHandle);
+
+        /// <summary>The clusters in use on the volume, one bit per cluster.</summary>
+        IBitmap GetVolumeBitmap(IFileHandle volumeHandle);
+
+        /// <summary>The size in bytes of the partition (or disk) the handle is open on.</summary>
+        ulong GetPartitionSize(IFileHandle handle);
 
         IVolumeDiskExtents GetVolumeDiskExtents(string volumeName);
 
@@ -64,6 +78,11 @@ namespace Replay.Common.Contracts.Win32Api
 
         DiskAttributes GetDiskAttributes(string diskName);
 
+        /// <summary>The disk's partition table; null when the disk has none.</summary>
+        DiskLayoutInfo GetDiskLayoutInformationEx(string diskName);
+
+        StorageBusType GetDeviceControllerBusType(string diskName);
+
         NativeTypes.FileAttributes GetFileAttributes(string path);
 
         string GetFinalPathName(string path);
@@ -73,6 +92,9 @@ namespace Replay.Common.Contracts.Win32Api
         Version GetVersionInfo(string filePath);
 
         ulong GetTotalPhysicalMemory();
+
+        /// <summary>The running operating system (RtlGetVersion).</summary>
+        OSVersionInfo GetVersionEx();
 
         /// <summary>The executable of a service, null when no service has that name.</summary>
         string GetServicePathByName(string serviceName);

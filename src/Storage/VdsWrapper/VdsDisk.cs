@@ -6,6 +6,8 @@ using Microsoft.Storage.Vds.Advanced;
 
 namespace Replay.Common.Implementation.Storage.VdsWrapper
 {
+    using Disk = Microsoft.Storage.Vds.Disk;
+
     /// <summary>
     /// Wraps a VDS disk. Extents are read at construction and partitions on first use, and neither
     /// is refreshed afterwards.
@@ -22,13 +24,13 @@ namespace Replay.Common.Implementation.Storage.VdsWrapper
         private readonly Lazy<List<IVdsPartition>> _partitions;
         private readonly List<IVdsDiskExtent> _extents = new List<IVdsDiskExtent> ();
         private Disk _disk;
-        private AdvancedDisk _advancedDisk;
+        private Microsoft.Storage.Vds.Advanced.AdvancedDisk _advancedDisk;
 
         public VdsDisk (Disk disk)
         {
             _disk = disk;
             // Null when the disk is not an AdvancedDisk. DeviceType and Partitions then throw.
-            _advancedDisk = disk as AdvancedDisk;
+            _advancedDisk = disk as Microsoft.Storage.Vds.Advanced.AdvancedDisk;
             // Built on first access and cached, so later partition changes on the disk are not
             // reflected.
             _partitions = new Lazy<List<IVdsPartition>> (GetDiskPartitionsList);

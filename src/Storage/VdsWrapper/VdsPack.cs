@@ -118,7 +118,7 @@ namespace Replay.Common.Implementation.Storage.VdsWrapper
             // If a disk's wrapper fails to build, the disk is logged at trace level and left out.
             // Disks can then hold fewer entries than the pack, but one bad disk does not stop
             // construction.
-            foreach (Disk disk in _pack!.Disks)
+            foreach (Microsoft.Storage.Vds.Disk disk in _pack!.Disks)
             {
                 IVdsDisk? wrapper = null;
                 try
@@ -143,7 +143,7 @@ namespace Replay.Common.Implementation.Storage.VdsWrapper
             ClearVolumes();
 
             // Volumes follow the same rule: a volume that fails to wrap is logged and left out.
-            foreach (Volume volume in _pack!.Volumes)
+            foreach (Microsoft.Storage.Vds.Volume volume in _pack!.Volumes)
             {
                 IVdsVolume? wrapper = null;
                 try

@@ -11,6 +11,8 @@ using Replay.Logging;
 
 namespace Replay.Common.Implementation.Storage.VdsWrapper
 {
+    using Disk = Microsoft.Storage.Vds.Disk;
+
     /// <summary>
     /// Wraps a provider. Only a software provider yields packs, and only packs with at least one
     /// fixed disk and at least one online disk are kept. Any other provider gives an empty Packs

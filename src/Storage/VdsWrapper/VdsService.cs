@@ -78,7 +78,7 @@ namespace Replay.Common.Implementation.Storage.VdsWrapper
 
             // additionally add all disks without packs
             disksWithoutPack = new List<IVdsDisk>();
-            foreach (Disk disk in _vdsService!.Value.UnallocatedDisks)
+            foreach (Microsoft.Storage.Vds.Disk disk in _vdsService!.Value.UnallocatedDisks)
             {
                 _logger.Trace("Adding unallocated disk {0} to collection", disk.Name);
                 disksWithoutPack.Add(new VdsDisk(disk));

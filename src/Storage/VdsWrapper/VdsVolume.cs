@@ -8,6 +8,8 @@ using Microsoft.Storage.Vds;
 
 namespace Replay.Common.Implementation.Storage.VdsWrapper
 {
+    using Volume = Microsoft.Storage.Vds.Volume;
+
     /// <summary>
     /// Wraps one volume and snapshots its plexes at construction. Dispose releases the plexes
     /// first, then the volume.

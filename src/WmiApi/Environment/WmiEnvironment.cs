@@ -24,6 +24,7 @@ using Replay.Logging;
 using Replay.Common.Contracts.WmiApi.Environment.BcdStorageMetadata;
 
 using DriveType = Replay.Common.Contracts.Win32Api.NativeTypes.DriveType;
+using FileSystemType = Replay.Common.Contracts.WmiApi.Environment.FileSystemType;
 
 namespace Replay.Common.Implementation.WmiApi.Environment
 {

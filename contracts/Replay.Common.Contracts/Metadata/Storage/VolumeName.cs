@@ -16,7 +16,7 @@ namespace Replay.Common.Contracts.Metadata.Storage
             DisplayName = displayName;
         }
 
-        public string GuidName { get; }
+        public string GuidName { get; set; }
 
         public string DisplayName { get; }
 

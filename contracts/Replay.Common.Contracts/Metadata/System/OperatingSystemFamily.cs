@@ -1,11 +1,26 @@
 namespace Replay.Common.Contracts.Metadata.System
 {
     /// <summary>
-    /// Family of a protected machine's operating system.
+    /// Family of a protected machine's operating system. The Windows families stand in release
+    /// order, so an older family compares lower.
     /// </summary>
     public enum OperatingSystemFamily
     {
         Unknown,
-        Windows10
+        Windows2000,
+        WindowsXP,
+        WindowsServer2003,
+        WindowsVista,
+        WindowsServer2008,
+        Windows7,
+        WindowsServer2008R2,
+        Windows8,
+        WindowsServer2012,
+        Windows81,
+        WindowsServer2012R2,
+        Windows10,
+        WindowsServer2016,
+        WindowsServer2019,
+        WindowsServer2022
     }
 }

@@ -11,6 +11,7 @@ namespace Replay.Common.Contracts.Win32Api.NativeTypes
         FILE_ATTRIBUTE_DIRECTORY = 0x10,
         Normal = 0x80,
         FileFlagBackupSemantics = 0x02000000,
+        FileFlagNoBuffering = 0x20000000,
         FileFlagOverlapped = 0x40000000,
     }
 }

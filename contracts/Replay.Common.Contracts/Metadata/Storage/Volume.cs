@@ -1,0 +1,13 @@
+namespace Replay.Common.Contracts.Metadata.Storage
+{
+    /// <summary>
+    /// A volume as the agent's metadata records it.
+    /// </summary>
+    public class Volume
+    {
+        public VolumeName Name { get; set; }
+
+        /// <summary>Cluster size in bytes.</summary>
+        public ulong AllocationUnitSize { get; set; }
+    }
+}

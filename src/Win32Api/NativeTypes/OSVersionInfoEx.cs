@@ -1,0 +1,26 @@
+namespace Replay.Common.Implementation.Win32Api.NativeTypes
+{
+    using System.Runtime.InteropServices;
+
+    /// <summary>
+    /// OSVERSIONINFOEXW (284 bytes); dwOSVersionInfoSize must hold the size before the call.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    internal struct OSVersionInfoEx
+    {
+        public uint dwOSVersionInfoSize;
+        public uint dwMajorVersion;
+        public uint dwMinorVersion;
+        public uint dwBuildNumber;
+        public uint dwPlatformId;
+
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+        public string szCSDVersion;
+
+        public ushort wServicePackMajor;
+        public ushort wServicePackMinor;
+        public ushort wSuiteMask;
+        public byte wProductType;
+        public byte wReserved;
+    }
+}
