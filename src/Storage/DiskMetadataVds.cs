@@ -371,10 +371,10 @@ namespace Replay.Common.Implementation.Storage
         {
             _diskAreas.Clear();
 
-            // Each area's width is the log of its size over the summed logs of all extents, cast
-            // to ulong. For example, extents of 1 MiB and 1 GiB give ln values of about 13.86 and
-            // 20.79, which sum to 34.66 and become 34, so the factors are about 0.408 and 0.611.
-            var logSum = (ulong)VdsDisk.Extents.Sum(e => Math.Log(e.Size));        // All extent WidthFactors sum should be equal 1
+            // Each area's width is the log of its size over the summed logs of all extents. For
+            // example, extents of 1 MiB and 1 GiB give ln values of about 13.86 and 20.79, which
+            // sum to 34.66, so the factors are 0.4 and 0.6.
+            var logSum = VdsDisk.Extents.Sum(e => Math.Log(e.Size));        // All extent WidthFactors sum should be equal 1
 
             foreach (var extent in VdsDisk.Extents)
             {

@@ -212,7 +212,9 @@ namespace Replay.Common.Implementation.Storage
 					continue;
 				}
 
-				var partitionInfo = partitionInfoList.FirstOrDefault();
+				// The last match is the innermost partition: a logical drive follows the extended
+				// partition that holds it, whose number is 0.
+				var partitionInfo = partitionInfoList.LastOrDefault();
 				if (partitionInfo == null)
 				{
 					_logger.Warn("Cannot get partition info for volume '{0}'. Just skip it...", volumeName);

@@ -19,10 +19,10 @@ namespace Replay.Common.NativeWrapper.Metadata
         private static readonly Regex HarddiskVolume = new Regex(@"^HarddiskVolume(\d+)$", RegexOptions.IgnoreCase);
 
         /// <summary>
-        /// The DOS device names the lists are made from. QueryDosDevice by default; a host with no
-        /// kernel32 (a test) gives its own.
+        /// The DOS device names the lists are made from; null (the default) asks QueryDosDevice. A
+        /// host with no kernel32 (a test) gives its own.
         /// </summary>
-        public static Func<IEnumerable<string>> DosDeviceNames { get; set; } = QueryDosDeviceNames;
+        public static Func<IEnumerable<string>> DosDeviceNames { get; set; }
 
         /// <summary>The disks as \\.\PhysicalDriveN.</summary>
         public static List<string> EnumPhysicalDisks()
@@ -38,7 +38,7 @@ namespace Replay.Common.NativeWrapper.Metadata
 
         private static List<string> Select(Regex pattern, string format)
         {
-            return DosDeviceNames()
+            return (DosDeviceNames ?? QueryDosDeviceNames)()
                 .Select(name => pattern.Match(name))
                 .Where(match => match.Success)
                 .OrderBy(match => ulong.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture))
