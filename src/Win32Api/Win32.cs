@@ -339,6 +339,13 @@ namespace Replay.Common.Implementation.Win32Api
                 long runStart = -1;
                 for (long bit = 0; bit <= bits; bit++)
                 {
+                    // Whole bytes that continue the current state are passed over at once.
+                    if (bit % 8 == 0 && bit + 8 <= bits && output[16 + bit / 8] == (runStart < 0 ? 0x00 : 0xFF))
+                    {
+                        bit += 7;
+                        continue;
+                    }
+
                     bool set = bit < bits && (output[16 + bit / 8] & (1 << (int)(bit % 8))) != 0;
                     if (set && runStart < 0)
                     {
