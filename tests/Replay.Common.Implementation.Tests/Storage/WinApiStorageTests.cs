@@ -64,30 +64,33 @@ namespace Replay.Common.Implementation.Tests.Storage
         [Fact]
         public void WinApiEnumeratesDisksVolumesAndCustomPartitions()
         {
-            using (var storage = new StorageServiceWinApi(_win32.Object, Mock.Of<ITevoLibWrapper>(), Mock.Of<IWmiWrapperFactory>()))
+            // D: is a cluster shared volume; the driver library names it without the trailing backslash.
+            var csv = new CsvVolumeInfo { VolumeName = new VolumeName(@"\\?\Volume{D}") };
+            var tevo = Mock.Of<ITevoLibWrapper>(t => t.CsvEnumVolumes() == new[] { csv });
+            using (var storage = new StorageServiceWinApi(_win32.Object, tevo, Mock.Of<IWmiWrapperFactory>()))
             {
                 var metadata = storage.GetMetadata();
 
                 Assert.Equal(new[] { @"\\.\PhysicalDrive0", @"\\.\PhysicalDrive1" }, metadata.Disks.Select(d => d.Name));
                 var mbr = metadata.Disks.First();
                 Assert.Equal(new object[] { PartitionStyle.Mbr, 0xCAFEu, 64 * MiB, false }, new object[] { mbr.PartitionStyle, mbr.Signature, mbr.Capacity, mbr.IsDynamic });
-                Assert.Equal(new Guid(metadata.Disks.Last().Id.ToByteArray()), ((DiskLayoutInfoGpt)_gpt.ReadLayout()).DiskId);
+                Assert.Equal(((DiskLayoutInfoGpt)_gpt.ReadLayout()).DiskId, metadata.Disks.Last().Id);
 
                 Assert.Equal(
-                    new[] { typeof(VolumeMetadataWinApi), typeof(VolumeMetadataWinApi), typeof(VolumeMetadataWinApi), typeof(UefiVolumeMetadata), typeof(RecoveryVolumeMetadataMbr) },
+                    new[] { typeof(VolumeMetadataWinApi), typeof(VolumeMetadataWinApi), typeof(UefiVolumeMetadata), typeof(RecoveryVolumeMetadataMbr), typeof(CsvVolumeMetadata) },
                     metadata.Volumes.Select(v => v.GetType()));
-                Assert.Equal(new[] { @"C:\", @"E:\", @"D:\", "EFI System Partition 6 on disk 1", "Recovery Partition 1 on disk 0" }, metadata.Volumes.Select(v => v.DisplayName));
-                Assert.Equal(new uint[] { 0, 2, 8 }, metadata.Volumes.Take(3).Select(v => v.VolumeIndex));
+                Assert.Equal(new[] { @"C:\", @"E:\", "EFI System Partition 6 on disk 1", "Recovery Partition 1 on disk 0", @"D:\" }, metadata.Volumes.Select(v => v.DisplayName));
+                Assert.Equal(new uint[] { 0, 2, 8 }, metadata.Volumes.Where(v => v.PrimaryMountPoint != "").Select(v => v.VolumeIndex));
+                Assert.Equal(new object[] { FileSystemType.CsvFs, GuidName("D"), 32 * MiB }, new object[] { metadata.Volumes.Last().FileSystem, metadata.Volumes.Last().Name.GuidName, metadata.Volumes.Last().Capacity });
 
                 var c = metadata.Volumes.First();
                 Assert.Equal(new object[] { FileSystemType.Ntfs, 8 * MiB, 4096ul, true, true, 1 }, new object[] { c.FileSystem, c.Capacity, c.AllocationUnitSize, c.IsSimple, c.HasBootIndicator, c.Disks.Count });
-                Assert.Equal(new[] { c, metadata.Volumes.ElementAt(1), metadata.Volumes.Last() }, mbr.GetVolumes());
+                Assert.Equal(new[] { c, metadata.Volumes.ElementAt(1), metadata.Volumes.ElementAt(3) }, mbr.GetVolumes());
 
-                var uefi = (UefiVolumeMetadata)metadata.Volumes.ElementAt(3);
+                var uefi = (UefiVolumeMetadata)metadata.Volumes.ElementAt(2);
                 Assert.True(uefi.IsSystem);
                 Assert.Equal(new object[] { FileSystemType.Fat32, 4 * MiB, PartitionType.PartitionSystem }, new object[] { uefi.FileSystem, uefi.Capacity, uefi.PartitionType });
-                var recovery = (RecoveryVolumeMetadataMbr)metadata.Volumes.Last();
-                Assert.Equal(GuidName("R"), recovery.Name.GuidName);
+                Assert.Equal(GuidName("R"), metadata.Volumes.ElementAt(3).Name.GuidName);
 
                 // A cluster of a simple volume maps to the disk sector behind it.
                 var mapping = c.TranslateLogicalRangeToPhysical(10, 2).Single();
