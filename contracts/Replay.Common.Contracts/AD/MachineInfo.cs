@@ -8,5 +8,10 @@ namespace Replay.Common.Contracts.AD
         public string HostName { get; set; }
 
         public string Address { get; set; }
+
+        /// <summary>
+        /// Whether the computer object is a failover cluster's virtual server (a network name).
+        /// </summary>
+        public bool IsClusterVirtualServer { get; set; }
     }
 }

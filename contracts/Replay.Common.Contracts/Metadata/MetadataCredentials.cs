@@ -10,6 +10,8 @@ namespace Replay.Common.Contracts.Metadata
     {
         public BaseCredentials DefaultCredentials { get; set; }
 
+        public BaseCredentials ExchangeCredentials { get; set; }
+
         public OracleCredentials OracleCredentials { get; set; }
 
         public SqlCredentials SqlCredentials { get; set; }

@@ -123,32 +123,33 @@ namespace Replay.Common.Implementation.Metadata.EC2
 
         private EC2Region ReadEc2MetadataInstanceRegion()
         {
-            // This re-reads the availability zone rather than reusing Zone. Matching is by prefix,
-            // so "us-west-2b" maps to USWest1 and "us-east-2a" to USEast1.
+            // This re-reads the availability zone rather than reusing Zone. Matching is by region
+            // prefix, so "us-west-1b" maps to USWest1 and a region not listed, such as "us-west-2b",
+            // to Unknown.
             var value = this._contentLoader.LoadString(new Uri(Ec2MetadataInstanceRegionLocation));
             if (!string.IsNullOrEmpty(value))
             {
-                if (value.StartsWith("us-east", StringComparison.OrdinalIgnoreCase))
+                if (value.StartsWith("us-east-1", StringComparison.OrdinalIgnoreCase))
                 {
                     return EC2Region.USEast1;
                 }
-                else if (value.StartsWith("us-west", StringComparison.OrdinalIgnoreCase))
+                else if (value.StartsWith("us-west-1", StringComparison.OrdinalIgnoreCase))
                 {
                     return EC2Region.USWest1;
                 }
-                else if (value.StartsWith("eu-west", StringComparison.OrdinalIgnoreCase))
+                else if (value.StartsWith("eu-west-1", StringComparison.OrdinalIgnoreCase))
                 {
                     return EC2Region.EUWest1;
                 }
-                else if (value.StartsWith("ap-southeast", StringComparison.OrdinalIgnoreCase))
+                else if (value.StartsWith("ap-southeast-1", StringComparison.OrdinalIgnoreCase))
                 {
                     return EC2Region.APSoutheast1;
                 }
-                else if (value.StartsWith("ap-northeast", StringComparison.OrdinalIgnoreCase))
+                else if (value.StartsWith("ap-northeast-1", StringComparison.OrdinalIgnoreCase))
                 {
                     return EC2Region.APNortheast1;
                 }
-                else if (value.StartsWith("us-gov-west", StringComparison.OrdinalIgnoreCase))
+                else if (value.StartsWith("us-gov-west-1", StringComparison.OrdinalIgnoreCase))
                 {
                     return EC2Region.USGovWest1;
                 }

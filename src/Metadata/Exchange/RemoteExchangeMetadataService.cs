@@ -420,7 +420,8 @@ public class RemoteExchangeMetadataService : IRemoteExchangeMetadataService
                 return result;
             }
 
-            int majorVersion = productInfo.Version.Major;
+            // 15.1 and 15.2 (2016, 2019) become 151 and 152, as the local service reads file versions.
+            int majorVersion = productInfo.Version.Major == 15 && productInfo.Version.Minor != 0 ? 150 + productInfo.Version.Minor : productInfo.Version.Major;
             ExchangeServerVersion exchangeVersion = GetVersion(majorVersion);
             // Only majors that map to E2K10 or later count as installed. Older or unknown versions
             // leave IsExchangeInstalled false without an error.
@@ -712,8 +713,8 @@ public class RemoteExchangeMetadataService : IRemoteExchangeMetadataService
     /// <returns>Product version.</returns>
     private static ExchangeServerVersion GetVersion(int version)
     {
-        // The product's major version number is used as the enum value directly, so this mapping
-        // depends on the enum values matching major versions. Any undefined number gives Unknown.
+        // The version number is used as the enum value directly, so this mapping depends on the
+        // enum values matching it. Any undefined number gives Unknown.
         if (Enum.IsDefined(typeof(ExchangeServerVersion), version))
         {
             return (ExchangeServerVersion)version;
