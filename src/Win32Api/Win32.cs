@@ -658,7 +658,7 @@ namespace Replay.Common.Implementation.Win32Api
                 case 60: family = workstation ? OperatingSystemFamily.WindowsVista : OperatingSystemFamily.WindowsServer2008; break;
                 case 61: family = workstation ? OperatingSystemFamily.Windows7 : OperatingSystemFamily.WindowsServer2008R2; break;
                 case 62: family = workstation ? OperatingSystemFamily.Windows8 : OperatingSystemFamily.WindowsServer2012; break;
-                case 63: family = workstation ? OperatingSystemFamily.Windows81 : OperatingSystemFamily.WindowsServer2012R2; break;
+                case 63: family = workstation ? OperatingSystemFamily.Windows8_1 : OperatingSystemFamily.WindowsServer2012R2; break;
                 default:
                     if (info.dwMajorVersion < 5)
                     {

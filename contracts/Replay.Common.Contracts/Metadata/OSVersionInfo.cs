@@ -3,7 +3,7 @@ using Replay.Common.Contracts.Metadata.System;
 namespace Replay.Common.Contracts.Metadata
 {
     /// <summary>
-    /// The operating system a machine runs.
+    /// A machine's operating system version, as the family it belongs to.
     /// </summary>
     public class OSVersionInfo
     {

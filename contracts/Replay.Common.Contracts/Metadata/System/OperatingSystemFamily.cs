@@ -2,11 +2,13 @@ namespace Replay.Common.Contracts.Metadata.System
 {
     /// <summary>
     /// Family of a protected machine's operating system. The Windows families stand in release
-    /// order, so an older family compares lower.
+    /// order, so an older family compares lower. Unknown: a release not told apart; Undefined: no
+    /// Windows NT system at all.
     /// </summary>
     public enum OperatingSystemFamily
     {
         Unknown,
+        Undefined,
         Windows2000,
         WindowsXP,
         WindowsServer2003,
@@ -16,7 +18,7 @@ namespace Replay.Common.Contracts.Metadata.System
         WindowsServer2008R2,
         Windows8,
         WindowsServer2012,
-        Windows81,
+        Windows8_1,
         WindowsServer2012R2,
         Windows10,
         WindowsServer2016,
