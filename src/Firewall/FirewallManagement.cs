@@ -72,7 +72,7 @@ namespace Replay.Common.Implementation.Firewall
         {
             var wmiWrapper = _wmiWrapperFactory.Create();
             var firewallService = wmiWrapper.GetServiceInfo(WindowsFirewallServiceName);
-            var serviceStarted = firewallService != null && firewallService.State == Services.State.Running;
+            var serviceStarted = firewallService != null && firewallService.State == Replay.Common.Contracts.WmiApi.Services.State.Running;
             if (serviceStarted && !_initialized)
             {
                 // With throwOnError, a missing COM class fails here instead of surfacing later as

@@ -62,7 +62,7 @@ namespace Replay.Common.Implementation.OfflineRegistry
             throw new InvalidOperationException(
                SafeFormatter.Format(OfflineRegistryLocalization.Culture, 
                                     OfflineRegistryLocalization.OfflineRegistryLibraryCallHasFailedWithWinErrorCode,
-                                    ex.ErrorCode), 
+                                    ex.NativeErrorCode), 
                ex);
          }
       }
@@ -83,7 +83,7 @@ namespace Replay.Common.Implementation.OfflineRegistry
          IntPtr registryHive;
          uint result = NativeMethods.OROpenHive(hiveFilePath, out registryHive);
          if (result != ErrorSuccess)
-            throw new Win32Exception(Marshal.GetLastWin32Error(), "OROpenHive failed");
+            throw new Win32Exception((int)result, "OROpenHive failed");
 
          try
          {

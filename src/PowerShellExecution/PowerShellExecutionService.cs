@@ -96,10 +96,10 @@ namespace Replay.Common.Implementation.PowerShellExecution
             finally
             {
                 // The status moves to passed even when the script fails, is missing or is
-                // cancelled, so it is never retried. This writes a new configuration object, so
-                // other settings in it fall back to their defaults.
-                WriteConfiguration(new PowerShellConfiguration()
-                {MachineStatusInfo = MachineStatus.PassedFirstBootAfterExportForVmMachine});
+                // cancelled, so it is never retried. The other settings are kept as stored.
+                var configuration = ReadConfiguration();
+                configuration.MachineStatusInfo = MachineStatus.PassedFirstBootAfterExportForVmMachine;
+                WriteConfiguration(configuration);
             }
                 
         }

@@ -41,5 +41,15 @@ namespace Replay.Common.Contracts.Utilities
 
             return GetDefaultValue<TEnum>();
         }
+
+        /// <summary>
+        /// The text of the member's [Description] attribute, or the member's name without one.
+        /// </summary>
+        public static string GetDescription(this Enum value)
+        {
+            var field = value.GetType().GetField(value.ToString());
+            var attributes = field == null ? new object[0] : field.GetCustomAttributes(typeof(DescriptionAttribute), false);
+            return attributes.Length > 0 ? ((DescriptionAttribute)attributes[0]).Description : value.ToString();
+        }
     }
 }

@@ -1,0 +1,10 @@
+// Stands in for NetFwTypeLib, the COM interop of Windows Firewall (FirewallAPI.dll), which no
+// registry serves: declarations only, the members the library calls. The COM objects behind them
+// (ProgIDs HNetCfg.FwPolicy2 and HNetCfg.FwRule) exist on Windows only.
+namespace NetFwTypeLib
+{
+    public enum NET_FW_ACTION_
+    {
+        NET_FW_ACTION_ALLOW = 1
+    }
+}

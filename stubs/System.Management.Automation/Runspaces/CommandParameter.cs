@@ -1,0 +1,19 @@
+// Stands in for Windows PowerShell 5.1 (System.Management.Automation), a host program that does not
+// run here: no registry serves a net48 runtime (PowerShellStandard.Library is reference-only and lacks
+// RunspaceConfiguration and Pipeline). The members the library calls; what a pipeline outputs is
+// what the ScriptHost a test installs hands back.
+namespace System.Management.Automation.Runspaces
+{
+    public sealed class CommandParameter
+    {
+        public CommandParameter(string name, object value)
+        {
+            Name = name;
+            Value = value;
+        }
+
+        public string Name { get; }
+
+        public object Value { get; }
+    }
+}
