@@ -8,7 +8,6 @@ namespace Replay.Common.Implementation.NetVaultClient
 
     using Replay.Common.Implementation.NetVaultClient.Contracts;
     using Replay.Common.Implementation.NetVaultClient.Core;
-    using Replay.Common.Implementation.NetVaultClient.Plugins;
 
     /// <summary>
     /// Implementation of NetVaultClient interface

@@ -1,10 +1,4 @@
 using Replay.Common.Implementation.NetVaultClient.Contracts;
-using Replay.Common.Implementation.NetVaultClient.Contracts.ConfigClasses;
-using Replay.Common.Implementation.NetVaultClient.Contracts.ConfigClasses.Mongo;
-using Replay.Common.Implementation.NetVaultClient.Contracts.ConfigClasses.NetSnap;
-using Replay.Common.Implementation.NetVaultClient.Contracts.ConfigClasses.NetWorker;
-using Replay.Common.Implementation.NetVaultClient.Contracts.ConfigClasses.SqlServer;
-using Replay.Common.Implementation.NetVaultClient.Contracts.ConfigClasses.VMware;
 using Replay.Logging;
 using System;
 using System.Diagnostics.CodeAnalysis;

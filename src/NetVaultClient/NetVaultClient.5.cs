@@ -29,7 +29,7 @@ namespace Replay.Common.Implementation.NetVaultClient
             parameters.MediaRequestTimeoutEnable = targetSet.MediaRequestTimeoutEnable;
             // Media target fields are filled in by a helper on the same parameter object, so it
             // must run before the request is sent at the end.
-            this.SetupMediaTarget(targetSet, parameters);
+            SetupMediaTarget(targetSet, parameters);
 
             // The value is taken from a property measured in minutes and is passed through as is.
             parameters.MediaTimeoutTime = targetSet.MediaTimeoutTimeMinutes;
@@ -37,7 +37,7 @@ namespace Replay.Common.Implementation.NetVaultClient
             parameters.MinimumSpaceRequired = targetSet.MinimumSpaceRequired;
             // Reuse settings are likewise added by a helper to the shared parameter object before
             // the query below.
-            this.SetupReuseOptions(targetSet, parameters);
+            SetupReuseOptions(targetSet, parameters);
 
             parameters.SetName = targetSet.SetName;
             // Device ids are sent as one comma-separated string, so three ids 1, 4 and 7 become

@@ -143,7 +143,7 @@ namespace Replay.Common.Implementation.NetVaultClient
         /// <summary>
         /// Schedules a backup of the server's own catalog using the database plugin and the
         /// caller's schedule string, unlike the backup and restore jobs, which are always
-        /// immediate. No Method name is set here, unlike in the other two job definitions.
+        /// immediate. It is created as a backup job.
         /// </summary>
         public long CreateBackupMetadataJob(string name, string selectionSet, string targetSet, string schedule)
         {
@@ -156,7 +156,8 @@ namespace Replay.Common.Implementation.NetVaultClient
                 TargetSet = targetSet,
                 JobId = -1,
                 BackupOptionsSet = "Default Backup Options - NetVault Databases - Windows",
-                AdvancedOptionsSet = "Default Advanced Backup Options"
+                AdvancedOptionsSet = "Default Advanced Backup Options",
+                Method = "CreateBackupJob"
             };
 
             return CreateJobDefinition(definition);
