@@ -1,45 +1,106 @@
 // Stands in for HttpClient of Microsoft.Http (the WCF REST Starter Kit), which no registry serves:
 // Send over System.Net.HttpWebRequest.
 using System;
+using System.IO;
 using System.Net;
 
 namespace Microsoft.Http
 {
     public class HttpClient : IDisposable
     {
-        public HttpWebRequestTransportSettings TransportSettings { get; } = new HttpWebRequestTransportSettings();
+        public HttpClient()
+        {
+        }
+
+        public HttpClient(Uri baseAddress)
+        {
+            BaseAddress = baseAddress;
+        }
+
+        public Uri BaseAddress { get; set; }
 
         /// <summary>
-        /// Sends a request without a body. Any answer, whatever its status, is returned; a request
-        /// that gets no answer (refused, timed out, name not resolved) throws
-        /// <see cref="HttpStageProcessingException"/>.
+        /// Sent with every request; a content's own type overrides Content-Type.
         /// </summary>
+        public RequestHeaders DefaultHeaders { get; } = new RequestHeaders();
+
+        public HttpWebRequestTransportSettings TransportSettings { get; } = new HttpWebRequestTransportSettings();
+
         public HttpResponseMessage Send(HttpMethod method, Uri uri)
         {
-            var request = (HttpWebRequest)WebRequest.Create(uri);
+            return Send(method, uri, null);
+        }
+
+        /// <summary>
+        /// Sends the request and reads the whole answer. An answer with an error status is returned
+        /// like any other; a request that gets no answer (refused, timed out, name not resolved)
+        /// throws <see cref="HttpStageProcessingException"/>.
+        /// </summary>
+        public HttpResponseMessage Send(HttpMethod method, Uri uri, HttpContent content)
+        {
+            var address = BaseAddress != null && !uri.IsAbsoluteUri ? new Uri(BaseAddress, uri) : uri;
+            var request = (HttpWebRequest)WebRequest.Create(address);
             request.Method = method.ToString();
             if (TransportSettings.ConnectionTimeout.HasValue)
             {
                 request.Timeout = (int)TransportSettings.ConnectionTimeout.Value.TotalMilliseconds;
             }
 
+            foreach (var header in DefaultHeaders)
+            {
+                if (string.Equals(header.Key, "Content-Type", StringComparison.OrdinalIgnoreCase))
+                {
+                    request.ContentType = header.Value;
+                }
+                else
+                {
+                    request.Headers[header.Key] = header.Value;
+                }
+            }
+
+            if (DefaultHeaders.AcceptLanguage.Count > 0)
+            {
+                request.Headers[HttpRequestHeader.AcceptLanguage] = string.Join(", ", DefaultHeaders.AcceptLanguage);
+            }
+
+            HttpWebResponse response;
             try
             {
-                using (var response = (HttpWebResponse)request.GetResponse())
+                if (content != null)
                 {
-                    return new HttpResponseMessage { StatusCode = response.StatusCode };
+                    if (content.ContentType != null)
+                    {
+                        request.ContentType = content.ContentType;
+                    }
+
+                    var data = content.ReadAsByteArray();
+                    request.ContentLength = data.Length;
+                    using (var stream = request.GetRequestStream())
+                    {
+                        stream.Write(data, 0, data.Length);
+                    }
                 }
+
+                response = (HttpWebResponse)request.GetResponse();
             }
             catch (WebException exception) when (exception.Response is HttpWebResponse)
             {
-                using (var response = (HttpWebResponse)exception.Response)
-                {
-                    return new HttpResponseMessage { StatusCode = response.StatusCode };
-                }
+                response = (HttpWebResponse)exception.Response;
             }
             catch (WebException exception)
             {
                 throw new HttpStageProcessingException(exception.Message, exception);
+            }
+
+            using (response)
+            using (var body = new MemoryStream())
+            {
+                response.GetResponseStream().CopyTo(body);
+                return new HttpResponseMessage
+                {
+                    StatusCode = response.StatusCode,
+                    Content = HttpContent.Create(body.ToArray(), response.ContentType)
+                };
             }
         }
 
