@@ -18,5 +18,10 @@ namespace Replay.Common.Containers.Contracts.Buffers
         /// destination (both relative to the buffers' windows).
         /// </summary>
         void CopyTo(uint length, uint sourceOffset, IBuffer<T> destination, uint destinationOffset);
+
+        /// <summary>
+        /// Copies length elements from sourceOffset of this buffer to the start of destination.
+        /// </summary>
+        void CopyTo(uint length, uint sourceOffset, IBuffer<T> destination);
     }
 }

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Replay.Common.Containers.Contracts.Collections
 {
     /// <summary>
@@ -15,5 +17,20 @@ namespace Replay.Common.Containers.Contracts.Collections
         ulong GetNextSetBit(ulong index);
 
         ulong CountSetBits();
+
+        /// <summary>The runs of set bits, in order.</summary>
+        IEnumerable<IndexLengthPair> EnumerateExtents();
+
+        /// <summary>The runs of set bits, in order, each cut into pieces of at most maxLength bits.</summary>
+        IEnumerable<IndexLengthPair> EnumerateExtents(ulong maxLength);
+
+        /// <summary>EnumerateExtents(maxLength), taken at once.</summary>
+        ICollection<IndexLengthPair> GetExtents(ulong maxLength);
+
+        /// <summary>
+        /// The same set bytes in bits of another size: a bit of toUnitSize bytes is set when any
+        /// byte it covers is set here (a bit here covers fromUnitSize bytes).
+        /// </summary>
+        IBitmap TranslateUnits(ulong fromUnitSize, ulong toUnitSize);
     }
 }

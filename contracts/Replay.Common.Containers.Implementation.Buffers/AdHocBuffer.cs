@@ -29,6 +29,11 @@ namespace Replay.Common.Containers.Implementation.Buffers
             Array.Copy(Block, StartingOffset + sourceOffset, destination.Block, destination.StartingOffset + destinationOffset, length);
         }
 
+        public void CopyTo(uint length, uint sourceOffset, IBuffer<T> destination)
+        {
+            CopyTo(length, sourceOffset, destination, 0);
+        }
+
         public void Dispose()
         {
         }

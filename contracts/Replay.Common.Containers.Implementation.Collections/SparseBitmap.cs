@@ -104,6 +104,45 @@ namespace Replay.Common.Containers.Implementation.Collections
             return total;
         }
 
+        public IEnumerable<IndexLengthPair> EnumerateExtents()
+        {
+            return EnumerateExtents(ulong.MaxValue);
+        }
+
+        public IEnumerable<IndexLengthPair> EnumerateExtents(ulong maxLength)
+        {
+            if (maxLength == 0)
+            {
+                throw new ArgumentOutOfRangeException(nameof(maxLength));
+            }
+
+            foreach (var run in _runs)
+            {
+                for (ulong index = run.Key; index < run.Value; index += Math.Min(maxLength, run.Value - index))
+                {
+                    yield return new IndexLengthPair { Index = index, Length = Math.Min(maxLength, run.Value - index) };
+                }
+            }
+        }
+
+        public ICollection<IndexLengthPair> GetExtents(ulong maxLength)
+        {
+            return new List<IndexLengthPair>(EnumerateExtents(maxLength));
+        }
+
+        public IBitmap TranslateUnits(ulong fromUnitSize, ulong toUnitSize)
+        {
+            var result = new SparseBitmap((Count * fromUnitSize + toUnitSize - 1) / toUnitSize);
+            foreach (var run in _runs)
+            {
+                ulong first = run.Key * fromUnitSize / toUnitSize;
+                ulong end = (run.Value * fromUnitSize + toUnitSize - 1) / toUnitSize;
+                result.SetRange(first, end - first, true);
+            }
+
+            return result;
+        }
+
         // The index of the first run whose end lies after index (binary search).
         private int FirstRunEndingAfter(ulong index)
         {

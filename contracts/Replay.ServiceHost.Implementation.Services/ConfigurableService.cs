@@ -16,12 +16,18 @@ namespace Replay.ServiceHost.Implementation.Services
         /// <param name="configurationName">The name the settings are stored under.</param>
         /// <param name="autoApplyConfiguration">Whether WriteConfiguration makes the written settings
         /// current and passes them to ApplyConfiguration.</param>
-        protected ConfigurableService(IConfigurationService configurationService, string configurationName, bool autoApplyConfiguration)
+        /// <param name="isBackupableConfiguration">Whether the settings belong to the host's
+        /// configuration backup.</param>
+        protected ConfigurableService(IConfigurationService configurationService, string configurationName, bool autoApplyConfiguration = false,
+            bool isBackupableConfiguration = false)
         {
             ConfigurationService = configurationService;
             _configurationName = configurationName;
             _autoApplyConfiguration = autoApplyConfiguration;
+            IsBackupableConfiguration = isBackupableConfiguration;
         }
+
+        public bool IsBackupableConfiguration { get; }
 
         protected IConfigurationService ConfigurationService { get; }
 

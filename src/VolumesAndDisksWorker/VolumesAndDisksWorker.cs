@@ -18,6 +18,11 @@ namespace Replay.Common.Implementation.VolumesAndDisksWorker
         where TSourceDisk : WorkerSourceDisk
         where TSourceVolume : WorkerSourceVolume
     {
+        /// <summary>
+        /// The size in bytes of one block of the volume bitmaps (8 KiB).
+        /// </summary>
+        protected const ulong MaxBlockSize = 8192;
+
         private readonly CancellationToken _cancellationToken;
 
         private readonly List<TSourceVolume> _sourceVolumes;

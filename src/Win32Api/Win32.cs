@@ -286,6 +286,15 @@ namespace Replay.Common.Implementation.Win32Api
             return new NativeIOReader(OpenDevice(fileName, FileAccess.GenericRead, flags));
         }
 
+        /// <summary>
+        /// Opens for overlapped writing, as OpenFileForRead opens for reading.
+        /// </summary>
+        public INativeIOWriter OpenFileForWrite(string fileName, bool handleIsAsync)
+        {
+            FileAttributes flags = FileAttributes.FileFlagOverlapped | (handleIsAsync ? FileAttributes.FileFlagNoBuffering : 0);
+            return new NativeIOWriter(OpenDevice(fileName, FileAccess.GenericWrite, flags));
+        }
+
         public NtfsVolumeDataBuffer GetNtfsVolumeData(IFileHandle volumeHandle)
         {
             byte[] output = DeviceIoControl(volumeHandle.SafeFileHandle, volumeHandle.Name, IOControlCode.FsctlGetNtfsVolumeData, null,
@@ -997,6 +1006,39 @@ namespace Replay.Common.Implementation.Win32Api
                 }
 
                 return read;
+            }
+            finally
+            {
+                pinned.Free();
+            }
+        }
+
+        /// <summary>
+        /// Writes length bytes of the buffer at a file offset; returns the bytes written.
+        /// </summary>
+        internal static ulong Write(IFileHandle file, IBuffer<byte> buffer, uint offsetInBuffer, ulong writeOffset, ulong length)
+        {
+            if ((ulong)offsetInBuffer + length > buffer.Length)
+            {
+                throw new ArgumentException(Win32ApiLocalization.TheSumOfOffsetintoBufferAndLengthExceedSizeOfBuf);
+            }
+
+            GCHandle pinned = GCHandle.Alloc(buffer.Block, GCHandleType.Pinned);
+            try
+            {
+                IntPtr address = new IntPtr(pinned.AddrOfPinnedObject().ToInt64() + buffer.StartingOffset + offsetInBuffer);
+                uint written;
+                int error = WaitOverlapped(file.SafeFileHandle, (long)writeOffset, overlapped =>
+                {
+                    uint ignored;
+                    return NativeMethods.WriteFile(file.SafeFileHandle, address, (uint)length, out ignored, overlapped);
+                }, out written);
+                if (error != 0)
+                {
+                    throw Failure(error, Win32ApiLocalization.OperationOnBytesFailed, length, error);
+                }
+
+                return written;
             }
             finally
             {

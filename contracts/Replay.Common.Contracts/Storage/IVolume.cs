@@ -27,7 +27,7 @@ namespace Replay.Common.Contracts.Storage
 
         bool ContainsBadClusters(ulong offset, ulong length);
 
-        Task<NativeIOOp> StartRead(IBuffer<byte> buffer, uint offsetInBuffer, ulong readOffset, ulong length, object state);
+        Task<NativeIOOp> StartRead(IBuffer<byte> buffer, uint offsetInBuffer, ulong readOffset, ulong length, object state = null);
 
         void CloseForReading();
 

@@ -55,6 +55,12 @@ namespace Replay.Common.Contracts.Win32Api
         /// </summary>
         INativeIOReader OpenFileForRead(string fileName, bool handleIsAsync);
 
+        /// <summary>
+        /// Opens an existing file, disk or volume for raw writing, for overlapped I/O; with
+        /// handleIsAsync the handle is also unbuffered, so writes must be whole sectors.
+        /// </summary>
+        INativeIOWriter OpenFileForWrite(string fileName, bool handleIsAsync);
+
         IFileHandle OpenVolumeReadOnly(VolumeName volumeName);
 
         NtfsVolumeDataBuffer GetNtfsVolumeData(IFileHandle volumeHandle);

@@ -10,6 +10,7 @@ namespace Replay.Common.Contracts.Metadata.System
         Windows2000,
         WindowsXP,
         WindowsServer2003,
+        WindowsXPx64,
         WindowsVista,
         WindowsServer2008,
         Windows7,

@@ -1,0 +1,11 @@
+using System;
+
+namespace Replay.Common.Contracts.Virtualization
+{
+    /// <summary>
+    /// A set of opened virtual disks; disposing closes them.
+    /// </summary>
+    public interface IVirtualDiskSet : IDisposable
+    {
+    }
+}

@@ -1,0 +1,41 @@
+namespace Replay.Common.Contracts.Virtualization
+{
+    /// <summary>
+    /// A machine on an ESXi host or vCenter: the server to connect to and the managed-object ids of
+    /// where the machine goes.
+    /// </summary>
+    public class VmwareEsxVirtualMachineLocation : VirtualMachineLocation
+    {
+        public VmwareEsxVirtualMachineLocation(string vcenterHost, int vcenterPort, string userName, string password, string datastoreId,
+            string resourcePoolId, string computeResourceId, string datacenterId, string name)
+            : base(name)
+        {
+            VcenterHost = vcenterHost;
+            VcenterPort = vcenterPort;
+            UserName = userName;
+            Password = password;
+            DatastoreId = datastoreId;
+            ResourcePoolId = resourcePoolId;
+            ComputeResourceId = computeResourceId;
+            DatacenterId = datacenterId;
+        }
+
+        public string VcenterHost { get; }
+
+        public int VcenterPort { get; }
+
+        public string UserName { get; }
+
+        public string Password { get; }
+
+        public string DatastoreId { get; }
+
+        public string ResourcePoolId { get; }
+
+        public string ComputeResourceId { get; }
+
+        public string DatacenterId { get; }
+
+        public override string Description => VcenterHost + ":" + VcenterPort + "/" + DatastoreId + "/" + Name;
+    }
+}
