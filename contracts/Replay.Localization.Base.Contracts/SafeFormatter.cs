@@ -8,7 +8,7 @@ namespace Replay.Localization.Base.Contracts
     /// </summary>
     public static class SafeFormatter
     {
-        public static string Format(IFormatProvider provider, string format, params object[] args)
+        public static string Format(this IFormatProvider provider, string format, params object[] args)
         {
             if (format == null)
             {

@@ -338,6 +338,15 @@ namespace Replay.Common.Implementation.OperatingSystem {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Remove the legacy Windows Server Backup policy before configuring the backup schedule..
+        /// </summary>
+        public static string LegacyWindowsBackupPolicyPresentAction {
+            get {
+                return ResourceManager.GetString("LegacyWindowsBackupPolicyPresentAction", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Legacy Windows Backup policy present..
         /// </summary>
         public static string LegacyWindowsBackupPolicyPresentError {
@@ -1369,6 +1378,15 @@ namespace Replay.Common.Implementation.OperatingSystem {
         public static string WindowsBackupExceptionAction {
             get {
                 return ResourceManager.GetString("WindowsBackupExceptionAction", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Install the Windows Server Backup feature..
+        /// </summary>
+        public static string WindowsBackupFeatureIsNotInstalledAction {
+            get {
+                return ResourceManager.GetString("WindowsBackupFeatureIsNotInstalledAction", resourceCulture);
             }
         }
         

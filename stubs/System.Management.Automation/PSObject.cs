@@ -35,6 +35,11 @@ namespace System.Management.Automation
         /// </summary>
         public PSMemberInfoCollection<PSPropertyInfo> Properties { get; }
 
+        /// <summary>
+        /// All members; the stand-in's objects have properties only, so these are the Properties.
+        /// </summary>
+        public PSMemberInfoCollection<PSPropertyInfo> Members => Properties;
+
         public override string ToString()
         {
             return _baseObject == null ? string.Empty : _baseObject.ToString();

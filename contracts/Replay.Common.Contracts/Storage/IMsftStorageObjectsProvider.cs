@@ -16,6 +16,10 @@ namespace Replay.Common.Contracts.Storage
 
         IEnumerable<IMsftPartition> GetAllPartitions();
 
+        IEnumerable<IMsftPartition> GetBootablePartitions();
+
+        IEnumerable<IMsftPartition> GetAllOnlinePartitions();
+
         IEnumerable<IMsftPartition> GetOnlinePartitionsOnDisk(IMsftDisk disk);
 
         IEnumerable<IMsftVolume> GetVolumesOnPartition(IMsftPartition partition);

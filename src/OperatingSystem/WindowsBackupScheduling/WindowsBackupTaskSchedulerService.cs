@@ -16,6 +16,7 @@ using Replay.Common.Contracts.OperatingSystem.Provisioning.Metadata;
 using Replay.Common.Contracts.OperatingSystem.Provisioning.ProvisioningConfiguration;
 using Replay.Common.Contracts.OperatingSystem.WindowsBackupScheduling;
 using Replay.Common.Contracts.OperatingSystem.WindowsBackupScheduling.WindowsBackupContracts;
+using Replay.Common.Contracts.Storage;
 using Replay.Common.Implementation.OperatingSystem.Provisioning;
 using Replay.Common.Implementation.PowerShellExecution;
 using Replay.Logging;
@@ -83,7 +84,6 @@ namespace Replay.Common.Implementation.OperatingSystem.WindowsBackupScheduling
                                              <Triggers>
                                                <CalendarTrigger>
                                                   <StartBoundary>{1}</StartBoundary>
-                                                  <EndBoundary>2026-01-01T00:00:00</EndBoundary>
                                                   <ScheduleByWeek>
                                                    <WeeksInterval>1</WeeksInterval>
                                                    <DaysOfWeek>
@@ -600,7 +600,7 @@ namespace Replay.Common.Implementation.OperatingSystem.WindowsBackupScheduling
         /// <returns><see cref="WindowsServerBackupFeatureDetails"/> instance.</returns>
         public WindowsServerBackupFeatureDetails GetWindowsServerBackupFeatureDetails()
         {
-            if (!IsWindowsBackupFeatureEnabled())
+            if (IsWindowsBackupFeatureEnabled())
             {
                 return new WindowsServerBackupFeatureDetails
                 {

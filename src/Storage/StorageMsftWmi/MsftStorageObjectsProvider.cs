@@ -103,6 +103,20 @@ namespace Replay.Common.Implementation.Storage.StorageMsftWmi
             return GetPartitionsWithDispose(null, () => WmiWrapper.ExecuteQuery(query).ToList(), CreatePartitionInstance);
         }
 
+        public IEnumerable<IMsftPartition> GetBootablePartitions()
+        {
+            string query = "SELECT * FROM MSFT_Partition WHERE IsActive=true OR IsBoot=true";
+
+            return GetPartitionsWithDispose(null, () => WmiWrapper.ExecuteQuery(query).ToList(), CreatePartitionInstance);
+        }
+
+        public IEnumerable<IMsftPartition> GetAllOnlinePartitions()
+        {
+            string query = "SELECT * FROM MSFT_Partition WHERE IsOffline=False";
+
+            return GetPartitionsWithDispose(null, () => WmiWrapper.ExecuteQuery(query).ToList(), CreatePartitionInstance);
+        }
+
         public IEnumerable<IMsftPartition> GetOnlinePartitionsOnDisk(IMsftDisk disk)
         {
             // Offline partitions are left out of the result.

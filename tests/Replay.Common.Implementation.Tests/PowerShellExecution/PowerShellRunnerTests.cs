@@ -17,6 +17,7 @@ namespace Replay.Common.Implementation.Tests.PowerShellExecution
 {
     // The PowerShell stand-in hands each run to the installed ScriptHost, which says what
     // PowerShell would output; the hosts also serve the "PowerShellSandbox" AppDomain.
+    [Collection("PowerShell host")]
     public sealed class PowerShellRunnerTests : IDisposable
     {
         private static readonly List<ScriptInvocation> Runs = new List<ScriptInvocation>();

@@ -9,6 +9,7 @@ namespace Replay.Common.Implementation.OperatingSystem.Provisioning.Metadata
     using Replay.Common.Contracts.OperatingSystem;
     using Replay.Common.Contracts.OperatingSystem.Provisioning.Metadata;
     using Replay.Common.Contracts.OperatingSystem.Provisioning.RaidObjects;
+    using Replay.Common.Contracts.Storage;
     using Replay.Localization.Base.Contracts;
     using Replay.Logging;
     using Replay.ServiceHost.Contracts.Configuration;
@@ -409,9 +410,9 @@ namespace Replay.Common.Implementation.OperatingSystem.Provisioning.Metadata
 
                     if (oldEncl == null)
                     {
-                        // An enclosure missing from the old snapshot stops the whole comparison,
-                        // so slots in later enclosures and controllers are not checked.
-                        return;
+                        // An enclosure missing from the old snapshot has nothing to compare; the
+                        // other enclosures are still checked.
+                        continue;
                     }
 
                     foreach (var driveSlotSummary in enclosureSummary.DriveSlotsSummary)
@@ -420,10 +421,9 @@ namespace Replay.Common.Implementation.OperatingSystem.Provisioning.Metadata
 
                         if (oldDriveSlot == null)
                         {
-                            // Likewise, a slot name missing from the old snapshot ends every
-                            // remaining comparison. Slots are matched by Name, and enclosures and
-                            // controllers by Id.
-                            return;
+                            // Likewise a slot name missing from the old snapshot is skipped. Slots
+                            // are matched by Name, and enclosures and controllers by Id.
+                            continue;
                         }
 
                         if (driveSlotSummary.Status != oldDriveSlot.Status && DriveSlotStateChangedCallback != null)

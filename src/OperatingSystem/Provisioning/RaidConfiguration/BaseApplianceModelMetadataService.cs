@@ -68,9 +68,9 @@ namespace Replay.Common.Implementation.OperatingSystem.Provisioning.RaidConfigur
 		/// (to check for availability of the default disk name).</param>
 		/// <returns>Disk name or null if no matched was found.</returns>
 		public abstract string GenerateDefaultRepositoryDiskName(
-			ProvisioningConfiguration.ProvisioningRepositoryVolumesCollection knownRepositoryDisks,
+			ProvisioningConfiguration::ProvisioningRepositoryVolumesCollection knownRepositoryDisks,
 			DiskGroup diskGroup,
-			IList<RaidObjects.IStorageVolume> allAvailableDisks);
+			IList<RaidObjects::IStorageVolume> allAvailableDisks);
 
 		#endregion Public methods
 

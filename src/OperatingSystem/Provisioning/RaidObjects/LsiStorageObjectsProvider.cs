@@ -1,6 +1,5 @@
 using Replay.Common.Contracts.Appliance;
 using Replay.Common.Contracts.CollectionAlgorithms;
-using Replay.Common.Contracts.OperatingSystem.Monitoring;
 using Replay.Common.Contracts.OperatingSystem.Provisioning;
 using Replay.Common.Contracts.OperatingSystem.Provisioning.RaidObjects;
 using Replay.Common.Contracts.WmiApi;

@@ -80,6 +80,38 @@ namespace Replay.Common.Implementation.OperatingSystem.Provisioning.RaidObjects
             this.IsRemoved = isRemoved;
         }
 
+        /// <summary>
+        /// The form the LSI provider builds disks with: the drive's element name is its name, its
+        /// drive tag (the provider's key of the drive) its id. No storage volume is kept on a disk;
+        /// the provider passes null.
+        /// </summary>
+        public PhysicalDisk(
+            IStorageObjectsProvider storageObjectsProvider,
+            IEnclosure enclosure,
+            IStoragePool storagePool,
+            IStorageVolume storageVolume,
+            string deviceName,
+            string parentStoragePoolInstanceId,
+            DiskDriveStatus status,
+            ulong capacity,
+            string busType,
+            string vendor,
+            string productModel,
+            string serialNumber,
+            string firmwareVersion,
+            bool hasPredictiveFailures,
+            bool isFree,
+            bool hasForeign,
+            HealthState state,
+            int slotNumber,
+            string driveTag,
+            bool isRemoved = false)
+            : this(storageObjectsProvider, enclosure, storagePool, driveTag, deviceName, parentStoragePoolInstanceId, status, capacity,
+                busType, vendor, productModel, serialNumber, firmwareVersion, hasPredictiveFailures, isFree, hasForeign, state, slotNumber,
+                driveTag, isRemoved)
+        {
+        }
+
         #endregion
 
         #region Properties

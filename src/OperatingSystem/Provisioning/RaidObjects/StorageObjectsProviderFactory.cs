@@ -3,7 +3,9 @@ namespace Replay.Common.Implementation.OperatingSystem.Provisioning.RaidObjects
     using System.Globalization;
 
     using Replay.Common.Contracts.OperatingSystem.Provisioning.RaidObjects;
+    using Replay.Common.Contracts.Storage;
     using Replay.Common.Contracts.WmiApi;
+    using Replay.Common.Implementation.Storage.StorageMsftWmi;
     using Replay.ServiceHost.Contracts.Configuration;
     using Replay.ServiceHost.Implementation.Services;
 
