@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Replay.Common.Containers.Contracts.Collections
 {
     /// <summary>
@@ -15,5 +17,14 @@ namespace Replay.Common.Containers.Contracts.Collections
         ulong GetNextSetBit(ulong index);
 
         ulong CountSetBits();
+
+        /// <summary>The runs of set bits, in order.</summary>
+        IEnumerable<IndexLengthPair> EnumerateExtents();
+
+        /// <summary>
+        /// The bitmap with units of newUnitSize instead of currentUnitSize (both in bytes): a new
+        /// bit is set where any of the bytes it covers is set here.
+        /// </summary>
+        IBitmap TranslateUnits(ulong currentUnitSize, ulong newUnitSize);
     }
 }

@@ -104,6 +104,27 @@ namespace Replay.Common.Containers.Implementation.Collections
             return total;
         }
 
+        public IEnumerable<IndexLengthPair> EnumerateExtents()
+        {
+            foreach (var run in _runs.ToArray())
+            {
+                yield return new IndexLengthPair { Index = run.Key, Length = run.Value - run.Key };
+            }
+        }
+
+        public IBitmap TranslateUnits(ulong currentUnitSize, ulong newUnitSize)
+        {
+            var result = new SparseBitmap((Count * currentUnitSize + newUnitSize - 1) / newUnitSize);
+            foreach (var run in _runs)
+            {
+                ulong start = run.Key * currentUnitSize / newUnitSize;
+                ulong end = (run.Value * currentUnitSize + newUnitSize - 1) / newUnitSize;
+                result.SetRange(start, end - start, true);
+            }
+
+            return result;
+        }
+
         // The index of the first run whose end lies after index (binary search).
         private int FirstRunEndingAfter(ulong index)
         {

@@ -45,9 +45,9 @@ namespace Replay.Common.Implementation.Drivers
 		public Guid DeviceGuid;
 
 		/// <summary>
-		/// Marshalled as a pointer to a UTF-16 string, in line with CharSet.Unicode on the struct.
+		/// Marshalled inline as MaxLogFilePath UTF-16 characters, in line with CharSet.Unicode on the struct.
 		/// </summary>
-		[MarshalAs(UnmanagedType.LPWStr)]
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = (int)MaxLogFilePath)]
 		[SuppressMessage("Microsoft.Design", "CA1051:DoNotDeclareVisibleInstanceFields",
 			Justification = "This is a native structure declaration; deal with it")]
 		public string LogPath; //Char[MaxLogFilePath]

@@ -526,7 +526,7 @@ namespace Replay.Common.Implementation.Drivers
                     valuePtr = new IntPtr(basicBuffer.AddrOfPinnedObject().ToInt64());
                     var packedBootSector = (PackedBootSector)Marshal.PtrToStructure(valuePtr, typeof(PackedBootSector));
 
-                    if (volumeMetadata.FileSystem == FileSystemType.Fat)
+                    if (volumeMetadata.FileSystem == FileSystemType.Fat || volumeMetadata.FileSystem == FileSystemType.Fat32)
                     {
                         // FAT: reserved sectors plus the size of all FAT copies, converted to
                         // clusters. Example: (32 + 1000*2)/8 = 254. Integer division drops any

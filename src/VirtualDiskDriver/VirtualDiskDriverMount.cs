@@ -92,7 +92,7 @@ namespace Replay.Common.Implementation.VirtualDiskDriver
         /// <summary>
         ///     Gets the volume's real name (to distinguish it from the virtual name we give the volume using <see cref="VirtualVolumeName" />).
         /// </summary>
-        public Cloud.Common.Contracts.Storage.VolumeImageId CloudVolumeImageId => Cloud.Common.Contracts.Storage.VolumeImageId.FromString(_output.ImageFile);
+        public global::Cloud.Common.Contracts.Storage.VolumeImageId CloudVolumeImageId => global::Cloud.Common.Contracts.Storage.VolumeImageId.FromString(_output.ImageFile);
 
         /// <summary>
         ///     Gets the epoch number for this mount.

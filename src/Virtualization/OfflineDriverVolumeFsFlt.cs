@@ -1,8 +1,6 @@
 using Replay.Common.Containers.Contracts.Buffers;
 using Replay.Common.Containers.Implementation.Buffers;
-using Replay.Common.Contracts.Clustering;
 using Replay.Common.Contracts.Metadata.Storage;
-using Replay.Common.Contracts.RawIO;
 using Replay.Common.Contracts.Security;
 using Replay.Common.Contracts.TevoLib;
 using Replay.Common.Contracts.Win32Api;

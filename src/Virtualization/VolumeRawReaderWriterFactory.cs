@@ -1,6 +1,4 @@
-using Replay.Common.Contracts.Clustering;
 using Replay.Common.Contracts.Metadata.Storage;
-using Replay.Common.Contracts.RawIO;
 using Replay.Common.Contracts.Virtualization;
 using Replay.Common.Contracts.Win32Api;
 

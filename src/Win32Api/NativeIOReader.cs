@@ -40,6 +40,11 @@ namespace Replay.Common.Implementation.Win32Api
             return Win32.GetBadClusters(FileHandle);
         }
 
+        public IEnumerable<ClusterExtent> GetExtents()
+        {
+            return Win32.GetExtents(FileHandle);
+        }
+
         public void Dispose()
         {
             FileHandle.Dispose();

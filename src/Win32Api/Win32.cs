@@ -9,6 +9,7 @@ namespace Replay.Common.Implementation.Win32Api
     using System.ServiceProcess;
     using System.Text;
     using System.Threading;
+    using Microsoft.Win32.SafeHandles;
     using Miverex.Common.Implementation.Win32Api.NativeTypes;
     using Replay.Common.Containers.Contracts.Buffers;
     using Replay.Common.Containers.Contracts.Collections;
@@ -35,6 +36,7 @@ namespace Replay.Common.Implementation.Win32Api
     {
         private const int ErrorInsufficientBuffer = 122;
         private const int ErrorIoPending = 997;
+        private const int ErrorFileNotFound = 2;
         private const int ErrorNoMoreFiles = 18;
         private const int ErrorNotFound = 1168;
         private const int ErrorServiceDoesNotExist = 1060;
@@ -284,6 +286,76 @@ namespace Replay.Common.Implementation.Win32Api
         {
             FileAttributes flags = FileAttributes.FileFlagOverlapped | (handleIsAsync ? FileAttributes.FileFlagNoBuffering : 0);
             return new NativeIOReader(OpenDevice(fileName, FileAccess.GenericRead, flags));
+        }
+
+        /// <summary>
+        /// Opens an existing file or device for overlapped writing; handleIsAsync adds
+        /// FILE_FLAG_NO_BUFFERING.
+        /// </summary>
+        public INativeIOWriter OpenFileForWrite(string fileName, bool handleIsAsync)
+        {
+            FileAttributes flags = FileAttributes.FileFlagOverlapped | (handleIsAsync ? FileAttributes.FileFlagNoBuffering : 0);
+            return new NativeIOWriter(OpenDevice(fileName, FileAccess.GenericRead | FileAccess.GenericWrite, flags));
+        }
+
+        public INativeIOWriter CreateFileForWrite(string fileName, bool handleIsAsync)
+        {
+            FileAttributes flags = FileAttributes.FileFlagOverlapped | (handleIsAsync ? FileAttributes.FileFlagNoBuffering : 0);
+            return new NativeIOWriter(OpenDevice(fileName, FileAccess.GenericRead | FileAccess.GenericWrite, flags, CreationDisposition.CreateAlways));
+        }
+
+        public SafeFileHandle CreateOrOpenFileForReadWrite(string fileName, uint shareMode, CreationDisposition creationDisposition)
+        {
+            SafeFileHandle handle = NativeMethods.CreateFileForStream(fileName, FileAccess.GenericRead | FileAccess.GenericWrite, (FileShare)shareMode,
+                IntPtr.Zero, creationDisposition, FileAttributes.Normal, IntPtr.Zero);
+            if (handle.IsInvalid)
+            {
+                var failure = Failure(Win32ApiLocalization.FailedToOpenFile, fileName);
+                handle.Dispose();
+                throw failure;
+            }
+
+            return handle;
+        }
+
+        /// <summary>
+        /// FindFirstFile/FindNextFile over "&lt;directory&gt;\*"; an empty directory (no match)
+        /// calls nothing.
+        /// </summary>
+        public void FindFiles(string directoryPath, Action<Win32FindData> action)
+        {
+            string pattern = directoryPath + @"\*";
+            Win32FindData findData;
+            IntPtr find = NativeMethods.FindFirstFile(pattern, out findData);
+            if (find == new IntPtr(-1))
+            {
+                int error = Marshal.GetLastWin32Error();
+                if (error == ErrorFileNotFound)
+                {
+                    return;
+                }
+
+                throw Failure(error, Win32ApiLocalization.FailedToOpenFile, pattern);
+            }
+
+            try
+            {
+                do
+                {
+                    action(findData);
+                }
+                while (NativeMethods.FindNextFile(find, out findData));
+
+                int error = Marshal.GetLastWin32Error();
+                if (error != ErrorNoMoreFiles)
+                {
+                    throw Failure(error, Win32ApiLocalization.FailedToOpenFile, pattern);
+                }
+            }
+            finally
+            {
+                NativeMethods.FindClose(find);
+            }
         }
 
         public NtfsVolumeDataBuffer GetNtfsVolumeData(IFileHandle volumeHandle)
@@ -855,12 +927,13 @@ namespace Replay.Common.Implementation.Win32Api
             return target.ToString();
         }
 
-        private static IFileHandle OpenDevice(string name, FileAccess access, FileAttributes flags = FileAttributes.FileFlagOverlapped)
+        private static IFileHandle OpenDevice(string name, FileAccess access, FileAttributes flags = FileAttributes.FileFlagOverlapped,
+            CreationDisposition creationDisposition = CreationDisposition.OpenExisting)
         {
             // A trailing backslash would open the root directory instead of the device.
             string path = name.TrimEnd('\\');
             SaferFileHandle handle = NativeMethods.CreateFile(path, access, FileShare.Read | FileShare.Write,
-                IntPtr.Zero, CreationDisposition.OpenExisting, flags, IntPtr.Zero);
+                IntPtr.Zero, creationDisposition, flags, IntPtr.Zero);
             if (handle.IsInvalid)
             {
                 var failure = Failure(Win32ApiLocalization.FailedToOpenFile, path);
@@ -1005,6 +1078,56 @@ namespace Replay.Common.Implementation.Win32Api
         }
 
         /// <summary>
+        /// Writes length bytes of the buffer at a file offset; returns the bytes written.
+        /// </summary>
+        internal static ulong Write(IFileHandle file, IBuffer<byte> buffer, uint offsetInBuffer, ulong writeOffset, ulong length)
+        {
+            if ((ulong)offsetInBuffer + length > buffer.Length)
+            {
+                throw new ArgumentException(Win32ApiLocalization.TheSumOfOffsetintoBufferAndLengthExceedSizeOfBuf);
+            }
+
+            GCHandle pinned = GCHandle.Alloc(buffer.Block, GCHandleType.Pinned);
+            try
+            {
+                IntPtr address = new IntPtr(pinned.AddrOfPinnedObject().ToInt64() + buffer.StartingOffset + offsetInBuffer);
+                uint written;
+                int error = WaitOverlapped(file.SafeFileHandle, (long)writeOffset, overlapped =>
+                {
+                    uint ignored;
+                    return NativeMethods.WriteFile(file.SafeFileHandle, address, (uint)length, out ignored, overlapped);
+                }, out written);
+                if (error != 0)
+                {
+                    throw Failure(error, Win32ApiLocalization.OperationOnBytesFailed, length, error);
+                }
+
+                return written;
+            }
+            finally
+            {
+                pinned.Free();
+            }
+        }
+
+        /// <summary>
+        /// Moves the end of the file to size bytes (SetFilePointerEx from the start, SetEndOfFile).
+        /// </summary>
+        internal static void SetFileSize(IFileHandle file, ulong size)
+        {
+            long position;
+            if (!NativeMethods.SetFilePointerEx(file.SafeFileHandle, (long)size, out position, 0))
+            {
+                throw Failure(Win32ApiLocalization.FailedToSetFilePointerToSpecSize, size);
+            }
+
+            if (!NativeMethods.SetEndOfFile(file.SafeFileHandle))
+            {
+                throw Failure(Win32ApiLocalization.FailedToSetEndOfFileToSize, size);
+            }
+        }
+
+        /// <summary>
         /// The bad clusters of an NTFS volume: the allocated runs of its $BadClus:$Bad stream
         /// (FSCTL_GET_RETRIEVAL_POINTERS; RETRIEVAL_POINTERS_BUFFER: ExtentCount at 0, StartingVcn
         /// at 8, then NextVcn/Lcn pairs from 16, Lcn -1 for unallocated runs). None when the stream
@@ -1025,43 +1148,54 @@ namespace Replay.Common.Implementation.Win32Api
 
             using (badClusters)
             {
-                long vcn = 0;
-                var output = new byte[16 + 16 * 1024];
-                while (true)
+                return GetExtents(badClusters);
+            }
+        }
+
+        /// <summary>
+        /// The allocated runs of an opened file or stream (FSCTL_GET_RETRIEVAL_POINTERS;
+        /// RETRIEVAL_POINTERS_BUFFER: ExtentCount at 0, StartingVcn at 8, then NextVcn/Lcn pairs
+        /// from 16, Lcn -1 for unallocated runs), as volume clusters.
+        /// </summary>
+        internal static IEnumerable<ClusterExtent> GetExtents(IFileHandle file)
+        {
+            var extents = new List<ClusterExtent>();
+            long vcn = 0;
+            var output = new byte[16 + 16 * 1024];
+            while (true)
+            {
+                uint returned;
+                int error = IoControl(file.SafeFileHandle, IOControlCode.FsctlGetRetrievalPointers, BitConverter.GetBytes(vcn), output, out returned);
+                if (error == ErrorHandleEof)
                 {
-                    uint returned;
-                    int error = IoControl(badClusters.SafeFileHandle, IOControlCode.FsctlGetRetrievalPointers, BitConverter.GetBytes(vcn), output, out returned);
-                    if (error == ErrorHandleEof)
-                    {
-                        return extents;
-                    }
-
-                    if (error != 0 && error != ErrorMoreData)
-                    {
-                        throw Failure(error, Win32ApiLocalization.IOCTLSpecTypeFailed, badClusters.Name);
-                    }
-
-                    int count = BitConverter.ToInt32(output, 0);
-                    long runVcn = BitConverter.ToInt64(output, 8);
-                    for (int i = 0; i < count; i++)
-                    {
-                        long nextVcn = BitConverter.ToInt64(output, 16 + i * 16);
-                        long lcn = BitConverter.ToInt64(output, 24 + i * 16);
-                        if (lcn != -1)
-                        {
-                            extents.Add(new ClusterExtent { ClusterOffset = (ulong)lcn, ClusterLength = (ulong)(nextVcn - runVcn) });
-                        }
-
-                        runVcn = nextVcn;
-                    }
-
-                    if (error == 0 || count == 0)
-                    {
-                        return extents;
-                    }
-
-                    vcn = runVcn;
+                    return extents;
                 }
+
+                if (error != 0 && error != ErrorMoreData)
+                {
+                    throw Failure(error, Win32ApiLocalization.IOCTLSpecTypeFailed, file.Name);
+                }
+
+                int count = BitConverter.ToInt32(output, 0);
+                long runVcn = BitConverter.ToInt64(output, 8);
+                for (int i = 0; i < count; i++)
+                {
+                    long nextVcn = BitConverter.ToInt64(output, 16 + i * 16);
+                    long lcn = BitConverter.ToInt64(output, 24 + i * 16);
+                    if (lcn != -1)
+                    {
+                        extents.Add(new ClusterExtent { ClusterOffset = (ulong)lcn, ClusterLength = (ulong)(nextVcn - runVcn) });
+                    }
+
+                    runVcn = nextVcn;
+                }
+
+                if (error == 0 || count == 0)
+                {
+                    return extents;
+                }
+
+                vcn = runVcn;
             }
         }
 

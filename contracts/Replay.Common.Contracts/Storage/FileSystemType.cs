@@ -15,6 +15,7 @@ namespace Replay.Common.Contracts.Storage
         Undefined = Unknown,
         FAT = Fat,
         FAT16 = Fat,
+        Fat16 = Fat,
         FAT32 = Fat32,
         NTFS = Ntfs,
         ReFs = ReFS,

@@ -1,12 +1,13 @@
+using System;
 using System.Collections.Generic;
 using Replay.Common.Contracts.Metadata.Storage;
 
 namespace Replay.Common.Contracts.Storage
 {
     /// <summary>
-    /// One enumeration of the machine's disks and volumes.
+    /// One enumeration of the machine's disks and volumes; disposing releases it.
     /// </summary>
-    public interface IStorageMetadata
+    public interface IStorageMetadata : IDisposable
     {
         IStorageService StorageService { get; }
 

@@ -18,5 +18,8 @@ namespace Replay.Common.Contracts.Win32Api
 
         /// <summary>The clusters the file system of an opened volume marks bad.</summary>
         IEnumerable<ClusterExtent> GetBadClusters();
+
+        /// <summary>The clusters of the volume that an opened file occupies, in file order.</summary>
+        IEnumerable<ClusterExtent> GetExtents();
     }
 }

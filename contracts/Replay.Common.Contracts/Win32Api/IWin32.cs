@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
+using Microsoft.Win32.SafeHandles;
 using Replay.Common.Containers.Contracts.Collections;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
@@ -54,6 +55,26 @@ namespace Replay.Common.Contracts.Win32Api
         /// handle is also unbuffered (FILE_FLAG_NO_BUFFERING), so reads must be whole sectors.
         /// </summary>
         INativeIOReader OpenFileForRead(string fileName, bool handleIsAsync);
+
+        /// <summary>
+        /// Opens an existing file, disk or volume for raw writing, for overlapped I/O; with
+        /// handleIsAsync the handle is also unbuffered, so writes must be whole sectors.
+        /// </summary>
+        INativeIOWriter OpenFileForWrite(string fileName, bool handleIsAsync);
+
+        /// <summary>Creates (or replaces) a file and opens it like OpenFileForWrite.</summary>
+        INativeIOWriter CreateFileForWrite(string fileName, bool handleIsAsync);
+
+        /// <summary>
+        /// Opens a file for synchronous reading and writing (shareMode: FILE_SHARE_* bits).
+        /// </summary>
+        SafeFileHandle CreateOrOpenFileForReadWrite(string fileName, uint shareMode, CreationDisposition creationDisposition);
+
+        /// <summary>
+        /// Calls <paramref name="action"/> with each entry of a directory (its "." and ".." too);
+        /// the path has no trailing backslash.
+        /// </summary>
+        void FindFiles(string directoryPath, Action<Win32FindData> action);
 
         IFileHandle OpenVolumeReadOnly(VolumeName volumeName);
 

@@ -11,6 +11,15 @@ namespace Replay.Common.Implementation.Virtualization.DiscUtilsExtensions
         private const int BootSectorSize = 512;
         private const uint XfsMagicNumber = 0x58465342;
 
+        public override FileSystemInfo[] Detect(System.IO.Stream stream, VolumeInfo volumeInfo)
+        {
+            var bootSector = new byte[BootSectorSize];
+            stream.Position = 0;
+            StreamUtilities.ReadMaximum(stream, bootSector, 0, BootSectorSize);
+            var names = new[] { DetectExFat(bootSector, stream.Length) ? "exFAT" : null, DetectReFs(bootSector) ? "ReFS" : null, DetectXfs(bootSector) ? "XFS" : null };
+            return names.Where(n => n != null).Select(n => (FileSystemInfo)new VfsFileSystemInfo(n, n, null)).ToArray();
+        }
+
         private static bool DetectExFat(byte[] bootSector, long streamLength)
         {
             // exFAT allows one or two FATs; any other count rules the sector out.

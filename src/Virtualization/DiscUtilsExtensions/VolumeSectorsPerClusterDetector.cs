@@ -37,9 +37,9 @@ namespace Replay.Common.Implementation.Virtualization.DiscUtilsExtensions
                             return sectorsPerCluster;
                         }
                     case FileSystemType.ExFat:
-                        // exFAT keeps the shift of sectors per cluster here, so this returns the
-                        // exponent, not the count.
-                        return ByteUtilities.ToByteLittleEndian(buffer, 0x6d);
+                        // exFAT keeps the shift of sectors per cluster here, so the count is
+                        // 2 to that power.
+                        return 1u << ByteUtilities.ToByteLittleEndian(buffer, 0x6d);
                     case FileSystemType.ReFs:
                         return ByteUtilities.ToUInt32LittleEndian(buffer, 0x24);
                     default:

@@ -44,13 +44,14 @@ namespace Replay.Common.Implementation.Virtualization.DiscUtilsExtensions
                 var buffer = new byte[BootSectorSize];
                 stream.Read(buffer, 0, BootSectorSize);
 
-                // ExFat is absent here, so it falls through to 0, unlike in Detect.
                 switch (fileSystem)
                 {
                     case FileSystemType.Fat16:
                         return ByteUtilities.ToUInt32LittleEndian(buffer, 39);
                     case FileSystemType.Fat32:
                         return ByteUtilities.ToUInt32LittleEndian(buffer, 67);
+                    case FileSystemType.ExFat:
+                        return ByteUtilities.ToUInt32LittleEndian(buffer, 100);
                     case FileSystemType.Ntfs:
                         // NTFS and ReFS keep a 64-bit serial; FAT keeps only 32 bits, which are
                         // widened.

@@ -5,6 +5,8 @@ namespace Replay.Common.Implementation.Win32Api.NativeTypes
     /// </summary>
     public enum CreationDisposition : uint
     {
+        CreateAlways = 2,
+
         OpenExisting = 3,
     }
 }

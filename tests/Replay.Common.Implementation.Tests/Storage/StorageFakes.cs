@@ -266,6 +266,8 @@ namespace Replay.Common.Implementation.Tests.Storage
 
         public IEnumerable<ClusterExtent> GetBadClusters() => _badClusters;
 
+        public IEnumerable<ClusterExtent> GetExtents() => new ClusterExtent[0];
+
         public void Dispose() => _stream.Dispose();
     }
 
