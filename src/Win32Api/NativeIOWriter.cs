@@ -6,7 +6,7 @@ namespace Replay.Common.Implementation.Win32Api
     using Replay.Common.Contracts.Win32Api;
 
     /// <summary>
-    /// Writes to a file, disk or volume opened for overlapped I/O. Each write runs on the thread pool
+    /// Writes a file, disk or volume opened for overlapped I/O. Each write runs on the thread pool
     /// and waits for its own request; a failure faults the returned task. Disposing closes the
     /// handle.
     /// </summary>
@@ -32,6 +32,11 @@ namespace Replay.Common.Implementation.Win32Api
                 CancellationToken.None,
                 TaskCreationOptions.DenyChildAttach,
                 TaskScheduler.Default);
+        }
+
+        public void SetFileSize(ulong size)
+        {
+            Win32.SetFileSize(FileHandle, size);
         }
 
         public void Dispose()
