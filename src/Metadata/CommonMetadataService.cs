@@ -15,7 +15,6 @@ using System.ServiceProcess;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using Replay.Common.Contracts.CollectionAlgorithms;
-using Replay.Common.Contracts.FileSystem;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.DeviceDrivers;
 using Replay.Common.Contracts.Metadata.Exchange;
@@ -39,6 +38,8 @@ using Replay.Common.Implementation.Storage;
 using Replay.Common.NativeWrapper.Metadata;
 using Replay.Logging;
 using Replay.ServiceHost.Contracts.Certificates;
+using Disk = Replay.Common.Contracts.Metadata.Storage.Disk;
+using Volume = Replay.Common.Contracts.Metadata.Storage.Volume;
 
 namespace Replay.Common.Implementation.Metadata
 {

@@ -5,15 +5,18 @@ namespace Replay.Common.Implementation.Win32Api
     using System.ComponentModel;
     using System.Diagnostics;
     using System.Linq;
+    using System.Net.NetworkInformation;
     using System.Runtime.InteropServices;
     using System.ServiceProcess;
     using System.Text;
     using System.Threading;
+    using Microsoft.Win32;
     using Miverex.Common.Implementation.Win32Api.NativeTypes;
     using Replay.Common.Containers.Contracts.Buffers;
     using Replay.Common.Containers.Contracts.Collections;
     using Replay.Common.Containers.Implementation.Collections;
     using Replay.Common.Contracts.Metadata;
+    using Replay.Common.Contracts.Metadata.Network;
     using Replay.Common.Contracts.Metadata.System;
     using Replay.Common.Contracts.Metadata.Storage;
     using Replay.Common.Contracts.Storage.Win32Api;
@@ -34,6 +37,10 @@ namespace Replay.Common.Implementation.Win32Api
     public class Win32 : IWin32
     {
         private const int ErrorInsufficientBuffer = 122;
+        private const int ErrorInvalidFunction = 1;
+        private const int RelationProcessorCore = 0;
+        private const int RelationProcessorPackage = 3;
+        private const string CentralProcessorKey = @"HARDWARE\DESCRIPTION\System\CentralProcessor\";
         private const int ErrorIoPending = 997;
         private const int ErrorNoMoreFiles = 18;
         private const int ErrorNotFound = 1168;
@@ -657,7 +664,7 @@ namespace Replay.Common.Implementation.Win32Api
                 throw new Win32ApiFailedException(Win32ApiLocalization.FailedToGetOsVersionInfo, status);
             }
 
-            bool workstation = info.wProductType == 1;
+            bool workstation = info.wProductType == ProductType.VER_NT_WORKSTATION;
             OperatingSystemFamily family;
             switch (info.dwMajorVersion * 10 + info.dwMinorVersion)
             {
@@ -687,7 +694,7 @@ namespace Replay.Common.Implementation.Win32Api
                     break;
             }
 
-            return new OSVersionInfo { OsFamily = family };
+            return new OSVersionInfo { OsFamily = family, NativeVersionInfo = info };
         }
 
         /// <summary>
@@ -770,9 +777,125 @@ namespace Replay.Common.Implementation.Win32Api
                 DsGetDcNameFlags.DS_DIRECTORY_SERVICE_REQUIRED | DsGetDcNameFlags.DS_IP_REQUIRED);
         }
 
+        /// <summary>
+        /// One processor per package (GetLogicalProcessorInformation, processor group 0): its
+        /// cores, its logical processors, and the name and MHz the registry records for its first
+        /// logical processor. The architecture is the operating system's (x64 or x86).
+        /// </summary>
+        public IList<Processor> GetProcessors()
+        {
+            uint length = 0;
+            NativeMethods.GetLogicalProcessorInformation(IntPtr.Zero, ref length);
+            if (Marshal.GetLastWin32Error() != ErrorInsufficientBuffer)
+            {
+                throw Failure(Win32ApiLocalization.InputOutputOperationFailed);
+            }
+
+            var entries = new List<SystemLogicalProcessorInformation>();
+            IntPtr buffer = Marshal.AllocHGlobal((int)length);
+            try
+            {
+                if (!NativeMethods.GetLogicalProcessorInformation(buffer, ref length))
+                {
+                    throw Failure(Win32ApiLocalization.InputOutputOperationFailed);
+                }
+
+                int size = Marshal.SizeOf(typeof(SystemLogicalProcessorInformation));
+                for (int offset = 0; offset + size <= length; offset += size)
+                {
+                    entries.Add((SystemLogicalProcessorInformation)Marshal.PtrToStructure(IntPtr.Add(buffer, offset), typeof(SystemLogicalProcessorInformation)));
+                }
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(buffer);
+            }
+
+            var cores = entries.Where(x => x.Relationship == RelationProcessorCore).Select(x => x.ProcessorMask.ToUInt64()).ToList();
+            var processors = new List<Processor>();
+            foreach (ulong package in entries.Where(x => x.Relationship == RelationProcessorPackage).Select(x => x.ProcessorMask.ToUInt64()))
+            {
+                int first = 0;
+                while (first < 63 && (package & (1UL << first)) == 0)
+                {
+                    first++;
+                }
+
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(CentralProcessorKey + first))
+                {
+                    processors.Add(new Processor
+                    {
+                        Architecture = Environment.Is64BitOperatingSystem ? ProcessorArchitecture.x64 : ProcessorArchitecture.x86,
+                        NumberOfCores = (ushort)cores.Count(core => (core & package) != 0),
+                        NumberOfThreads = Enumerable.Range(0, 64).Count(bit => (package & (1UL << bit)) != 0),
+                        ClockSpeed = Convert.ToInt64(key?.GetValue("~MHz") ?? 0),
+                        Description = (key?.GetValue("ProcessorNameString") as string)?.Trim()
+                    });
+                }
+            }
+
+            return processors;
+        }
+
+        /// <summary>
+        /// Reading a firmware variable fails with ERROR_INVALID_FUNCTION only on a machine booted
+        /// from legacy BIOS; on UEFI it fails with a firmware error (or succeeds).
+        /// </summary>
+        public BiosType GetBiosType()
+        {
+            NativeMethods.GetFirmwareEnvironmentVariable(string.Empty, "{00000000-0000-0000-0000-000000000000}", IntPtr.Zero, 0);
+            return Marshal.GetLastWin32Error() == ErrorInvalidFunction ? BiosType.Bios : BiosType.Uefi;
+        }
+
+        /// <summary>
+        /// The network interfaces the system reports (all enabled), loopback left out. Up counts
+        /// as connected, Down and LowerLayerDown as media disconnected, NotPresent as hardware not
+        /// present, Dormant as connecting, any other state as unknown. The MAC address is written
+        /// 00:1A:2B:3C:4D:5E.
+        /// </summary>
+        public IEnumerable<NetworkAdapter> GetNetworkAdapters()
+        {
+            var adapters = new List<NetworkAdapter>();
+            foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces().Where(x => x.NetworkInterfaceType != NetworkInterfaceType.Loopback))
+            {
+                var adapter = new NetworkAdapter
+                {
+                    ConnectionName = nic.Name,
+                    Description = nic.Description,
+                    AdapterType = nic.NetworkInterfaceType.ToString(),
+                    MacAddress = string.Join(":", nic.GetPhysicalAddress().GetAddressBytes().Select(x => x.ToString("X2"))),
+                    Speed = nic.Speed,
+                    IsEnabled = true,
+                    Status = ToConnectionStatus(nic.OperationalStatus)
+                };
+
+                foreach (UnicastIPAddressInformation address in nic.GetIPProperties().UnicastAddresses)
+                {
+                    adapter.IPAddresses.Add(address.Address.ToString());
+                }
+
+                adapters.Add(adapter);
+            }
+
+            return adapters;
+        }
+
         #endregion
 
         #region Private helpers
+
+        private static NetworkConnectionStatus ToConnectionStatus(OperationalStatus status)
+        {
+            switch (status)
+            {
+                case OperationalStatus.Up: return NetworkConnectionStatus.connected;
+                case OperationalStatus.Down:
+                case OperationalStatus.LowerLayerDown: return NetworkConnectionStatus.mediaDisconnected;
+                case OperationalStatus.NotPresent: return NetworkConnectionStatus.hardwareNotPresent;
+                case OperationalStatus.Dormant: return NetworkConnectionStatus.connecting;
+                default: return NetworkConnectionStatus.unknownConnection;
+            }
+        }
 
         private const int ErrorMoreData = 234;
 

@@ -1,12 +1,14 @@
+using System;
 using System.Collections.Generic;
 using Replay.Common.Contracts.Metadata.Storage;
 
 namespace Replay.Common.Contracts.Storage
 {
     /// <summary>
-    /// One enumeration of the machine's disks and volumes.
+    /// One enumeration of the machine's disks and volumes; disposing it releases what the
+    /// enumeration holds.
     /// </summary>
-    public interface IStorageMetadata
+    public interface IStorageMetadata : IDisposable
     {
         IStorageService StorageService { get; }
 

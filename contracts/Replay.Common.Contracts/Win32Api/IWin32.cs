@@ -4,7 +4,9 @@ using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using Replay.Common.Containers.Contracts.Collections;
 using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Storage.Win32Api;
 using Replay.Common.Contracts.Win32Api.NativeTypes;
 using Replay.Common.Implementation.Win32Api.NativeTypes;
@@ -114,5 +116,14 @@ namespace Replay.Common.Contracts.Win32Api
         void SetServiceStatus(IntPtr serviceHandle, ServiceStatus serviceStatus);
 
         DomainControllerInfo DsGetDcName(string domainName);
+
+        /// <summary>The physical processors (packages), each with its cores and logical processors.</summary>
+        IList<Processor> GetProcessors();
+
+        /// <summary>The firmware the machine booted with.</summary>
+        BiosType GetBiosType();
+
+        /// <summary>The machine's network adapters (loopback left out) with their state and addresses.</summary>
+        IEnumerable<NetworkAdapter> GetNetworkAdapters();
     }
 }

@@ -13,6 +13,7 @@ using Replay.Common.Contracts.Storage;
 using Replay.Common.Contracts.Win32Api;
 using Replay.Common.Contracts.Win32Api.NativeTypes;
 using Xunit;
+using Disk = Microsoft.Storage.Vds.Disk;
 using PartitionStyle = Microsoft.Storage.Vds.PartitionStyle;
 using PartitionType = Replay.Common.Contracts.Win32Api.NativeTypes.PartitionType;
 

@@ -51,6 +51,9 @@ namespace Replay.Common.Contracts.Metadata.Exchange
 
         public MailStoreCollection MailStores { get; set; } = new MailStoreCollection();
 
+        /// <summary>The storage groups of Exchange 2003 and 2007; null for later versions.</summary>
+        public LegacyStorageGroupCollection LegacyStorageGroups { get; set; }
+
         public ServerError MetadataError { get; set; }
     }
 }

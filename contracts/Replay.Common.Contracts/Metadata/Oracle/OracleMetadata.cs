@@ -13,5 +13,8 @@ namespace Replay.Common.Contracts.Metadata.Oracle
         public ServerError MetadataError { get; set; }
 
         public OracleHealthStatus HealthStatus { get; set; }
+
+        /// <summary>True when any Oracle home was found.</summary>
+        public bool IsOracleServerInstalled => Homes != null && Homes.Count > 0;
     }
 }

@@ -11,5 +11,8 @@ namespace Replay.Common.Contracts.Metadata.Sql
         public Collection<Instance> Instances { get; set; } = new Collection<Instance>();
 
         public ServerError MetadataError { get; set; }
+
+        /// <summary>True when any instance was found.</summary>
+        public bool IsSqlServerInstalled => Instances != null && Instances.Count > 0;
     }
 }

@@ -1,7 +1,10 @@
+using System;
+
 namespace Replay.Common.Contracts.Metadata.Storage
 {
     /// <summary>
-    /// A volume's GUID path (\\?\Volume{...}\) with the name shown for it.
+    /// A volume's GUID path (\\?\Volume{...}\) with the name shown for it. Two names are equal
+    /// when their GUID paths are, ignoring case; the display name does not count.
     /// </summary>
     public class VolumeName
     {
@@ -23,6 +26,26 @@ namespace Replay.Common.Contracts.Metadata.Storage
         public override string ToString()
         {
             return GuidName;
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is VolumeName other && string.Equals(GuidName, other.GuidName, StringComparison.OrdinalIgnoreCase);
+        }
+
+        public override int GetHashCode()
+        {
+            return GuidName == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(GuidName);
+        }
+
+        public static bool operator ==(VolumeName left, VolumeName right)
+        {
+            return ReferenceEquals(left, null) ? ReferenceEquals(right, null) : left.Equals(right);
+        }
+
+        public static bool operator !=(VolumeName left, VolumeName right)
+        {
+            return !(left == right);
         }
     }
 }

@@ -3,7 +3,8 @@ namespace Replay.Common.Contracts.Metadata.System
     /// <summary>
     /// Family of a protected machine's operating system. The Windows families stand in release
     /// order, so an older family compares lower. Unknown: a release not told apart; Undefined: no
-    /// Windows NT system at all.
+    /// Windows NT system at all. Windows10_v2, another Windows 10 family, is listed after the
+    /// others to keep their numbers; Linux is any Linux distribution.
     /// </summary>
     public enum OperatingSystemFamily
     {
@@ -24,6 +25,8 @@ namespace Replay.Common.Contracts.Metadata.System
         Windows10,
         WindowsServer2016,
         WindowsServer2019,
-        WindowsServer2022
+        WindowsServer2022,
+        Windows10_v2,
+        Linux
     }
 }

@@ -34,6 +34,8 @@ namespace Replay.Common.Contracts.Win32Api.NativeTypes
         InvalidExtended = ExtendedX13,
         WindowsRecovery = MsftRecovery,
         GptRecoveryPartition = MsftRecovery,
-        PartitionLdmData = PARTITION_LDM
+        PartitionLdmData = PARTITION_LDM,
+        /// <summary>No type known (a volume that is not on one partition): the unused-entry code.</summary>
+        Unknown = Empty
     }
 }

@@ -7,9 +7,9 @@ namespace Replay.Common.Contracts.WmiApi.Environment
     {
         public OSVersionInfoWmi(OSInfo osInfo)
         {
-            OSInfo = osInfo;
+            WmiVersionInfo = osInfo;
         }
 
-        public OSInfo OSInfo { get; }
+        public OSInfo WmiVersionInfo { get; }
     }
 }

@@ -1,4 +1,4 @@
-namespace Replay.Common.Implementation.Win32Api.NativeTypes
+namespace Replay.Common.Contracts.Win32Api.NativeTypes
 {
     using System.Runtime.InteropServices;
 
@@ -6,13 +6,13 @@ namespace Replay.Common.Implementation.Win32Api.NativeTypes
     /// OSVERSIONINFOEXW (284 bytes); dwOSVersionInfoSize must hold the size before the call.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    internal struct OSVersionInfoEx
+    public struct OSVersionInfoEx
     {
         public uint dwOSVersionInfoSize;
         public uint dwMajorVersion;
         public uint dwMinorVersion;
         public uint dwBuildNumber;
-        public uint dwPlatformId;
+        public PlatformId dwPlatformId;
 
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
         public string szCSDVersion;
@@ -20,7 +20,7 @@ namespace Replay.Common.Implementation.Win32Api.NativeTypes
         public ushort wServicePackMajor;
         public ushort wServicePackMinor;
         public ushort wSuiteMask;
-        public byte wProductType;
+        public ProductType wProductType;
         public byte wReserved;
     }
 }

@@ -1,0 +1,11 @@
+using System.Collections.ObjectModel;
+
+namespace Replay.Common.Contracts.Metadata.VolumeGroups
+{
+    /// <summary>
+    /// A list of VolumeGroup.
+    /// </summary>
+    public class VolumeGroupsCollection : Collection<VolumeGroup>
+    {
+    }
+}
