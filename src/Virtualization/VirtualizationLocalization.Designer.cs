@@ -392,6 +392,15 @@ namespace Replay.Common.Implementation.Virtualization {
 		}
 		
 		/// <summary>
+		///   Looks up a localized string similar to Could not find the storage controller &apos;{0}&apos; of virtual machine &apos;{1}&apos;..
+		/// </summary>
+		public static string CouldNotFindStorageController {
+			get {
+				return ResourceManager.GetString("CouldNotFindStorageController", resourceCulture);
+			}
+		}
+		
+		/// <summary>
 		///   Looks up a localized string similar to Virtual machine that was found is not registered to VC and hence not controllable..
 		/// </summary>
 		public static string CouldNotFindVirtualMachineThatRegistered {
@@ -469,6 +478,24 @@ namespace Replay.Common.Implementation.Virtualization {
 		public static string DatastoreUnableToCreateDiskDueToSnapshotOverhead {
 			get {
 				return ResourceManager.GetString("DatastoreUnableToCreateDiskDueToSnapshotOverhead", resourceCulture);
+			}
+		}
+		
+		/// <summary>
+		///   Looks up a localized string similar to Failed to initialize a data transfer session..
+		/// </summary>
+		public static string DataTransferSessionInitializationFailed {
+			get {
+				return ResourceManager.GetString("DataTransferSessionInitializationFailed", resourceCulture);
+			}
+		}
+		
+		/// <summary>
+		///   Looks up a localized string similar to Network Adapter.
+		/// </summary>
+		public static string DefaultNetworkAdapterName {
+			get {
+				return ResourceManager.GetString("DefaultNetworkAdapterName", resourceCulture);
 			}
 		}
 		
@@ -608,6 +635,15 @@ namespace Replay.Common.Implementation.Virtualization {
 		}
 		
 		/// <summary>
+		///   Looks up a localized string similar to An entry with the same key already exists..
+		/// </summary>
+		public static string EntryWithTheSameKeyAlreadyExists {
+			get {
+				return ResourceManager.GetString("EntryWithTheSameKeyAlreadyExists", resourceCulture);
+			}
+		}
+		
+		/// <summary>
 		///   Looks up a localized string similar to Vm connect is responsible for handling all remote connections, and a problem has occured while connecting to the server.  Server message: &quot;{0}&quot;.
 		/// </summary>
 		public static string ErrorConnectingToVirtualCenterServer {
@@ -725,6 +761,15 @@ namespace Replay.Common.Implementation.Virtualization {
 		}
 		
 		/// <summary>
+		///   Looks up a localized string similar to Failed to start the Hyper-V agent: the port it listens on could not be detected..
+		/// </summary>
+		public static string FailedToStartAgentWithPortDetectionError {
+			get {
+				return ResourceManager.GetString("FailedToStartAgentWithPortDetectionError", resourceCulture);
+			}
+		}
+		
+		/// <summary>
 		///   Looks up a localized string similar to The file &apos;{0}&apos; does not exist..
 		/// </summary>
 		public static string FileDoesNotExist {
@@ -815,6 +860,15 @@ namespace Replay.Common.Implementation.Virtualization {
 		}
 		
 		/// <summary>
+		///   Looks up a localized string similar to The Hyper-V agent listening on this port is of another version..
+		/// </summary>
+		public static string InvalidHyperVAgentVersion {
+			get {
+				return ResourceManager.GetString("InvalidHyperVAgentVersion", resourceCulture);
+			}
+		}
+		
+		/// <summary>
 		///   Looks up a localized string similar to Cannot perform operation as it would result in a virtual disk larger than 2,040 GB (the maximum supported by Hyper-V)..
 		/// </summary>
 		public static string MaximumVhdSizeViolated {
@@ -833,11 +887,29 @@ namespace Replay.Common.Implementation.Virtualization {
 		}
 		
 		/// <summary>
+		///   Looks up a localized string similar to The custom metadata of the virtual disk is corrupted..
+		/// </summary>
+		public static string MetadataCorrupted {
+			get {
+				return ResourceManager.GetString("MetadataCorrupted", resourceCulture);
+			}
+		}
+		
+		/// <summary>
 		///   Looks up a localized string similar to Method CreateSSDiskAndAttachItAsChildDiskToThisDisk not to be used to create SS disk..
 		/// </summary>
 		public static string MethodCantUsedToCreateSSDisk {
 			get {
 				return ResourceManager.GetString("MethodCantUsedToCreateSSDisk", resourceCulture);
+			}
+		}
+		
+		/// <summary>
+		///   Looks up a localized string similar to More than one virtual machine with BIOS serial number &apos;{0}&apos; was found..
+		/// </summary>
+		public static string MoreThanOneVmWithBiosSNFounded {
+			get {
+				return ResourceManager.GetString("MoreThanOneVmWithBiosSNFounded", resourceCulture);
 			}
 		}
 		
@@ -1501,6 +1573,15 @@ namespace Replay.Common.Implementation.Virtualization {
 		}
 		
 		/// <summary>
+		///   Looks up a localized string similar to The Hyper-V Virtual Machine Management service is offline..
+		/// </summary>
+		public static string VirtualMachineManagementServiceIsOffline {
+			get {
+				return ResourceManager.GetString("VirtualMachineManagementServiceIsOffline", resourceCulture);
+			}
+		}
+		
+		/// <summary>
 		///   Looks up a localized string similar to Virtual switch &apos;{0}&apos; has not been found..
 		/// </summary>
 		public static string VirtualSwitchHasNotBeenFound {
@@ -1515,6 +1596,15 @@ namespace Replay.Common.Implementation.Virtualization {
 		public static string VmdkFileSizeBiggerThanLimit {
 			get {
 				return ResourceManager.GetString("VmdkFileSizeBiggerThanLimit", resourceCulture);
+			}
+		}
+		
+		/// <summary>
+		///   Looks up a localized string similar to No virtual machine with the given BIOS serial number was found..
+		/// </summary>
+		public static string VMNotFoundByBiosSN {
+			get {
+				return ResourceManager.GetString("VMNotFoundByBiosSN", resourceCulture);
 			}
 		}
 		

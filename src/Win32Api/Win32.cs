@@ -711,6 +711,42 @@ namespace Replay.Common.Implementation.Win32Api
         /// RtlGetVersion, then the family by version and product type (1 workstation, 2 domain
         /// controller, 3 server); Windows Server 2016, 2019 and 2022 share 10.0 and differ by build.
         /// </summary>
+        /// <summary>
+        /// One processor per package, with the cores whose logical processors lie in it.
+        /// </summary>
+        public IList<Processor> GetProcessors()
+        {
+            uint length = 0;
+            NativeMethods.GetLogicalProcessorInformation(IntPtr.Zero, ref length);
+            IntPtr buffer = Marshal.AllocHGlobal((int)length);
+            try
+            {
+                if (!NativeMethods.GetLogicalProcessorInformation(buffer, ref length))
+                {
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
+                }
+
+                int size = Marshal.SizeOf(typeof(SystemLogicalProcessorInformation));
+                var entries = new List<SystemLogicalProcessorInformation>();
+                for (int offset = 0; offset + size <= length; offset += size)
+                {
+                    entries.Add((SystemLogicalProcessorInformation)Marshal.PtrToStructure(IntPtr.Add(buffer, offset), typeof(SystemLogicalProcessorInformation)));
+                }
+
+                var cores = entries.Where(e => e.Relationship == SystemLogicalProcessorInformation.RelationProcessorCore).ToList();
+                return entries.Where(e => e.Relationship == SystemLogicalProcessorInformation.RelationProcessorPackage)
+                    .Select(package => new Processor
+                    {
+                        NumberOfCores = cores.Count(core => (core.ProcessorMask.ToUInt64() & package.ProcessorMask.ToUInt64()) != 0)
+                    })
+                    .ToList();
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(buffer);
+            }
+        }
+
         public OSVersionInfo GetVersionEx()
         {
             var info = new OSVersionInfoEx { dwOSVersionInfoSize = (uint)Marshal.SizeOf(typeof(OSVersionInfoEx)) };

@@ -162,5 +162,14 @@ namespace Replay.Common.Implementation.WmiApi
             // case; a child without a Parent value throws.
             return string.Equals(child["Parent"].ToString(), parent.Path.Path, StringComparison.OrdinalIgnoreCase);
         }
+
+        /// <summary>
+        /// The objects of class relatedClass associated with obj through relationshipClass (either
+        /// may be null: any).
+        /// </summary>
+        public static ManagementObjectCollection GetRelated(this ManagementObject obj, string relatedClass, string relationshipClass)
+        {
+            return obj.GetRelated(relatedClass, relationshipClass, null, null, null, null, false, null);
+        }
     }
 }

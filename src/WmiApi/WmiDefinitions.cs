@@ -65,6 +65,12 @@ namespace Replay.Common.Implementation.WmiApi
             public const string CDDVDWmiV2 = "Microsoft:Hyper-V:Virtual CD/DVD Disk";
 
             public const string EthernetConnectionWmiV2 = "Microsoft:Hyper-V:Ethernet Connection";
+
+            public const string EmulatedIdeControllerMsType = "Microsoft:Hyper-V:Emulated IDE Controller";
+
+            public const string SyntheticScsiControllerMsType = "Microsoft:Hyper-V:Synthetic SCSI Controller";
+
+            public const string SyntheticEthernetPortMsType = "Microsoft:Hyper-V:Synthetic Ethernet Port";
         }
 
         public static class ResourceType
@@ -92,6 +98,17 @@ namespace Replay.Common.Implementation.WmiApi
             public const ushort CDDVDWmiV2 = 31;
 
             public const ushort EthernetConnection = 33;
+
+            public const ushort IdeController = 5;
+
+            public const ushort ScsiController = 6;
+
+            public const ushort EthernetPort = 10;
+
+            public const ushort DvdDrive = 16;
+
+            /// <summary>A virtual hard disk or ISO image (Logical Disk).</summary>
+            public const ushort VirtualDiskOrIso = 31;
         }
 
         /// <summary>
@@ -160,6 +177,117 @@ namespace Replay.Common.Implementation.WmiApi
             Stopping = 32774,
             Pausing = 32776,
             Resuming = 32777
+        }
+
+        /// <summary>
+        ///     Msvm_MemorySettingData: the class of a machine's memory setting.
+        /// </summary>
+        public const string MemorySettingData = "Msvm_MemorySettingData";
+
+        /// <summary>
+        ///     Msvm_ProcessorSettingData: the class of a machine's processor setting.
+        /// </summary>
+        public const string ProcessorSettingData = "Msvm_ProcessorSettingData";
+
+        /// <summary>
+        ///     Classes of the Hyper-V v2 namespace (root\virtualization\v2).
+        /// </summary>
+        public static class WmiObject
+        {
+            public const string AffectedJobElement = "Msvm_AffectedJobElement";
+            public const string SnapshotOfVirtualSystem = "Msvm_SnapshotOfVirtualSystem";
+            public const string StorageAllocationSettingData = "Msvm_StorageAllocationSettingData";
+            public const string SyntheticEthernetPortSettingData = "Msvm_SyntheticEthernetPortSettingData";
+            public const string VirtualEthernetSwitch = "Msvm_VirtualEthernetSwitch";
+            public const string VirtualSystemSettingData = "Msvm_VirtualSystemSettingData";
+            public const string VirtualSystemSnapshotService = "Msvm_VirtualSystemSnapshotService";
+        }
+
+        /// <summary>
+        ///     Property and method parameter names of the Hyper-V v2 classes.
+        /// </summary>
+        public static class WmiProperty
+        {
+            public const string AddressOnParent = "AddressOnParent";
+            public const string AffectedConfiguration = "AffectedConfiguration";
+            public const string AffectedSnapshot = "AffectedSnapshot";
+            public const string AffectedSystem = "AffectedSystem";
+            public const string BootOrder = "BootOrder";
+            public const string ChassisAssetTag = "ChassisAssetTag";
+            public const string ConfigurationDataRoot = "ConfigurationDataRoot";
+            public const string Connection = "Connection";
+            public const string Description = "Description";
+            public const string ElementName = "ElementName";
+            public const string InstanceId = "InstanceID";
+            public const string Job = "Job";
+            public const string Name = "Name";
+            public const string Notes = "Notes";
+            public const string Parent = "Parent";
+            public const string PlannedSystem = "PlannedSystem";
+            public const string ReferenceConfiguration = "ReferenceConfiguration";
+            public const string ResourceSettings = "ResourceSettings";
+            public const string ResultingResourceSettings = "ResultingResourceSettings";
+            public const string ResultingSystem = "ResultingSystem";
+            public const string StaticMacAddress = "StaticMacAddress";
+            public const string SystemSettings = "SystemSettings";
+            public const string UserSnapshotType = "UserSnapshotType";
+            public const string Version = "Version";
+            public const string VirtualQuantity = "VirtualQuantity";
+            public const string VirtualSystemIdentifiers = "VirtualSystemIdentifiers";
+        }
+
+        /// <summary>
+        ///     Methods of Msvm_VirtualSystemManagementService (v2).
+        /// </summary>
+        public static class VirtualSystemManagementServiceMethod
+        {
+            public const string AddResourceSettings = "AddResourceSettings";
+            public const string DefineSystem = "DefineSystem";
+            public const string DestroySystem = "DestroySystem";
+            public const string ModifyResourceSettings = "ModifyResourceSettings";
+            public const string ModifySystemSettings = "ModifySystemSettings";
+            public const string RealizePlannedSystem = "RealizePlannedSystem";
+            public const string RemoveResourceSettings = "RemoveResourceSettings";
+            public const string ValidatePlannedSystem = "ValidatePlannedSystem";
+        }
+
+        /// <summary>
+        ///     Methods of Msvm_VirtualSystemSnapshotService (v2).
+        /// </summary>
+        public static class VirtualSystemSnapshotServiceMethod
+        {
+            public const string DestroySnapshot = "DestroySnapshot";
+        }
+
+        /// <summary>
+        ///     Msvm_VirtualSystemSettingData.VirtualSystemType values.
+        /// </summary>
+        public static class VirtualSystemSettingDataType
+        {
+            public const string Snapshot = "Microsoft:Hyper-V:Snapshot:Realized";
+        }
+
+        /// <summary>
+        ///     WQL texts; {0} and {1} are filled in with string.Format.
+        /// </summary>
+        public static class WqlQuery
+        {
+            /// <summary>
+            ///     Setting data of machine {0} (its Name) of type {1}.
+            /// </summary>
+            public const string WhereVirtualSystemIdentifiersAndVirtualSystemType =
+                "select * from Msvm_VirtualSystemSettingData where VirtualSystemIdentifier = '{0}' and VirtualSystemType = '{1}'";
+        }
+
+        /// <summary>
+        ///     Boot devices of a generation 1 machine (Msvm_VirtualSystemSettingData.BootOrder).
+        /// </summary>
+        public enum BootDevice : ushort
+        {
+            Floppy = 0,
+            CdRom = 1,
+            HardDisk = 2,
+            NetworkAdapter = 3
         }
 
         public static class VirtualSystemTypeNames

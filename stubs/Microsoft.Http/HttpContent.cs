@@ -1,6 +1,7 @@
 // Stands in for HttpContent of Microsoft.Http (the WCF REST Starter Kit), which no registry serves:
 // a body held in memory.
 using System;
+using System.IO;
 using System.Text;
 
 namespace Microsoft.Http
@@ -31,6 +32,18 @@ namespace Microsoft.Http
         public static HttpContent Create(byte[] data, string contentType)
         {
             return new HttpContent(data, contentType);
+        }
+
+        /// <summary>
+        /// The body the stream the function opens holds from its position on, read at once.
+        /// </summary>
+        public static HttpContent Create(Func<Stream> streamFactory, string contentType)
+        {
+            using (var body = new MemoryStream())
+            {
+                streamFactory().CopyTo(body);
+                return new HttpContent(body.ToArray(), contentType);
+            }
         }
 
         public byte[] ReadAsByteArray()

@@ -7,9 +7,14 @@ namespace Replay.Common.Contracts.Virtualization
     /// <summary>
     /// A disk of a target virtual machine. Read and Write take sector offsets and lengths;
     /// WriteStream takes the records DiskDataAccumulator writes (byte offsets and lengths).
+    /// A snapshot is a differencing layer over the base; Delete removes the layers named.
     /// </summary>
     public interface IVirtualDisk : IDisposable
     {
+        Guid Id { get; }
+
+        ulong TotalSectorCapacity { get; }
+
         ulong SectorSize { get; }
 
         bool HasSnapshot { get; }
@@ -28,9 +33,13 @@ namespace Replay.Common.Contracts.Virtualization
 
         void WriteStream(VirtualDiskTarget target, MemoryStream stream);
 
-        /// <summary>The value stored under key, null when none is.</summary>
-        string ReadCustomMetadata(VirtualDiskTarget target, string key);
+        void TakeSnapshot(Func<object, int, bool> progressCallback, object progressCallbackData = null);
 
-        void WriteCustomMetadata(VirtualDiskTarget target, string key, string value);
+        void Delete(VirtualDiskTarget target);
+
+        /// <summary>The value stored under key, null when none is.</summary>
+        string ReadCustomMetadata(VirtualDiskTarget target, string key, VirtualDiskCustomMetadataLocation metadataLocation = VirtualDiskCustomMetadataLocation.File);
+
+        void WriteCustomMetadata(VirtualDiskTarget target, string key, string value, VirtualDiskCustomMetadataLocation metadataLocation = VirtualDiskCustomMetadataLocation.File);
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Replay.Common.Contracts.Metadata.Storage;
 
 namespace Replay.Common.Contracts.Virtualization
@@ -28,7 +29,7 @@ namespace Replay.Common.Contracts.Virtualization
         void AddNewDisk(string name, ulong capacityInSectors, ulong bytesPerSector, Func<object, int, bool> progressCallback,
             object progressCallbackData = null, StorageBusType busType = StorageBusType.Scsi);
 
-        void DeleteDisk(string name);
+        void DeleteDisk(string name, CancellationToken cancellationToken = default(CancellationToken));
 
         bool VerifyDiskIntegrity(string diskName);
 
@@ -45,7 +46,7 @@ namespace Replay.Common.Contracts.Virtualization
 
         void TakeSnapshot();
 
-        void ClearSnapshot();
+        void ClearSnapshot(CancellationToken cancellationToken = default(CancellationToken));
 
         void Remove();
     }

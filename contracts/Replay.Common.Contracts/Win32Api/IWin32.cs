@@ -6,6 +6,7 @@ using Microsoft.Win32.SafeHandles;
 using Replay.Common.Containers.Contracts.Collections;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Storage.Win32Api;
 using Replay.Common.Contracts.Win32Api.NativeTypes;
 using Replay.Common.Implementation.Win32Api.NativeTypes;
@@ -116,6 +117,9 @@ namespace Replay.Common.Contracts.Win32Api
 
         /// <summary>The running operating system (RtlGetVersion).</summary>
         OSVersionInfo GetVersionEx();
+
+        /// <summary>The machine's physical processors with their cores (GetLogicalProcessorInformation).</summary>
+        IList<Processor> GetProcessors();
 
         /// <summary>The executable of a service, null when no service has that name.</summary>
         string GetServicePathByName(string serviceName);

@@ -3,6 +3,7 @@ namespace Replay.Common.Implementation.Cluster.FailoverCluster
     using System.Collections.Generic;
 
     using Replay.Common.Contracts.Metadata.Cluster;
+    using Replay.Common.Contracts.WmiApi;
 
     /// <summary>
     /// Reads the resources, groups and nodes of the failover cluster a server belongs to.
@@ -22,5 +23,11 @@ namespace Replay.Common.Implementation.Cluster.FailoverCluster
         IEnumerable<ClusterResourceGroup> GetGroups();
 
         IEnumerable<ClusterNode> GetNodes();
+
+        /// <summary>Whether address names the cluster itself rather than one of its nodes.</summary>
+        bool IsClusterAddress(string address);
+
+        /// <summary>The node that owns the cluster storage holding location.</summary>
+        string GetOwnerNodeAddress(string location, IWmiWrapperFactory wmiWrapperFactory);
     }
 }

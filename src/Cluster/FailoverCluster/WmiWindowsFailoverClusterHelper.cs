@@ -157,6 +157,46 @@ namespace Replay.Common.Implementation.Cluster.FailoverCluster
             }).ToList();
         }
 
+        /// <summary>
+        /// True when the first label of address is the cluster's name (MSCluster_Cluster). A host
+        /// without the cluster provider (no cluster node) answers false.
+        /// </summary>
+        public bool IsClusterAddress(string address)
+        {
+            try
+            {
+                string clusterName = Query(Format(WmiClusterConstants.SelectAll, "MSCluster_Cluster"))
+                    .Select(obj => obj.ToStringSafe(WmiClusterConstants.ClusterObjectName)).FirstOrDefault();
+                return !string.IsNullOrEmpty(clusterName) && string.Equals(address.Split('.')[0], clusterName, StringComparison.OrdinalIgnoreCase);
+            }
+            catch (WmiException exception)
+            {
+                _logger.DebugException(exception, "'{0}' is not a failover cluster node", _serverName);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// The owner node of the cluster shared volume whose path location lies in; for a location
+        /// on no shared volume, the owner node of the cluster's core group ("Cluster Group").
+        /// </summary>
+        public string GetOwnerNodeAddress(string location, IWmiWrapperFactory wmiWrapperFactory)
+        {
+            foreach (var volume in Query(Format(WmiClusterConstants.SelectAll, "MSCluster_ClusterSharedVolume")))
+            {
+                string volumeName = volume.ToStringSafe("VolumeName");
+                if (!string.IsNullOrEmpty(volumeName) && location.StartsWith(volumeName.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+                {
+                    foreach (ManagementBaseObject resource in volume.GetRelated("MSCluster_Resource"))
+                    {
+                        return resource.ToStringSafe(WmiClusterConstants.ClusterObjectOwnerNode);
+                    }
+                }
+            }
+
+            return GetGroups().Where(group => group.Name == "Cluster Group").Select(group => group.OwnerNode).FirstOrDefault();
+        }
+
         private IEnumerable<ManagementObject> Query(string query)
         {
             return Wmi.ExecuteQuery(query, _logExceptions);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Replay.Common.Implementation.Utilities.CollectionAlgorithms
 {
@@ -17,6 +18,14 @@ namespace Replay.Common.Implementation.Utilities.CollectionAlgorithms
             {
                 action(item);
             }
+        }
+
+        /// <summary>
+        /// True for null and for a sequence (a string included) with no element.
+        /// </summary>
+        public static bool IsNullOrEmpty<T>(this IEnumerable<T> source)
+        {
+            return source == null || !source.Any();
         }
     }
 }

@@ -210,7 +210,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV
         {
             // This always connects to the local cluster namespace, whatever host the caller works
             // with. When no resource matches, an empty string is returned.
-            var clusterWmi = new Implementation.WmiApi.Wmi(@"\root\MSCluster");
+            var clusterWmi = new Implementation.WmiApi.Wmi(@"\root\MSCluster", AuthenticationLevel.Default);
             clusterWmi.Connect();
 
             var query = string.Format(CultureInfo.InvariantCulture, "Select * from MSCluster_Resource where Type = 'Virtual Machine' and PrivateProperties.VmID = '{0}'", EscapeWqlString(id));

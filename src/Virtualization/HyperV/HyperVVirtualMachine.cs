@@ -133,6 +133,17 @@ namespace Replay.Common.Implementation.Virtualization.HyperV
             }
         }
 
+        /// <summary>
+        /// The disks are not handed out anew after a write failure.
+        /// </summary>
+        public bool SupportsHotDiskReplace
+        {
+            get
+            {
+                return false;
+            }
+        }
+
         public bool SupportsReconnection
         {
             get
@@ -449,6 +460,11 @@ namespace Replay.Common.Implementation.Virtualization.HyperV
 
         public void ReorderDisks(DiskOrderingInfo orderingInfo)
         {
+        }
+
+        public IDictionary<uint, IVirtualDisk> HotDisksReplace()
+        {
+            throw new NotSupportedException();
         }
 
         public void Dispose()

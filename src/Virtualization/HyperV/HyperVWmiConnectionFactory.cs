@@ -3,7 +3,6 @@ using System.Linq;
 using Replay.Common.Contracts.CollectionAlgorithms;
 using Replay.Common.Contracts.Virtualization;
 using Replay.Common.Contracts.Virtualization.HyperV;
-using Replay.Common.Contracts.Virtualization.Vhd;
 using Replay.Common.Contracts.WmiApi;
 using Replay.Common.Implementation.Utilities.CollectionAlgorithms;
 using Replay.Common.Implementation.WmiApi;

@@ -12,6 +12,7 @@ using DiscUtils;
 using DiscUtils.Streams;
 using Microsoft.Win32.SafeHandles;
 using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Containers.Implementation.Buffers;
 using Replay.Common.Contracts.CollectionAlgorithms;
 using Replay.Common.Contracts.Virtualization;
 using Replay.Common.Contracts.Win32Api;
@@ -27,6 +28,8 @@ using Replay.Logging;
 using FileAccess = System.IO.FileAccess;
 using FileAttributes = Replay.Common.Contracts.Win32Api.NativeTypes.FileAttributes;
 using NativeTypes = Replay.Common.Implementation.Win32Api.NativeTypes;
+using VhdApi = Replay.Common.Contracts.Win32Api.NativeTypes.VhdApi;
+using Buffer = System.Buffer;
 
 namespace Replay.Common.Implementation.Virtualization.Vhd
 {
@@ -647,7 +650,7 @@ namespace Replay.Common.Implementation.Virtualization.Vhd
             // check and bounds rules.
             DiskDataAccumulator.ForEachWriteCommand(
                 stream,
-                diskWriteCommand => Write(target, diskWriteCommand.SectorOffset, diskWriteCommand.SectorLength, diskWriteCommand.SectorSize, diskWriteCommand.Buffer),
+                diskWriteCommand => Write(target, diskWriteCommand.ByteOffset / diskWriteCommand.SectorSize, diskWriteCommand.ByteLength / diskWriteCommand.SectorSize, diskWriteCommand.SectorSize, diskWriteCommand.Buffer),
                 true);
         }
 
@@ -806,7 +809,7 @@ namespace Replay.Common.Implementation.Virtualization.Vhd
         {
             if (changedCapacity > MaxVhdSize)
             {
-                var message = SafeFormatter.Format(CultureInfo.CurrentCulture, VirtualizationLocalization.MaximumVhdSizeViolated, BytesFormatter.Format((long)changedCapacity));
+                var message = SafeFormatter.Format(CultureInfo.CurrentCulture, VirtualizationLocalization.MaximumVhdSizeViolated, ByteCount.Format(changedCapacity));
                 throw new VhdException(message);
             }
         }
@@ -1086,7 +1089,7 @@ namespace Replay.Common.Implementation.Virtualization.Vhd
             var path = _vhd.GetPhysicalPath();
             // The device is opened with share-read only, so other writers are excluded while this
             // stream is open.
-            var fileHandle = NativeMethods.CreateFile(path, NativeTypes.FileAccess.GenericRead | NativeTypes.FileAccess.GenericWrite,
+            var fileHandle = NativeMethods.CreateFileForStream(path, NativeTypes.FileAccess.GenericRead | NativeTypes.FileAccess.GenericWrite,
                                                       NativeTypes.FileShare.Read, IntPtr.Zero, NativeTypes.CreationDisposition.OpenExisting,
                                                       FileAttributes.Normal,
                                                       IntPtr.Zero);

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Replay.Common.Contracts.Metadata.Storage
 {
     /// <summary>
@@ -9,5 +11,12 @@ namespace Replay.Common.Contracts.Metadata.Storage
 
         /// <summary>Cluster size in bytes.</summary>
         public ulong AllocationUnitSize { get; set; }
+
+        public bool IsBoot { get; set; }
+
+        public bool IsSystem { get; set; }
+
+        /// <summary>The numbers of the disks the volume lies on.</summary>
+        public IList<uint> DiskNumbers { get; set; }
     }
 }

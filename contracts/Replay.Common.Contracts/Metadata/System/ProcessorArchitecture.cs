@@ -6,6 +6,7 @@ namespace Replay.Common.Contracts.Metadata.System
     public enum ProcessorArchitecture
     {
         x86,
+        I386 = x86,
         x64
     }
 }

@@ -8,11 +8,11 @@ using Microsoft.Http;
 using Replay.Common.Client;
 using Replay.Common.Contracts.Appliance.Virtual.StorageMetadata;
 using Replay.Common.Contracts.Metadata.System;
-using Replay.Common.Contracts.Transfer;
 using Replay.Common.Contracts.Virtualization;
 using Replay.Common.Contracts.Virtualization.HyperV;
 using Replay.Common.Contracts.WmiApi;
 using Replay.Common.Contracts.WmiApi.Services;
+using Replay.Common.Implementation.Utilities.Exceptions;
 using Replay.Localization.Base.Contracts;
 using Replay.Logging;
 using WCFClientBase;
@@ -259,6 +259,11 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.HyperVAgent
         public System.Collections.Generic.IEnumerable<string> GetVirtualDisks(System.Threading.CancellationToken cancellationToken)
         {
             return CallWithCancellation(() => _generatedClient.HyperVAgentManagement.GetVirtualDisks(_sessionId.ToString()), cancellationToken);
+        }
+
+        public VirtualDiskWithSnapshotsCollection GetVirtualDisksWithSnapshots(System.Threading.CancellationToken cancellationToken)
+        {
+            return CallWithCancellation(() => _generatedClient.HyperVAgentManagement.GetVirtualDisksWithSnapshots(_sessionId.ToString()), cancellationToken);
         }
 
         public void AttachVirtualDisk(string diskPath, VirtualMachineStorageController storageController, System.Threading.CancellationToken cancellationToken)

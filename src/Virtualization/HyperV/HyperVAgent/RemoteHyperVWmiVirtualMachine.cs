@@ -327,6 +327,12 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.HyperVAgent
             return result;
         }
 
+        public VirtualDiskWithSnapshotsCollection GetVirtualDisksWithSnapshots()
+        {
+            CheckIfAttached();
+            return _remoteHyperVAgent.GetVirtualDisksWithSnapshots(_cancellationToken);
+        }
+
         public void AttachVirtualDisk(string diskPath, VirtualMachineStorageController storageController)
         {
             CheckIfAttached();

@@ -13,7 +13,6 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.Version1
     using Replay.Common.Contracts.Exceptions;
     using Replay.Common.Contracts.Virtualization;
     using Replay.Common.Contracts.Virtualization.HyperV;
-    using Replay.Common.Implementation.Extensions;
     using Replay.Common.Implementation.WmiApi;
     using Replay.Localization.Base.Contracts;
     using Replay.Logging;
@@ -236,6 +235,41 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.Version1
         }
 
         /// <summary>
+        /// Sets ChassisAssetTag on the setting data and sends it back through ModifyVirtualSystem,
+        /// as the rename does.
+        /// </summary>
+        protected override void SetAssetTagInternal(string assetTag)
+        {
+            ManagementBaseObject parameters = null;
+            ManagementObject settingData = null;
+            ManagementBaseObject outParams = null;
+            WithDispose(
+                () =>
+                    {
+                        settingData = this.GetVirtualMachineSettingData();
+                        settingData["ChassisAssetTag"] = assetTag;
+                        parameters = this.HyperVWmiConnection.Wmi.GetMethodParameters(
+                            this.VirtualSystemManagementService,
+                            "ModifyVirtualSystem");
+                        parameters["ComputerSystem"] = this.VirtualMachine.Path.Path;
+                        parameters["SystemsettingData"] = this.HyperVWmiConnection.Wmi.GetText(
+                            settingData,
+                            TextFormat.CimDtd20);
+                        outParams = this.HyperVWmiConnection.Wmi.InvokeObject(
+                            this.VirtualSystemManagementService,
+                            "ModifyVirtualSystem",
+                            parameters);
+                        Logger.Debug(
+                            "Virtual machine '{0}' asset tag has been changed. New value {1}",
+                            this.VirtualMachine["Name"],
+                            assetTag);
+                    },
+                parameters,
+                settingData,
+                outParams);
+        }
+
+        /// <summary>
         /// Forces the boot order to storage first, then the IDE hard drive, then network boot, then
         /// DVD. Both the comparison and the write use the full four-entry array, so a machine whose
         /// order differs in any position is rewritten in full.
@@ -302,7 +336,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.Version1
                         // of them before the object is serialized.
                         networkAdapterSetting = this.HyperVWmiConnection.Wmi.GetResourceAllocationSettingDataDefault(
                             (ushort)SyntheticDeviceResourceType.NetworkAdapter,
-                            "Microsoft Synthetic Ethernet Port");
+                            "Microsoft Synthetic Ethernet Port", null);
                         if (!string.IsNullOrWhiteSpace(networkName))
                         {
                             virtualSwitch = this.HyperVHelper.GetVirtualSwitch(this.HyperVWmiConnection, networkName);
@@ -467,7 +501,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.Version1
                         syntheticDisk =
                             this.HyperVWmiConnection.Wmi.GetResourceAllocationSettingDataDefault(
                                 (ushort)SyntheticDeviceResourceType.DvdDrive,
-                                "Microsoft Synthetic DVD Drive");
+                                "Microsoft Synthetic DVD Drive", null);
                         // Address is the first free slot on the controller, found as a string, for
                         // example "0" or "1" on IDE.
                         syntheticDisk["Address"] = this.FindDiskLocation(storageController);
@@ -573,7 +607,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.Version1
                         // file path as its only Connection entry.
                         image = this.HyperVWmiConnection.Wmi.GetResourceAllocationSettingDataDefault(
                             (ushort)SyntheticDeviceResourceType.IsoImage,
-                            "Microsoft Virtual CD/DVD Disk");
+                            "Microsoft Virtual CD/DVD Disk", null);
                         image["Parent"] = dvdDrive.Path;
                         var isoConnection = new[] { isoPath };
                         image["Connection"] = isoConnection;
@@ -619,6 +653,37 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.Version1
             // Connection is read as one path per disk. The list is built right away so the device
             // query is not run again each time the result is enumerated.
             return diskDrives.Select(device => device.Connection).ToList();
+        }
+
+        /// <summary>
+        /// Each attached disk with the differencing disks between it and its base: the attached
+        /// file and every parent but the last are snapshots, the last parent is the disk. The
+        /// parents come from Msvm_ImageManagementService.GetVirtualHardDiskInfo (ParentPath of the
+        /// Msvm_VirtualHardDiskInfo it returns).
+        /// </summary>
+        protected override VirtualDiskWithSnapshotsCollection GetVirtualDisksWithSnapshotsInternal()
+        {
+            var result = new VirtualDiskWithSnapshotsCollection();
+            using (ManagementObject imageManagementService = this.HyperVWmiConnection.Wmi.FindManagementObject("Msvm_ImageManagementService"))
+            {
+                foreach (string diskPath in this.GetVirtualDisksInternal())
+                {
+                    var disk = new VirtualDiskWithSnapshots();
+                    string path = diskPath;
+                    string parentPath = this.GetParentPath(imageManagementService, path);
+                    while (!string.IsNullOrEmpty(parentPath))
+                    {
+                        disk.Snapshots.Add(path);
+                        path = parentPath;
+                        parentPath = this.GetParentPath(imageManagementService, path);
+                    }
+
+                    disk.FullName = path;
+                    result.Add(disk);
+                }
+            }
+
+            return result;
         }
 
         /// <summary>
@@ -716,7 +781,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.Version1
                     this.VirtualMachine["Name"]);
             // The flatten flag is passed through to the connection's object count. Its exact
             // effect belongs to the helper.
-            return this.HyperVWmiConnection.Wmi.CountObjects(query, useFlatten: true);
+            return this.HyperVWmiConnection.Wmi.CountObjects(query);
         }
 
         /// <summary>
@@ -817,7 +882,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.Version1
                                                       };
                         syntheticDisk = this.HyperVWmiConnection.Wmi.GetResourceAllocationSettingDataDefault(
                             (ushort)SyntheticDeviceResourceType.Disk, 
-                            "Microsoft Synthetic Disk Drive");
+                            "Microsoft Synthetic Disk Drive", null);
                         syntheticDisk["Address"] = this.FindDiskLocation(controller);
                         syntheticDisk["Parent"] = controller.Path;
                         resourceSettingData[0] = this.HyperVWmiConnection.Wmi.GetText(
@@ -834,7 +899,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.Version1
                         string[] results = (string[])outParams["NewResources"];
                         hardDisk = this.HyperVWmiConnection.Wmi.GetResourceAllocationSettingDataDefault(
                             (ushort)SyntheticDeviceResourceType.IsoImage,
-                            "Microsoft Virtual Hard Disk");
+                            "Microsoft Virtual Hard Disk", null);
                         hardDisk["Parent"] = results[0];
                         var connection = new[] { diskPath };
                         hardDisk["Connection"] = connection;
@@ -905,6 +970,24 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.Version1
                 parameters,
                 hardDisk,
                 syntheticDisk);
+        }
+
+        /// <summary>
+        /// The parent of a differencing disk, empty for any other disk.
+        /// </summary>
+        private string GetParentPath(ManagementObject imageManagementService, string diskPath)
+        {
+            using (ManagementBaseObject parameters = this.HyperVWmiConnection.Wmi.GetMethodParameters(imageManagementService, "GetVirtualHardDiskInfo"))
+            {
+                parameters["Path"] = diskPath;
+                using (ManagementBaseObject outParams = this.HyperVWmiConnection.Wmi.InvokeObject(imageManagementService, "GetVirtualHardDiskInfo", parameters))
+                {
+                    var document = new System.Xml.XmlDocument();
+                    document.LoadXml((string)outParams["Info"]);
+                    System.Xml.XmlNode parentPath = document.SelectSingleNode("/INSTANCE/PROPERTY[@NAME='ParentPath']/VALUE");
+                    return parentPath == null ? string.Empty : parentPath.InnerText;
+                }
+            }
         }
 
         /// <summary>
@@ -1031,7 +1114,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.Version1
                     {
                         scsiController = this.HyperVWmiConnection.Wmi.GetResourceAllocationSettingDataDefault(
                             (ushort)SyntheticDeviceResourceType.Controller,
-                            "Microsoft Synthetic SCSI Controller");
+                            "Microsoft Synthetic SCSI Controller", null);
                         parameters = this.HyperVWmiConnection.Wmi.GetMethodParameters(
                             this.VirtualSystemManagementService,
                             "AddVirtualSystemResources");

@@ -1,0 +1,9 @@
+using System;
+
+namespace Replay.Common.Client
+{
+    public interface ICommonClientFactory
+    {
+        ICommonClient Create(Uri uri);
+    }
+}

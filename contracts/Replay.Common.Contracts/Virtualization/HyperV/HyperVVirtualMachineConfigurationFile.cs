@@ -1,0 +1,11 @@
+using System.Runtime.Serialization;
+
+namespace Replay.Common.Contracts.Virtualization.HyperV
+{
+    [DataContract]
+    public class HyperVVirtualMachineConfigurationFile : VirtualMachineConfigurationFile
+    {
+        [DataMember]
+        public HyperVConfigurationFileType FileType { get; set; }
+    }
+}

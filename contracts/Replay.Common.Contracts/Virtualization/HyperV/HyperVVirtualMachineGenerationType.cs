@@ -1,0 +1,9 @@
+namespace Replay.Common.Contracts.Virtualization.HyperV
+{
+    public enum HyperVVirtualMachineGenerationType
+    {
+        Unknown,
+        GenerationOne,
+        GenerationTwo
+    }
+}

@@ -1,0 +1,7 @@
+namespace Replay.Common.Contracts.Virtualization.HyperV
+{
+    public interface IHyperVServer
+    {
+        HyperVServerSummary GetSummary();
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Replay.Common.Contracts.Virtualization
+{
+    public interface IHyperVVirtualMachineDisksHandleFactory
+    {
+        IVirtualMachineDisksHandle Create(IEnumerable<string> disksPaths);
+    }
+}

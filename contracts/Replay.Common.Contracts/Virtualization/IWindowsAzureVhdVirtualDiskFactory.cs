@@ -1,0 +1,6 @@
+namespace Replay.Common.Contracts.Virtualization
+{
+    public interface IWindowsAzureVhdVirtualDiskFactory
+    {
+    }
+}

@@ -1,0 +1,12 @@
+namespace Replay.Common.Contracts.Virtualization
+{
+    /// <summary>
+    /// Where a virtual disk keeps a custom metadata entry: a side file beside the base disk, or
+    /// inside the disk (the disk and its parent layers).
+    /// </summary>
+    public enum VirtualDiskCustomMetadataLocation
+    {
+        File,
+        VirtualDiskAndParent
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.ObjectModel;
+using System.Runtime.Serialization;
+
+namespace Replay.Common.Contracts.Virtualization
+{
+    [CollectionDataContract]
+    public class VirtualDiskWithSnapshotsCollection : Collection<VirtualDiskWithSnapshots>
+    {
+    }
+}
