@@ -82,7 +82,7 @@ namespace Replay.Common.Implementation.Virtualization
             string password,
             HyperVExtendedParameters extendedParameters)
         {
-            return new HyperVVirtualMachineLocation(path, name, hyperVServerAddress);
+            return new HyperVVirtualMachineLocation(path, name, hyperVServerAddress) { Port = port, UserName = userName, Password = password, ExtendedParameters = extendedParameters };
         }
 
         public VirtualMachineLocation FromVirtualBoxLocation(string path, string name, string uuid,

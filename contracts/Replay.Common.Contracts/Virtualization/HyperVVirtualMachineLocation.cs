@@ -16,6 +16,7 @@ namespace Replay.Common.Contracts.Virtualization
             Server = server;
             VirtualDisksLocation = path;
             ExtendedParameters = new HyperVExtendedParameters();
+            SnapshotsType = UserSnapshotType.Disabled;
         }
 
         public string Path { get; }

@@ -284,7 +284,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV
 
 					_logger.Debug(
 						"The following virtual networks are available on Hyper-V server:\n'{0}'\nTry use all of the following:\n'{1}'",
-						string.Join("\n", existingVirtualNetworks), string.Join("\n", virtualMachineParameters.NetworkAdapters.Select(x => x.AdapterType)));
+						string.Join("\n", existingVirtualNetworks), string.Join("\n", virtualMachineParameters.NetworkAdapters.Select(x => x?.AdapterType)));
 
 					foreach (NetworkAdapter networkAdapter in virtualMachineParameters.NetworkAdapters)
 					{

@@ -3,7 +3,8 @@ using System.Runtime.Serialization;
 namespace Replay.Common.Contracts.Virtualization.HyperV
 {
     /// <summary>
-    /// Exported configuration files to create a machine from, and the checkpoint type to give it.
+    /// Exported configuration files to create a machine from, and the checkpoint type to give it
+    /// (Disabled, the default: the one the files hold).
     /// </summary>
     [DataContract]
     public class HyperVVirtualMachineConfiguration
@@ -11,6 +12,7 @@ namespace Replay.Common.Contracts.Virtualization.HyperV
         public HyperVVirtualMachineConfiguration()
         {
             ConfigurationFiles = new VirtualMachineConfigurationFileCollection();
+            SnapshotsType = UserSnapshotType.Disabled;
         }
 
         [DataMember]

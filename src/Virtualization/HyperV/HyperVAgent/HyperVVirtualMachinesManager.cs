@@ -86,7 +86,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.HyperVAgent
         {
             // SingleOrDefault throws InvalidOperationException if two sessions report the same
             // BIOS serial number. The comparison ignores case.
-            var virtualMachineSearchResult = _virtualMachines.SingleOrDefault(vm => vm.Value.Value.VirtualMachineBiosSerialNumber.Equals(hyperVVirtualMachineRequest.BiosSerialNumber, StringComparison.OrdinalIgnoreCase));
+            var virtualMachineSearchResult = _virtualMachines.SingleOrDefault(vm => vm.Value.Peek.VirtualMachineBiosSerialNumber.Equals(hyperVVirtualMachineRequest.BiosSerialNumber, StringComparison.OrdinalIgnoreCase));
 
             Guid virtualMachineId;
             IHyperVWmiVirtualMachine virtualMachine;
@@ -364,7 +364,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.HyperVAgent
         {
             // Location equality is ordinal and case-sensitive. The first session at that location
             // is reused.
-            var virtualMachineSearchResult = _virtualMachines.FirstOrDefault(vm => vm.Value.Value.VirtualMachineLocation == hyperVVirtualMachineRequest.Location);
+            var virtualMachineSearchResult = _virtualMachines.FirstOrDefault(vm => vm.Value.Peek.VirtualMachineLocation == hyperVVirtualMachineRequest.Location);
 
             Guid virtualMachineId;
             IHyperVWmiVirtualMachine virtualMachine;
@@ -465,10 +465,19 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.HyperVAgent
                 {
                     // Reading Value counts as use and pushes back expiry, so every call that
                     // reaches the machine through this property keeps the session alive. The
-                    // lookups in AttachToExistingVirtualMachine and
-                    // GetOrCreateVirtualMachineAndAttachInternal read Value on every entry they
-                    // scan, which refreshes all sessions, not only the matching one.
+                    // lookups scan the sessions through Peek, which does not.
                     UsingValue = DateTime.UtcNow;
+                    return _value;
+                }
+            }
+
+            /// <summary>
+            /// The value, without counting as use.
+            /// </summary>
+            public TValue Peek
+            {
+                get
+                {
                     return _value;
                 }
             }
