@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using DiscUtils;
+using DiscUtils.Streams;
 using DiscUtils.Vhd;
 
 namespace Replay.Common.Implementation.Virtualization.Vhd
