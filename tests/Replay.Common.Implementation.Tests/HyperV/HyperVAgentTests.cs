@@ -8,9 +8,13 @@ using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Virtualization;
 using Replay.Common.Contracts.Virtualization.HyperV;
 using Replay.Common.Contracts.Virtualization.HyperV.Protection.V2012;
+using Replay.Common.Contracts.ApplicationId;
 using Replay.Common.Contracts.Win32Api;
+using Replay.Common.Contracts.WmiApi;
+using Replay.Common.Contracts.WmiApi.Share;
 using Replay.Common.Implementation.Virtualization.HyperV;
 using Replay.Common.Implementation.Virtualization.HyperV.HyperVAgent;
+using Replay.Common.Implementation.NetworkAccess;
 using Replay.Common.Implementation.Virtualization.HyperV.Protection;
 using Xunit;
 
@@ -163,6 +167,42 @@ namespace Replay.Common.Implementation.Tests.HyperV
             }
 
             Assert.Equal(new[] { HyperVVersion.Hyperv2008, HyperVVersion.Hyperv2012, HyperVVersion.Hyperv2012R2, HyperVVersion.Hyperv2016, HyperVVersion.Unknown }, generations.ToArray());
+        }
+
+        [Fact]
+        public void SharesHostFoldersUnderTheCoresNameUntilDisposed()
+        {
+            var core = Guid.NewGuid();
+            var ids = new Mock<IApplicationIdService>();
+            ids.SetupGet(i => i.CoreId).Returns(core);
+            var wmi = new Mock<IWmiWrapper>();
+            wmi.SetupGet(w => w.HostName).Returns("hv");
+            wmi.SetupGet(w => w.UserName).Returns("u");
+            wmi.SetupGet(w => w.Password).Returns("p");
+            wmi.Setup(w => w.EnumShares()).Returns(new[] { new ShareFolder { Name = core + "-old" }, new ShareFolder { Name = "users" } });
+            wmi.Setup(w => w.EnumSharesConnections()).Returns(new[] { new ShareConnection { ShareName = core + "-old" } });
+            var shares = new List<string>();
+            wmi.Setup(w => w.CreateShare(@"C:\VMS", It.IsAny<string>(), string.Empty, null)).Callback((string path, string name, string description, string group) => shares.Add(name));
+            var mapper = new Mock<INetworkShareMapper>();
+
+            using (var share = new HyperVRemoteLocationShareFactory(null, mapper.Object, ids.Object).Create("hv", "u", "p", wmi.Object))
+            {
+                // The shares this Core left before go first, then the folder is shared anew.
+                string path = share.CreateNetworkShareForRemoteLocation(@"c:\vms", true);
+                wmi.Verify(w => w.DeleteShare(core + "-old"));
+                wmi.Verify(w => w.TerminateSessions(core + "-old"));
+                wmi.Verify(w => w.DeleteShare("users"), Times.Never());
+                Assert.StartsWith(core + "-", shares[0]);
+                Assert.Equal(@"\\hv\" + shares[0], path);
+                mapper.Verify(m => m.AuthenticateNetworkPath(path, "u", "p"));
+
+                // A detached share outlives the handle.
+                share.CreateNetworkShareForRemoteLocation(@"C:\VMS");
+                share.DetachShare(shares[1]);
+            }
+
+            wmi.Verify(w => w.DeleteShare(shares[0]));
+            wmi.Verify(w => w.DeleteShare(shares[1]), Times.Never());
         }
     }
 }
