@@ -3,17 +3,18 @@ namespace Replay.Common.Contracts.Virtualization
     /// <summary>
     /// The layer of a virtual disk a read, write or delete goes to. The export copies the data
     /// into the base (Data, Base) and makes its changes after the copy in the snapshot over it
-    /// (Metadata, Snapshot); Both (SnapshotAndBase) names the two together, Current the top layer
-    /// whatever it is. The builder and the disks name the same layers two ways.
+    /// (Metadata, Snapshot); Both names the two together. Deleting the Current disk removes it
+    /// with all its layers (as Base does); clearing a snapshot from over its base
+    /// (SnapshotAndBase) removes the snapshot layers and keeps the base.
     /// </summary>
     public enum VirtualDiskTarget
     {
         Data,
         Base = Data,
+        Current = Data,
         Metadata,
         Snapshot = Metadata,
-        Both,
-        SnapshotAndBase = Both,
-        Current
+        SnapshotAndBase = Metadata,
+        Both
     }
 }

@@ -96,6 +96,15 @@ namespace Replay.Common.Implementation.Tests.HyperV
                 _wmi.Verify(v => v.DetachVirtualDisk("/vms/disk0.vhd", true));
                 opened.Verify(d => d.TakeSnapshot(null, null));
                 Assert.Equal(new[] { "/vms/disk0.vhd", "/vms/disk0-snapshot.vhd:Ide" }, _attached);
+
+                // Clearing takes the snapshot layer away and puts the base back.
+                _attached.Clear();
+                _attached.Add("/vms/disk0-snapshot.vhd");
+                opened.SetupGet(d => d.HasSnapshot).Returns(true);
+                machine.ClearSnapshot();
+                _wmi.Verify(v => v.DetachVirtualDisk("/vms/disk0-snapshot.vhd", true));
+                opened.Verify(d => d.Delete(VirtualDiskTarget.Snapshot));
+                Assert.Equal("/vms/disk0.vhd:Ide", _attached[1]);
             }
 
             _wmi.Verify(v => v.Dispose());
