@@ -718,6 +718,7 @@ namespace Replay.Common.Implementation.Win32Api
         /// RtlGetVersion, then the family by version and product type (1 workstation, 2 domain
         /// controller, 3 server); Windows Server 2016, 2019 and 2022 share 10.0 and differ by build.
         /// </summary>
+
         public OSVersionInfo GetVersionEx()
         {
             var info = new OSVersionInfoEx { dwOSVersionInfoSize = (uint)Marshal.SizeOf(typeof(OSVersionInfoEx)) };

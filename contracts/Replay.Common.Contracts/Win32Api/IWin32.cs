@@ -119,6 +119,9 @@ namespace Replay.Common.Contracts.Win32Api
         /// <summary>The running operating system (RtlGetVersion).</summary>
         OSVersionInfo GetVersionEx();
 
+        /// <summary>The machine's physical processors with their cores (GetLogicalProcessorInformation).</summary>
+        IList<Processor> GetProcessors();
+
         /// <summary>The executable of a service, null when no service has that name.</summary>
         string GetServicePathByName(string serviceName);
 
@@ -131,9 +134,6 @@ namespace Replay.Common.Contracts.Win32Api
         void SetServiceStatus(IntPtr serviceHandle, ServiceStatus serviceStatus);
 
         DomainControllerInfo DsGetDcName(string domainName);
-
-        /// <summary>The physical processors (packages), each with its cores and logical processors.</summary>
-        IList<Processor> GetProcessors();
 
         /// <summary>The firmware the machine booted with.</summary>
         BiosType GetBiosType();
