@@ -43,7 +43,7 @@ namespace Replay.Common.Implementation.Cloud
         /// Copies until Read returns zero; the callback gets each chunk's byte count, not a running
         /// total.
         /// </summary>
-        public static void ProcessData(Stream inputStream, Stream outputStream, int bufferSize, CancellationToken token, Action<ulong> progressCallback)
+        public static void ProcessData(this Stream inputStream, Stream outputStream, int bufferSize, CancellationToken token, Action<ulong> progressCallback)
         {
             int count;
             var buffer = new byte[bufferSize];

@@ -96,6 +96,7 @@ namespace Replay.Common.Implementation.Cloud.Amazon
             var createJobRequest = new CreateJobRequest
             {
                 JobType = request is ImportJobRequest ? JobType.Import : JobType.Export,
+                Manifest = AmazonHelper.GenerateSeedManifest(request)
             };
             _seedingClient.CreateJob(createJobRequest);
         }
@@ -106,6 +107,7 @@ namespace Replay.Common.Implementation.Cloud.Amazon
             {
                 JobId = jobId,
                 JobType = request is ImportJobRequest ? JobType.Import : JobType.Export,
+                Manifest = AmazonHelper.GenerateSeedManifest(request)
             };
             _seedingClient.UpdateJob(updateJobRequest);
         }
@@ -288,6 +290,9 @@ namespace Replay.Common.Implementation.Cloud.Amazon
 
         private void InitializeClients(AmazonCredentials credentials, string containerName)
         {
+            // Responses are read as the SDK's 3.x generation gave them: an empty collection, never
+            // null (4.x leaves them null unless told otherwise), e.g. the buckets of an empty account.
+            AWSConfigs.InitializeCollections = true;
             var configClient = CreateClientConfig<AmazonS3Config>();
             var configSeedClient = CreateClientConfig<AmazonImportExportConfig>();
 
@@ -344,10 +349,9 @@ namespace Replay.Common.Implementation.Cloud.Amazon
             if (hasRequestTimeout)
             {
                 config.Timeout = _configuration.RequestTimeout;
-                // Retry count is one per second of request timeout with fixed delay; a 30-second
-                // timeout gives 30 retries.
+                // Retry count is one per second of request timeout; a 30-second timeout gives 30
+                // retries.
                 config.MaxErrorRetry = (int)(_configuration.RequestTimeout.TotalMilliseconds / 1000);
-                config.UseExponentialRetryDelay = false;
             }
 
             return config;

@@ -57,7 +57,7 @@ namespace Replay.Common.Implementation.Cloud.Amazon
         /// Parses case-insensitively and returns the fault value when the name does not match a
         /// member or is empty.
         /// </summary>
-        public static T ParseEnum<T>(string value, T fault)
+        public static T ParseEnum<T>(this string value, T fault)
         {
             T result = fault;
             try

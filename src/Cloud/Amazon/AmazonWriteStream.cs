@@ -353,7 +353,7 @@ namespace Replay.Common.Implementation.Cloud.Amazon
                     }
 
                     var eTag = response.ETag;
-                    var partNumber = response.PartNumber;
+                    var partNumber = response.PartNumber ?? item.PartNumber;
                     if (eTag != null)
                     {
                         // ETags are paired with the part number returned in the response.

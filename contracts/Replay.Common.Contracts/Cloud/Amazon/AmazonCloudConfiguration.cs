@@ -1,0 +1,6 @@
+namespace Replay.Common.Contracts.Cloud.Amazon
+{
+    public class AmazonCloudConfiguration : CloudConfiguration
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace Replay.Common.Contracts.Cloud.Amazon.Seeding
+{
+    public enum SeedJobType
+    {
+        Import,
+        Export
+    }
+}

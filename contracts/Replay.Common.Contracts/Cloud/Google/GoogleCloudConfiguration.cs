@@ -1,0 +1,6 @@
+namespace Replay.Common.Contracts.Cloud.Google
+{
+    public class GoogleCloudConfiguration : CloudConfiguration
+    {
+    }
+}

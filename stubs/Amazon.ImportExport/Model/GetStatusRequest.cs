@@ -1,0 +1,9 @@
+// Stands in for AWSSDK.ImportExport (the AWS Import/Export client of the AWS SDK for .NET),
+// which no registry serves.
+namespace Amazon.ImportExport.Model
+{
+    public class GetStatusRequest
+    {
+        public string JobId { get; set; }
+    }
+}
