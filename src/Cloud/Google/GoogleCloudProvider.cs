@@ -34,13 +34,16 @@ namespace Replay.Common.Implementation.Cloud.Google
 			// The key must be exportable for the service account credential to sign its token
 			// requests with it.
 			X509Certificate2 certificate = new X509Certificate2(credentials.CertificateFilePath, credentials.PrivateKey, X509KeyStorageFlags.Exportable);
-			ServiceAccountCredential credential = new ServiceAccountCredential(new ServiceAccountCredential.Initializer(credentials.ServiceAccountEmail)
+			// A service endpoint, when given, serves both the token and the storage API.
+			string endpoint = string.IsNullOrEmpty(credentials.ServiceEndpoint) ? null : credentials.ServiceEndpoint.TrimEnd('/') + "/";
+			ServiceAccountCredential credential = new ServiceAccountCredential(new ServiceAccountCredential.Initializer(credentials.ServiceAccountEmail, endpoint == null ? GoogleAuthConsts.OidcTokenUrl : endpoint + "token")
 			{
 				Scopes = new[] { StorageService.Scope.DevstorageReadWrite }
 			}.FromCertificate(certificate));
 			_client = new StorageService(new BaseClientService.Initializer
 			{
-				HttpClientInitializer = credential
+				HttpClientInitializer = credential,
+				BaseUri = endpoint == null ? null : endpoint + "storage/v1/"
 			});
 		}
 		public override long MaxFileSizeMB

@@ -64,11 +64,13 @@ namespace Replay.Common.Implementation.Cloud.Google
 
 		/// <summary>
 		/// Writes <paramref name="count"/> bytes of the object from <paramref name="from"/> on (or
-		/// up to its end) into <paramref name="stream"/>.
+		/// up to its end) into <paramref name="stream"/>. Parts of one request may be downloaded at
+		/// the same time: each goes through its own request, as a request's downloader keeps one range.
 		/// </summary>
 		public static void DownloadPart(this ObjectsResource.GetRequest request, Stream stream, long from, int count, CancellationToken cancellationToken)
 		{
-			var progress = request.DownloadRangeAsync(stream, new RangeHeaderValue(from, from + count - 1), cancellationToken).GetAwaiter().GetResult();
+			var part = new ObjectsResource.GetRequest(request.Service, request.Bucket, request.Object);
+			var progress = part.DownloadRangeAsync(stream, new RangeHeaderValue(from, from + count - 1), cancellationToken).GetAwaiter().GetResult();
 			if (progress.Status == DownloadStatus.Failed)
 			{
 				throw progress.Exception;

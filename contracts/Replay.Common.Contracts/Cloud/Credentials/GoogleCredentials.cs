@@ -13,5 +13,11 @@ namespace Replay.Common.Contracts.Cloud.Credentials
         public string CertificateFilePath { get; set; }
 
         public string PrivateKey { get; set; }
+
+        /// <summary>
+        /// The root URL of a Google Cloud Storage compatible service, which also issues the tokens
+        /// ("{root}token"); empty for Google's.
+        /// </summary>
+        public string ServiceEndpoint { get; set; }
     }
 }
