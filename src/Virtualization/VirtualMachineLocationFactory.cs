@@ -88,7 +88,7 @@ namespace Replay.Common.Implementation.Virtualization
         public VirtualMachineLocation FromVirtualBoxLocation(string path, string name, string uuid,
             string userName, string password)
         {
-            return new VirtualBoxVirtualMachineLocation(path, name, uuid);
+            return new VirtualBoxVirtualMachineLocation(path, name, uuid) { UserName = userName, Password = password };
         }
 
         public VirtualMachineLocation FromVirtualBoxRemoteWindowsVirtualMachineLocation(
@@ -100,7 +100,7 @@ namespace Replay.Common.Implementation.Virtualization
             string accountUserName, 
             string accountPassword)
         {
-            return new VirtualBoxRemoteWindowsVirtualMachineLocation(path, name, shareUserName, sharePassword, uuid);
+            return new VirtualBoxRemoteWindowsVirtualMachineLocation(path, name, shareUserName, sharePassword, uuid) { UserName = accountUserName, Password = accountPassword };
         }
 
         /// <summary>

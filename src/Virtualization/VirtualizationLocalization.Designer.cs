@@ -1076,6 +1076,15 @@ namespace Replay.Common.Implementation.Virtualization {
 		}
 		
 		/// <summary>
+		///   Looks up a localized string similar to The remote location '{0}' is not available..
+		/// </summary>
+		public static string RemoteLocationIsNotAvailable {
+			get {
+				return ResourceManager.GetString("RemoteLocationIsNotAvailable", resourceCulture);
+			}
+		}
+		
+		/// <summary>
 		///   Looks up a localized string similar to Removing all outstanding snapshots failed..
 		/// </summary>
 		public static string RemovingAllSnapshotsFailed {

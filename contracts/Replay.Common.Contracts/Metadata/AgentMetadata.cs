@@ -1,6 +1,7 @@
 using System;
 using Replay.Common.Contracts.Cloud;
 using Replay.Common.Contracts.Metadata.DeviceDrivers;
+using Replay.Common.Contracts.Metadata.EC2;
 using Replay.Common.Contracts.Metadata.Exchange;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Oracle;
@@ -81,6 +82,8 @@ namespace Replay.Common.Contracts.Metadata
         public StorageNodeCollection StorageNodes { get; set; }
 
         public bool IsEc2Instance { get; set; }
+
+        public Ec2Metadata Ec2Metadata { get; set; }
 
         public CloudType CloudType { get; set; }
 

@@ -1,6 +1,7 @@
 using System;
 using Replay.Common.Contracts.Cloud;
 using Replay.Common.Contracts.Metadata.DeviceDrivers;
+using Replay.Common.Contracts.Metadata.EC2;
 using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.System;
@@ -9,7 +10,8 @@ namespace Replay.Common.Contracts.Metadata
 {
     /// <summary>
     /// An agent's machine in full: the summary plus its build, the OS caption and service pack,
-    /// firmware, processors, network, controllers and the cloud it runs in.
+    /// firmware, processors, network, controllers and the cloud it runs in (Ec2Metadata: its EC2
+    /// instance, null unless it runs in EC2).
     /// </summary>
     public interface ICommonMetadata : ICommonSummaryMetadata
     {
@@ -42,6 +44,8 @@ namespace Replay.Common.Contracts.Metadata
         DriversCollection Drivers { get; set; }
 
         bool IsEc2Instance { get; set; }
+
+        Ec2Metadata Ec2Metadata { get; set; }
 
         CloudType CloudType { get; set; }
     }

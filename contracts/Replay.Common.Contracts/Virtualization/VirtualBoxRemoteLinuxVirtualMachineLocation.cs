@@ -1,7 +1,7 @@
 namespace Replay.Common.Contracts.Virtualization
 {
     /// <summary>
-    /// A VirtualBox machine on a remote Linux host, reached over SSH.
+    /// A VirtualBox machine on a remote Linux host, reached over SSH as UserName.
     /// </summary>
     public class VirtualBoxRemoteLinuxVirtualMachineLocation : VirtualBoxVirtualMachineLocation
     {
@@ -17,10 +17,6 @@ namespace Replay.Common.Contracts.Virtualization
         }
 
         public string Host { get; }
-
-        public string UserName { get; }
-
-        public string Password { get; }
 
         public uint Port { get; }
 

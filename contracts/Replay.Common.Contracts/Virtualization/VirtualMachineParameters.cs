@@ -6,7 +6,7 @@ namespace Replay.Common.Contracts.Virtualization
 {
     /// <summary>
     /// The settings of a target virtual machine. NetworkAdapters null: EthernetAdapterCount
-    /// adapters on the host's first network; empty: none.
+    /// adapters on the host's first network; empty: none. SystemBiosType: the firmware.
     /// </summary>
     public class VirtualMachineParameters
     {
@@ -17,15 +17,17 @@ namespace Replay.Common.Contracts.Virtualization
 
         public OperatingSystemFamily OperatingSystemFamily { get; set; }
 
-        public int ProcessorCount { get; set; }
+        public ushort ProcessorCount { get; set; }
 
-        public int CoresPerProcessor { get; set; }
+        public ushort CoresPerProcessor { get; set; }
 
         public ulong RamMegabytes { get; set; }
 
+        public BiosType SystemBiosType { get; set; }
+
         public string AssetTag { get; set; }
 
-        public int EthernetAdapterCount { get; set; }
+        public ushort EthernetAdapterCount { get; set; }
 
         public List<NetworkAdapter> NetworkAdapters { get; set; }
 

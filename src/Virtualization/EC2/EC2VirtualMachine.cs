@@ -302,6 +302,11 @@ namespace Replay.Common.Implementation.Virtualization.EC2
         public bool SupportsReconnection => false;
 
         /// <summary>
+        /// Gets a value indicating whether disks can be handed out anew after a write failure, always false.
+        /// </summary>
+        public bool SupportsHotDiskReplace => false;
+
+        /// <summary>
         /// Gets an object that indicates whether configuration data has been provided.
         /// </summary>
         public ConfigurationSetupStatus ConfigurationSetupStatus => new ConfigurationSetupStatus { ConfigurationProvided = false };
@@ -511,6 +516,15 @@ namespace Replay.Common.Implementation.Virtualization.EC2
         /// </param>
         public void ReorderDisks(DiskOrderingInfo orderingInfo)
         {
+        }
+
+        /// <summary>
+        /// Hands out the disks anew after a write failure; not supported.
+        /// </summary>
+        /// <returns>Never returns</returns>
+        public IDictionary<uint, IVirtualDisk> HotDisksReplace()
+        {
+            throw new NotSupportedException();
         }
 
         /// <summary>
@@ -746,7 +760,7 @@ namespace Replay.Common.Implementation.Virtualization.EC2
 
                     _logger.Debug("Adding disk {0} (ID {1}) to list", tagName, volume.VolumeId);
 
-                    _disks.Add(tagName, new EbsVirtualDisk(_credentials, _instance, _diskMounter, volume));
+                    _disks.Add(tagName, _virtualDiskFactory.OpenExisting(_credentials, _instance, _diskMounter, volume, null));
                 }
             }
         }

@@ -7,7 +7,6 @@ using System.Net;
 using System.Threading;
 using Amazon.EC2.Model;
 using Replay.Logging;
-using Attachment = Amazon.EC2.Model.Attachment;
 using Filter = Amazon.EC2.Model.Filter;
 using Replay.Localization.Base.Contracts;
 

@@ -40,6 +40,9 @@ namespace Replay.Common.Implementation.Virtualization.EC2Api
 
         public EC2Server(IAmazonEC2 ec2, string currentZone, Ec2ApiConfiguration configuration)
         {
+            // SDK v4 leaves request and response collections null unless asked; this code adds to
+            // and reads them as v3 made them, empty.
+            Amazon.AWSConfigs.InitializeCollections = true;
             _ec2 = ec2;
             _configuration = configuration;
             _imageIdRetriever = new EC2ImageIdRetriever(this);
@@ -257,7 +260,7 @@ namespace Replay.Common.Implementation.Virtualization.EC2Api
             // Size is taken from the create response, not from the later describe call.
             return new EC2Volume(this) {
                 VolumeId = response.Volume.VolumeId,
-                TotalSizeInGB = response.Volume.Size,
+                TotalSizeInGB = response.Volume.Size.GetValueOrDefault(),
             };
         }
 

@@ -8,21 +8,15 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Replay.Common.Contracts;
-using Replay.Common.Contracts.Failover;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Storage;
 using Replay.Common.Contracts.Virtualization;
-using Replay.ComponentModel.DataAnnotations;
-using Replay.Documentation;
 using Replay.Common.Implementation.Virtualization.Configuring;
 using Replay.Common.Implementation.Virtualization.Vhd;
-using Replay.Extensibility.Implementation;
 using Replay.Localization.Base.Contracts;
 using Replay.Logging;
-using Replay.Utils;
-using Replay.Utils.Threading;
 
 namespace Replay.Common.Implementation.Virtualization.VirtualBox
 {
@@ -111,6 +105,14 @@ namespace Replay.Common.Implementation.Virtualization.VirtualBox
         public bool SupportsReconnection
         {
             get { return true; }
+        }
+
+        /// <summary>
+        /// Disks are not handed out anew after a write failure: the export reconnects instead.
+        /// </summary>
+        public bool SupportsHotDiskReplace
+        {
+            get { return false; }
         }
 
         public ConfigurationSetupStatus ConfigurationSetupStatus
@@ -390,6 +392,11 @@ namespace Replay.Common.Implementation.Virtualization.VirtualBox
 
         public void ReorderDisks(DiskOrderingInfo orderingInfo)
         {
+        }
+
+        public IDictionary<uint, IVirtualDisk> HotDisksReplace()
+        {
+            throw new NotSupportedException();
         }
 
         /// <summary>

@@ -49,16 +49,15 @@ namespace Replay.Common.Implementation.Virtualization.VirtualBox
                 NetworkAdapterType adapterType = commonAgentMetadata.OSVersion.IsCentos7Based() ||
                                                  commonAgentMetadata.OSVersion.IsCentos8Based() ||
                                                  commonAgentMetadata.OSVersion.IsCentos9Based()
-                                                     ? NetworkAdapterType.Am79C970A
-                                                     : NetworkAdapterType.Am79C973;
+                                                     ? NetworkAdapterType.AdapterAm79C970A
+                                                     : NetworkAdapterType.AdapterAm79C973;
 
                 virtualBoxClient.CreateVirtualMachine(location.Name, location.Path, system, location.Uuid);
                 // The virtual CPU count is processors times cores, e.g. 2 processors with 4 cores
                 // each gives 8. Both values are cast to uint before multiplying.
                 virtualBoxClient.ModifyVirtualMachine(location.Name, location.Uuid, biosType, (uint)virtualMachineParameters.RamMegabytes, (uint)virtualMachineParameters.ProcessorCount * (uint)virtualMachineParameters.CoresPerProcessor, virtualMachineParameters.EthernetAdapterCount, adapterType);
-                // This runs after ModifyVirtualMachine and sets memory, processors, adapters and
-                // firmware again. Here the processor count is passed alone, without multiplying by
-                // cores.
+                // This runs after ModifyVirtualMachine and sets memory, processors (times cores),
+                // adapters and firmware again.
                 SetVirtualMachineParameters(virtualBoxClient, location, virtualMachineParameters);
             }
             catch
@@ -389,7 +388,7 @@ namespace Replay.Common.Implementation.Virtualization.VirtualBox
             }
 
             client.SetMemoryMegabytes(location.Uuid, (uint)virtualMachineParameters.RamMegabytes);
-            client.SetProcessorsCount(location.Uuid, virtualMachineParameters.ProcessorCount);
+            client.SetProcessorsCount(location.Uuid, (uint)virtualMachineParameters.ProcessorCount * virtualMachineParameters.CoresPerProcessor);
             client.SetNetworkAdaptersCount(location.Uuid, virtualMachineParameters.EthernetAdapterCount);
             client.SetBiosType(location.Uuid, GetBiosTypeString(virtualMachineParameters));
             // Video memory is always set to a fixed 64 MB.

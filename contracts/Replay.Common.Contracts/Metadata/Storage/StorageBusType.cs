@@ -2,6 +2,7 @@ namespace Replay.Common.Contracts.Metadata.Storage
 {
     /// <summary>
     /// The bus a disk hangs on, numbered as STORAGE_BUS_TYPE (and VDS_STORAGE_BUS_TYPE) number it.
+    /// The virtual machine targets' spellings (Ide, SAS, Fc, NVMe) are the same values.
     /// </summary>
     public enum StorageBusType
     {
@@ -22,6 +23,10 @@ namespace Replay.Common.Contracts.Metadata.Storage
         Virtual = 14,
         FileBackedVirtual = 15,
         Spaces = 16,
-        Nvme = 17
+        Nvme = 17,
+        Ide = Ata,
+        SAS = Sas,
+        Fc = Fibre,
+        NVMe = Nvme
     }
 }

@@ -1,11 +1,12 @@
 namespace Replay.Common.Contracts.Metadata.System
 {
     /// <summary>
-    /// The firmware a machine boots with: legacy BIOS or UEFI.
+    /// The firmware a machine boots with: legacy BIOS or UEFI (also spelled UEFI).
     /// </summary>
     public enum BiosType
     {
         Bios,
-        Uefi
+        Uefi,
+        UEFI = Uefi
     }
 }

@@ -1,4 +1,4 @@
-namespace Miverex.Common.Implementation.Virtualization.EC2
+namespace Replay.Common.Implementation.Virtualization.EC2
 {
     using System;
     using System.Collections.Generic;
@@ -10,11 +10,11 @@ namespace Miverex.Common.Implementation.Virtualization.EC2
 
     using Microsoft.SqlServer.Management.Smo;
 
-    using Miverex.Common.Contracts.Cloud.Credentials;
-    using Miverex.Common.Contracts.Metadata;
-    using Miverex.Common.Implementation.Storage;
-    using Miverex.Common.Implementation.Virtualization.EC2Api;
-    using Miverex.Logging;
+    using Replay.Common.Contracts.Cloud.Credentials;
+    using Replay.Common.Contracts.Metadata;
+    using Replay.Common.Implementation.Storage;
+    using Replay.Common.Implementation.Virtualization.EC2Api;
+    using Replay.Logging;
 
     /// <summary>
     /// Helper class to mount and unmount EBS disks to the current EC2 instance

@@ -3,16 +3,16 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Threading;
 using Newtonsoft.Json;
-using Miverex.Common.Containers.Contracts.Buffers;
-using Miverex.Common.Contracts.Cloud.Credentials;
-using Miverex.Common.Contracts.Virtualization;
-using Miverex.Common.Contracts.Win32Api;
-using Miverex.Common.Implementation.Virtualization.EC2Api;
-using Miverex.Common.Implementation.Win32Api;
-using Miverex.Common.NativeWrapper.LockDiskVolumes;
-using Miverex.Logging;
+using Replay.Common.Containers.Contracts.Buffers;
+using Replay.Common.Contracts.Cloud.Credentials;
+using Replay.Common.Contracts.Virtualization;
+using Replay.Common.Contracts.Win32Api;
+using Replay.Common.Implementation.Virtualization.EC2Api;
+using Replay.Common.Implementation.Win32Api;
+using Replay.Common.NativeWrapper.LockDiskVolumes;
+using Replay.Logging;
 
-namespace Miverex.Common.Implementation.Virtualization.EC2
+namespace Replay.Common.Implementation.Virtualization.EC2
 {
 	/// <summary>
 	/// Presents one EC2 volume as a virtual disk. Sector I/O always goes to the base volume through
@@ -36,13 +36,15 @@ namespace Miverex.Common.Implementation.Virtualization.EC2
 		private IEC2Instance _instance;
 		private IEbsDiskMounter _mounter;
 		private AmazonCredentials _credentials;
+		private IWin32 _win32;
 
 		public const int EC2SectorSize = 512;
 
 		
 		[SuppressMessage("Microsoft.Naming", "CA1704:IdentifiersShouldBeSpelledCorrectly", MessageId = "mounter", Justification = "thing that mounts")]
-		public EbsVirtualDisk(AmazonCredentials credentials, IEC2Instance instance, IEbsDiskMounter mounter, Guid id = default(Guid))
+		public EbsVirtualDisk(AmazonCredentials credentials, IEC2Instance instance, IEbsDiskMounter mounter, IWin32 win32, Guid id = default(Guid))
 		{
+			_win32 = win32;
 			_mounter = mounter;
 			_instance = instance;
 			_credentials = credentials;
@@ -50,8 +52,9 @@ namespace Miverex.Common.Implementation.Virtualization.EC2
 		}
 
 		[SuppressMessage("Microsoft.Naming", "CA1704:IdentifiersShouldBeSpelledCorrectly", MessageId = "mounter", Justification = "thing that mounts")]
-		public EbsVirtualDisk(AmazonCredentials credentials, IEC2Instance instance, IEbsDiskMounter mounter, IEC2Volume baseVolume, IEC2Volume snapVolume, Guid id = default(Guid))
+		public EbsVirtualDisk(AmazonCredentials credentials, IEC2Instance instance, IEbsDiskMounter mounter, IWin32 win32, IEC2Volume baseVolume, IEC2Volume snapVolume, Guid id = default(Guid))
 		{
+			_win32 = win32;
 			_baseVolume = baseVolume;
 			_snapVolume = snapVolume;
 			_mounter = mounter;
@@ -270,14 +273,14 @@ namespace Miverex.Common.Implementation.Virtualization.EC2
 		{
 			// Replays each recorded write command through Write, so the same reopen and retry
 			// rules apply.
-			DiskDataAccumulator.ForEachWriteCommand(stream, diskWriteCommand => Write(target, diskWriteCommand.SectorOffset, diskWriteCommand.SectorLength, diskWriteCommand.SectorSize, diskWriteCommand.Buffer), true);
+			DiskDataAccumulator.ForEachWriteCommand(stream, diskWriteCommand => Write(target, diskWriteCommand.ByteOffset / diskWriteCommand.SectorSize, diskWriteCommand.ByteLength / diskWriteCommand.SectorSize, diskWriteCommand.SectorSize, diskWriteCommand.Buffer), true);
 		}
 
 		[SuppressMessage("Microsoft.Usage", "CA1801:ReviewUnusedParameters", MessageId = "target", Justification = "i can't even defend this")]
 		private void OpenRead(VirtualDiskTarget target)
 		{
 			target = VirtualDiskTarget.Base;
-			_reader = NativeIOReader.Open(BaseFileName, true);
+			_reader = _win32.OpenFileForRead(BaseFileName, true);
 			_state = VolumeIoState.OpenForRead;
 			_target = target;
 		}
@@ -289,7 +292,7 @@ namespace Miverex.Common.Implementation.Virtualization.EC2
 			// State is set before Open, so if Open throws, the next Write still sees OpenForWrite
 			// and goes on to the null-writer check.
 			_state = VolumeIoState.OpenForWrite;
-			_writer = NativeIOWriter.Open(BaseFileName, true);
+			_writer = _win32.OpenFileForWrite(BaseFileName, true);
 			_target = target;
 		}
 

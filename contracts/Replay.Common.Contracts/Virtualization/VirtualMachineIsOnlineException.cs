@@ -1,6 +1,6 @@
 using System;
 
-namespace Replay.Common.Contracts.Virtualization.HyperV
+namespace Replay.Common.Contracts.Virtualization
 {
     /// <summary>
     /// A machine's configuration cannot change because the machine is not turned off.

@@ -1,16 +1,27 @@
 using System.Globalization;
 using Amazon.EC2.Model;
-using Miverex.Common.Contracts.Cloud.Credentials;
-using Miverex.Common.Implementation.Virtualization.EC2Api;
-using Miverex.Logging;
+using Replay.Common.Contracts.Cloud.Credentials;
+using Replay.Common.Contracts.Win32Api;
+using Replay.Common.Implementation.Virtualization.EC2Api;
+using Replay.Logging;
 
-namespace Miverex.Common.Implementation.Virtualization.EC2
+namespace Replay.Common.Implementation.Virtualization.EC2
 {
 	public class EbsVirtualDiskFactory : IEbsVirtualDiskFactory
 	{
+		private readonly IWin32 _win32;
+
+		/// <summary>
+		/// The disks' devices are opened through win32.
+		/// </summary>
+		public EbsVirtualDiskFactory(IWin32 win32)
+		{
+			_win32 = win32;
+		}
+
 		public IEbsVirtualDisk OpenExisting(AmazonCredentials credentials, IEC2Instance instance, IEbsDiskMounter mounter, IEC2Volume baseVolume, IEC2Volume snapVolume)
 		{
-			return new EbsVirtualDisk(credentials, instance, mounter, baseVolume, snapVolume);
+			return new EbsVirtualDisk(credentials, instance, mounter, _win32, baseVolume, snapVolume);
 		}
 
 		/// <summary>
@@ -35,7 +46,7 @@ namespace Miverex.Common.Implementation.Virtualization.EC2
 			diskVolume.AddTag("AAName", name);
 			diskVolume.AddTag("Name", string.Format(CultureInfo.InvariantCulture, "{0}-{1}", instance.Tags["Name"], name));
 
-			return new EbsVirtualDisk(credentials, instance, mounter, diskVolume, null);
+			return new EbsVirtualDisk(credentials, instance, mounter, _win32, diskVolume, null);
 		}
 	}
 }

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Miverex.Common.Contracts.Virtualization;
+using Replay.Common.Contracts.Virtualization;
 
-namespace Miverex.Common.Implementation.Virtualization.EC2
+namespace Replay.Common.Implementation.Virtualization.EC2
 {
 	/// <summary>
 	/// Holds the named disks of one machine. Dispose passes the handle to a callback and does not
