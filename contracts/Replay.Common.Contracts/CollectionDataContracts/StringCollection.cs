@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
 namespace Replay.Common.Contracts.CollectionDataContracts
@@ -7,5 +8,16 @@ namespace Replay.Common.Contracts.CollectionDataContracts
     /// </summary>
     public class StringCollection : Collection<string>
     {
+        public StringCollection()
+        {
+        }
+
+        /// <summary>
+        /// Holds the given strings (copied, in order).
+        /// </summary>
+        public StringCollection(IEnumerable<string> items)
+            : base(new List<string>(items))
+        {
+        }
     }
 }

@@ -29,7 +29,7 @@ namespace Replay.Common.Implementation.Cloud.WindowsAzure
         {
             _configuration = configuration;
             _useMountBufferForReadStream = useMountBufferForReadStream;
-            _blobClient = CloudBlobClientGenerator.Create(credentials.Protocol, credentials.AccountName, credentials.AccountKey);
+            _blobClient = CloudBlobClientGenerator.Create(credentials.Protocol, credentials.AccountName, credentials.AccountKey, credentials.ServiceEndpoint);
 
             // A zero or negative timeout leaves the options null, so requests use the client's own
             // defaults. Otherwise the retry count equals the timeout in seconds with one second

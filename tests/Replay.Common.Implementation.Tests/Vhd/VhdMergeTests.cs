@@ -17,7 +17,7 @@ namespace Replay.Common.Implementation.Tests.Vhd
         private const int BaseSize = 16 * 1024;
         private const int BlockSize = 4096;
 
-        private static byte[] Footer(long size, int type, long dataOffset)
+        internal static byte[] Footer(long size, int type, long dataOffset)
         {
             var footer = new byte[512];
             Encoding.ASCII.GetBytes("conectix").CopyTo(footer, 0);
@@ -40,7 +40,7 @@ namespace Replay.Common.Implementation.Tests.Vhd
         /// Footer copy, dynamic header, 4-entry table, then block 1 (bitmap and data) at sector 4
         /// holding sectors 2 and 3 of the block.
         /// </summary>
-        private static byte[] Snapshot()
+        internal static byte[] Snapshot()
         {
             var file = new byte[512 + 1024 + 512 + 512 + BlockSize + 512];
             Footer(BaseSize, 4, 512).CopyTo(file, 0);

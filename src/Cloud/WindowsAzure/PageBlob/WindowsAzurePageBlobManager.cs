@@ -220,8 +220,8 @@ namespace Replay.Common.Implementation.Cloud.WindowsAzure.PageBlob
                     throw new InvalidOperationException(GetMergeFailedErrorMessage(CloudLocalization.Source, CloudLocalization.Blob, currentBaseBlobName));
                 }
 
-                // Only the text before the first dot is kept. "disk.vhd" becomes
-                // "disk-snapshot.vhd", and "a.b.vhd" becomes "a-snapshot.vhd".
+                // The last extension is dropped, as the Azure disk names its snapshot: "disk.vhd"
+                // becomes "disk-snapshot.vhd", and "a.b.vhd" becomes "a.b-snapshot.vhd".
                 string snapshotBlobName = GetVhdSnapshotNameFromBaseName(currentBaseBlobName);
                 CloudPageBlob sourceSnapshotBlob = sourceContainer.GetPageBlobReference(snapshotBlobName);
                 if (!sourceSnapshotBlob.Exists())
@@ -305,7 +305,7 @@ namespace Replay.Common.Implementation.Cloud.WindowsAzure.PageBlob
             return string.Format(
                 CultureInfo.InvariantCulture,
                 "{0}{1}{2}",
-                baseDiskName.Split('.').First(),
+                Path.ChangeExtension(baseDiskName, null),
                 "-snapshot",
                 ".vhd");
         }

@@ -19,7 +19,7 @@ namespace Replay.Common.Implementation.Cloud.WindowsAzure.PageBlob
         /// </summary>
         public IWindowsAzurePageBlobManager Create(WindowsAzureCredentials credentials, CancellationToken cancellationToken)
         {
-            var client = CloudBlobClientGenerator.Create(credentials.Protocol, credentials.AccountName, credentials.AccountKey);
+            var client = CloudBlobClientGenerator.Create(credentials.Protocol, credentials.AccountName, credentials.AccountKey, credentials.ServiceEndpoint);
             IVhdVirtualDiskMerger merger = _mergerFactory.Create(WindowsAzureCloudPageBlobStream.MaxPageWriteCapacity);
             return new WindowsAzurePageBlobManager(client, merger, cancellationToken);
         }

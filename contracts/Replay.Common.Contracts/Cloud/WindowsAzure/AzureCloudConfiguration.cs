@@ -1,0 +1,6 @@
+namespace Replay.Common.Contracts.Cloud.WindowsAzure
+{
+    public class AzureCloudConfiguration : CloudConfiguration
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Replay.Common.Contracts.Cloud.WindowsAzure
+{
+    /// <summary>
+    /// Azure blob storage: containers of block blobs.
+    /// </summary>
+    public interface IWindowsAzureCloudProvider : ICloudProvider
+    {
+    }
+}

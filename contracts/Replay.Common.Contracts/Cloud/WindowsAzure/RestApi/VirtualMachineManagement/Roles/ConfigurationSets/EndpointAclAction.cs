@@ -1,0 +1,8 @@
+namespace Replay.Common.Contracts.Cloud.WindowsAzure.RestApi.VirtualMachineManagement.Roles.ConfigurationSets
+{
+    public enum EndpointAclAction
+    {
+        Permit,
+        Deny
+    }
+}

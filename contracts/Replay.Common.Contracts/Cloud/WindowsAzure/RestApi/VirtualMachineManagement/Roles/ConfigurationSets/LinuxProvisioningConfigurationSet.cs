@@ -1,0 +1,7 @@
+namespace Replay.Common.Contracts.Cloud.WindowsAzure.RestApi.VirtualMachineManagement.Roles.ConfigurationSets
+{
+    public class LinuxProvisioningConfigurationSet : ConfigurationSetBase
+    {
+        public override string ConfigurationType => "LinuxProvisioningConfiguration";
+    }
+}

@@ -1,0 +1,8 @@
+namespace Replay.Common.Contracts.Cloud.WindowsAzure.RestApi.VirtualMachineManagement.Roles
+{
+    public enum ResourceExtensionParameterType
+    {
+        Public,
+        Private
+    }
+}

@@ -1,0 +1,9 @@
+namespace Replay.Common.Contracts.Cloud.WindowsAzure
+{
+    public class WindowsAzureVirtualMachineInputEndpointMetadata
+    {
+        public string EndpointName { get; set; }
+
+        public int PublicPort { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+using System.Collections.ObjectModel;
+
+namespace Replay.Common.Contracts.Cloud.WindowsAzure
+{
+    public class WindowsAzureVirtualMachineInputEndpointMetadataCollection : Collection<WindowsAzureVirtualMachineInputEndpointMetadata>
+    {
+    }
+}

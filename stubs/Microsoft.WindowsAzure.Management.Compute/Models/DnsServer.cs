@@ -1,0 +1,12 @@
+// Stands in for Microsoft.WindowsAzure.Management.Compute (the classic Azure Service Management
+// SDK, Hyak generation), which no registry serves.
+
+namespace Microsoft.WindowsAzure.Management.Compute.Models
+{
+    public class DnsServer
+    {
+        public string Name { get; set; }
+
+        public string Address { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+// Stands in for Microsoft.WindowsAzure.Management.Compute (the classic Azure Service Management
+// SDK, Hyak generation), which no registry serves.
+using System.Collections.Generic;
+
+namespace Microsoft.WindowsAzure.Management.Compute.Models
+{
+    public class EndpointAcl
+    {
+        public IList<AccessControlListRule> Rules { get; set; } = new List<AccessControlListRule>();
+    }
+}

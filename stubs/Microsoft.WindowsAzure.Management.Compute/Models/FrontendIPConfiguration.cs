@@ -1,0 +1,14 @@
+// Stands in for Microsoft.WindowsAzure.Management.Compute (the classic Azure Service Management
+// SDK, Hyak generation), which no registry serves.
+
+namespace Microsoft.WindowsAzure.Management.Compute.Models
+{
+    public class FrontendIPConfiguration
+    {
+        public string Type { get; set; }
+
+        public string SubnetName { get; set; }
+
+        public string StaticVirtualNetworkIPAddress { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+// Stands in for Microsoft.WindowsAzure.Management.Compute (the classic Azure Service Management
+// SDK, Hyak generation), which no registry serves.
+using System.Collections.Generic;
+
+namespace Microsoft.WindowsAzure.Management.Compute.Models
+{
+    public class HostedServiceCreateParameters
+    {
+        public string ServiceName { get; set; }
+
+        public string Location { get; set; }
+
+        public IDictionary<string, string> ExtendedProperties { get; set; } = new Dictionary<string, string>();
+    }
+}

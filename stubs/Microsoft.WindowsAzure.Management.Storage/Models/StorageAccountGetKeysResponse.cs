@@ -1,0 +1,12 @@
+// Stands in for Microsoft.WindowsAzure.Management.Storage (the classic Azure Service Management
+// SDK, Hyak generation), which no registry serves.
+
+namespace Microsoft.WindowsAzure.Management.Storage.Models
+{
+    public class StorageAccountGetKeysResponse
+    {
+        public string PrimaryKey { get; set; }
+
+        public string SecondaryKey { get; set; }
+    }
+}
