@@ -103,14 +103,14 @@ namespace Replay.Common.Implementation.Tests.Cloud
             using (var provider = Provider())
             {
                 provider.CreateContainer("parts");
-                ulong progress = 0;
-                using (var writer = provider.GetWriter("parts", "big.bin", CancellationToken.None, n => progress += n))
+                long progress = 0;
+                using (var writer = provider.GetWriter("parts", "big.bin", CancellationToken.None, n => Interlocked.Add(ref progress, (long)n)))
                 {
                     writer.Write(data, 0, 1000);
                     writer.Write(data, 1000, data.Length - 1000);
                 }
 
-                Assert.Equal((ulong)data.Length, progress);
+                Assert.Equal(data.Length, Interlocked.Read(ref progress));
                 var output = new MemoryStream();
                 provider.DownloadFile("parts", "big.bin", output, FileLoadOption.Create, CancellationToken.None, null);
                 Assert.Equal(data, output.ToArray());

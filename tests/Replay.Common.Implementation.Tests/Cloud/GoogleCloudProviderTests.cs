@@ -43,13 +43,13 @@ namespace Replay.Common.Implementation.Tests.Cloud
                 Assert.True(provider.IsContainerExists("gcs"));
                 Assert.False(provider.IsContainerExists("none"));
 
-                ulong written = 0;
-                using (var writer = provider.GetWriter("gcs", "dir/sub/a.bin", CancellationToken.None, n => written += n))
+                long written = 0;
+                using (var writer = provider.GetWriter("gcs", "dir/sub/a.bin", CancellationToken.None, n => Interlocked.Add(ref written, (long)n)))
                 {
                     writer.Write(data, 0, data.Length);
                 }
 
-                Assert.Equal((ulong)data.Length, written);
+                Assert.Equal(data.Length, Interlocked.Read(ref written));
                 provider.UploadFile("gcs", new MemoryStream(new byte[10]), "dir/b.bin", FileLoadOption.Create, CancellationToken.None, null);
                 Assert.Equal(new[] { "dir/b.bin", "dir/sub/a.bin" }, provider.ListFiles("gcs", "dir"));
                 Assert.Equal(new[] { "dir/sub/" }, provider.ListFolders("gcs", "dir"));

@@ -36,9 +36,9 @@ namespace Replay.Common.Implementation.Tests.Cloud
                 provider.VerifyConnect();
                 provider.CreateContainer("swift");
                 Assert.True(provider.IsContainerExists("swift"));
-                ulong uploaded = 0;
-                provider.UploadFile("swift", new MemoryStream(data), "dir/sub/a.bin", FileLoadOption.Create, CancellationToken.None, n => uploaded += n);
-                Assert.Equal((ulong)data.Length, uploaded);
+                long uploaded = 0;
+                provider.UploadFile("swift", new MemoryStream(data), "dir/sub/a.bin", FileLoadOption.Create, CancellationToken.None, n => Interlocked.Add(ref uploaded, (long)n));
+                Assert.Equal(data.Length, Interlocked.Read(ref uploaded));
                 provider.UploadFile("swift", new MemoryStream(new byte[10]), "dir/b.bin", FileLoadOption.Create, CancellationToken.None, null);
 
                 Assert.Equal(new[] { "dir/b.bin" }, provider.ListFiles("swift", "dir"));
@@ -49,19 +49,19 @@ namespace Replay.Common.Implementation.Tests.Cloud
                 Assert.False(provider.IsFileExists("swift", "dir/b"));
                 Assert.Equal(10, provider.GetFileSize("swift", "dir/b.bin"));
 
-                ulong downloaded = 0;
+                long downloaded = 0;
                 var output = new MemoryStream();
-                provider.DownloadFile("swift", "dir/sub/a.bin", output, FileLoadOption.Create, CancellationToken.None, n => downloaded += n);
+                provider.DownloadFile("swift", "dir/sub/a.bin", output, FileLoadOption.Create, CancellationToken.None, n => Interlocked.Add(ref downloaded, (long)n));
                 Assert.Equal(data, output.ToArray());
-                Assert.Equal((ulong)data.Length, downloaded);
+                Assert.Equal(data.Length, Interlocked.Read(ref downloaded));
 
-                ulong written = 0;
-                using (var writer = provider.GetWriter("swift", "big.bin", CancellationToken.None, n => written += n))
+                long written = 0;
+                using (var writer = provider.GetWriter("swift", "big.bin", CancellationToken.None, n => Interlocked.Add(ref written, (long)n)))
                 {
                     writer.Write(data, 0, data.Length);
                 }
 
-                Assert.Equal((ulong)data.Length, written);
+                Assert.Equal(data.Length, Interlocked.Read(ref written));
                 using (var reader = provider.GetReader("swift", "big.bin", CancellationToken.None))
                 {
                     reader.Position = 70000;
