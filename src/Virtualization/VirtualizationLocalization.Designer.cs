@@ -680,6 +680,15 @@ namespace Replay.Common.Implementation.Virtualization {
 		}
 		
 		/// <summary>
+		///   Looks up a localized string similar to The operation &apos;{0}&apos; did not succeed before the retry timeout ran out..
+		/// </summary>
+		public static string ExportTimeoutExceptionMessage {
+			get {
+				return ResourceManager.GetString("ExportTimeoutExceptionMessage", resourceCulture);
+			}
+		}
+		
+		/// <summary>
 		///   Looks up a localized string similar to The directory &apos;{0}&apos; could not be created..
 		/// </summary>
 		public static string FailedToCreateDirectory {
@@ -1339,6 +1348,15 @@ namespace Replay.Common.Implementation.Virtualization {
 		}
 		
 		/// <summary>
+		///   Looks up a localized string similar to Disk sets and their volumes can&apos;t be opened through the VDDK API Proxy service..
+		/// </summary>
+		public static string VddkApiProxyDiskSetsNotSupported {
+			get {
+				return ResourceManager.GetString("VddkApiProxyDiskSetsNotSupported", resourceCulture);
+			}
+		}
+		
+		/// <summary>
 		///   Looks up a localized string similar to The VDDK API Proxy service has reported that an error has occured..
 		/// </summary>
 		public static string VddkApiProxyFailedMessage {
@@ -1515,6 +1533,24 @@ namespace Replay.Common.Implementation.Virtualization {
 		public static string VmdkFileSizeBiggerThanLimit {
 			get {
 				return ResourceManager.GetString("VmdkFileSizeBiggerThanLimit", resourceCulture);
+			}
+		}
+		
+		/// <summary>
+		///   Looks up a localized string similar to The VMware proxy process failed to start..
+		/// </summary>
+		public static string VMProxyFailedToStart {
+			get {
+				return ResourceManager.GetString("VMProxyFailedToStart", resourceCulture);
+			}
+		}
+		
+		/// <summary>
+		///   Looks up a localized string similar to The port of the VMware proxy process could not be determined from its output..
+		/// </summary>
+		public static string VMProxyPortNotDetermined {
+			get {
+				return ResourceManager.GetString("VMProxyPortNotDetermined", resourceCulture);
 			}
 		}
 		

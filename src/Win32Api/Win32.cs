@@ -620,6 +620,35 @@ namespace Replay.Common.Implementation.Win32Api
             }
         }
 
+        public void CopyFile(string existingFileName, string newFileName, bool failIfExists)
+        {
+            if (!NativeMethods.CopyFile(existingFileName, newFileName, failIfExists))
+            {
+                throw Failure(Win32ApiLocalization.FailedToCopyFile, existingFileName, newFileName);
+            }
+        }
+
+        /// <summary>
+        /// Only a path that starts with a drive letter can be on a mapped drive; a drive that is no
+        /// network connection (or whose connection cannot be read) gives null.
+        /// </summary>
+        public string GetUncPathForMappedDrive(string path)
+        {
+            if (path == null || path.Length < 2 || path[1] != ':' || !char.IsLetter(path[0]))
+            {
+                return null;
+            }
+
+            var remoteName = new StringBuilder(MaxPath);
+            int length = remoteName.Capacity;
+            if (NativeMethods.WNetGetConnection(path.Substring(0, 2), remoteName, ref length) != 0)
+            {
+                return null;
+            }
+
+            return remoteName.ToString().TrimEnd('\\') + path.Substring(2);
+        }
+
         /// <summary>
         /// The file version of an executable or library (major.minor.build.private).
         /// </summary>

@@ -78,6 +78,15 @@ namespace Replay.Common.Implementation.Win32Api {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Failed to copy file ‘{0}’ to ‘{1}’.
+        /// </summary>
+        public static string FailedToCopyFile {
+            get {
+                return ResourceManager.GetString("FailedToCopyFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Failed to get size of file {0}.
         /// </summary>
         public static string FailedToGetFileSize {

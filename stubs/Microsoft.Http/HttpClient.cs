@@ -46,6 +46,16 @@ namespace Microsoft.Http
                 request.Timeout = (int)TransportSettings.ConnectionTimeout.Value.TotalMilliseconds;
             }
 
+            if (TransportSettings.ReadWriteTimeout.HasValue)
+            {
+                request.ReadWriteTimeout = (int)TransportSettings.ReadWriteTimeout.Value.TotalMilliseconds;
+            }
+
+            request.PreAuthenticate = TransportSettings.PreAuthenticate;
+            request.AllowWriteStreamBuffering = TransportSettings.AllowWriteStreamBuffering;
+            request.SendChunked = TransportSettings.SendChunked;
+            request.ClientCertificates.AddRange(TransportSettings.ClientCertificates);
+
             foreach (var header in DefaultHeaders)
             {
                 if (string.Equals(header.Key, "Content-Type", StringComparison.OrdinalIgnoreCase))
@@ -74,7 +84,11 @@ namespace Microsoft.Http
                     }
 
                     var data = content.ReadAsByteArray();
-                    request.ContentLength = data.Length;
+                    if (!request.SendChunked)
+                    {
+                        request.ContentLength = data.Length;
+                    }
+
                     using (var stream = request.GetRequestStream())
                     {
                         stream.Write(data, 0, data.Length);

@@ -1,6 +1,7 @@
 // Stands in for HttpContent of Microsoft.Http (the WCF REST Starter Kit), which no registry serves:
 // a body held in memory.
 using System;
+using System.IO;
 using System.Text;
 
 namespace Microsoft.Http
@@ -31,6 +32,18 @@ namespace Microsoft.Http
         public static HttpContent Create(byte[] data, string contentType)
         {
             return new HttpContent(data, contentType);
+        }
+
+        /// <summary>
+        /// The bytes the writer writes, with the content type given.
+        /// </summary>
+        public static HttpContent Create(Action<Stream> writer, string contentType)
+        {
+            using (var stream = new MemoryStream())
+            {
+                writer(stream);
+                return new HttpContent(stream.ToArray(), contentType);
+            }
         }
 
         public byte[] ReadAsByteArray()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Replay.Common.Contracts.Virtualization
 {
@@ -7,5 +8,6 @@ namespace Replay.Common.Contracts.Virtualization
     /// </summary>
     public interface IVirtualDiskSet : IDisposable
     {
+        ICollection<IVirtualDiskVolume> GetVolumes();
     }
 }

@@ -23,6 +23,12 @@ namespace Replay.Common.Contracts.Virtualization
         /// <summary>Whether HotDisksReplace can hand out new disks after a write failure.</summary>
         bool SupportsHotDiskReplace { get; }
 
+        /// <summary>Whether the machine can be reconnected after its connection was lost.</summary>
+        bool SupportsReconnection { get; }
+
+        /// <summary>Throws when the connection to the machine is lost.</summary>
+        void VerifyConnect();
+
         IVirtualMachineDisksHandle OpenDisks();
 
         void AddNewDisk(string name, ulong capacityInSectors, ulong bytesPerSector, Func<object, int, bool> progressCallback,

@@ -95,6 +95,15 @@ namespace Replay.Common.Contracts.Win32Api
 
         void DeleteFile(string path);
 
+        /// <summary>Copies a file (CopyFile); with failIfExists an existing destination is an error.</summary>
+        void CopyFile(string existingFileName, string newFileName, bool failIfExists);
+
+        /// <summary>
+        /// The UNC path (\\server\share\...) of a path on a mapped network drive; null when the
+        /// path is on no mapped drive.
+        /// </summary>
+        string GetUncPathForMappedDrive(string path);
+
         Version GetVersionInfo(string filePath);
 
         ulong GetTotalPhysicalMemory();

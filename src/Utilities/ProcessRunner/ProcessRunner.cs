@@ -41,6 +41,11 @@ namespace Replay.Common.Implementation.Utilities.ProcessRunner
             get { return _process.ExitCode; }
         }
 
+        public int ProcessId
+        {
+            get { return _process.Id; }
+        }
+
         protected IStatusWriter StatusWriter { get; private set; }
 
         public void Start()

@@ -1,6 +1,7 @@
 namespace Replay.Common.Implementation.Virtualization.VddkApi
 {
     using System;
+    using System.Collections.Generic;
     using System.Diagnostics.CodeAnalysis;
     using System.Globalization;
     using System.IO;
@@ -26,8 +27,10 @@ namespace Replay.Common.Implementation.Virtualization.VddkApi
     using Replay.ServiceHost.Contracts.Configuration;
     using Replay.Logging;
     using Replay.ServiceHost.Implementation.Configuration;
-    using Replay.ServiceHost.Contracts.Extensions;
     using WCFClientBase;
+    using ConnectParameters = Replay.Common.VddkApi.Contracts.NativeTypes.ConnectParameters;
+    using CreateParameters = Replay.Common.VddkApi.Contracts.NativeTypes.CreateParameters;
+    using OpenFlags = Replay.Common.VddkApi.Contracts.NativeTypes.OpenFlags;
 
     // Every VDDK call runs in a separate helper process and goes through a client bound to that
     // process's port. A call that fails because the process hung, died or stopped answering starts
@@ -110,6 +113,15 @@ namespace Replay.Common.Implementation.Virtualization.VddkApi
         public void Exit()
         {
             StopVMwareProxyProcess();
+        }
+
+        /// <summary>
+        /// The proxy process loads and configures the library itself when it starts, and logs its
+        /// messages there, so initializing here only starts the process.
+        /// </summary>
+        public void InitEx(Action<string> logInfo, Action<string> logWarning, Action<string> logPanic, string libDir, string configFile)
+        {
+            StartVMwareProxyProcess();
         }
 
         public IVddkConnection Connect(ConnectParameters connectParameters)
@@ -247,6 +259,31 @@ namespace Replay.Common.Implementation.Virtualization.VddkApi
         public DiskInfo GetDiskInfo(IVddkDiskHandle diskHandle)
         {
             return Query(() => VddkApiClient.GetDiskInfo(((VddkDiskHandle) diskHandle).RawHandle.ToInt64()));
+        }
+
+        public void Read(IVddkDiskHandle diskHandle, ulong startSector, ulong numberOfSectors, byte[] buffer)
+        {
+            var data = Query(() => VddkApiClient.Read(((VddkDiskHandle) diskHandle).RawHandle.ToInt64(), startSector, numberOfSectors));
+            Array.Copy(data, buffer, data.Length);
+        }
+
+        public void Write(IVddkDiskHandle diskHandle, ulong startSector, ulong numberOfSectors, byte[] buffer)
+        {
+            Query(() => VddkApiClient.Write(((VddkDiskHandle) diskHandle).RawHandle.ToInt64(), startSector, numberOfSectors, buffer));
+        }
+
+        /// <summary>
+        /// The proxy process serves no mount API, so disk sets are opened only by an in-process
+        /// library.
+        /// </summary>
+        public IVddkDiskSetHandle OpenDiskSet(IList<IVddkDiskHandle> diskHandles, bool openReadOnly)
+        {
+            throw new NotSupportedException(VirtualizationLocalization.VddkApiProxyDiskSetsNotSupported);
+        }
+
+        public IVddkVolumeHandlesCollection GetVolumeHandles(IVddkDiskSetHandle diskSetHandle)
+        {
+            throw new NotSupportedException(VirtualizationLocalization.VddkApiProxyDiskSetsNotSupported);
         }
 
         public bool TryPrepareForAccess(ConnectParameters connectParameters, string machineName)

@@ -9,6 +9,9 @@ namespace Replay.Common.Contracts.Utilities.ProcessRunner
     {
         int ExitCode { get; }
 
+        /// <summary>The id of the started process.</summary>
+        int ProcessId { get; }
+
         void Start();
 
         /// <summary>

@@ -1,19 +1,19 @@
-namespace Miverex.Common.Implementation.Virtualization.Vmdk
+namespace Replay.Common.Implementation.Virtualization.Vmdk
 {
     using System;
     using System.Diagnostics.CodeAnalysis;
     using System.Globalization;
     using System.IO;
 
-    using Miverex.Common.Containers.Implementation.Buffers;
-    using Miverex.Common.Contracts.Export;
-    using Miverex.Common.Contracts.Virtualization;
-    using Miverex.Common.Contracts.Win32Api;
-    using Miverex.Common.VddkApi.Contracts;
-    using Miverex.Common.VddkApi.Contracts.Exceptions;
-    using Miverex.Common.VddkApi.Contracts.NativeTypes;
-    using Miverex.Localization.Base.Contracts;
-    using Miverex.Logging;
+    using Replay.Common.Containers.Implementation.Buffers;
+    using Replay.Common.Contracts.Export;
+    using Replay.Common.Contracts.Virtualization;
+    using Replay.Common.Contracts.Win32Api;
+    using Replay.Common.VddkApi.Contracts;
+    using Replay.Common.VddkApi.Contracts.Exceptions;
+    using Replay.Common.VddkApi.Contracts.NativeTypes;
+    using Replay.Localization.Base.Contracts;
+    using Replay.Logging;
 
     /// <summary>
     /// Factory for producing existing or new VMDKs
@@ -311,9 +311,9 @@ namespace Miverex.Common.Implementation.Virtualization.Vmdk
 
                 try
                 {
-                    // The disposed object is returned to the caller; the suppression on this
-                    // method refers to this path.
-                    using (var vmdk = new VmdkVirtualLocalDisk(path, null, connection, connection.VddkApi, this._win32))
+                    // The disk is returned open; it is disposed only when the steps below fail.
+                    var vmdk = new VmdkVirtualLocalDisk(path, null, connection, connection.VddkApi, this._win32);
+                    try
                     {
                         try
                         {
@@ -362,6 +362,11 @@ namespace Miverex.Common.Implementation.Virtualization.Vmdk
                         {
                             vmdk.EndBatch();
                         }
+                    }
+                    catch
+                    {
+                        vmdk.Dispose();
+                        throw;
                     }
                 }
                 catch

@@ -1,12 +1,12 @@
-namespace Miverex.Common.Implementation.Virtualization.Vmdk
+namespace Replay.Common.Implementation.Virtualization.Vmdk
 {
     using System;
     using System.Diagnostics.CodeAnalysis;
     using System.IO;
 
-    using Miverex.Common.Contracts.Virtualization;
-    using Miverex.Common.VddkApi.Contracts;
-    using Miverex.Common.VddkApi.Contracts.NativeTypes;
+    using Replay.Common.Contracts.Virtualization;
+    using Replay.Common.VddkApi.Contracts;
+    using Replay.Common.VddkApi.Contracts.NativeTypes;
 
     /// <summary>
     /// Class representing a virtual disk (VMDK) that is not local to the current machine.

@@ -2,13 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
-using Miverex.Common.Contracts.Virtualization;
-using Miverex.Common.Implementation.Virtualization.Configuring;
-using Miverex.Common.Implementation.Virtualization.VirtualBox;
-using Miverex.Logging;
-using Miverex.ServiceHost.Contracts.Services;
+using Replay.Common.Contracts.Virtualization;
+using Replay.Common.Implementation.Virtualization.Configuring;
+using Replay.Logging;
+using Replay.ServiceHost.Contracts.Services;
 
-namespace Miverex.Common.Implementation.Virtualization.Resilience
+namespace Replay.Common.Implementation.Virtualization.Resilience
 {
 	/// <summary> The common implementation of an <see cref="IDisconnectHandler"/>. </summary>
     public abstract class DisconnectHandlerBase : IDisconnectHandler

@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Miverex.Common.Contracts.Virtualization;
-using Miverex.Common.Implementation.Virtualization.Configuring;
-using Miverex.Common.Implementation.Virtualization.VirtualBox;
+using Replay.Common.Contracts.Virtualization;
+using Replay.Common.Implementation.Virtualization.Configuring;
 
-namespace Miverex.Common.Implementation.Virtualization.Resilience
+namespace Replay.Common.Implementation.Virtualization.Resilience
 {
     /// <summary> The disconnect handler for the regular VMs. </summary>
 	public class RegularDisconnectHandler : DisconnectHandlerBase
@@ -115,7 +114,8 @@ namespace Miverex.Common.Implementation.Virtualization.Resilience
 			try
 			{
 				// Only VirtualBox VMs reopen their disks here. For other VMs this does nothing.
-				var vbVirtualMachine = _virtualMachine as VirtualBoxVirtualMachine;
+				// Matched by name while Virtualization/VirtualBox (VirtualBoxVirtualMachine) is not in the build.
+				dynamic vbVirtualMachine = _virtualMachine.GetType().Name == "VirtualBoxVirtualMachine" ? _virtualMachine : null;
 				if (vbVirtualMachine != null)
 				{
 					vbVirtualMachine.OpenDisks();
