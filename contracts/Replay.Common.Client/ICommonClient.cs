@@ -11,8 +11,12 @@ namespace Replay.Common.Client
     {
         Uri Uri { get; }
 
+        TimeoutSettings TimeoutSettings { get; }
+
         IVirtualDiskManagementClient VirtualDiskManagement { get; }
 
         IHyperVAgentManagementClient HyperVAgentManagement { get; }
+
+        IVddkApiManagementCommonClient VddkApiManagement { get; }
     }
 }

@@ -716,6 +716,15 @@ namespace Replay.Common.Implementation.Virtualization {
 		}
 		
 		/// <summary>
+		///   Looks up a localized string similar to The operation &apos;{0}&apos; did not succeed before the retry timeout ran out..
+		/// </summary>
+		public static string ExportTimeoutExceptionMessage {
+			get {
+				return ResourceManager.GetString("ExportTimeoutExceptionMessage", resourceCulture);
+			}
+		}
+		
+		/// <summary>
 		///   Looks up a localized string similar to The directory &apos;{0}&apos; could not be created..
 		/// </summary>
 		public static string FailedToCreateDirectory {
@@ -1420,6 +1429,15 @@ namespace Replay.Common.Implementation.Virtualization {
 		}
 		
 		/// <summary>
+		///   Looks up a localized string similar to Disk sets and their volumes can&apos;t be opened through the VDDK API Proxy service..
+		/// </summary>
+		public static string VddkApiProxyDiskSetsNotSupported {
+			get {
+				return ResourceManager.GetString("VddkApiProxyDiskSetsNotSupported", resourceCulture);
+			}
+		}
+		
+		/// <summary>
 		///   Looks up a localized string similar to The VDDK API Proxy service has reported that an error has occured..
 		/// </summary>
 		public static string VddkApiProxyFailedMessage {
@@ -1614,6 +1632,24 @@ namespace Replay.Common.Implementation.Virtualization {
 		public static string VMNotFoundByBiosSN {
 			get {
 				return ResourceManager.GetString("VMNotFoundByBiosSN", resourceCulture);
+			}
+		}
+		
+		/// <summary>
+		///   Looks up a localized string similar to The VMware proxy process failed to start..
+		/// </summary>
+		public static string VMProxyFailedToStart {
+			get {
+				return ResourceManager.GetString("VMProxyFailedToStart", resourceCulture);
+			}
+		}
+		
+		/// <summary>
+		///   Looks up a localized string similar to The port of the VMware proxy process could not be determined from its output..
+		/// </summary>
+		public static string VMProxyPortNotDetermined {
+			get {
+				return ResourceManager.GetString("VMProxyPortNotDetermined", resourceCulture);
 			}
 		}
 		

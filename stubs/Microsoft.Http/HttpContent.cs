@@ -46,6 +46,18 @@ namespace Microsoft.Http
             }
         }
 
+        /// <summary>
+        /// The bytes the writer writes, with the content type given.
+        /// </summary>
+        public static HttpContent Create(Action<Stream> writer, string contentType)
+        {
+            using (var stream = new MemoryStream())
+            {
+                writer(stream);
+                return new HttpContent(stream.ToArray(), contentType);
+            }
+        }
+
         public byte[] ReadAsByteArray()
         {
             return _data;

@@ -8,6 +8,7 @@ namespace Replay.Common.Contracts.Virtualization
     {
         File,
         VirtualDiskAndParent,
-        Auto
+        Auto,
+        RAM
     }
 }

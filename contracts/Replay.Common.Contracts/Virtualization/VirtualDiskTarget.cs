@@ -15,6 +15,7 @@ namespace Replay.Common.Contracts.Virtualization
         Metadata,
         Snapshot = Metadata,
         SnapshotAndBase = Metadata,
-        Both
+        Both,
+        NotUsed
     }
 }

@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Miverex.Common.Contracts.Virtualization;
-using Miverex.Common.Implementation.Virtualization.Configuring;
-using Miverex.Common.Implementation.Virtualization.VirtualBox;
+using Replay.Common.Contracts.Virtualization;
+using Replay.Common.Implementation.Virtualization.Configuring;
+using Replay.Common.Implementation.Virtualization.VirtualBox;
 
-namespace Miverex.Common.Implementation.Virtualization.Resilience
+namespace Replay.Common.Implementation.Virtualization.Resilience
 {
     /// <summary> The disconnect handler for the regular VMs. </summary>
 	public class RegularDisconnectHandler : DisconnectHandlerBase
