@@ -1577,5 +1577,77 @@ namespace Replay.Common.Implementation.Virtualization {
 				return ResourceManager.GetString("WindowsServe2008R2DoesNotHaveX86Ver", resourceCulture);
 			}
 		}
+		
+		/// <summary>
+		///   Looks up a localized string similar to Compute resource with id &apos;{0}&apos; was not found.
+		/// </summary>
+		public static string ComputeResourceWithIdNotFoundError {
+			get {
+				return ResourceManager.GetString("ComputeResourceWithIdNotFoundError", resourceCulture);
+			}
+		}
+		
+		/// <summary>
+		///   Looks up a localized string similar to Could not find the specified storage profile.
+		/// </summary>
+		public static string CouldNotFindStorageProfile {
+			get {
+				return ResourceManager.GetString("CouldNotFindStorageProfile", resourceCulture);
+			}
+		}
+		
+		/// <summary>
+		///   Looks up a localized string similar to Datacenter with id &apos;{0}&apos; was not found.
+		/// </summary>
+		public static string DatacenterWithIdNotFoundError {
+			get {
+				return ResourceManager.GetString("DatacenterWithIdNotFoundError", resourceCulture);
+			}
+		}
+		
+		/// <summary>
+		///   Looks up a localized string similar to Datastore with id &apos;{0}&apos; was not found.
+		/// </summary>
+		public static string DatastoreWithIdNotFoundError {
+			get {
+				return ResourceManager.GetString("DatastoreWithIdNotFoundError", resourceCulture);
+			}
+		}
+		
+		/// <summary>
+		///   Looks up a localized string similar to The license of the vSphere server &apos;{0}&apos; has expired or is missing.
+		/// </summary>
+		public static string ESXiServerLicenseExpired {
+			get {
+				return ResourceManager.GetString("ESXiServerLicenseExpired", resourceCulture);
+			}
+		}
+		
+		/// <summary>
+		///   Looks up a localized string similar to The datastore file search task has failed.
+		/// </summary>
+		public static string FileSearchtaskFailedError {
+			get {
+				return ResourceManager.GetString("FileSearchtaskFailedError", resourceCulture);
+			}
+		}
+		
+		/// <summary>
+		///   Looks up a localized string similar to Unable to get runtime information of host &apos;{0}&apos; in compute resource &apos;{1}&apos;.
+		/// </summary>
+		public static string GetHostRuntimeInfoError {
+			get {
+				return ResourceManager.GetString("GetHostRuntimeInfoError", resourceCulture);
+			}
+		}
+		
+		/// <summary>
+		///   Looks up a localized string similar to The virtual machine has reached the maximum number of snapshots.
+		/// </summary>
+		public static string MaxSnapshotCountError {
+			get {
+				return ResourceManager.GetString("MaxSnapshotCountError", resourceCulture);
+			}
+		}
 	}
 }

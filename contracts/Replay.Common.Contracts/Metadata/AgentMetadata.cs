@@ -1,3 +1,5 @@
+using Replay.Common.Contracts.Metadata.System;
+
 namespace Replay.Common.Contracts.Metadata
 {
     /// <summary>
@@ -5,5 +7,8 @@ namespace Replay.Common.Contracts.Metadata
     /// </summary>
     public class AgentMetadata
     {
+        public OperatingSystemFamily OSVersion { get; set; }
+
+        public ProcessorArchitecture OSArchitecture { get; set; }
     }
 }

@@ -1,10 +1,12 @@
+using System.Collections.Generic;
+
 namespace Replay.Common.Contracts.Virtualization
 {
     /// <summary>
     /// A machine on an ESXi host or vCenter: the server to connect to and the managed-object ids of
     /// where the machine goes.
     /// </summary>
-    public class VmwareEsxVirtualMachineLocation : VirtualMachineLocation
+    public class VmwareEsxVirtualMachineLocation : VirtualMachineLocation, IVmwareEsxVirtualMachineLocation
     {
         public VmwareEsxVirtualMachineLocation(string vcenterHost, int vcenterPort, string userName, string password, string datastoreId,
             string resourcePoolId, string computeResourceId, string datacenterId, string name)
@@ -35,6 +37,10 @@ namespace Replay.Common.Contracts.Virtualization
         public string ComputeResourceId { get; }
 
         public string DatacenterId { get; }
+
+        public VmwareEsxDiskAllocation AllocationPolicy { get; set; }
+
+        public IList<VmwareEsxDiskStorageMapping> DiskStorageMappings { get; } = new List<VmwareEsxDiskStorageMapping>();
 
         public override string Description => VcenterHost + ":" + VcenterPort + "/" + DatastoreId + "/" + Name;
     }

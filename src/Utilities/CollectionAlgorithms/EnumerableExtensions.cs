@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Replay.Common.Implementation.Utilities.CollectionAlgorithms
 {
@@ -17,6 +18,12 @@ namespace Replay.Common.Implementation.Utilities.CollectionAlgorithms
             {
                 action(item);
             }
+        }
+
+        /// <summary>Whether the sequence is null or has no items (a string: null or "").</summary>
+        public static bool IsNullOrEmpty<T>(this IEnumerable<T> source)
+        {
+            return source == null || !source.Any();
         }
     }
 }

@@ -97,7 +97,7 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
 						   ConnectionState    = this.ConnectionState,
 						   ProductVersion     = this.ProductVersion,
 						   IsSupportedVersion = ( this.ProductVersion != null ) &&
-												( this.ProductVersion > EsxServer.MinSupportedEsxServerVersionForProtect.MinSupportedVersion )
+												( this.ProductVersion > VSphereApi.EsxServer.MinSupportedEsxServerVersionForProtect.MinSupportedVersion )
 					   };
 		}
 

@@ -23,7 +23,6 @@ using Replay.Common.Implementation.Virtualization.ESXi;
 using Replay.Logging;
 using Replay.Localization.Base.Contracts;
 using Replay.Common.Contracts.Metadata.System;using WCFClientBase;
-using VimApi = Replay.Common.Contracts.Virtualization.ESXi.Vim25Service2010.VimApi;
 using System.Diagnostics.CodeAnalysis;
 
 #endregion
@@ -615,7 +614,7 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
             {
                 // Assuming that diskName is an absolute or relative path to an existing disk
                 VimApi.VirtualMachineConfigSpec spec = EsxVirtualMachineConfiguration.CreateDiskAddSpec(
-                    computeResource, Name, diskName, dataStoreId, (uint)diskNumberAndController.Item2, diskNumberAndController.Item1, capacityBytes, preallocate, attachExistedDisk: true, storageProfileId: storageProfileId);
+                    computeResource, Name, diskName, dataStoreId, (uint)diskNumberAndController.Item2, diskNumberAndController.Item1, capacityBytes, preallocate, createFile: true, storageProfileId: storageProfileId);
                 ExecuteTask(service => service.ReconfigVM_Task(Mor, spec), cancellationToken);
             }
             catch (EsxRemoteException e)
@@ -630,7 +629,7 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
 
                 // try to create new disk
                 VimApi.VirtualMachineConfigSpec spec = EsxVirtualMachineConfiguration.CreateDiskAddSpec(
-                    computeResource, Name, diskName, dataStoreId, (uint)diskNumberAndController.Item2, diskNumberAndController.Item1, capacityBytes, preallocate, attachExistedDisk: false, storageProfileId: null);
+                    computeResource, Name, diskName, dataStoreId, (uint)diskNumberAndController.Item2, diskNumberAndController.Item1, capacityBytes, preallocate, createFile: false, storageProfileId: null);
                 ExecuteTask(service => service.ReconfigVM_Task(Mor, spec), cancellationToken);
             }
 
@@ -815,7 +814,7 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
                                 // Capacity is in KB, so 41943040 KB becomes 42949672960 bytes (40
                                 // GiB). A disk that fails here is logged and skipped, and the rest
                                 // are still returned.
-                                var disk = new EsxVirtualMachineDisk(parentBackingInfo.fileName, thinBackingInfo == null ? null : thinBackingInfo.fileName, (ulong)(virtualDisk.capacityInKB * 1024), isAdded: true);
+                                var disk = new EsxVirtualMachineDisk(parentBackingInfo.fileName, thinBackingInfo == null ? null : thinBackingInfo.fileName, (ulong)(virtualDisk.capacityInKB * 1024), parseDiskNumber: true);
                                 virtualMachineDisks.Add(disk);
                             }
                             catch (Exception e)

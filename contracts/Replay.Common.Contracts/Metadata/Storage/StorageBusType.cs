@@ -22,6 +22,17 @@ namespace Replay.Common.Contracts.Metadata.Storage
         Virtual = 14,
         FileBackedVirtual = 15,
         Spaces = 16,
-        Nvme = 17
+        Nvme = 17,
+
+        // Other spellings of the bus types above; IDE disks are ATA disks.
+        SCSI = Scsi,
+        ATAPI = Atapi,
+        ATA = Ata,
+        IDE = Ata,
+        SAS = Sas,
+        NVMe = Nvme,
+
+        /// <summary>No bus asked for: the caller picks one.</summary>
+        Auto = -1
     }
 }

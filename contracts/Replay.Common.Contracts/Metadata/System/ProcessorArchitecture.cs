@@ -6,6 +6,11 @@ namespace Replay.Common.Contracts.Metadata.System
     public enum ProcessorArchitecture
     {
         x86,
-        x64
+        x64,
+
+        // Other spellings of the same two.
+        X86 = x86,
+        x32 = x86,
+        X64 = x64
     }
 }

@@ -42,5 +42,39 @@ namespace Replay.Common.Contracts.Utilities.Converters
                     return OperatingSystemFamily.Unknown;
             }
         }
+
+        /// <summary>
+        /// The family a guest's full name (e.g. "Microsoft Windows Server 2016 (64-bit)") names;
+        /// Unknown for a name not recognised.
+        /// </summary>
+        public static OperatingSystemFamily ToOperatingSystemFamilyType(string guestFullName)
+        {
+            string name = guestFullName ?? string.Empty;
+            if (name.IndexOf("Windows", StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                string[] releases = { "Server 2022", "Server 2019", "Server 2016", "Server 2012 R2", "Server 2012", "Server 2008 R2", "Server 2008", "Server 2003", "10", "8.1", "8", "7", "Vista", "XP", "2000" };
+                OperatingSystemFamily[] families =
+                {
+                    OperatingSystemFamily.WindowsServer2022, OperatingSystemFamily.WindowsServer2019, OperatingSystemFamily.WindowsServer2016,
+                    OperatingSystemFamily.WindowsServer2012R2, OperatingSystemFamily.WindowsServer2012, OperatingSystemFamily.WindowsServer2008R2,
+                    OperatingSystemFamily.WindowsServer2008, OperatingSystemFamily.WindowsServer2003, OperatingSystemFamily.Windows10,
+                    OperatingSystemFamily.Windows8_1, OperatingSystemFamily.Windows8, OperatingSystemFamily.Windows7, OperatingSystemFamily.WindowsVista,
+                    OperatingSystemFamily.WindowsXP, OperatingSystemFamily.Windows2000
+                };
+                for (int i = 0; i < releases.Length; i++)
+                {
+                    if (name.IndexOf("Windows " + releases[i], StringComparison.OrdinalIgnoreCase) >= 0)
+                    {
+                        return families[i];
+                    }
+                }
+
+                return OperatingSystemFamily.Unknown;
+            }
+
+            return name.IndexOf("Linux", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("Ubuntu", StringComparison.OrdinalIgnoreCase) >= 0
+                ? (name.IndexOf("Ubuntu", StringComparison.OrdinalIgnoreCase) >= 0 ? OperatingSystemFamily.Ubuntu : OperatingSystemFamily.LinuxKernel3)
+                : OperatingSystemFamily.Unknown;
+        }
     }
 }

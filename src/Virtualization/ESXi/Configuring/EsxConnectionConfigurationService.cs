@@ -1,5 +1,5 @@
 using System;
-using System.Extensions;
+using Replay.Common.Implementation.Utilities;
 using Replay.ServiceHost.Contracts.Configuration;
 using Replay.ServiceHost.Implementation.Services;
 

@@ -3,7 +3,7 @@ using System.Xml.Serialization;
 using System.Web.Services.Protocols;
 
 // ReSharper disable once CheckNamespace; these namespaces are more concise
-namespace Miverex.Common.Implementation.Virtualization.VSphereApi
+namespace Replay.Common.Implementation.Virtualization.VSphereApi
 {
 	/// <summary>
 	/// Serialized as an unqualified vcSessionCookie element whose text is the cookie value.

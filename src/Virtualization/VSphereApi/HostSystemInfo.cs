@@ -1,7 +1,7 @@
-using Miverex.Common.Contracts.Virtualization.VSphereApi;
+using Replay.Common.Contracts.Virtualization.VSphereApi;
 using System.Diagnostics.CodeAnalysis;
 
-namespace Miverex.Common.Implementation.Virtualization.VSphereApi
+namespace Replay.Common.Implementation.Virtualization.VSphereApi
 {
     /// <summary>
     /// Plain data holder combining a host with its CPU package and CPU details.

@@ -1,11 +1,11 @@
-using Miverex.Common.Contracts.Virtualization.VSphereApi;
-using Miverex.Common.Implementation.Utilities.CollectionAlgorithms;
-using Miverex.Localization.Base.Contracts;
+using Replay.Common.Contracts.Virtualization.VSphereApi;
+using Replay.Common.Implementation.Utilities.CollectionAlgorithms;
+using Replay.Localization.Base.Contracts;
 using System;
 using System.Linq;
 
 // ReSharper disable once CheckNamespace; this namespace is more concise
-namespace Miverex.Common.Implementation.Virtualization.VSphereApi
+namespace Replay.Common.Implementation.Virtualization.VSphereApi
 {
     public class LicenseValidator
     {

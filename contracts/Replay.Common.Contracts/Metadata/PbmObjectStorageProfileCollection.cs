@@ -1,0 +1,9 @@
+using System.Collections.ObjectModel;
+using Replay.Common.Contracts.Metadata.Storage.Pbm;
+
+namespace Replay.Common.Contracts.Metadata
+{
+    public class PbmObjectStorageProfileCollection : Collection<PbmObjectStorageProfile>
+    {
+    }
+}
