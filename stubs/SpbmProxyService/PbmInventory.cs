@@ -1,6 +1,6 @@
 // The SPBM stand-in's own in-memory storage policy service (no part of VMware's SDK): the
 // profiles of one vCenter, which objects ("vm-3", "vm-3:2000") they are associated with and
-// which datastores satisfy them, as a test fills them. PbmService finds it by the host of its Url.
+// which datastores satisfy them, as a test fills them. PbmService finds it by the host (and port) of its Url.
 using System;
 using System.Collections.Generic;
 

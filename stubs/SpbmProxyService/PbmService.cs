@@ -53,7 +53,7 @@ namespace SpbmProxyService
 
         private PbmInventory Server()
         {
-            string host = new Uri(Url).Host;
+            string host = new Uri(Url).Authority;
             return PbmInventory.Find(host) ?? throw new WebException("The remote name could not be resolved: '" + host + "'", WebExceptionStatus.NameResolutionFailure);
         }
 

@@ -1,7 +1,7 @@
 // The vSphere stand-in's own in-memory server (no part of VMware's SDK): one ESXi host or vCenter
 // with its managed objects (folders, datacenters, compute resources, hosts, resource pools,
 // datastores and their files, virtual machines, snapshots, tasks), which a test fills. VimService
-// finds it by the host name of its Url and answers its calls from it.
+// finds it by the host (and port) of its Url and answers its calls from it.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -70,6 +70,7 @@ namespace VimApi
 
         internal object SyncRoot { get; } = new object();
 
+        /// <summary>Serves the calls to "host" (port 443) or "host:port".</summary>
         public static void Register(string host, VimInventory inventory)
         {
             lock (_servers)

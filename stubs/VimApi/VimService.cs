@@ -1,6 +1,6 @@
 // Stand-in for VimApi.VimService, the vim25 SOAP client of VMware's vSphere Web Services SDK
 // (wsdl.exe-made, SoapHttpClientProtocol), which no registry serves. It sends nothing over the
-// network: each call is answered by the VimInventory registered for the host of Url (an unknown
+// network: each call is answered by the VimInventory registered for the host[:port] of Url (an unknown
 // host fails as an unresolvable name). Faults come as SoapException whose detail element carries
 // the fault type in xsi:type, as the real client raises them; tasks finish at once and are read
 // back through RetrieveProperties.
@@ -444,7 +444,7 @@ namespace VimApi
 
         private VimInventory Server()
         {
-            string host = new Uri(Url).Host;
+            string host = new Uri(Url).Authority;
             return VimInventory.Find(host) ?? throw new WebException("The remote name could not be resolved: '" + host + "'", WebExceptionStatus.NameResolutionFailure);
         }
 

@@ -1107,10 +1107,9 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
             PbmObjectStorageProfileCollection storageProfiles;
             try
             {
-                // Each mount id is "<VM id>:<controller key>", for example "vm-42:1000". It is
-                // built from the disk's controller key, not the disk key.
+                // Each mount id is "<VM id>:<disk key>", for example "vm-42:2000".
                 IEnumerable<string> mountIds =
-                    esxVirtualDisks.Select(disk => string.Format("{0}:{1}", Mor.Value, disk.controllerKey));
+                    esxVirtualDisks.Select(disk => string.Format("{0}:{1}", Mor.Value, disk.key));
 
                 storageProfiles = EsxServer.PbmConnection.GetAssociatedProfiles(Mor.Value, mountIds, EsxServer.ServerUuid);
             }
