@@ -465,6 +465,34 @@ namespace VimApi
             return null;
         }
 
+        /// <summary>A deep copy of a data object, as a SOAP round trip gives each side its own.</summary>
+        internal static object Copy(object value)
+        {
+            if (value is Array array)
+            {
+                var copy = (Array)array.Clone();
+                for (int i = 0; i < copy.Length; i++)
+                {
+                    copy.SetValue(Copy(copy.GetValue(i)), i);
+                }
+
+                return copy;
+            }
+
+            if (!(value is DynamicData) && !(value is ManagedObjectReference))
+            {
+                return value;
+            }
+
+            object clone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(value, null);
+            foreach (FieldInfo field in clone.GetType().GetFields())
+            {
+                field.SetValue(clone, Copy(field.GetValue(clone)));
+            }
+
+            return clone;
+        }
+
         private static object Navigate(object value, string segment)
         {
             if (value == null)

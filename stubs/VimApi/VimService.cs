@@ -81,7 +81,7 @@ namespace VimApi
                         }
 
                         IEnumerable<string> paths = propertySpec.all ? server.StoredPaths(obj) : propertySpec.pathSet ?? new string[0];
-                        DynamicProperty[] properties = paths.Select(p => new DynamicProperty { name = p, val = server.Get(obj, p) }).Where(p => p.val != null).ToArray();
+                        DynamicProperty[] properties = paths.Select(p => new DynamicProperty { name = p, val = VimInventory.Copy(server.Get(obj, p)) }).Where(p => p.val != null).ToArray();
                         result.Add(new ObjectContent { obj = obj, propSet = properties.Length == 0 ? null : properties });
                     }
                 }
@@ -109,17 +109,17 @@ namespace VimApi
 
         public VirtualMachineConfigOption QueryConfigOption(ManagedObjectReference _this, string key, ManagedObjectReference host)
         {
-            return (VirtualMachineConfigOption)Session().Get(_this, "configOption");
+            return (VirtualMachineConfigOption)VimInventory.Copy(Session().Get(_this, "configOption"));
         }
 
         public ConfigTarget QueryConfigTarget(ManagedObjectReference _this, ManagedObjectReference host)
         {
-            return (ConfigTarget)Session().Get(_this, "configTarget");
+            return (ConfigTarget)VimInventory.Copy(Session().Get(_this, "configTarget"));
         }
 
         public VirtualMachineConfigOptionDescriptor[] QueryConfigOptionDescriptor(ManagedObjectReference _this)
         {
-            return (VirtualMachineConfigOptionDescriptor[])Session().Get(_this, "configOptionDescriptor");
+            return (VirtualMachineConfigOptionDescriptor[])VimInventory.Copy(Session().Get(_this, "configOptionDescriptor"));
         }
 
         public ManagedObjectReference CreateVM_Task(ManagedObjectReference _this, VirtualMachineConfigSpec config, ManagedObjectReference pool, ManagedObjectReference host)
@@ -127,7 +127,7 @@ namespace VimApi
             return Task("CreateVM_Task", _this, server =>
                 server.Objects("VirtualMachine").Any(vm => Equals(server.Get(vm, "name"), config.name) && server.Get(vm, "parent") is ManagedObjectReference folder && folder.Value == _this.Value)
                     ? (object)new DuplicateName { name = config.name }
-                    : server.CreateVirtualMachine(_this, pool, config));
+                    : server.CreateVirtualMachine(_this, pool, (VirtualMachineConfigSpec)VimInventory.Copy(config)));
         }
 
         public ManagedObjectReference RegisterVM_Task(ManagedObjectReference _this, string path, string name, bool asTemplate, ManagedObjectReference pool, ManagedObjectReference host)
@@ -139,7 +139,7 @@ namespace VimApi
 
         public ManagedObjectReference ReconfigVM_Task(ManagedObjectReference _this, VirtualMachineConfigSpec spec)
         {
-            return Task("ReconfigVM_Task", _this, server => server.Reconfigure(_this, spec));
+            return Task("ReconfigVM_Task", _this, server => server.Reconfigure(_this, (VirtualMachineConfigSpec)VimInventory.Copy(spec)));
         }
 
         public ManagedObjectReference Rename_Task(ManagedObjectReference _this, string newName)
@@ -246,7 +246,7 @@ namespace VimApi
             VimInventory server = Session();
             Record(server, "QueryChangedDiskAreas", _this);
             return server.ChangedAreas.TryGetValue(_this.Value + ":" + deviceKey, out DiskChangeInfo info)
-                ? info
+                ? (DiskChangeInfo)VimInventory.Copy(info)
                 : new DiskChangeInfo { startOffset = startOffset, changedArea = new DiskChangeExtent[0] };
         }
 

@@ -430,10 +430,11 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
         {
             if (_snapDataList.Count > 0)
             {
-                // This takes the first entry of the cached list, which is the first root snapshot
-                // in pre-order. The list is not refreshed here, so it reflects the last refresh or
+                // This takes the entry of the cached list that the server reports as the current
+                // snapshot. The list is not refreshed here, so it reflects the last refresh or
                 // property update. If the list is empty, nothing is reverted.
-                EsxVirtualMachineSnapshot current = _snapDataList.First();
+                var currentMor = EsxServer.GetDynamicProperty(Mor, "snapshot.currentSnapshot") as VimApi.ManagedObjectReference;
+                EsxVirtualMachineSnapshot current = _snapDataList.FirstOrDefault(x => currentMor != null && x.Id == currentMor.Value) ?? _snapDataList.First();
                 _logger.Debug("Reverting to snapshot {0}", current.Name);
 
                 RevertSnapshot(current.Name, cancellationToken);
@@ -607,12 +608,12 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
             // Item1 is the controller key and Item2 the unit number, as AttachDisks shows.
             Tuple<int, int> diskNumberAndController = Configuration.FindNextDiskNumberAndController(busType);
 
-            // The first attempt attaches diskName as an existing disk, with the storage profile.
-            // Only a FileAlreadyExists fault leads to the second spec, which creates a new disk
+            // The first attempt creates diskName as a new disk, with the storage profile. Only a
+            // FileAlreadyExists fault leads to the second spec, which attaches the existing disk
             // and carries no storage profile. Any other fault is rethrown.
             try
             {
-                // Assuming that diskName is an absolute or relative path to an existing disk
+                // Creates the disk file unless it already exists
                 VimApi.VirtualMachineConfigSpec spec = EsxVirtualMachineConfiguration.CreateDiskAddSpec(
                     computeResource, Name, diskName, dataStoreId, (uint)diskNumberAndController.Item2, diskNumberAndController.Item1, capacityBytes, preallocate, createFile: true, storageProfileId: storageProfileId);
                 ExecuteTask(service => service.ReconfigVM_Task(Mor, spec), cancellationToken);
@@ -627,7 +628,7 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
                     throw;
                 }
 
-                // try to create new disk
+                // the disk file exists: attach it
                 VimApi.VirtualMachineConfigSpec spec = EsxVirtualMachineConfiguration.CreateDiskAddSpec(
                     computeResource, Name, diskName, dataStoreId, (uint)diskNumberAndController.Item2, diskNumberAndController.Item1, capacityBytes, preallocate, createFile: false, storageProfileId: null);
                 ExecuteTask(service => service.ReconfigVM_Task(Mor, spec), cancellationToken);
