@@ -586,11 +586,10 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
 
             for (int busNumber = 0, i = 0; i < nonNVMeDisksToStorageControllerMapping.Count; i++)
             {
-                // Rounds up to whole 16-slot controllers: (disks + 15) / 16. For example, 1 disk
-                // gives 1 controller, 16 disks give 1, 17 give 2, and an empty disk list gives
-                // none. The 15 here is the same number as MaxNVMeDevicesPerController, but the
-                // arithmetic only needs 16 - 1.
-                int count = (nonNVMeDisksToStorageControllerMapping[i].Value.Count + MaxNVMeDevicesPerController) / MaxScsiDevicesPerController;
+                // Rounds up to whole controllers of 15 usable units (16 less the reserved unit 7):
+                // (disks + 14) / 15. For example, 1 disk gives 1 controller, 15 disks give 1, 16
+                // give 2, and an empty disk list gives none.
+                int count = (nonNVMeDisksToStorageControllerMapping[i].Value.Count + MaxScsiDevicesPerController - 2) / (MaxScsiDevicesPerController - 1);
                 for (int j = 0; j < count; j++)
                 {
                     // Arguments are evaluated left to right, so the key is read before busNumber
