@@ -340,7 +340,7 @@ namespace VimApi
         {
             ManagedObjectReference snapshot = server.Add("VirtualMachineSnapshot", null, null, name);
             server.Set(snapshot, "vm", vm);
-            server.Set(snapshot, "config", server.Get(vm, "config"));
+            server.Set(snapshot, "config", VimInventory.Copy(server.Get(vm, "config")));
             var node = new VirtualMachineSnapshotTree { snapshot = snapshot, vm = vm, name = name, description = description, quiesced = quiesced, createTime = DateTime.UtcNow };
             var info = (VirtualMachineSnapshotInfo)server.Get(vm, "snapshot") ?? new VirtualMachineSnapshotInfo { rootSnapshotList = new VirtualMachineSnapshotTree[0] };
             VirtualMachineSnapshotTree current = info.currentSnapshot == null ? null : FindNode(info.rootSnapshotList, info.currentSnapshot.Value);

@@ -100,6 +100,30 @@ namespace Replay.Common.Implementation.Tests.VSphere
         }
 
         [Fact]
+        public void CreatesFromTheSpecWhenTheConfigurationFilesCannotBeUploaded()
+        {
+            using (var lab = new VSphereLab())
+            {
+                IEsxServerInternal server = lab.Connect();
+                EsxVirtualMachineLocation location = lab.Location("app01");
+                location.CreationDetails.UseVirtualMachineConfigurationFiles = true;
+                var parameters = new VirtualMachineParameters { RamMegabytes = 1024, ProcessorCount = 1, CoresPerProcessor = 1, OperatingSystemFamily = OperatingSystemFamily.Windows10 };
+                parameters.ConfigurationFiles.Add(new EsxVirtualMachineConfigurationFile
+                {
+                    FileType = EsxConfigurationFileType.Vmx,
+                    Data = System.Text.Encoding.UTF8.GetBytes("displayName = \"app\"\nscsi0:0.fileName = \"app.vmdk\"\n")
+                });
+
+                IEsxVirtualMachine machine = server.CreateVM(location, parameters, CancellationToken.None);
+
+                Assert.True(machine.ConfigurationSetupStatus.ConfigurationProvided);
+                Assert.IsType<VirtualMachineCreationFromFileFailedException>(machine.ConfigurationSetupStatus.FailureReason);
+                Assert.Equal("windows9Guest", ((VirtualMachineConfigInfo)lab.Inventory.Get(machine.Mor, "config")).guestId);
+                Assert.DoesNotContain(lab.Inventory.Calls, c => c.StartsWith("RegisterVM_Task", StringComparison.Ordinal));
+            }
+        }
+
+        [Fact]
         public void AnExpiredTrialLicenceFailsTheCheck()
         {
             using (var lab = new VSphereLab())
@@ -135,6 +159,35 @@ namespace Replay.Common.Implementation.Tests.VSphere
                 Assert.Equal(3, detailed.Count);
                 Assert.Equal(1UL << 20, detailed.Single(f => f.FileName == "web01-flat.vmdk").Size);
                 Assert.Throws<InvalidOperationException>(() => server.QueryDataStoreFiles(lab.Datacenter.Value, lab.ComputeResource.Value, "datastore-404", "[ds1]", null));
+            }
+        }
+
+        [Fact]
+        public void DetachesTheIndependentCopiesOfDisksFromTheMachineItRunsOn()
+        {
+            using (var lab = new VSphereLab())
+            {
+                foreach (string file in new[] { "core/core.vmdk", "prot/prot.vmdk", "prot/prot-000001.vmdk" })
+                {
+                    lab.Inventory.Files["[ds1] " + file] = 1024;
+                }
+
+                VirtualDisk attached = VSphereLab.Disk(2001, 1000, 1, "[ds1] prot/prot.vmdk");
+                ((VirtualDiskFlatVer2BackingInfo)attached.backing).diskMode = "independent_nonpersistent";
+                VirtualDisk sameUuid = VSphereLab.Disk(2002, 1000, 2, "[ds1] prot/prot-000001.vmdk");
+                ((VirtualDiskFlatVer2BackingInfo)sameUuid.backing).uuid = ((VirtualDiskFlatVer2BackingInfo)attached.backing).uuid;
+                ManagedObjectReference core = lab.Inventory.AddVirtualMachine(lab.Host, lab.Datastore, "core",
+                    new VirtualLsiLogicController { key = 1000 }, VSphereLab.Disk(2000, 1000, 0, "[ds1] core/core.vmdk"), attached, sameUuid);
+                lab.Inventory.Set(core, "guest", new GuestInfo { ipAddress = Implementation.Utilities.NetworkHelper.GetLocalIPStatic() });
+                IEsxServerInternal server = lab.Connect();
+                server.FindVM(lab.Location("core")).CreateSnapshot("before-attach", CancellationToken.None);
+
+                server.DetachRemainingVirtualDisksFromCurrentVirtualMachine(CancellationToken.None);
+
+                var config = (VirtualMachineConfigInfo)lab.Inventory.Get(core, "config");
+                Assert.Equal(new[] { 2000, 2002 }, config.hardware.device.OfType<VirtualDisk>().Select(d => d.key));
+                Assert.Null(lab.Inventory.Get(core, "snapshot"));
+                Assert.True(lab.Inventory.Files.ContainsKey("[ds1] prot/prot.vmdk"));
             }
         }
 
