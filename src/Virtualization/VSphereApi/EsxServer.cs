@@ -2363,7 +2363,7 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
                 _logger.Debug ("Replacing VM \"{0}\".", vmWithTheSameLocation.Name);
                 DeleteVM(vmWithTheSameLocation, cancellationToken);
 
-                taskMor = Query(service => service.CreateVM_Task(dc.VmFolderReference,
+                taskMor = Query(service => service.CreateVM_Task(folderReference,
                     EsxVirtualMachineConfiguration.CreateSpec(cr, parameters, location, isVirtualAppliance),
                     rp.Mor,
                     null));

@@ -124,6 +124,26 @@ namespace Replay.Common.Implementation.Tests.VSphere
         }
 
         [Fact]
+        public void ReplacesAMachineOfTheSameNameInTheRequestedFolder()
+        {
+            using (var lab = new VSphereLab())
+            {
+                var vmFolder = (ManagedObjectReference)lab.Inventory.Get(lab.Datacenter, "vmFolder");
+                ManagedObjectReference apps = lab.Inventory.Add("Folder", "group-v9", vmFolder, "Apps");
+                ManagedObjectReference old = lab.Inventory.AddVirtualMachine(lab.Host, lab.Datastore, "web01");
+                lab.Inventory.Set(old, "parent", apps);
+                IEsxServerInternal server = lab.Connect();
+                EsxVirtualMachineLocation location = lab.Location("web01");
+                location.FolderId = apps.Value;
+
+                IEsxVirtualMachine machine = server.CreateVM(location, new VirtualMachineParameters { RamMegabytes = 1024, ProcessorCount = 1, CoresPerProcessor = 1 }, CancellationToken.None);
+
+                Assert.Null(lab.Inventory.Get(old, "name"));
+                Assert.Equal(apps.Value, ((ManagedObjectReference)lab.Inventory.Get(machine.Mor, "parent")).Value);
+            }
+        }
+
+        [Fact]
         public void AnExpiredTrialLicenceFailsTheCheck()
         {
             using (var lab = new VSphereLab())
