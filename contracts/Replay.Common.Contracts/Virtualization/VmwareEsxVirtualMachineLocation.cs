@@ -38,6 +38,24 @@ namespace Replay.Common.Contracts.Virtualization
 
         public string DatacenterId { get; }
 
+        public string FolderId { get; set; }
+
+        public string Uuid { get; set; }
+
+        public string VirtualMachineVersion { get; set; }
+
+        public string StorageProfileId { get; set; }
+
+        public bool UseVirtualMachineConfigurationFiles { get; set; }
+
+        public bool GenerateNewMacAddressAndUuid { get; set; }
+
+        public bool RemoveRapidRecoveryKeys { get; set; }
+
+        public VmwareEsxDiskProvisioning Provisioning { get; set; }
+
+        public string PreferredTransport { get; set; }
+
         public VmwareEsxDiskAllocation AllocationPolicy { get; set; }
 
         public IList<VmwareEsxDiskStorageMapping> DiskStorageMappings { get; } = new List<VmwareEsxDiskStorageMapping>();
