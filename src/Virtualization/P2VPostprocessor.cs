@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using Replay.Common.Contracts.Clustering;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.System;

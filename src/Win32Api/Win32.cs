@@ -5,15 +5,19 @@ namespace Replay.Common.Implementation.Win32Api
     using System.ComponentModel;
     using System.Diagnostics;
     using System.Linq;
+    using System.Net.NetworkInformation;
     using System.Runtime.InteropServices;
     using System.ServiceProcess;
     using System.Text;
     using System.Threading;
+    using Microsoft.Win32;
+    using Microsoft.Win32.SafeHandles;
     using Miverex.Common.Implementation.Win32Api.NativeTypes;
     using Replay.Common.Containers.Contracts.Buffers;
     using Replay.Common.Containers.Contracts.Collections;
     using Replay.Common.Containers.Implementation.Collections;
     using Replay.Common.Contracts.Metadata;
+    using Replay.Common.Contracts.Metadata.Network;
     using Replay.Common.Contracts.Metadata.System;
     using Replay.Common.Contracts.Metadata.Storage;
     using Replay.Common.Contracts.Storage.Win32Api;
@@ -34,7 +38,12 @@ namespace Replay.Common.Implementation.Win32Api
     public class Win32 : IWin32
     {
         private const int ErrorInsufficientBuffer = 122;
+        private const int ErrorInvalidFunction = 1;
+        private const int RelationProcessorCore = 0;
+        private const int RelationProcessorPackage = 3;
+        private const string CentralProcessorKey = @"HARDWARE\DESCRIPTION\System\CentralProcessor\";
         private const int ErrorIoPending = 997;
+        private const int ErrorFileNotFound = 2;
         private const int ErrorNoMoreFiles = 18;
         private const int ErrorNotFound = 1168;
         private const int ErrorServiceDoesNotExist = 1060;
@@ -287,12 +296,73 @@ namespace Replay.Common.Implementation.Win32Api
         }
 
         /// <summary>
-        /// Opens for overlapped writing, as OpenFileForRead opens for reading.
+        /// Opens an existing file or device for overlapped writing; handleIsAsync adds
+        /// FILE_FLAG_NO_BUFFERING.
         /// </summary>
         public INativeIOWriter OpenFileForWrite(string fileName, bool handleIsAsync)
         {
             FileAttributes flags = FileAttributes.FileFlagOverlapped | (handleIsAsync ? FileAttributes.FileFlagNoBuffering : 0);
-            return new NativeIOWriter(OpenDevice(fileName, FileAccess.GenericWrite, flags));
+            return new NativeIOWriter(OpenDevice(fileName, FileAccess.GenericRead | FileAccess.GenericWrite, flags));
+        }
+
+        public INativeIOWriter CreateFileForWrite(string fileName, bool handleIsAsync)
+        {
+            FileAttributes flags = FileAttributes.FileFlagOverlapped | (handleIsAsync ? FileAttributes.FileFlagNoBuffering : 0);
+            return new NativeIOWriter(OpenDevice(fileName, FileAccess.GenericRead | FileAccess.GenericWrite, flags, CreationDisposition.CreateAlways));
+        }
+
+        public SafeFileHandle CreateOrOpenFileForReadWrite(string fileName, uint shareMode, CreationDisposition creationDisposition)
+        {
+            SafeFileHandle handle = NativeMethods.CreateFileForStream(fileName, FileAccess.GenericRead | FileAccess.GenericWrite, (FileShare)shareMode,
+                IntPtr.Zero, creationDisposition, FileAttributes.Normal, IntPtr.Zero);
+            if (handle.IsInvalid)
+            {
+                var failure = Failure(Win32ApiLocalization.FailedToOpenFile, fileName);
+                handle.Dispose();
+                throw failure;
+            }
+
+            return handle;
+        }
+
+        /// <summary>
+        /// FindFirstFile/FindNextFile over "&lt;directory&gt;\*"; an empty directory (no match)
+        /// calls nothing.
+        /// </summary>
+        public void FindFiles(string directoryPath, Action<Win32FindData> action)
+        {
+            string pattern = directoryPath + @"\*";
+            Win32FindData findData;
+            IntPtr find = NativeMethods.FindFirstFile(pattern, out findData);
+            if (find == new IntPtr(-1))
+            {
+                int error = Marshal.GetLastWin32Error();
+                if (error == ErrorFileNotFound)
+                {
+                    return;
+                }
+
+                throw Failure(error, Win32ApiLocalization.FailedToOpenFile, pattern);
+            }
+
+            try
+            {
+                do
+                {
+                    action(findData);
+                }
+                while (NativeMethods.FindNextFile(find, out findData));
+
+                int error = Marshal.GetLastWin32Error();
+                if (error != ErrorNoMoreFiles)
+                {
+                    throw Failure(error, Win32ApiLocalization.FailedToOpenFile, pattern);
+                }
+            }
+            finally
+            {
+                NativeMethods.FindClose(find);
+            }
         }
 
         public NtfsVolumeDataBuffer GetNtfsVolumeData(IFileHandle volumeHandle)
@@ -648,6 +718,7 @@ namespace Replay.Common.Implementation.Win32Api
         /// RtlGetVersion, then the family by version and product type (1 workstation, 2 domain
         /// controller, 3 server); Windows Server 2016, 2019 and 2022 share 10.0 and differ by build.
         /// </summary>
+
         public OSVersionInfo GetVersionEx()
         {
             var info = new OSVersionInfoEx { dwOSVersionInfoSize = (uint)Marshal.SizeOf(typeof(OSVersionInfoEx)) };
@@ -657,7 +728,7 @@ namespace Replay.Common.Implementation.Win32Api
                 throw new Win32ApiFailedException(Win32ApiLocalization.FailedToGetOsVersionInfo, status);
             }
 
-            bool workstation = info.wProductType == 1;
+            bool workstation = info.wProductType == ProductType.VER_NT_WORKSTATION;
             OperatingSystemFamily family;
             switch (info.dwMajorVersion * 10 + info.dwMinorVersion)
             {
@@ -687,7 +758,7 @@ namespace Replay.Common.Implementation.Win32Api
                     break;
             }
 
-            return new OSVersionInfo { OsFamily = family };
+            return new OSVersionInfo { OsFamily = family, NativeVersionInfo = info };
         }
 
         /// <summary>
@@ -770,9 +841,125 @@ namespace Replay.Common.Implementation.Win32Api
                 DsGetDcNameFlags.DS_DIRECTORY_SERVICE_REQUIRED | DsGetDcNameFlags.DS_IP_REQUIRED);
         }
 
+        /// <summary>
+        /// One processor per package (GetLogicalProcessorInformation, processor group 0): its
+        /// cores, its logical processors, and the name and MHz the registry records for its first
+        /// logical processor. The architecture is the operating system's (x64 or x86).
+        /// </summary>
+        public IList<Processor> GetProcessors()
+        {
+            uint length = 0;
+            NativeMethods.GetLogicalProcessorInformation(IntPtr.Zero, ref length);
+            if (Marshal.GetLastWin32Error() != ErrorInsufficientBuffer)
+            {
+                throw Failure(Win32ApiLocalization.InputOutputOperationFailed);
+            }
+
+            var entries = new List<SystemLogicalProcessorInformation>();
+            IntPtr buffer = Marshal.AllocHGlobal((int)length);
+            try
+            {
+                if (!NativeMethods.GetLogicalProcessorInformation(buffer, ref length))
+                {
+                    throw Failure(Win32ApiLocalization.InputOutputOperationFailed);
+                }
+
+                int size = Marshal.SizeOf(typeof(SystemLogicalProcessorInformation));
+                for (int offset = 0; offset + size <= length; offset += size)
+                {
+                    entries.Add((SystemLogicalProcessorInformation)Marshal.PtrToStructure(IntPtr.Add(buffer, offset), typeof(SystemLogicalProcessorInformation)));
+                }
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(buffer);
+            }
+
+            var cores = entries.Where(x => x.Relationship == RelationProcessorCore).Select(x => x.ProcessorMask.ToUInt64()).ToList();
+            var processors = new List<Processor>();
+            foreach (ulong package in entries.Where(x => x.Relationship == RelationProcessorPackage).Select(x => x.ProcessorMask.ToUInt64()))
+            {
+                int first = 0;
+                while (first < 63 && (package & (1UL << first)) == 0)
+                {
+                    first++;
+                }
+
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(CentralProcessorKey + first))
+                {
+                    processors.Add(new Processor
+                    {
+                        Architecture = Environment.Is64BitOperatingSystem ? ProcessorArchitecture.x64 : ProcessorArchitecture.x86,
+                        NumberOfCores = (ushort)cores.Count(core => (core & package) != 0),
+                        NumberOfThreads = Enumerable.Range(0, 64).Count(bit => (package & (1UL << bit)) != 0),
+                        ClockSpeed = Convert.ToInt64(key?.GetValue("~MHz") ?? 0),
+                        Description = (key?.GetValue("ProcessorNameString") as string)?.Trim()
+                    });
+                }
+            }
+
+            return processors;
+        }
+
+        /// <summary>
+        /// Reading a firmware variable fails with ERROR_INVALID_FUNCTION only on a machine booted
+        /// from legacy BIOS; on UEFI it fails with a firmware error (or succeeds).
+        /// </summary>
+        public BiosType GetBiosType()
+        {
+            NativeMethods.GetFirmwareEnvironmentVariable(string.Empty, "{00000000-0000-0000-0000-000000000000}", IntPtr.Zero, 0);
+            return Marshal.GetLastWin32Error() == ErrorInvalidFunction ? BiosType.Bios : BiosType.Uefi;
+        }
+
+        /// <summary>
+        /// The network interfaces the system reports (all enabled), loopback left out. Up counts
+        /// as connected, Down and LowerLayerDown as media disconnected, NotPresent as hardware not
+        /// present, Dormant as connecting, any other state as unknown. The MAC address is written
+        /// 00:1A:2B:3C:4D:5E.
+        /// </summary>
+        public IEnumerable<NetworkAdapter> GetNetworkAdapters()
+        {
+            var adapters = new List<NetworkAdapter>();
+            foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces().Where(x => x.NetworkInterfaceType != NetworkInterfaceType.Loopback))
+            {
+                var adapter = new NetworkAdapter
+                {
+                    ConnectionName = nic.Name,
+                    Description = nic.Description,
+                    AdapterType = nic.NetworkInterfaceType.ToString(),
+                    MacAddress = string.Join(":", nic.GetPhysicalAddress().GetAddressBytes().Select(x => x.ToString("X2"))),
+                    Speed = nic.Speed,
+                    IsEnabled = true,
+                    Status = ToConnectionStatus(nic.OperationalStatus)
+                };
+
+                foreach (UnicastIPAddressInformation address in nic.GetIPProperties().UnicastAddresses)
+                {
+                    adapter.IPAddresses.Add(address.Address.ToString());
+                }
+
+                adapters.Add(adapter);
+            }
+
+            return adapters;
+        }
+
         #endregion
 
         #region Private helpers
+
+        private static NetworkConnectionStatus ToConnectionStatus(OperationalStatus status)
+        {
+            switch (status)
+            {
+                case OperationalStatus.Up: return NetworkConnectionStatus.connected;
+                case OperationalStatus.Down:
+                case OperationalStatus.LowerLayerDown: return NetworkConnectionStatus.mediaDisconnected;
+                case OperationalStatus.NotPresent: return NetworkConnectionStatus.hardwareNotPresent;
+                case OperationalStatus.Dormant: return NetworkConnectionStatus.connecting;
+                default: return NetworkConnectionStatus.unknownConnection;
+            }
+        }
 
         private const int ErrorMoreData = 234;
 
@@ -864,12 +1051,13 @@ namespace Replay.Common.Implementation.Win32Api
             return target.ToString();
         }
 
-        private static IFileHandle OpenDevice(string name, FileAccess access, FileAttributes flags = FileAttributes.FileFlagOverlapped)
+        private static IFileHandle OpenDevice(string name, FileAccess access, FileAttributes flags = FileAttributes.FileFlagOverlapped,
+            CreationDisposition creationDisposition = CreationDisposition.OpenExisting)
         {
             // A trailing backslash would open the root directory instead of the device.
             string path = name.TrimEnd('\\');
             SaferFileHandle handle = NativeMethods.CreateFile(path, access, FileShare.Read | FileShare.Write,
-                IntPtr.Zero, CreationDisposition.OpenExisting, flags, IntPtr.Zero);
+                IntPtr.Zero, creationDisposition, flags, IntPtr.Zero);
             if (handle.IsInvalid)
             {
                 var failure = Failure(Win32ApiLocalization.FailedToOpenFile, path);
@@ -1047,6 +1235,23 @@ namespace Replay.Common.Implementation.Win32Api
         }
 
         /// <summary>
+        /// Moves the end of the file to size bytes (SetFilePointerEx from the start, SetEndOfFile).
+        /// </summary>
+        internal static void SetFileSize(IFileHandle file, ulong size)
+        {
+            long position;
+            if (!NativeMethods.SetFilePointerEx(file.SafeFileHandle, (long)size, out position, 0))
+            {
+                throw Failure(Win32ApiLocalization.FailedToSetFilePointerToSpecSize, size);
+            }
+
+            if (!NativeMethods.SetEndOfFile(file.SafeFileHandle))
+            {
+                throw Failure(Win32ApiLocalization.FailedToSetEndOfFileToSize, size);
+            }
+        }
+
+        /// <summary>
         /// The bad clusters of an NTFS volume: the allocated runs of its $BadClus:$Bad stream
         /// (FSCTL_GET_RETRIEVAL_POINTERS; RETRIEVAL_POINTERS_BUFFER: ExtentCount at 0, StartingVcn
         /// at 8, then NextVcn/Lcn pairs from 16, Lcn -1 for unallocated runs). None when the stream
@@ -1067,43 +1272,54 @@ namespace Replay.Common.Implementation.Win32Api
 
             using (badClusters)
             {
-                long vcn = 0;
-                var output = new byte[16 + 16 * 1024];
-                while (true)
+                return GetExtents(badClusters);
+            }
+        }
+
+        /// <summary>
+        /// The allocated runs of an opened file or stream (FSCTL_GET_RETRIEVAL_POINTERS;
+        /// RETRIEVAL_POINTERS_BUFFER: ExtentCount at 0, StartingVcn at 8, then NextVcn/Lcn pairs
+        /// from 16, Lcn -1 for unallocated runs), as volume clusters.
+        /// </summary>
+        internal static IEnumerable<ClusterExtent> GetExtents(IFileHandle file)
+        {
+            var extents = new List<ClusterExtent>();
+            long vcn = 0;
+            var output = new byte[16 + 16 * 1024];
+            while (true)
+            {
+                uint returned;
+                int error = IoControl(file.SafeFileHandle, IOControlCode.FsctlGetRetrievalPointers, BitConverter.GetBytes(vcn), output, out returned);
+                if (error == ErrorHandleEof)
                 {
-                    uint returned;
-                    int error = IoControl(badClusters.SafeFileHandle, IOControlCode.FsctlGetRetrievalPointers, BitConverter.GetBytes(vcn), output, out returned);
-                    if (error == ErrorHandleEof)
-                    {
-                        return extents;
-                    }
-
-                    if (error != 0 && error != ErrorMoreData)
-                    {
-                        throw Failure(error, Win32ApiLocalization.IOCTLSpecTypeFailed, badClusters.Name);
-                    }
-
-                    int count = BitConverter.ToInt32(output, 0);
-                    long runVcn = BitConverter.ToInt64(output, 8);
-                    for (int i = 0; i < count; i++)
-                    {
-                        long nextVcn = BitConverter.ToInt64(output, 16 + i * 16);
-                        long lcn = BitConverter.ToInt64(output, 24 + i * 16);
-                        if (lcn != -1)
-                        {
-                            extents.Add(new ClusterExtent { ClusterOffset = (ulong)lcn, ClusterLength = (ulong)(nextVcn - runVcn) });
-                        }
-
-                        runVcn = nextVcn;
-                    }
-
-                    if (error == 0 || count == 0)
-                    {
-                        return extents;
-                    }
-
-                    vcn = runVcn;
+                    return extents;
                 }
+
+                if (error != 0 && error != ErrorMoreData)
+                {
+                    throw Failure(error, Win32ApiLocalization.IOCTLSpecTypeFailed, file.Name);
+                }
+
+                int count = BitConverter.ToInt32(output, 0);
+                long runVcn = BitConverter.ToInt64(output, 8);
+                for (int i = 0; i < count; i++)
+                {
+                    long nextVcn = BitConverter.ToInt64(output, 16 + i * 16);
+                    long lcn = BitConverter.ToInt64(output, 24 + i * 16);
+                    if (lcn != -1)
+                    {
+                        extents.Add(new ClusterExtent { ClusterOffset = (ulong)lcn, ClusterLength = (ulong)(nextVcn - runVcn) });
+                    }
+
+                    runVcn = nextVcn;
+                }
+
+                if (error == 0 || count == 0)
+                {
+                    return extents;
+                }
+
+                vcn = runVcn;
             }
         }
 

@@ -6,31 +6,29 @@ using Replay.Common.Contracts.Metadata.System;
 namespace Replay.Common.Contracts.Virtualization
 {
     /// <summary>
-    /// The hardware and guest of a virtual machine to create or update on export.
+    /// The settings of a target virtual machine. NetworkAdapters null: EthernetAdapterCount
+    /// adapters on the host's first network; empty: none. SystemBiosType: the firmware.
     /// </summary>
     public class VirtualMachineParameters
     {
         public VirtualMachineParameters()
         {
-            DisksToStorageControllerMapping = new Dictionary<StorageBusType, ICollection<uint>>();
             ConfigurationFiles = new VirtualMachineConfigurationFileCollection();
+            DisksToStorageControllerMapping = new Dictionary<StorageBusType, ICollection<uint>>();
         }
 
+        /// <summary>A new name for an existing machine; none keeps its name.</summary>
         public string Name { get; set; }
 
         public string Uuid { get; set; }
 
-        public long RamMegabytes { get; set; }
-
-        public int ProcessorCount { get; set; }
-
-        public uint CoresPerProcessor { get; set; }
-
-        public ushort EthernetAdapterCount { get; set; }
-
-        public NetworkAdapterCollection NetworkAdapters { get; set; }
-
         public OperatingSystemFamily OperatingSystemFamily { get; set; }
+
+        public ushort ProcessorCount { get; set; }
+
+        public ushort CoresPerProcessor { get; set; }
+
+        public uint RamMegabytes { get; set; }
 
         public ProcessorArchitecture OperatingSystemArchitecture { get; set; }
 
@@ -43,10 +41,14 @@ namespace Replay.Common.Contracts.Virtualization
 
         public bool SecureBootEnabled { get; set; }
 
-        public string AssetTag { get; set; }
-
         /// <summary>Whether the guest needs hardware virtualization passed through (64-bit guests on a 32-bit host).</summary>
         public bool ExtendedHypervisorNeeded { get; set; }
+
+        public string AssetTag { get; set; }
+
+        public ushort EthernetAdapterCount { get; set; }
+
+        public List<NetworkAdapter> NetworkAdapters { get; set; }
 
         public VirtualMachineConfigurationFileCollection ConfigurationFiles { get; set; }
     }

@@ -14,5 +14,8 @@ namespace Replay.Common.Contracts.Win32Api
 
         /// <summary>Writes length bytes of buffer from offsetInBuffer on at writeOffset.</summary>
         Task<NativeIOOp> StartWrite(IBuffer<byte> buffer, uint offsetInBuffer, ulong writeOffset, ulong length, object state = null);
+
+        /// <summary>Sets the file's end (its size in bytes).</summary>
+        void SetFileSize(ulong size);
     }
 }

@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
+using Microsoft.Win32.SafeHandles;
 using Replay.Common.Containers.Contracts.Collections;
 using Replay.Common.Contracts.Metadata;
+using Replay.Common.Contracts.Metadata.Network;
 using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Storage.Win32Api;
 using Replay.Common.Contracts.Win32Api.NativeTypes;
 using Replay.Common.Implementation.Win32Api.NativeTypes;
@@ -61,6 +64,20 @@ namespace Replay.Common.Contracts.Win32Api
         /// </summary>
         INativeIOWriter OpenFileForWrite(string fileName, bool handleIsAsync);
 
+        /// <summary>Creates (or replaces) a file and opens it like OpenFileForWrite.</summary>
+        INativeIOWriter CreateFileForWrite(string fileName, bool handleIsAsync);
+
+        /// <summary>
+        /// Opens a file for synchronous reading and writing (shareMode: FILE_SHARE_* bits).
+        /// </summary>
+        SafeFileHandle CreateOrOpenFileForReadWrite(string fileName, uint shareMode, CreationDisposition creationDisposition);
+
+        /// <summary>
+        /// Calls <paramref name="action"/> with each entry of a directory (its "." and ".." too);
+        /// the path has no trailing backslash.
+        /// </summary>
+        void FindFiles(string directoryPath, Action<Win32FindData> action);
+
         IFileHandle OpenVolumeReadOnly(VolumeName volumeName);
 
         NtfsVolumeDataBuffer GetNtfsVolumeData(IFileHandle volumeHandle);
@@ -102,6 +119,9 @@ namespace Replay.Common.Contracts.Win32Api
         /// <summary>The running operating system (RtlGetVersion).</summary>
         OSVersionInfo GetVersionEx();
 
+        /// <summary>The machine's physical processors with their cores (GetLogicalProcessorInformation).</summary>
+        IList<Processor> GetProcessors();
+
         /// <summary>The executable of a service, null when no service has that name.</summary>
         string GetServicePathByName(string serviceName);
 
@@ -114,5 +134,11 @@ namespace Replay.Common.Contracts.Win32Api
         void SetServiceStatus(IntPtr serviceHandle, ServiceStatus serviceStatus);
 
         DomainControllerInfo DsGetDcName(string domainName);
+
+        /// <summary>The firmware the machine booted with.</summary>
+        BiosType GetBiosType();
+
+        /// <summary>The machine's network adapters (loopback left out) with their state and addresses.</summary>
+        IEnumerable<NetworkAdapter> GetNetworkAdapters();
     }
 }

@@ -20,7 +20,9 @@ namespace Replay.Common.Implementation.Utilities.CollectionAlgorithms
             }
         }
 
-        /// <summary>Whether the sequence is null or has no items (a string: null or "").</summary>
+        /// <summary>
+        /// True for null and for a sequence (a string included) with no element.
+        /// </summary>
         public static bool IsNullOrEmpty<T>(this IEnumerable<T> source)
         {
             return source == null || !source.Any();

@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 using System.Web.Services.Protocols;
 
 using Replay.Common.Contracts.CollectionAlgorithms;
-using Replay.Common.Contracts.CommonDataContracts.System;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Virtualization;

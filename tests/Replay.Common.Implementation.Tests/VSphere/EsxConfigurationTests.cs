@@ -88,8 +88,8 @@ namespace Replay.Common.Implementation.Tests.VSphere
                 EsxNetworkAdapterTypesSelector.GetNetworkAdapterTypes(esx67, new AgentMetadata { OSVersion = OperatingSystemFamily.WindowsServer2016, OSArchitecture = ProcessorArchitecture.x64 }));
             Assert.Equal(new[] { "E1000", "Flexible", "VMXNET 2 (Enhanced)", "VMXNET 3" },
                 EsxNetworkAdapterTypesSelector.GetNetworkAdapterTypes(esx67, new AgentMetadata { OSVersion = OperatingSystemFamily.UbuntuServer22, OSArchitecture = ProcessorArchitecture.x64 }));
-            Assert.Equal(new[] { "Flexible", "VMXNET 2 (Enhanced)", "VMXNET 3" },
-                EsxNetworkAdapterTypesSelector.GetNetworkAdapterTypes(esx67, new AgentMetadata { OSVersion = OperatingSystemFamily.Windows2003, OSArchitecture = ProcessorArchitecture.x86 }));
+            Assert.Equal(new[] { "Flexible", "VMXNET 2 (Enhanced)" },
+                EsxNetworkAdapterTypesSelector.GetNetworkAdapterTypes(esx67, new AgentMetadata { OSVersion = OperatingSystemFamily.WindowsXP, OSArchitecture = ProcessorArchitecture.x86 }));
             Assert.Empty(EsxNetworkAdapterTypesSelector.GetNetworkAdapterTypes(new Version(4, 1, 0, 800380), new AgentMetadata { OSVersion = OperatingSystemFamily.Windows7 }));
             Assert.IsType<VirtualVmxnet3>(EsxNetworkAdapterTypesSelector.GetNativeTypeByName("vmxnet 3"));
             Assert.Equal("E1000e", EsxNetworkAdapterTypesSelector.GetNetworkAdapterFriendlyName(new VirtualE1000e()));

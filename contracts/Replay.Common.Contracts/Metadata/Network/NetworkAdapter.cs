@@ -1,24 +1,29 @@
+using Replay.Common.Contracts.CollectionDataContracts;
+
 namespace Replay.Common.Contracts.Metadata.Network
 {
     /// <summary>
-    /// A network adapter of a machine.
+    /// A network adapter: its connection name, description, MAC address, speed in bits per
+    /// second, state and addresses (text).
     /// </summary>
     public class NetworkAdapter
     {
-        public string AdapterType { get; set; }
+        public string ConnectionName { get; set; }
 
         public string Description { get; set; }
+
+        public string AdapterType { get; set; }
 
         public string ProductName { get; set; }
 
         public string MacAddress { get; set; }
 
-        public bool IsEnabled { get; set; }
-
-        /// <summary>Bits per second.</summary>
         public long Speed { get; set; }
 
-        /// <summary>The network (connection) the adapter is attached to.</summary>
-        public string ConnectionName { get; set; }
+        public bool IsEnabled { get; set; }
+
+        public NetworkConnectionStatus Status { get; set; }
+
+        public StringCollection IPAddresses { get; set; } = new StringCollection();
     }
 }

@@ -2,6 +2,7 @@ namespace Replay.Common.Contracts.Metadata.Storage
 {
     /// <summary>
     /// The bus a disk hangs on, numbered as STORAGE_BUS_TYPE (and VDS_STORAGE_BUS_TYPE) number it.
+    /// The virtual machine targets' spellings (Ide, SAS, Fc, NVMe) are the same values.
     /// </summary>
     public enum StorageBusType
     {
@@ -23,14 +24,14 @@ namespace Replay.Common.Contracts.Metadata.Storage
         FileBackedVirtual = 15,
         Spaces = 16,
         Nvme = 17,
-
-        // Other spellings of the bus types above; IDE disks are ATA disks.
+        Ide = Ata,
+        SAS = Sas,
+        Fc = Fibre,
+        NVMe = Nvme,
         SCSI = Scsi,
         ATAPI = Atapi,
         ATA = Ata,
         IDE = Ata,
-        SAS = Sas,
-        NVMe = Nvme,
 
         /// <summary>No bus asked for: the caller picks one.</summary>
         Auto = -1

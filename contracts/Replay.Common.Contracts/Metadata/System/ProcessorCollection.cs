@@ -1,8 +1,10 @@
 using System.Collections.ObjectModel;
-using Replay.Common.Contracts.CommonDataContracts.System;
 
 namespace Replay.Common.Contracts.Metadata.System
 {
+    /// <summary>
+    /// A list of Processor.
+    /// </summary>
     public class ProcessorCollection : Collection<Processor>
     {
     }
