@@ -12,5 +12,8 @@ namespace Replay.Common.Contracts.Virtualization
     {
         [DataMember]
         public string FileName { get; set; }
+
+        [DataMember]
+        public byte[] Data { get; set; }
     }
 }

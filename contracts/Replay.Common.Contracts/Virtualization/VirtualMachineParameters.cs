@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Replay.Common.Contracts.Metadata.Network;
+using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.System;
 
 namespace Replay.Common.Contracts.Virtualization
@@ -13,7 +14,13 @@ namespace Replay.Common.Contracts.Virtualization
         public VirtualMachineParameters()
         {
             ConfigurationFiles = new VirtualMachineConfigurationFileCollection();
+            DisksToStorageControllerMapping = new Dictionary<StorageBusType, ICollection<uint>>();
         }
+
+        /// <summary>A new name for an existing machine; none keeps its name.</summary>
+        public string Name { get; set; }
+
+        public string Uuid { get; set; }
 
         public OperatingSystemFamily OperatingSystemFamily { get; set; }
 
@@ -21,9 +28,21 @@ namespace Replay.Common.Contracts.Virtualization
 
         public ushort CoresPerProcessor { get; set; }
 
-        public ulong RamMegabytes { get; set; }
+        public uint RamMegabytes { get; set; }
+
+        public ProcessorArchitecture OperatingSystemArchitecture { get; set; }
+
+        public StorageBusType BusType { get; set; }
+
+        /// <summary>The disk numbers on each kind of storage controller.</summary>
+        public IDictionary<StorageBusType, ICollection<uint>> DisksToStorageControllerMapping { get; set; }
 
         public BiosType SystemBiosType { get; set; }
+
+        public bool SecureBootEnabled { get; set; }
+
+        /// <summary>Whether the guest needs hardware virtualization passed through (64-bit guests on a 32-bit host).</summary>
+        public bool ExtendedHypervisorNeeded { get; set; }
 
         public string AssetTag { get; set; }
 

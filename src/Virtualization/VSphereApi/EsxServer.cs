@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 using System.Web.Services.Protocols;
 
 using Replay.Common.Contracts.CollectionAlgorithms;
-using Replay.Common.Contracts.CommonDataContracts.System;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Virtualization;
@@ -2363,7 +2362,7 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
                 _logger.Debug ("Replacing VM \"{0}\".", vmWithTheSameLocation.Name);
                 DeleteVM(vmWithTheSameLocation, cancellationToken);
 
-                taskMor = Query(service => service.CreateVM_Task(dc.VmFolderReference,
+                taskMor = Query(service => service.CreateVM_Task(folderReference,
                     EsxVirtualMachineConfiguration.CreateSpec(cr, parameters, location, isVirtualAppliance),
                     rp.Mor,
                     null));

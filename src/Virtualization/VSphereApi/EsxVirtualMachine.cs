@@ -23,7 +23,6 @@ using Replay.Common.Implementation.Virtualization.ESXi;
 using Replay.Logging;
 using Replay.Localization.Base.Contracts;
 using Replay.Common.Contracts.Metadata.System;using WCFClientBase;
-using VimApi = Replay.Common.Contracts.Virtualization.ESXi.Vim25Service2010.VimApi;
 using System.Diagnostics.CodeAnalysis;
 
 #endregion
@@ -431,10 +430,11 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
         {
             if (_snapDataList.Count > 0)
             {
-                // This takes the first entry of the cached list, which is the first root snapshot
-                // in pre-order. The list is not refreshed here, so it reflects the last refresh or
+                // This takes the entry of the cached list that the server reports as the current
+                // snapshot. The list is not refreshed here, so it reflects the last refresh or
                 // property update. If the list is empty, nothing is reverted.
-                EsxVirtualMachineSnapshot current = _snapDataList.First();
+                var currentMor = EsxServer.GetDynamicProperty(Mor, "snapshot.currentSnapshot") as VimApi.ManagedObjectReference;
+                EsxVirtualMachineSnapshot current = _snapDataList.FirstOrDefault(x => currentMor != null && x.Id == currentMor.Value) ?? _snapDataList.First();
                 _logger.Debug("Reverting to snapshot {0}", current.Name);
 
                 RevertSnapshot(current.Name, cancellationToken);
@@ -608,14 +608,14 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
             // Item1 is the controller key and Item2 the unit number, as AttachDisks shows.
             Tuple<int, int> diskNumberAndController = Configuration.FindNextDiskNumberAndController(busType);
 
-            // The first attempt attaches diskName as an existing disk, with the storage profile.
-            // Only a FileAlreadyExists fault leads to the second spec, which creates a new disk
+            // The first attempt creates diskName as a new disk, with the storage profile. Only a
+            // FileAlreadyExists fault leads to the second spec, which attaches the existing disk
             // and carries no storage profile. Any other fault is rethrown.
             try
             {
-                // Assuming that diskName is an absolute or relative path to an existing disk
+                // Creates the disk file unless it already exists
                 VimApi.VirtualMachineConfigSpec spec = EsxVirtualMachineConfiguration.CreateDiskAddSpec(
-                    computeResource, Name, diskName, dataStoreId, (uint)diskNumberAndController.Item2, diskNumberAndController.Item1, capacityBytes, preallocate, attachExistedDisk: true, storageProfileId: storageProfileId);
+                    computeResource, Name, diskName, dataStoreId, (uint)diskNumberAndController.Item2, diskNumberAndController.Item1, capacityBytes, preallocate, createFile: true, storageProfileId: storageProfileId);
                 ExecuteTask(service => service.ReconfigVM_Task(Mor, spec), cancellationToken);
             }
             catch (EsxRemoteException e)
@@ -628,9 +628,9 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
                     throw;
                 }
 
-                // try to create new disk
+                // the disk file exists: attach it
                 VimApi.VirtualMachineConfigSpec spec = EsxVirtualMachineConfiguration.CreateDiskAddSpec(
-                    computeResource, Name, diskName, dataStoreId, (uint)diskNumberAndController.Item2, diskNumberAndController.Item1, capacityBytes, preallocate, attachExistedDisk: false, storageProfileId: null);
+                    computeResource, Name, diskName, dataStoreId, (uint)diskNumberAndController.Item2, diskNumberAndController.Item1, capacityBytes, preallocate, createFile: false, storageProfileId: null);
                 ExecuteTask(service => service.ReconfigVM_Task(Mor, spec), cancellationToken);
             }
 
@@ -815,7 +815,7 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
                                 // Capacity is in KB, so 41943040 KB becomes 42949672960 bytes (40
                                 // GiB). A disk that fails here is logged and skipped, and the rest
                                 // are still returned.
-                                var disk = new EsxVirtualMachineDisk(parentBackingInfo.fileName, thinBackingInfo == null ? null : thinBackingInfo.fileName, (ulong)(virtualDisk.capacityInKB * 1024), isAdded: true);
+                                var disk = new EsxVirtualMachineDisk(parentBackingInfo.fileName, thinBackingInfo == null ? null : thinBackingInfo.fileName, (ulong)(virtualDisk.capacityInKB * 1024), parseDiskNumber: true);
                                 virtualMachineDisks.Add(disk);
                             }
                             catch (Exception e)
@@ -1108,10 +1108,9 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
             PbmObjectStorageProfileCollection storageProfiles;
             try
             {
-                // Each mount id is "<VM id>:<controller key>", for example "vm-42:1000". It is
-                // built from the disk's controller key, not the disk key.
+                // Each mount id is "<VM id>:<disk key>", for example "vm-42:2000".
                 IEnumerable<string> mountIds =
-                    esxVirtualDisks.Select(disk => string.Format("{0}:{1}", Mor.Value, disk.controllerKey));
+                    esxVirtualDisks.Select(disk => string.Format("{0}:{1}", Mor.Value, disk.key));
 
                 storageProfiles = EsxServer.PbmConnection.GetAssociatedProfiles(Mor.Value, mountIds, EsxServer.ServerUuid);
             }

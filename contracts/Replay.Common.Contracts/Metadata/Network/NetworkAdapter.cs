@@ -14,6 +14,8 @@ namespace Replay.Common.Contracts.Metadata.Network
 
         public string AdapterType { get; set; }
 
+        public string ProductName { get; set; }
+
         public string MacAddress { get; set; }
 
         public long Speed { get; set; }

@@ -27,6 +27,13 @@ namespace Replay.Common.Contracts.Metadata.Storage
         Ide = Ata,
         SAS = Sas,
         Fc = Fibre,
-        NVMe = Nvme
+        NVMe = Nvme,
+        SCSI = Scsi,
+        ATAPI = Atapi,
+        ATA = Ata,
+        IDE = Ata,
+
+        /// <summary>No bus asked for: the caller picks one.</summary>
+        Auto = -1
     }
 }

@@ -7,6 +7,8 @@ namespace Replay.Common.Contracts.Metadata.System
     {
         x86,
         I386 = x86,
+        X86 = x86,
+        x32 = x86,
         x64,
         X64 = x64
     }
