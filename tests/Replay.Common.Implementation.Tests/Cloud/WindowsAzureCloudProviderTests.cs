@@ -26,7 +26,7 @@ namespace Replay.Common.Implementation.Tests.Cloud
             var configuration = new AzureCloudConfiguration
             {
                 ReadBufferSize = 256 * 1024, WriteBufferSize = 64 * 1024, MountBufferSize = 1024 * 1024,
-                MaxUploadThreads = 3, MaxDownloadThreads = 4, RequestTimeout = TimeSpan.FromSeconds(5)
+                MaxUploadThreads = 3, MaxDownloadThreads = 4, RequestTimeout = TimeSpan.FromSeconds(30)
             };
             return new WindowsAzureCloudProvider(credentials ?? _server.Credentials, configuration, false);
         }
