@@ -16,7 +16,7 @@ namespace Replay.Common.Implementation.NetworkScanner
     using System.Threading;
     using System.Threading.Tasks;
 
-    using Microsoft.TeamFoundation.Build.Common;
+    using NetFwTypeLib;
 
     using Replay.Common.Contracts.NetworkScanner;
     using Replay.Common.Contracts.Utilities.ProcessRunner;

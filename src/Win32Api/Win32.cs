@@ -23,6 +23,7 @@ namespace Replay.Common.Implementation.Win32Api
     using Replay.Common.Contracts.Storage.Win32Api;
     using Replay.Common.Contracts.Win32Api;
     using Replay.Common.Contracts.Win32Api.NativeTypes;
+    using Replay.Common.Contracts.WindowsServices;
     using Replay.Common.Implementation.Win32Api.NativeTypes;
     using Replay.Localization.Base.Contracts;
     using FileAccess = Replay.Common.Implementation.Win32Api.NativeTypes.FileAccess;
@@ -988,6 +989,96 @@ namespace Replay.Common.Implementation.Win32Api
                 case OperationalStatus.Dormant: return NetworkConnectionStatus.connecting;
                 default: return NetworkConnectionStatus.unknownConnection;
             }
+        }
+
+        public ServerInfo[] GetServerInfo(string domain, ServerType type)
+        {
+            IntPtr buffer;
+            int entriesRead, totalEntries;
+            if (NativeMethods.NetServerEnum(null, 101, out buffer, -1, out entriesRead, out totalEntries, (uint)type, domain, IntPtr.Zero) != 0)
+            {
+                return null;
+            }
+
+            try
+            {
+                int size = Marshal.SizeOf(typeof(NativeMethods.ServerInfo101));
+                return Enumerable.Range(0, entriesRead)
+                    .Select(i => (NativeMethods.ServerInfo101)Marshal.PtrToStructure(buffer + i * size, typeof(NativeMethods.ServerInfo101)))
+                    .Select(info => new ServerInfo { ServerName = info.Name, Type = info.Type })
+                    .ToArray();
+            }
+            finally
+            {
+                NativeMethods.NetApiBufferFree(buffer);
+            }
+        }
+
+        public ServerType GetServerType(string serverName)
+        {
+            IntPtr buffer;
+            if (NativeMethods.NetServerGetInfo(serverName, 101, out buffer) != 0)
+            {
+                return ServerType.None;
+            }
+
+            try
+            {
+                return (ServerType)((NativeMethods.ServerInfo101)Marshal.PtrToStructure(buffer, typeof(NativeMethods.ServerInfo101))).Type;
+            }
+            finally
+            {
+                NativeMethods.NetApiBufferFree(buffer);
+            }
+        }
+
+        public Dictionary<System.Net.IPAddress, DeviceInfo> GetAllDevicesOnLAN()
+        {
+            int size = 0;
+            NativeMethods.GetIpNetTable(IntPtr.Zero, ref size, true);
+            IntPtr table = Marshal.AllocHGlobal(size);
+            try
+            {
+                int error = NativeMethods.GetIpNetTable(table, ref size, true);
+                if (error != 0)
+                {
+                    throw Failure(error, Win32ApiLocalization.InputOutputOperationFailed);
+                }
+
+                // MIB_IPNETTABLE: the row count, then 24-byte MIB_IPNETROWs (index, address length,
+                // 8 address bytes, IPv4 address, type).
+                var devices = new Dictionary<System.Net.IPAddress, DeviceInfo>();
+                int count = Marshal.ReadInt32(table);
+                for (int i = 0; i < count; i++)
+                {
+                    IntPtr row = table + 4 + i * 24;
+                    var mac = new byte[Math.Min(Marshal.ReadInt32(row, 4), 8)];
+                    Marshal.Copy(row + 8, mac, 0, mac.Length);
+                    var address = new System.Net.IPAddress(BitConverter.GetBytes(Marshal.ReadInt32(row, 16)));
+                    devices[address] = new DeviceInfo { PhysicalAddress = new PhysicalAddress(mac), DeviceType = ServerType.None };
+                }
+
+                return devices;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(table);
+            }
+        }
+
+        public void ChangeWindowsServiceStartType(string serviceName, WindowsServiceStartType startType)
+        {
+            const uint serviceChangeConfig = 0x2;
+            const uint serviceNoChange = 0xFFFFFFFF;
+            WithService(serviceName, serviceChangeConfig, service =>
+            {
+                if (!NativeMethods.ChangeServiceConfig(service, serviceNoChange, (uint)startType, serviceNoChange, null, null, IntPtr.Zero, null, null, null, null))
+                {
+                    throw Failure(Win32ApiLocalization.InputOutputOperationFailed);
+                }
+
+                return true;
+            }, false);
         }
 
         private const int ErrorMoreData = 234;

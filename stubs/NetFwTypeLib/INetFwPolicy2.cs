@@ -8,6 +8,10 @@ namespace NetFwTypeLib
     {
         INetFwRules Rules { get; }
 
+        int CurrentProfileTypes { get; }
+
+        bool IsRuleGroupEnabled(int profileTypesBitmask, string group);
+
         void EnableRuleGroup(int profileTypesBitmask, string group, bool enable);
     }
 }

@@ -10,6 +10,7 @@ using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Storage.Win32Api;
 using Replay.Common.Contracts.Win32Api.NativeTypes;
+using Replay.Common.Contracts.WindowsServices;
 using Replay.Common.Implementation.Win32Api.NativeTypes;
 
 namespace Replay.Common.Contracts.Win32Api
@@ -149,5 +150,16 @@ namespace Replay.Common.Contracts.Win32Api
 
         /// <summary>The machine's network adapters (loopback left out) with their state and addresses.</summary>
         IEnumerable<NetworkAdapter> GetNetworkAdapters();
+
+        /// <summary>The browse list's servers of the given types in a domain (null: the primary one), null when it cannot be had (NetServerEnum).</summary>
+        ServerInfo[] GetServerInfo(string domain, ServerType type);
+
+        /// <summary>The SV_TYPE_* flags of one server, None when it does not answer (NetServerGetInfo).</summary>
+        ServerType GetServerType(string serverName);
+
+        /// <summary>The devices of the machine's ARP table by address (GetIpNetTable).</summary>
+        Dictionary<System.Net.IPAddress, DeviceInfo> GetAllDevicesOnLAN();
+
+        void ChangeWindowsServiceStartType(string serviceName, WindowsServiceStartType startType);
     }
 }
