@@ -44,9 +44,14 @@ namespace Replay.Common.Implementation.Tests.Sockets
         {
             private readonly Socket _socket;
 
-            public SocketAdapter(Socket socket) => _socket = socket;
+            public SocketAdapter(Socket socket)
+            {
+                _socket = socket;
+                // Kept from the start: Mono's Socket.RemoteEndPoint throws once the peer reset.
+                RemoteEndPoint = socket.RemoteEndPoint;
+            }
 
-            public EndPoint RemoteEndPoint => _socket.RemoteEndPoint;
+            public EndPoint RemoteEndPoint { get; }
 
             public int Receive(byte[] buffer, int offset, int size) => _socket.Receive(buffer, offset, size, SocketFlags.None);
 
