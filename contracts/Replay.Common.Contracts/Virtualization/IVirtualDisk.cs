@@ -33,7 +33,7 @@ namespace Replay.Common.Contracts.Virtualization
 
         void WriteStream(VirtualDiskTarget target, MemoryStream stream);
 
-        void TakeSnapshot(Func<object, int, bool> progressCallback, object progressCallbackData = null);
+        void TakeSnapshot(Func<object, int, bool> progressCallback = null, object progressCallbackData = null);
 
         void Delete(VirtualDiskTarget target);
 

@@ -8,5 +8,7 @@ namespace Replay.Common.Contracts.Virtualization
     public interface IVirtualMachineDisksHandle : IDisposable
     {
         IVirtualDisk GetDisk(string name);
+
+        void ReplaceDisk(string name, IVirtualDisk newDisk);
     }
 }

@@ -12,6 +12,7 @@ namespace Replay.Common.Contracts.Virtualization
         Data,
         Base = Data,
         Current = Data,
+        ProtectedDisk = Data,
         Metadata,
         Snapshot = Metadata,
         SnapshotAndBase = Metadata,

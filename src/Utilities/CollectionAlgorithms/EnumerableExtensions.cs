@@ -27,5 +27,19 @@ namespace Replay.Common.Implementation.Utilities.CollectionAlgorithms
         {
             return source == null || !source.Any();
         }
+
+        /// <summary>
+        /// The sum of the values, unchecked as the caller's own additions are.
+        /// </summary>
+        public static ulong Sum(this IEnumerable<ulong> source)
+        {
+            ulong sum = 0;
+            foreach (var value in source)
+            {
+                sum += value;
+            }
+
+            return sum;
+        }
     }
 }

@@ -10,7 +10,6 @@ namespace Replay.Common.Implementation.Virtualization.ESXi
     using Contracts;
     using Contracts.Export;
     using Contracts.Metadata.Storage;
-    using Contracts.ReplayServices;
     using Contracts.Virtualization;
     using Contracts.Virtualization.ESXi;
     using Contracts.Virtualization.VddkApi;
@@ -28,6 +27,8 @@ namespace Replay.Common.Implementation.Virtualization.ESXi
     using Replay.Logging;
 
     using VimApi;
+
+    using ConnectParameters = Replay.Common.VddkApi.Contracts.NativeTypes.ConnectParameters;
 
     /// <summary>
     ///     ESX Virtual Machine implementation class
@@ -216,6 +217,8 @@ namespace Replay.Common.Implementation.Virtualization.ESXi
         {
             get { return _virtualDiskFactory.HeadsPerCylinder; }
         }
+
+        public bool SupportsHotDiskReplace => true;
 
         public bool SupportsReconnection => true;
 

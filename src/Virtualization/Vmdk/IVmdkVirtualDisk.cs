@@ -9,6 +9,8 @@ namespace Replay.Common.Implementation.Virtualization.Vmdk
 	/// </summary>
 	public interface IVmdkVirtualDisk : IVirtualDisk
 	{
+		new System.Guid Id { get; set; }
+
 		void MountBase();
 
 		void MountSnapshot();
