@@ -5,6 +5,7 @@ namespace Replay.Common.Implementation.Virtualization
     using Contracts.Metadata;
     using Contracts.Metadata.System;
     using Contracts.Virtualization;
+    using Contracts.Win32Api;
     using Logging;
     using System;
     using System.Diagnostics.CodeAnalysis;
@@ -23,20 +24,20 @@ namespace Replay.Common.Implementation.Virtualization
 
         private readonly IVirtualMachineFactory _virtualMachineFactory;
         private readonly IExportConfigurationService _exportConfigurationService;
-        private readonly IVolumeRawReaderWriterFactory _volumeRawReaderWriterFactory;
+        private readonly IWin32 _win32;
 
         public VirtualMachineBuilderFactory(IDiskReader diskReader,
             IVolumeReader volumeReader,
             IVirtualDiskWriter virtualDiskWriter,
             IVirtualMachineFactory virtualMachineFactory,
-            IVolumeRawReaderWriterFactory volumeRawReaderWriterFactory,
+            IWin32 win32,
             IExportConfigurationService exportConfigurationService)
         {
             _diskReader = diskReader;
             _volumeReader = volumeReader;
             _virtualDiskWriter = virtualDiskWriter;
             _virtualMachineFactory = virtualMachineFactory;
-            _volumeRawReaderWriterFactory = volumeRawReaderWriterFactory;
+            _win32 = win32;
             _exportConfigurationService = exportConfigurationService;
         }
 
@@ -85,7 +86,7 @@ namespace Replay.Common.Implementation.Virtualization
                 // agent OS is Unknown.
                 var agentOsVersion = agentMetadata.OSVersion;
                 if (agentOsVersion == OperatingSystemFamily.Unknown)
-                    agentOsVersion = virtualMachineParameters.OSVersion;
+                    agentOsVersion = virtualMachineParameters.OperatingSystemFamily;
 
                 // Linux is checked first; every other known OS family is built with the Windows
                 // builder.
@@ -93,17 +94,15 @@ namespace Replay.Common.Implementation.Virtualization
                     return new VirtualMachineBuilderLinux(_diskReader,
                         _volumeReader,
                         _virtualDiskWriter,
-                        _volumeRawReaderWriterFactory,
+                        _win32,
                         machine,
-                        disconnectHandler,
                         cancellationToken);
                 if (agentOsVersion != OperatingSystemFamily.Unknown)
                     return new VirtualMachineBuilderWindows(_diskReader,
                         _volumeReader,
                         _virtualDiskWriter,
-                        _volumeRawReaderWriterFactory,
+                        _win32,
                         machine,
-                        disconnectHandler,
                         cancellationToken);
                 
                 // Reached only when both the agent metadata and the parameters report Unknown.

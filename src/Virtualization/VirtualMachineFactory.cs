@@ -37,7 +37,6 @@ namespace Replay.Common.Implementation.Virtualization
         private readonly IMetadataCacheServiceAdapter _metadataCacheService;
         private readonly IHyperVVirtualMachineFactory _hyperVVirtualMachineFactory;
         private readonly IVirtualBoxVirtualMachineFactory _virtualBoxVirtualMachineFactory;
-        private readonly IWindowsAzureVirtualMachineFactory _windowsAzureVirtualMachineFactory;
         private readonly IVddkApiFactory _vddkApiFactory;
         private readonly IWin32 _win32;
 
@@ -52,7 +51,6 @@ namespace Replay.Common.Implementation.Virtualization
             IHyperVVirtualMachineFactory hyperVVirtualMachineFactory,
             IVirtualBoxVirtualMachineFactory virtualBoxVirtualMachineFactory,
             IWin32 win32,
-            IWindowsAzureVirtualMachineFactory windowsAzureVirtualMachineFactory,
             IVddkApiFactory vddkApiFactory)
         {
             _virtualBoxVirtualMachineFactory = virtualBoxVirtualMachineFactory;
@@ -65,7 +63,6 @@ namespace Replay.Common.Implementation.Virtualization
             _vddkApiFactory = vddkApiFactory;
             _metadataCacheService = metadataCacheService;
             _hyperVVirtualMachineFactory = hyperVVirtualMachineFactory;
-            _windowsAzureVirtualMachineFactory = windowsAzureVirtualMachineFactory;
         }
 
         [SuppressMessage("Microsoft.Maintainability", "CA1506:AvoidExcessiveClassCoupling", Justification = "We need to have it for a proper export support")]
@@ -79,13 +76,7 @@ namespace Replay.Common.Implementation.Virtualization
             // Create does not check for an existing .vmx file; Attach does.
             var workstationLocation = location as IVmwareWorkstationVirtualMachineLocation;
             if (workstationLocation != null)
-                return new VmwareWorkstationVirtualMachine(
-                    _virtualDiskFactory,
-                    workstationLocation,
-                    virtualMachineParameters,
-                    _win32,
-                    _vddkApiFactory,
-                    cancellationToken);
+                throw new NotSupportedException(VirtualizationLocalization.WorkstationExportTargetNotSupported);
 
             var esxLocation = location as IVmwareEsxVirtualMachineLocation;
             if (esxLocation != null)
@@ -141,13 +132,7 @@ namespace Replay.Common.Implementation.Virtualization
             {
                 // Only Resource Manager credentials are accepted; any other credentials become
                 // null.
-                var azureCredentials = credentials as WindowsAzureResourceManagerCredentials;
-                return _windowsAzureVirtualMachineFactory.Create(
-                    windowsAzureConnection, 
-                    virtualMachineParameters, 
-                    agentMetadata,
-                    azureCredentials , 
-                    cancellationToken);
+                throw new NotSupportedException(VirtualizationLocalization.AzureExportTargetNotSupported);
             }
             // Thrown when the location matches none of the supported types, including a null
             // location.
@@ -175,13 +160,7 @@ namespace Replay.Common.Implementation.Virtualization
 
                 // Attach and Create build the same workstation object; only the .vmx existence
                 // check differs.
-                return new VmwareWorkstationVirtualMachine(
-                    _virtualDiskFactory,
-                    workstationLocation,
-                    virtualMachineParameters,
-                    _win32,
-                    _vddkApiFactory,
-                    cancellationToken);
+                throw new NotSupportedException(VirtualizationLocalization.WorkstationExportTargetNotSupported);
             }
             // ESXi attach makes no existence check here and builds the same object as Create.
             var esxLocation = location as IVmwareEsxVirtualMachineLocation;
@@ -220,13 +199,7 @@ namespace Replay.Common.Implementation.Virtualization
             var windowsAzureConnection = location as IWindowsAzureVirtualMachineLocation;
             if (windowsAzureConnection != null)
             {
-                var azureCredentials = credentials as WindowsAzureResourceManagerCredentials;
-                return _windowsAzureVirtualMachineFactory.Attach(
-                    windowsAzureConnection,
-                    virtualMachineParameters,
-                    agentMetadata,
-                    azureCredentials,
-                    cancellationToken);
+                throw new NotSupportedException(VirtualizationLocalization.AzureExportTargetNotSupported);
             }
 
             // Same rule as Create: an unmatched location type is an argument error.

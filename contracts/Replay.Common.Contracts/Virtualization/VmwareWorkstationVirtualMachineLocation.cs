@@ -3,7 +3,7 @@ namespace Replay.Common.Contracts.Virtualization
     /// <summary>
     /// A VMware Workstation machine: the folder that holds it and its name.
     /// </summary>
-    public class VmwareWorkstationVirtualMachineLocation : VirtualMachineLocation
+    public class VmwareWorkstationVirtualMachineLocation : VirtualMachineLocation, IVmwareWorkstationVirtualMachineLocation
     {
         public VmwareWorkstationVirtualMachineLocation(string path, string name)
             : base(name)
