@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Replay.Common.Contracts.Export;
 
 namespace Replay.Common.Contracts.Virtualization
 {
@@ -6,7 +7,7 @@ namespace Replay.Common.Contracts.Virtualization
     /// A machine on an ESXi host or vCenter: the server to connect to and the managed-object ids of
     /// where the machine goes.
     /// </summary>
-    public class VmwareEsxVirtualMachineLocation : VirtualMachineLocation, IVmwareEsxVirtualMachineLocation
+    public class VmwareEsxVirtualMachineLocation : VirtualMachineLocation, IVmwareEsxVirtualMachineLocation, IVMProxyProcessDescriptor
     {
         public VmwareEsxVirtualMachineLocation(string vcenterHost, int vcenterPort, string userName, string password, string datastoreId,
             string resourcePoolId, string computeResourceId, string datacenterId, string name)
@@ -59,6 +60,9 @@ namespace Replay.Common.Contracts.Virtualization
         public VmwareEsxDiskAllocation AllocationPolicy { get; set; }
 
         public IList<VmwareEsxDiskStorageMapping> DiskStorageMappings { get; } = new List<VmwareEsxDiskStorageMapping>();
+
+        /// <summary>The VMware proxy process the export's disk library work runs in.</summary>
+        public VMProxyProcessDescription ProxyProcessDescription { get; set; }
 
         public override string Description => VcenterHost + ":" + VcenterPort + "/" + DatastoreId + "/" + Name;
     }
