@@ -32,6 +32,7 @@ namespace Replay.Common.Implementation.Tests.VSphere
     /// The ESXi export target over the vSphere stand-in and the disk library stand-in (disks as files
     /// under a temp folder; the test lays down the file of each disk the vSphere stand-in creates).
     /// </summary>
+    [Collection("VMwareProxy.Service.exe")]
     public sealed class ESXiVirtualMachineTests : IDisposable
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));

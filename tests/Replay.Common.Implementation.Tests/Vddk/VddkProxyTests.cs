@@ -34,6 +34,7 @@ namespace Replay.Common.Implementation.Tests.Vddk
     /// runner (a fake that starts "sleep", reports a port and signals the start event); the client
     /// factory's stand-in keeps disks as files under a temp folder.
     /// </summary>
+    [Collection("VMwareProxy.Service.exe")]
     public sealed class VddkProxyTests : IDisposable
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
