@@ -1293,38 +1293,26 @@ namespace Replay.Common.Implementation.Win32Api
         /// </summary>
         internal static ulong Read(IFileHandle file, IBuffer<byte> buffer, uint offsetInBuffer, ulong readOffset, ulong length)
         {
-            if ((ulong)offsetInBuffer + length > buffer.Length)
-            {
-                throw new ArgumentException(Win32ApiLocalization.TheSumOfOffsetintoBufferAndLengthExceedSizeOfBuf);
-            }
-
-            GCHandle pinned = GCHandle.Alloc(buffer.Block, GCHandleType.Pinned);
-            try
-            {
-                IntPtr address = new IntPtr(pinned.AddrOfPinnedObject().ToInt64() + buffer.StartingOffset + offsetInBuffer);
-                uint read;
-                int error = WaitOverlapped(file.SafeFileHandle, (long)readOffset, overlapped =>
-                {
-                    uint ignored;
-                    return NativeMethods.ReadFile(file.SafeFileHandle, address, (uint)length, out ignored, overlapped);
-                }, out read);
-                if (error != 0 && error != ErrorHandleEof)
-                {
-                    throw Failure(error, Win32ApiLocalization.OperationOnBytesFailed, length, error);
-                }
-
-                return read;
-            }
-            finally
-            {
-                pinned.Free();
-            }
+            return Transfer(file, buffer, offsetInBuffer, readOffset, length, true,
+                (address, overlapped) => NativeMethods.ReadFile(file.SafeFileHandle, address, (uint)length, out _, overlapped));
         }
 
         /// <summary>
         /// Writes length bytes of the buffer at a file offset; returns the bytes written.
         /// </summary>
         internal static ulong Write(IFileHandle file, IBuffer<byte> buffer, uint offsetInBuffer, ulong writeOffset, ulong length)
+        {
+            return Transfer(file, buffer, offsetInBuffer, writeOffset, length, false,
+                (address, overlapped) => NativeMethods.WriteFile(file.SafeFileHandle, address, (uint)length, out _, overlapped));
+        }
+
+        /// <summary>
+        /// Pins the buffer and runs one overlapped ReadFile/WriteFile on length bytes from
+        /// offsetInBuffer at fileOffset; returns the bytes moved. ERROR_HANDLE_EOF ends a read
+        /// short instead of failing it when endOfFileEndsTransfer is set.
+        /// </summary>
+        private static ulong Transfer(IFileHandle file, IBuffer<byte> buffer, uint offsetInBuffer, ulong fileOffset, ulong length,
+            bool endOfFileEndsTransfer, Func<IntPtr, IntPtr, bool> call)
         {
             if ((ulong)offsetInBuffer + length > buffer.Length)
             {
@@ -1335,18 +1323,14 @@ namespace Replay.Common.Implementation.Win32Api
             try
             {
                 IntPtr address = new IntPtr(pinned.AddrOfPinnedObject().ToInt64() + buffer.StartingOffset + offsetInBuffer);
-                uint written;
-                int error = WaitOverlapped(file.SafeFileHandle, (long)writeOffset, overlapped =>
-                {
-                    uint ignored;
-                    return NativeMethods.WriteFile(file.SafeFileHandle, address, (uint)length, out ignored, overlapped);
-                }, out written);
-                if (error != 0)
+                uint transferred;
+                int error = WaitOverlapped(file.SafeFileHandle, (long)fileOffset, overlapped => call(address, overlapped), out transferred);
+                if (error != 0 && !(endOfFileEndsTransfer && error == ErrorHandleEof))
                 {
                     throw Failure(error, Win32ApiLocalization.OperationOnBytesFailed, length, error);
                 }
 
-                return written;
+                return transferred;
             }
             finally
             {
