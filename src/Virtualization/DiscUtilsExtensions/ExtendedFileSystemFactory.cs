@@ -11,13 +11,13 @@ namespace Replay.Common.Implementation.Virtualization.DiscUtilsExtensions
         private const int BootSectorSize = 512;
         private const uint XfsMagicNumber = 0x58465342;
 
-        public override FileSystemInfo[] Detect(System.IO.Stream stream, VolumeInfo volumeInfo)
+        public override System.Collections.Generic.IEnumerable<FileSystemInfo> Detect(System.IO.Stream stream, VolumeInfo volumeInfo)
         {
             var bootSector = new byte[BootSectorSize];
             stream.Position = 0;
             StreamUtilities.ReadMaximum(stream, bootSector, 0, BootSectorSize);
             var names = new[] { DetectExFat(bootSector, stream.Length) ? "exFAT" : null, DetectReFs(bootSector) ? "ReFS" : null, DetectXfs(bootSector) ? "XFS" : null };
-            return names.Where(n => n != null).Select(n => (FileSystemInfo)new VfsFileSystemInfo(n, n, null)).ToArray();
+            return names.Where(n => n != null).Select(n => (FileSystemInfo)new VfsFileSystemInfo(n, n, null));
         }
 
         private static bool DetectExFat(byte[] bootSector, long streamLength)

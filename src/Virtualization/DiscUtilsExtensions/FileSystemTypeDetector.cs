@@ -41,8 +41,10 @@ namespace Replay.Common.Implementation.Virtualization.DiscUtilsExtensions
 
         private static void InitializeFileSystemManager()
         {
-            // Adds the extra exFAT, ReFS and XFS detection to DiscUtils' own list.
+            // Adds the extra exFAT, ReFS and XFS detection to DiscUtils' own list, FAT and NTFS.
             FileSystemManager.RegisterFileSystems(new ExtendedFileSystemFactory());
+            FileSystemManager.RegisterFileSystems(typeof(DiscUtils.Fat.FatFileSystem).Assembly);
+            FileSystemManager.RegisterFileSystems(typeof(DiscUtils.Ntfs.NtfsFileSystem).Assembly);
         }
     }
 }

@@ -7,10 +7,10 @@ namespace Replay.Common.Implementation.Virtualization.Vhd
     using Replay.Common.SSHClient;
 
     /// <summary>
-    /// VHD and VHDX files of this machine through Windows' virtual disk API
-    /// (<see cref="NativeVhdVirtualDisk"/>, Windows 8 / Server 2012 and later). The managed VHD
-    /// implementation a false useNativeApi would pick, and VHDs on remote Linux machines, are not
-    /// in the build: every local disk is native, remote ones are not supported.
+    /// VHD files in managed code (<see cref="VhdVirtualDisk"/>), on this machine or, through
+    /// <see cref="RemoteVhdVirtualDisk"/>, on a remote Linux machine; with useNativeApi, VHD and VHDX
+    /// files of this machine through Windows' virtual disk API (<see cref="NativeVhdVirtualDisk"/>,
+    /// Windows 8 / Server 2012 and later).
     /// </summary>
     public class VhdVirtualDiskFactory : IVhdVirtualDiskFactory
     {
@@ -21,7 +21,9 @@ namespace Replay.Common.Implementation.Virtualization.Vhd
         /// </summary>
         public IVirtualDisk Create(string path, ulong bytesCapacity, uint bytesPerSector, bool containsBootSystemVolume, bool preallocate, bool useNativeApi = false)
         {
-            return NativeVhdVirtualDisk.CreateVhd(path, bytesCapacity, bytesPerSector, containsBootSystemVolume, !preallocate);
+            return useNativeApi
+                ? (IVirtualDisk)NativeVhdVirtualDisk.CreateVhd(path, bytesCapacity, bytesPerSector, containsBootSystemVolume, !preallocate)
+                : new VhdVirtualDisk().Create(path, bytesCapacity, bytesPerSector, containsBootSystemVolume, preallocate);
         }
 
         /// <summary>
@@ -46,12 +48,12 @@ namespace Replay.Common.Implementation.Virtualization.Vhd
 
         public IVirtualDisk CreateRemote(string path, ulong bytesCapacity, uint bytesPerSector, bool containsBootSystemVolume, bool preallocate, IRemoteLinuxMachine remoteLinuxMachine)
         {
-            throw new NotSupportedException();
+            return new RemoteVhdVirtualDisk(remoteLinuxMachine).Create(path, bytesCapacity, bytesPerSector, containsBootSystemVolume, preallocate);
         }
 
         public IVirtualDisk Open(string path, bool useNativeApi = false)
         {
-            return NativeVhdVirtualDisk.OpenExisting(path);
+            return useNativeApi ? (IVirtualDisk)NativeVhdVirtualDisk.OpenExisting(path) : new VhdVirtualDisk().Open(path);
         }
 
         public IVirtualDisk OpenGetInfo(string path)
@@ -61,7 +63,7 @@ namespace Replay.Common.Implementation.Virtualization.Vhd
 
         public IVirtualDisk OpenRemote(string path, IRemoteLinuxMachine remoteLinuxMachine)
         {
-            throw new NotSupportedException();
+            return new RemoteVhdVirtualDisk(remoteLinuxMachine).Open(path);
         }
     }
 }

@@ -25,7 +25,15 @@ namespace Replay.Common.Implementation.Tests.Vhd
             BigEndian(footer, 40, size, 8);
             BigEndian(footer, 48, size, 8);
             BigEndian(footer, 60, type, 4);
+            BigEndian(footer, 12, 0x10000, 4);
+            Checksum(footer, 0, 512, 64);
             return footer;
+        }
+
+        /// <summary>The ones' complement of the byte sum of a structure, written at its checksum field.</summary>
+        private static void Checksum(byte[] data, int offset, int length, int field)
+        {
+            BigEndian(data, offset + field, ~data.Skip(offset).Take(length).Sum(b => (long)b), 4);
         }
 
         private static void BigEndian(byte[] data, int offset, long value, int length)
@@ -49,6 +57,8 @@ namespace Replay.Common.Implementation.Tests.Vhd
             BigEndian(file, 512 + 16, 1536, 8);
             BigEndian(file, 512 + 28, 4, 4);
             BigEndian(file, 512 + 32, BlockSize, 4);
+            BigEndian(file, 512 + 24, 0x10000, 4);
+            Checksum(file, 512, 1024, 36);
             for (int block = 0; block < 4; block++)
             {
                 BigEndian(file, 1536 + block * 4, block == 1 ? 4 : uint.MaxValue, 4);

@@ -38,8 +38,6 @@ namespace Replay.Common.Implementation.Tests.Virtualization
 
             Assert.Equal(FileSystemType.ExFat, FileSystemTypeDetector.Detect(exFat));
             Assert.Equal("exFAT", FileSystemTypeDetector.GetFileSystemInfo(exFat).Name);
-            // DiscUtils.Core alone detects no NTFS or FAT (those are other DiscUtils packages).
-            Assert.Equal(FileSystemType.Unknown, FileSystemTypeDetector.Detect(ntfs));
 
             Assert.Equal(0x55667788u, VolumeSerialNumberDetector.Detect(ntfs, FileSystemType.Ntfs));
             Assert.Equal(0x1122334455667788ul, VolumeSerialNumberDetector.DetectLong(ntfs, FileSystemType.Ntfs));
@@ -53,6 +51,51 @@ namespace Replay.Common.Implementation.Tests.Virtualization
             Assert.Equal(8u, VolumeSectorsPerClusterDetector.Detect(exFat, FileSystemType.ExFat));
             // NTFS writes 2^n sectors per cluster above 128 as -n.
             Assert.Equal(4096u, VolumeSectorsPerClusterDetector.Detect(Volume(s => s[13] = 0xF4), FileSystemType.Ntfs));
+        }
+
+        /// <summary>
+        /// DiscUtils names every FAT "FAT", whichever its width.
+        /// </summary>
+        [Theory]
+        [InlineData("mkfs.fat -F 12", 8, FileSystemType.Fat)]
+        [InlineData("mkfs.fat -F 16", 20, FileSystemType.Fat)]
+        [InlineData("mkfs.fat -F 32", 40, FileSystemType.Fat)]
+        [InlineData("mkntfs -F -Q", 8, FileSystemType.Ntfs)]
+        public void DetectsVolumesTheLinuxToolsFormat(string format, int megabytes, FileSystemType expected)
+        {
+            var image = Path.GetTempFileName();
+            var diskImage = Path.GetTempFileName();
+            try
+            {
+                using (var file = File.OpenWrite(image))
+                {
+                    file.SetLength(megabytes * 1024L * 1024);
+                }
+
+                var tool = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/bin/sh", "-c \"PATH=$PATH:/sbin:/usr/sbin " + format + " " + image + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+                tool.StandardOutput.ReadToEnd();
+                tool.WaitForExit();
+                Assert.Equal(0, tool.ExitCode);
+
+                // The volume goes into the one partition of a disk, as a volume is found.
+                using (var disk = DiscUtils.Raw.Disk.Initialize(File.Create(diskImage), Ownership.Dispose, (megabytes + 2) * 1024L * 1024))
+                {
+                    BiosPartitionTable.Initialize(disk, WellKnownPartitionType.WindowsNtfs);
+                    var volume = new VolumeManager(disk).GetPhysicalVolumes()[0];
+                    using (var source = File.OpenRead(image))
+                    using (var target = volume.Open())
+                    {
+                        source.CopyTo(target);
+                    }
+
+                    Assert.Equal(expected, FileSystemTypeDetector.Detect(volume));
+                }
+            }
+            finally
+            {
+                File.Delete(image);
+                File.Delete(diskImage);
+            }
         }
 
         /// <summary>The one partition of a 2 MiB disk in memory, with the boot sector written.</summary>
