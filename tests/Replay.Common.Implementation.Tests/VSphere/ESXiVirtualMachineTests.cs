@@ -1,29 +1,19 @@
 using System;
-using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using Moq;
-using Replay.Common.Client;
 using Replay.Common.Containers.Implementation.Buffers;
 using Replay.Common.Contracts.Export;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.System;
-using Replay.Common.Contracts.Utilities.ProcessRunner;
-using Replay.Common.Contracts.Utilities.StatusWriter;
 using Replay.Common.Contracts.Virtualization;
-using Replay.Common.Contracts.Virtualization.VddkApi;
 using Replay.Common.Contracts.Virtualization.VSphereApi;
 using Replay.Common.Contracts.Win32Api;
-using Replay.Common.Implementation.Utilities.StatusWriter;
+using Replay.Common.Implementation.Tests.Vddk;
 using Replay.Common.Implementation.Virtualization;
 using Replay.Common.Implementation.Virtualization.ESXi;
-using Replay.Common.Implementation.Virtualization.VddkApi;
 using Replay.Common.Implementation.Virtualization.Vmdk;
-using Replay.ServiceHost.Contracts.Certificates;
-using Replay.ServiceHost.Contracts.Services;
-using Replay.ServiceHost.Implementation.Configuration;
 using Xunit;
 
 namespace Replay.Common.Implementation.Tests.VSphere
@@ -35,23 +25,11 @@ namespace Replay.Common.Implementation.Tests.VSphere
     [Collection("VMwareProxy.Service.exe")]
     public sealed class ESXiVirtualMachineTests : IDisposable
     {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        private readonly string _proxyExe = Path.Combine(Path.GetDirectoryName(typeof(VddkApiProxy).Assembly.Location), "VMwareProxy.Service.exe");
-        private readonly List<Process> _processes = new List<Process>();
-
-        public ESXiVirtualMachineTests()
-        {
-            Directory.CreateDirectory(_folder);
-            File.WriteAllText(_proxyExe, "stand-in");
-            File.WriteAllText(_proxyExe + ".config", "<configuration/>");
-        }
+        private readonly VddkProxyLab _proxy = new VddkProxyLab();
 
         public void Dispose()
         {
-            _processes.Where(p => !p.HasExited).ToList().ForEach(p => p.Kill());
-            File.Delete(_proxyExe);
-            File.Delete(_proxyExe + ".config");
-            Directory.Delete(_folder, true);
+            _proxy.Dispose();
         }
 
         [Fact]
@@ -62,7 +40,7 @@ namespace Replay.Common.Implementation.Tests.VSphere
                 var server = lab.Connect();
                 var cache = new Mock<IEsxServerCacheService>();
                 cache.Setup(c => c.GetEsxServer("localhost", lab.Port, "root", "password")).Returns(server);
-                var factory = new VirtualMachineFactory(new VmdkVirtualDiskFactory(Mock.Of<IWin32>()), cache.Object, null, null, null, null, null, null, null, VddkApis());
+                var factory = new VirtualMachineFactory(new VmdkVirtualDiskFactory(Mock.Of<IWin32>()), cache.Object, null, null, null, null, null, null, null, _proxy.VddkApis());
                 var location = (VmwareEsxVirtualMachineLocation)new VirtualMachineLocationFactory().FromEsxLocation("localhost", lab.Port, "root", "password",
                     lab.Datastore.Value, lab.Pool.Value, lab.ComputeResource.Value, lab.Datacenter.Value, "web01");
                 location.ProxyProcessDescription = new VMProxyProcessDescription { Id = Guid.NewGuid(), ProcessJobType = "Export" };
@@ -78,7 +56,7 @@ namespace Replay.Common.Implementation.Tests.VSphere
                     string diskName = vm.DiskNames.Single();
                     foreach (var file in lab.Inventory.Files.Where(f => f.Key.EndsWith(".vmdk", StringComparison.Ordinal)))
                     {
-                        string path = Path.Combine(_folder, file.Key.Substring(1, file.Key.IndexOf(']') - 1), file.Key.Substring(file.Key.IndexOf(']') + 1).Trim());
+                        string path = Path.Combine(_proxy.Folder, file.Key.Substring(1, file.Key.IndexOf(']') - 1), file.Key.Substring(file.Key.IndexOf(']') + 1).Trim());
                         Directory.CreateDirectory(Path.GetDirectoryName(path));
                         File.WriteAllBytes(path, new byte[file.Value]);
                     }
@@ -101,34 +79,6 @@ namespace Replay.Common.Implementation.Tests.VSphere
                     Assert.Throws<ArgumentException>(() => vm.AddNewDisk(diskName, 2048, 512, null, null));
                 }
             }
-        }
-
-        private IVddkApiFactory VddkApis()
-        {
-            var configuration = new ConfigurationService(Path.Combine(_folder, "settings"));
-            configuration.WriteSingleSetting("VMProxy", new VMwareProxyServiceConfiguration
-            {
-                StartTimeout = TimeSpan.FromSeconds(10), StopTimeout = TimeSpan.FromSeconds(0.3), HostAddress = "127.0.0.1"
-            });
-            var statusWriters = new Mock<IStatusWriterFactory>();
-            statusWriters.Setup(f => f.Create(It.IsAny<System.Text.StringBuilder>(), It.IsAny<System.Text.StringBuilder>()))
-                .Returns((System.Text.StringBuilder output, System.Text.StringBuilder error) => new StatusWriterString(output, error));
-            var runners = new Mock<IProcessRunnerFactory>();
-            runners.Setup(f => f.Create(It.IsAny<ProcessStartInfo>(), It.IsAny<IStatusWriter>(), false))
-                .Returns((ProcessStartInfo info, IStatusWriter writer, bool errors) =>
-                {
-                    var runner = new Mock<IProcessRunner>();
-                    runner.Setup(r => r.Start()).Callback(() =>
-                    {
-                        _processes.Add(Process.Start(new ProcessStartInfo("sleep", "30") { UseShellExecute = false }));
-                        writer.WriteStatus("Listening. Port: 5120");
-                        EventWaitHandle.OpenExisting(info.Arguments.Split(' ')[0]).Set();
-                    });
-                    runner.Setup(r => r.ProcessId).Returns(() => _processes.Last().Id);
-                    return runner.Object;
-                });
-            return new VddkApiFactory(configuration, Mock.Of<ICertificateService>(), new CommonClientFactory(_folder), runners.Object,
-                statusWriters.Object, Mock.Of<IServicesContainer>(s => s.ShutdownCancellationToken == CancellationToken.None));
         }
     }
 }
