@@ -76,7 +76,13 @@ namespace Replay.Common.Implementation.Virtualization
             // Create does not check for an existing .vmx file; Attach does.
             var workstationLocation = location as IVmwareWorkstationVirtualMachineLocation;
             if (workstationLocation != null)
-                throw new NotSupportedException(VirtualizationLocalization.WorkstationExportTargetNotSupported);
+                return new VmwareWorkstationVirtualMachine(
+                    _virtualDiskFactory,
+                    workstationLocation,
+                    virtualMachineParameters,
+                    _win32,
+                    _vddkApiFactory,
+                    cancellationToken);
 
             var esxLocation = location as IVmwareEsxVirtualMachineLocation;
             if (esxLocation != null)
@@ -160,7 +166,13 @@ namespace Replay.Common.Implementation.Virtualization
 
                 // Attach and Create build the same workstation object; only the .vmx existence
                 // check differs.
-                throw new NotSupportedException(VirtualizationLocalization.WorkstationExportTargetNotSupported);
+                return new VmwareWorkstationVirtualMachine(
+                    _virtualDiskFactory,
+                    workstationLocation,
+                    virtualMachineParameters,
+                    _win32,
+                    _vddkApiFactory,
+                    cancellationToken);
             }
             // ESXi attach makes no existence check here and builds the same object as Create.
             var esxLocation = location as IVmwareEsxVirtualMachineLocation;

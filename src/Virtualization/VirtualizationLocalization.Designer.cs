@@ -1591,15 +1591,6 @@ namespace Replay.Common.Implementation.Virtualization {
 		}
 		
 		/// <summary>
-		///   Looks up a localized string similar to Exporting to a VMware Workstation virtual machine is not supported by this build..
-		/// </summary>
-		public static string WorkstationExportTargetNotSupported {
-			get {
-				return ResourceManager.GetString("WorkstationExportTargetNotSupported", resourceCulture);
-			}
-		}
-		
-		/// <summary>
 		///   Looks up a localized string similar to LocationId hasn&apos;t defined Datastore and VMConfigPath or EsxVolume which are the two supported methods of storing a VM&apos;s configuration data..
 		/// </summary>
 		public static string VirtualMachineLocationHasUnsupType {

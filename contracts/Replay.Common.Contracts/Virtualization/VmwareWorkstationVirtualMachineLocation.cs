@@ -1,9 +1,12 @@
+using Replay.Common.Contracts.Export;
+
 namespace Replay.Common.Contracts.Virtualization
 {
     /// <summary>
-    /// A VMware Workstation machine: the folder that holds it and its name.
+    /// A VMware Workstation machine: the folder that holds it and its name, and the VMware proxy
+    /// process its disks are reached through.
     /// </summary>
-    public class VmwareWorkstationVirtualMachineLocation : VirtualMachineLocation, IVmwareWorkstationVirtualMachineLocation
+    public class VmwareWorkstationVirtualMachineLocation : VirtualMachineLocation, IVmwareWorkstationVirtualMachineLocation, IVMProxyProcessDescriptor
     {
         public VmwareWorkstationVirtualMachineLocation(string path, string name)
             : base(name)
@@ -20,6 +23,8 @@ namespace Replay.Common.Contracts.Virtualization
         public string Path { get; }
 
         public VmwareVersion? VmwareVersion { get; }
+
+        public VMProxyProcessDescription ProxyProcessDescription { get; set; }
 
         public string FullTargetPath => global::System.IO.Path.Combine(Path, Name);
 

@@ -39,7 +39,6 @@ namespace Replay.Common.Implementation.Tests.Virtualization
             Assert.Same(hyperVMachine, factory.Attach(hyperVLocation, parameters, agent, null, None));
             Assert.Same(virtualBoxMachine, factory.Create(virtualBoxLocation, parameters, agent, null, None));
             var workstation = new VmwareWorkstationVirtualMachineLocation(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Assert.Throws<NotSupportedException>(() => factory.Create(workstation, parameters, agent, null, None));
             Assert.Throws<FileNotFoundException>(() => factory.Attach(workstation, parameters, agent, null, None));
             Assert.Throws<NotSupportedException>(() => factory.Create(Mock.Of<IWindowsAzureVirtualMachineLocation>(), parameters, agent, null, None));
             Assert.Throws<ArgumentOutOfRangeException>(() => factory.Attach(Mock.Of<IVirtualMachineLocation>(), parameters, agent, null, None));

@@ -60,6 +60,15 @@ namespace Replay.Common.Contracts.Virtualization.ESXi
             SetValue("displayName", name);
         }
 
+        /// <summary>Sets each entry of the text (<c>key = "value"</c> lines), adding those not there yet.</summary>
+        public void SetEntries(string entries)
+        {
+            foreach (string line in entries.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries).Where(IsEntry))
+            {
+                SetValue(Key(line), Value(line));
+            }
+        }
+
         public byte[] GetContentBytes()
         {
             return Encoding.UTF8.GetBytes(string.Join("\n", _lines));
