@@ -12,6 +12,7 @@ using Replay.Common.Contracts.Storage;
 using Replay.Common.Contracts.Virtualization;
 using Replay.Common.Contracts.Win32Api;
 using Replay.Common.Contracts.Win32Api.NativeTypes;
+using Replay.Common.Implementation.Virtualization.Azure;
 using Replay.Common.VddkApi.Contracts.Exceptions;
 using Replay.Logging;
 using Replay.Common.Containers.Contracts.Collections;
@@ -452,8 +453,7 @@ namespace Replay.Common.Implementation.Virtualization
             }
             // Azure disks may lack a snapshot; their base file is edited instead. Other disks must
             // have a snapshot or the call is rejected.
-            // Matched by name while Virtualization/Azure (WindowsAzureVhdVirtualDisk) is not in the build.
-            var isAzureDisk = virtualDisk.GetType().Name == "WindowsAzureVhdVirtualDisk";
+            var isAzureDisk = virtualDisk is WindowsAzureVhdVirtualDisk;
             var fileName = virtualDisk.SnapshotFileName;
             if (!virtualDisk.HasSnapshot)
             {

@@ -37,6 +37,7 @@ namespace Replay.Common.Implementation.Virtualization
         private readonly IMetadataCacheServiceAdapter _metadataCacheService;
         private readonly IHyperVVirtualMachineFactory _hyperVVirtualMachineFactory;
         private readonly IVirtualBoxVirtualMachineFactory _virtualBoxVirtualMachineFactory;
+        private readonly IWindowsAzureVirtualMachineFactory _windowsAzureVirtualMachineFactory;
         private readonly IVddkApiFactory _vddkApiFactory;
         private readonly IWin32 _win32;
 
@@ -51,6 +52,7 @@ namespace Replay.Common.Implementation.Virtualization
             IHyperVVirtualMachineFactory hyperVVirtualMachineFactory,
             IVirtualBoxVirtualMachineFactory virtualBoxVirtualMachineFactory,
             IWin32 win32,
+            IWindowsAzureVirtualMachineFactory windowsAzureVirtualMachineFactory,
             IVddkApiFactory vddkApiFactory)
         {
             _virtualBoxVirtualMachineFactory = virtualBoxVirtualMachineFactory;
@@ -63,6 +65,7 @@ namespace Replay.Common.Implementation.Virtualization
             _vddkApiFactory = vddkApiFactory;
             _metadataCacheService = metadataCacheService;
             _hyperVVirtualMachineFactory = hyperVVirtualMachineFactory;
+            _windowsAzureVirtualMachineFactory = windowsAzureVirtualMachineFactory;
         }
 
         [SuppressMessage("Microsoft.Maintainability", "CA1506:AvoidExcessiveClassCoupling", Justification = "We need to have it for a proper export support")]
@@ -138,7 +141,13 @@ namespace Replay.Common.Implementation.Virtualization
             {
                 // Only Resource Manager credentials are accepted; any other credentials become
                 // null.
-                throw new NotSupportedException(VirtualizationLocalization.AzureExportTargetNotSupported);
+                var azureCredentials = credentials as WindowsAzureResourceManagerCredentials;
+                return _windowsAzureVirtualMachineFactory.Create(
+                    windowsAzureConnection, 
+                    virtualMachineParameters, 
+                    agentMetadata,
+                    azureCredentials , 
+                    cancellationToken);
             }
             // Thrown when the location matches none of the supported types, including a null
             // location.
@@ -211,7 +220,13 @@ namespace Replay.Common.Implementation.Virtualization
             var windowsAzureConnection = location as IWindowsAzureVirtualMachineLocation;
             if (windowsAzureConnection != null)
             {
-                throw new NotSupportedException(VirtualizationLocalization.AzureExportTargetNotSupported);
+                var azureCredentials = credentials as WindowsAzureResourceManagerCredentials;
+                return _windowsAzureVirtualMachineFactory.Attach(
+                    windowsAzureConnection,
+                    virtualMachineParameters,
+                    agentMetadata,
+                    azureCredentials,
+                    cancellationToken);
             }
 
             // Same rule as Create: an unmatched location type is an argument error.

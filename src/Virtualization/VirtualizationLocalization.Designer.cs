@@ -1582,15 +1582,6 @@ namespace Replay.Common.Implementation.Virtualization {
 		}
 		
 		/// <summary>
-		///   Looks up a localized string similar to Exporting to a Windows Azure virtual machine is not supported by this build..
-		/// </summary>
-		public static string AzureExportTargetNotSupported {
-			get {
-				return ResourceManager.GetString("AzureExportTargetNotSupported", resourceCulture);
-			}
-		}
-		
-		/// <summary>
 		///   Looks up a localized string similar to LocationId hasn&apos;t defined Datastore and VMConfigPath or EsxVolume which are the two supported methods of storing a VM&apos;s configuration data..
 		/// </summary>
 		public static string VirtualMachineLocationHasUnsupType {

@@ -1,13 +1,12 @@
-using Replay.Common.Contracts.Azure;
 using Replay.Common.Contracts.Cloud.Credentials;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Virtualization;
 using Replay.Common.Contracts.Virtualization.Azure;
 using Replay.Common.Implementation.Cloud.WindowsAzure;
 using Replay.Common.Implementation.Virtualization.Vhd;
-using Replay.Common.Implementation.WindowsAzure.StorageWrappers;
 using Replay.Localization.Base.Contracts;
 using System;
+using System.Threading;
 using VirtualDiskParameters = Replay.Common.Contracts.Virtualization.Azure.VirtualDiskParameters;
 
 namespace Replay.Common.Implementation.Virtualization.Azure
@@ -25,7 +24,7 @@ namespace Replay.Common.Implementation.Virtualization.Azure
             _vhdVirtualDiskFactory = vhdVirtualDiskFactory;
         }
 
-        public IVirtualMachine Attach(IWindowsAzureVirtualMachineLocation location, VirtualMachineParameters parameters, ICommonMetadata metadata, WindowsAzureCredentials credentials)
+        public IVirtualMachine Attach(IWindowsAzureVirtualMachineLocation location, VirtualMachineParameters parameters, ICommonMetadata metadata, WindowsAzureResourceManagerCredentials credentials, CancellationToken cancellationToken)
         {
             // Attach never creates anything, so a missing container becomes an error instead of an
             // empty machine.
@@ -41,7 +40,7 @@ namespace Replay.Common.Implementation.Virtualization.Azure
             throw new InvalidOperationException(SafeFormatter.Format(VirtualizationLocalization.Culture, VirtualizationLocalization.CannotAttachToVirtualMachine, location.Description));
         }
 
-        public IVirtualMachine Create(IWindowsAzureVirtualMachineLocation location, VirtualMachineParameters parameters, ICommonMetadata metadata, WindowsAzureCredentials credentials)
+        public IVirtualMachine Create(IWindowsAzureVirtualMachineLocation location, VirtualMachineParameters parameters, ICommonMetadata metadata, WindowsAzureResourceManagerCredentials credentials, CancellationToken cancellationToken)
         {
             var blobContainer = GetContainerReference(credentials, location.DisksLocation.ContainerName);
 
@@ -58,9 +57,9 @@ namespace Replay.Common.Implementation.Virtualization.Azure
 
         private static Microsoft.WindowsAzure.Storage.Blob.CloudBlobContainer GetContainerReference(WindowsAzureCredentials credentials, string containerName)
         {
-            // Each call builds a new client from protocol, account name and key; nothing is cached
-            // between calls.
-            return CloudBlobClientGenerator.Create(credentials.Protocol, credentials.AccountName, credentials.AccountKey).GetContainerReference(containerName);
+            // Each call builds a new client from protocol, account name, key and any blob endpoint
+            // given in place of the public one; nothing is cached between calls.
+            return CloudBlobClientGenerator.Create(credentials.Protocol, credentials.AccountName, credentials.AccountKey, credentials.ServiceEndpoint).GetContainerReference(containerName);
         }
     }
 }

@@ -3,14 +3,17 @@ namespace Replay.Common.Implementation.Virtualization.Vhd
     using System;
     using System.Collections.Concurrent;
     using System.Threading.Tasks;
+    using Microsoft.WindowsAzure.Storage.Blob;
     using Replay.Common.Contracts.Virtualization;
+    using Replay.Common.Implementation.Virtualization.Azure;
     using Replay.Common.SSHClient;
 
     /// <summary>
     /// VHD files in managed code (<see cref="VhdVirtualDisk"/>), on this machine or, through
     /// <see cref="RemoteVhdVirtualDisk"/>, on a remote Linux machine; with useNativeApi, VHD and VHDX
     /// files of this machine through Windows' virtual disk API (<see cref="NativeVhdVirtualDisk"/>,
-    /// Windows 8 / Server 2012 and later).
+    /// Windows 8 / Server 2012 and later); page blobs in an Azure blob container through
+    /// <see cref="WindowsAzureVhdVirtualDisk"/>.
     /// </summary>
     public class VhdVirtualDiskFactory : IVhdVirtualDiskFactory
     {
@@ -64,6 +67,19 @@ namespace Replay.Common.Implementation.Virtualization.Vhd
         public IVirtualDisk OpenRemote(string path, IRemoteLinuxMachine remoteLinuxMachine)
         {
             return new RemoteVhdVirtualDisk(remoteLinuxMachine).Open(path);
+        }
+
+        /// <summary>
+        /// Azure takes fixed VHDs only, so the disk is preallocated.
+        /// </summary>
+        public IVirtualDisk CreateWindowsAzure(CloudBlobContainer blobContainer, string path, ulong bytesCapacity, uint bytesPerSector, bool containsBootSystemVolume)
+        {
+            return new WindowsAzureVhdVirtualDisk(blobContainer).Create(path, bytesCapacity, bytesPerSector, containsBootSystemVolume, true);
+        }
+
+        public IVirtualDisk OpenWindowsAzure(CloudBlobContainer blobContainer, string path)
+        {
+            return new WindowsAzureVhdVirtualDisk(blobContainer).Open(path);
         }
     }
 }

@@ -40,7 +40,7 @@ namespace Replay.Common.Implementation.Tests.VSphere
                 var server = lab.Connect();
                 var cache = new Mock<IEsxServerCacheService>();
                 cache.Setup(c => c.GetEsxServer("localhost", lab.Port, "root", "password")).Returns(server);
-                var factory = new VirtualMachineFactory(new VmdkVirtualDiskFactory(Mock.Of<IWin32>()), cache.Object, null, null, null, null, null, null, null, _proxy.VddkApis());
+                var factory = new VirtualMachineFactory(new VmdkVirtualDiskFactory(Mock.Of<IWin32>()), cache.Object, null, null, null, null, null, null, null, null, _proxy.VddkApis());
                 var location = (VmwareEsxVirtualMachineLocation)new VirtualMachineLocationFactory().FromEsxLocation("localhost", lab.Port, "root", "password",
                     lab.Datastore.Value, lab.Pool.Value, lab.ComputeResource.Value, lab.Datacenter.Value, "web01");
                 location.ProxyProcessDescription = new VMProxyProcessDescription { Id = Guid.NewGuid(), ProcessJobType = "Export" };

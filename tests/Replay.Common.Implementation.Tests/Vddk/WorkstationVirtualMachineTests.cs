@@ -28,7 +28,7 @@ namespace Replay.Common.Implementation.Tests.Vddk
             using (var proxy = new VddkProxyLab())
             {
                 var factory = new VirtualMachineFactory(new VmdkVirtualDiskFactory(Mock.Of<IWin32>()), null, null, null, null, null, null, null,
-                    Mock.Of<IWin32>(), proxy.VddkApis());
+                    Mock.Of<IWin32>(), null, proxy.VddkApis());
                 var location = (VmwareWorkstationVirtualMachineLocation)new VirtualMachineLocationFactory().FromWorkstationPath(proxy.Folder, "Web01");
                 location.ProxyProcessDescription = new VMProxyProcessDescription { Id = Guid.NewGuid(), ProcessJobType = "Export" };
                 var parameters = new VirtualMachineParameters { RamMegabytes = 1022, ProcessorCount = 1, CoresPerProcessor = 2 };

@@ -5,7 +5,6 @@ using Moq;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Virtualization;
-using Replay.Common.Contracts.Virtualization.Azure;
 using Replay.Common.Contracts.Virtualization.HyperV;
 using Replay.Common.Contracts.Win32Api;
 using Replay.Common.Implementation.Virtualization;
@@ -34,13 +33,12 @@ namespace Replay.Common.Implementation.Tests.Virtualization
             var virtualBoxMachine = Mock.Of<IVirtualMachine>();
             virtualBox.Setup(f => f.Create(virtualBoxLocation, parameters, agent)).Returns(virtualBoxMachine);
             var core = Mock.Of<IMetadataCacheServiceAdapter>(m => m.GetCached() == new CoreMetadata { Version = coreVersion });
-            var factory = new VirtualMachineFactory(null, null, null, null, null, core, hyperV.Object, virtualBox.Object, null, null);
+            var factory = new VirtualMachineFactory(null, null, null, null, null, core, hyperV.Object, virtualBox.Object, null, null, null);
 
             Assert.Same(hyperVMachine, factory.Attach(hyperVLocation, parameters, agent, null, None));
             Assert.Same(virtualBoxMachine, factory.Create(virtualBoxLocation, parameters, agent, null, None));
             var workstation = new VmwareWorkstationVirtualMachineLocation(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Assert.Throws<FileNotFoundException>(() => factory.Attach(workstation, parameters, agent, null, None));
-            Assert.Throws<NotSupportedException>(() => factory.Create(Mock.Of<IWindowsAzureVirtualMachineLocation>(), parameters, agent, null, None));
             Assert.Throws<ArgumentOutOfRangeException>(() => factory.Attach(Mock.Of<IVirtualMachineLocation>(), parameters, agent, null, None));
         }
 

@@ -5,5 +5,6 @@ namespace Replay.Common.Contracts.Virtualization.Azure
     /// </summary>
     public interface IWindowsAzureVirtualMachineLocation : IVirtualMachineLocation
     {
+        VirtualDiskParameters DisksLocation { get; }
     }
 }
