@@ -89,9 +89,6 @@ namespace Replay.Common.Implementation.OfflineRegistry
          {
             IntPtr baseKey;
             result = NativeMethods.OROpenKey(registryHive, registryKeyPath, out baseKey);
-            // The last error is read right after OROpenKey, before any other call can overwrite
-            // it, because the else branch below reports it.
-            var resultError = Marshal.GetLastWin32Error();
             if (result != ErrorSuccess)
             {
                // If the registry key doesn't exists then create it
@@ -100,10 +97,10 @@ namespace Replay.Common.Implementation.OfflineRegistry
                   uint disposition;
                   result = NativeMethods.ORCreateKey(registryHive, registryKeyPath, null, 0, IntPtr.Zero, out baseKey, out disposition);
                   if (result != ErrorSuccess)
-                     throw new Win32Exception(Marshal.GetLastWin32Error(), "ORCreateKey failed");
+                     throw new Win32Exception((int)result, "ORCreateKey failed");
                }
                else
-                  throw new Win32Exception(resultError, "OROpenKey failed");
+                  throw new Win32Exception((int)result, "OROpenKey failed");
             }
             try
             {
@@ -117,7 +114,7 @@ namespace Replay.Common.Implementation.OfflineRegistry
                result = NativeMethods.ORSaveHive(registryHive, tempHiveFile, this._majorSystemVersion, this._minorSystemVersion);
 
                if (result != ErrorSuccess)
-                  throw new Win32Exception(Marshal.GetLastWin32Error(), "ORSaveHive failed");
+                  throw new Win32Exception((int)result, "ORSaveHive failed");
 
                // Replace the original file
                File.Replace(tempHiveFile, hiveFilePath, null);
@@ -219,7 +216,7 @@ namespace Replay.Common.Implementation.OfflineRegistry
 
             result = NativeMethods.ORCreateKey(parentKeyHandle, objectName, null, 0, IntPtr.Zero, out keyHandle, out disposition);
             if (result != ErrorSuccess)
-               throw new Win32Exception(Marshal.GetLastWin32Error(), "ORCreateKey failed");
+               throw new Win32Exception((int)result, "ORCreateKey failed");
 
             // The unnamed default value holds the type's full name, so a reader can tell which
             // type to rebuild.
@@ -268,7 +265,7 @@ namespace Replay.Common.Implementation.OfflineRegistry
       {
          uint result = NativeMethods.ORSetValue(parentKeyHandle, name, valueType, byteData, (uint)byteData.Length);
          if (result != ErrorSuccess)
-            throw new Win32Exception(Marshal.GetLastWin32Error(), "ORSetValue failed");
+            throw new Win32Exception((int)result, "ORSetValue failed");
       }
 
       [SuppressMessage("Microsoft.Naming", "CA2204:Literals should be spelled correctly", MessageId = "ORCreateKey", Justification = "This is function name")]
@@ -281,7 +278,7 @@ namespace Replay.Common.Implementation.OfflineRegistry
          // new list keep their old values.
          uint result = NativeMethods.ORCreateKey(parentKeyHandle, name, null, 0, IntPtr.Zero, out keyHandle, out disposition);
          if (result != ErrorSuccess)
-            throw new Win32Exception(Marshal.GetLastWin32Error(), "ORCreateKey failed");
+            throw new Win32Exception((int)result, "ORCreateKey failed");
 
          // This runs before the try, so if it throws, the key handle is never closed.
          WriteString(keyHandle, string.Empty, list.GetType().FullName);
@@ -326,14 +323,14 @@ namespace Replay.Common.Implementation.OfflineRegistry
                result = NativeMethods.OREnumKey(keyHandle, dwIndex++, subKeyBuffer, ref cchName, null, ref cchClass, ref pftLastWritten);
 
                if (result != ErrorSuccess && result != ErrorNoMoreItems)
-                  throw new Win32Exception(Marshal.GetLastWin32Error(), "OREnumKey failed");
+                  throw new Win32Exception((int)result, "OREnumKey failed");
 
                if (result == ErrorSuccess)
                {
                   IntPtr childKeyHandle;
                   result = NativeMethods.OROpenKey(keyHandle, subKeyBuffer.ToString(), out childKeyHandle);
                   if (result != ErrorSuccess)
-                     throw new Win32Exception(Marshal.GetLastWin32Error(), "OROpenKey failed");
+                     throw new Win32Exception((int)result, "OROpenKey failed");
                   // recursive
                   DeleteKey(childKeyHandle);
                }
@@ -343,7 +340,7 @@ namespace Replay.Common.Implementation.OfflineRegistry
             // A null subkey name deletes the key opened by keyHandle itself.
             result = NativeMethods.ORDeleteKey(keyHandle, null);
             if (result != ErrorSuccess)
-               throw new Win32Exception(Marshal.GetLastWin32Error(), "ORDeleteKey failed");
+               throw new Win32Exception((int)result, "ORDeleteKey failed");
          }
          finally
          {

@@ -93,5 +93,25 @@ namespace Replay.Common.Implementation.Tests.OfflineRegistry
                 File.Delete(hive);
             }
         }
+
+        [Fact]
+        public void RefusedSaveReportsTheLibrarysErrorCode()
+        {
+            var writer = new OfflineRegistryWriterFactory().Create(6, 1);
+            var hive = Path.GetTempFileName();
+            // A folder where the new hive file goes: the save is refused (5, access denied).
+            Directory.CreateDirectory(hive + "_new");
+            try
+            {
+                var error = Assert.Throws<InvalidOperationException>(() => writer.WriteObject(hive, "Agent", "Settings", new Endpoint { Host = "a" }));
+                Assert.Equal("Offline registry library call has failed with Windows error code 5.", error.Message);
+                Assert.Equal(string.Empty, File.ReadAllText(hive));
+            }
+            finally
+            {
+                Directory.Delete(hive + "_new");
+                File.Delete(hive);
+            }
+        }
     }
 }
