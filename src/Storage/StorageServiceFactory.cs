@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using Replay.Common.Contracts.Metadata;
-using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Storage;
 using Replay.Common.Contracts.TevoLib;
 using Replay.Common.Contracts.Win32Api;
@@ -44,7 +43,7 @@ namespace Replay.Common.Implementation.Storage
 		{
 			var osVersionInfo = (OSVersionInfo)_win32.GetVersionEx();
 			// Versions older than XP always get the WinApi service, whatever the caller passes.
-			if (osVersionInfo.OsFamily < OperatingSystemFamily.WindowsXP)
+			if (osVersionInfo.OsFamily < OSFamily.WinXP)
 			{
 				return new StorageServiceWinApi(_win32, _driverApi, _wmiWrapperFactory.Value);
 			}

@@ -362,8 +362,8 @@ namespace Replay.Common.Implementation.Metadata.Exchange
 					Version = exchangeVersion,
 					IsServiceRunning = _win32.GetServiceStatusByName(ExchangeServicePattern) == ServiceControllerStatus.Running
 				};
-				// The platform is always set to x64 here; it is not read from the executable.
-				metadata.ExchangeServer.Platform = PeFilePlatform.X64;
+				// The platform is always set to IntelAmd here; it is not read from the executable.
+				metadata.ExchangeServer.Platform = PeFilePlatform.IntelAmd;
 
 				if (!metadata.IsSupportedVersion || !metadata.IsSupportedPlatform)
 				{

@@ -9,9 +9,15 @@ namespace Replay.Common.Implementation.Utilities.ProcessRunner
     /// </summary>
     public class ProcessRunnerFactory : IProcessRunnerFactory
     {
-        public IProcessRunner Create(ProcessStartInfo processStartInfo, IStatusWriter statusWriter, bool exceptionOnErrorOutput)
+        public IProcessRunner Create(ProcessStartInfo processStartInfo, IStatusWriter statusWriter, bool exceptionOnErrorOutput = false, bool startProcess = false)
         {
-            return new ProcessRunnerEx(processStartInfo, statusWriter) { ExceptionOnErrorOutput = exceptionOnErrorOutput };
+            var runner = new ProcessRunnerEx(processStartInfo, statusWriter) { ExceptionOnErrorOutput = exceptionOnErrorOutput };
+            if (startProcess)
+            {
+                runner.Start();
+            }
+
+            return runner;
         }
     }
 }

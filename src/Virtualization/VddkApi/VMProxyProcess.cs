@@ -215,7 +215,7 @@ namespace Replay.Common.Implementation.Virtualization.VddkApi
                 using (IProcessRunner processRunner = _processRunnerFactory.Create(
                     processStartInfo,
                     _statusWriterFactory.Create(outputBuilder, errorBuilder),
-                    exceptionOnErrorOutput: false))
+                    startProcess: false))
                 using (var eventWaitHandle = new EventWaitHandle(false, EventResetMode.ManualReset, eventName))
                 {
                     processRunner.Start();

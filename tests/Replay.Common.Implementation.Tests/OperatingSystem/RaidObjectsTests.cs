@@ -61,7 +61,7 @@ namespace Replay.Common.Implementation.Tests.OperatingSystem
             var commands = new List<string>();
             var outputs = new Queue<string>(new[] { "", "", "{\"Status\" : \"In progress\"}", "{\"Status\" : \"Not in progress\"}" });
             var runners = new Mock<IProcessRunnerFactory>();
-            runners.Setup(f => f.Create(It.IsAny<ProcessStartInfo>(), It.IsAny<IStatusWriter>(), false)).Returns((ProcessStartInfo info, IStatusWriter writer, bool _) =>
+            runners.Setup(f => f.Create(It.IsAny<ProcessStartInfo>(), It.IsAny<IStatusWriter>(), false, false)).Returns((ProcessStartInfo info, IStatusWriter writer, bool _, bool __) =>
             {
                 commands.Add(info.FileName + " " + info.Arguments);
                 var runner = new Mock<IProcessRunner>();

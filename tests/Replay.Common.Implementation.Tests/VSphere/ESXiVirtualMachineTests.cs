@@ -114,8 +114,8 @@ namespace Replay.Common.Implementation.Tests.VSphere
             statusWriters.Setup(f => f.Create(It.IsAny<System.Text.StringBuilder>(), It.IsAny<System.Text.StringBuilder>()))
                 .Returns((System.Text.StringBuilder output, System.Text.StringBuilder error) => new StatusWriterString(output, error));
             var runners = new Mock<IProcessRunnerFactory>();
-            runners.Setup(f => f.Create(It.IsAny<ProcessStartInfo>(), It.IsAny<IStatusWriter>(), false))
-                .Returns((ProcessStartInfo info, IStatusWriter writer, bool errors) =>
+            runners.Setup(f => f.Create(It.IsAny<ProcessStartInfo>(), It.IsAny<IStatusWriter>(), false, false))
+                .Returns((ProcessStartInfo info, IStatusWriter writer, bool errors, bool start) =>
                 {
                     var runner = new Mock<IProcessRunner>();
                     runner.Setup(r => r.Start()).Callback(() =>

@@ -239,8 +239,8 @@ namespace Replay.Common.Implementation.Tests.Vddk
             statusWriters.Setup(f => f.Create(It.IsAny<System.Text.StringBuilder>(), It.IsAny<System.Text.StringBuilder>()))
                 .Returns((System.Text.StringBuilder output, System.Text.StringBuilder error) => new StatusWriterString(output, error));
             var runners = new Mock<IProcessRunnerFactory>();
-            runners.Setup(f => f.Create(It.IsAny<ProcessStartInfo>(), It.IsAny<IStatusWriter>(), false))
-                .Returns((ProcessStartInfo info, IStatusWriter writer, bool errors) => Runner(info, writer));
+            runners.Setup(f => f.Create(It.IsAny<ProcessStartInfo>(), It.IsAny<IStatusWriter>(), false, false))
+                .Returns((ProcessStartInfo info, IStatusWriter writer, bool errors, bool start) => Runner(info, writer));
             var factory = new VddkApiFactory(configuration, Mock.Of<ICertificateService>(), clientFactory, runners.Object,
                 statusWriters.Object, Mock.Of<IServicesContainer>(s => s.ShutdownCancellationToken == CancellationToken.None));
 
