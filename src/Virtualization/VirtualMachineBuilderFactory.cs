@@ -86,7 +86,7 @@ namespace Replay.Common.Implementation.Virtualization
                 // agent OS is Unknown.
                 var agentOsVersion = agentMetadata.OSVersion;
                 if (agentOsVersion == OperatingSystemFamily.Unknown)
-                    agentOsVersion = virtualMachineParameters.OperatingSystemFamily;
+                    agentOsVersion = virtualMachineParameters.OSVersion;
 
                 // Linux is checked first; every other known OS family is built with the Windows
                 // builder.

@@ -18,6 +18,12 @@ namespace Replay.Common.Contracts.Virtualization
 
         public ulong SectorSize { get; set; }
 
+        /// <summary>ByteOffset in sectors of SectorSize.</summary>
+        public ulong SectorOffset => ByteOffset / SectorSize;
+
+        /// <summary>ByteLength in sectors of SectorSize.</summary>
+        public ulong SectorLength => ByteLength / SectorSize;
+
         public IBuffer<byte> Buffer { get; set; }
 
         public VolumeName FromVolume { get; set; }

@@ -24,6 +24,13 @@ namespace Replay.Common.Contracts.Virtualization
 
         public OperatingSystemFamily OperatingSystemFamily { get; set; }
 
+        /// <summary>The same family under the name the builder factory reads.</summary>
+        public OperatingSystemFamily OSVersion
+        {
+            get { return OperatingSystemFamily; }
+            set { OperatingSystemFamily = value; }
+        }
+
         public ushort ProcessorCount { get; set; }
 
         public ushort CoresPerProcessor { get; set; }

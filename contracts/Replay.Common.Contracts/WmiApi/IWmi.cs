@@ -76,7 +76,7 @@ namespace Replay.Common.Contracts.WmiApi
 
         string GetText(ManagementObject managementObject, TextFormat textFormat = TextFormat.CimDtd20);
 
-        ManagementObject GetResourceAllocationSettingDataDefault(ushort resourceType, string resourceSubtype, string otherResourceType);
+        ManagementObject GetResourceAllocationSettingDataDefault(ushort resourceType, string resourceSubtype, string otherResourceType = null);
 
         void WaitJobToComplete(ManagementObject job);
     }

@@ -67,7 +67,7 @@ namespace Replay.Common.Contracts.WmiApi
 
         IEnumerable<DeduplicationJobInfo> GetCurrentDeduplicationJobs();
 
-        void CreateShare(string localPath, string shareName, string shareDescription, string shareAllowedGroup = null);
+        void CreateShare(string localPath, string shareName, string shareDescription = "", string shareAllowedGroup = null);
 
         IEnumerable<ShareFolder> EnumShares();
 

@@ -97,7 +97,7 @@ namespace Replay.Common.Implementation.Cloud.Google
 					// Objects with no reported size add nothing to the total.
 					sizeBytes += response.Items.Where(x => x.Size.HasValue)
 						.Select(x => x.Size.Value)
-						.Aggregate(0UL, (sum, size) => sum + size);
+						.Sum();
 				}
 				request.PageToken = response.NextPageToken;
 			} while (response.NextPageToken != null);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 
+using Replay.Common.Contracts.Appliance;
 using Replay.Common.Contracts.Storage;
 using Replay.Common.Implementation.OperatingSystem;
 

@@ -5,6 +5,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Linq;
 using System.Management;
+using Replay.Common.Contracts.Appliance;
 using Replay.Common.Contracts.Storage;
 using Replay.Common.Contracts.WmiApi;
 using Replay.Common.Implementation.OperatingSystem;

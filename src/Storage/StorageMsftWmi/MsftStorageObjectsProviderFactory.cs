@@ -1,6 +1,7 @@
 namespace Replay.Common.Implementation.Storage.StorageMsftWmi
 {
     using Replay.Common.Contracts.Storage;
+    using Replay.Common.Contracts.Appliance;
     using Replay.Common.Contracts.WmiApi;
     using Replay.ServiceHost.Contracts.Configuration;
     using Replay.ServiceHost.Implementation.Services;

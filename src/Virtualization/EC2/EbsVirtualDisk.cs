@@ -273,7 +273,7 @@ namespace Replay.Common.Implementation.Virtualization.EC2
 		{
 			// Replays each recorded write command through Write, so the same reopen and retry
 			// rules apply.
-			DiskDataAccumulator.ForEachWriteCommand(stream, diskWriteCommand => Write(target, diskWriteCommand.ByteOffset / diskWriteCommand.SectorSize, diskWriteCommand.ByteLength / diskWriteCommand.SectorSize, diskWriteCommand.SectorSize, diskWriteCommand.Buffer), true);
+			DiskDataAccumulator.ForEachWriteCommand(stream, diskWriteCommand => Write(target, diskWriteCommand.SectorOffset, diskWriteCommand.SectorLength, diskWriteCommand.SectorSize, diskWriteCommand.Buffer), true);
 		}
 
 		[SuppressMessage("Microsoft.Usage", "CA1801:ReviewUnusedParameters", MessageId = "target", Justification = "i can't even defend this")]

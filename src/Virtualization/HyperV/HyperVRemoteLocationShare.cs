@@ -59,7 +59,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV
             // The core id prefix ties every share to this core. DeleteObsoleteShares and
             // TerminateSessionsToShare select their targets by this prefix alone.
             var shareName = string.Format(CultureInfo.InvariantCulture, "{0}-{1}", _coreId, Guid.NewGuid());
-            _wmiWrapper.CreateShare(remoteLocationPathToShare, shareName, string.Empty);
+            _wmiWrapper.CreateShare(remoteLocationPathToShare, shareName);
             var accessPath = string.Format(CultureInfo.InvariantCulture, @"\\{0}\{1}", _wmiWrapper.HostName, shareName);
             if (isOriginLocatedInsideClusterStorage)
             {

@@ -16,6 +16,7 @@ using Replay.Common.Implementation.WmiApi;
 using Replay.Common.Implementation.WmiApi.Services;
 using Replay.Localization.Base.Contracts;
 using Replay.Logging;
+using Replay.ServiceHost.Contracts.Services;
 
 namespace Replay.Common.Implementation.Virtualization.HyperV
 {

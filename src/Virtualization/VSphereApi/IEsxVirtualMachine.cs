@@ -12,6 +12,7 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
     using Replay.Common.Contracts.Virtualization;
     using Replay.Common.Contracts.Virtualization.ESXi;
     using Replay.Common.Contracts.Virtualization.VSphereApi;
+    using Replay.Common.Implementation.Virtualization.VddkApi;
 
     using VimApi;
 

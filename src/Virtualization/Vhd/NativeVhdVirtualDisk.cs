@@ -12,7 +12,6 @@ using DiscUtils;
 using DiscUtils.Streams;
 using Microsoft.Win32.SafeHandles;
 using Replay.Common.Containers.Contracts.Buffers;
-using Replay.Common.Containers.Implementation.Buffers;
 using Replay.Common.Contracts.CollectionAlgorithms;
 using Replay.Common.Contracts.Virtualization;
 using Replay.Common.Contracts.Win32Api;
@@ -20,6 +19,7 @@ using Replay.Common.Contracts.Win32Api.NativeTypes;
 using Replay.Common.Contracts.Win32Api.NativeTypes.VhdApi;
 using Replay.Common.Contracts.WmiApi;
 using Replay.Common.Contracts.WmiApi.Storage;
+using Replay.Common.Implementation.Utilities;
 using Replay.Common.Implementation.Win32Api;
 using Replay.Common.Implementation.WmiApi;
 using Replay.Common.Implementation.WmiApi.Storage;
@@ -650,7 +650,7 @@ namespace Replay.Common.Implementation.Virtualization.Vhd
             // check and bounds rules.
             DiskDataAccumulator.ForEachWriteCommand(
                 stream,
-                diskWriteCommand => Write(target, diskWriteCommand.ByteOffset / diskWriteCommand.SectorSize, diskWriteCommand.ByteLength / diskWriteCommand.SectorSize, diskWriteCommand.SectorSize, diskWriteCommand.Buffer),
+                diskWriteCommand => Write(target, diskWriteCommand.SectorOffset, diskWriteCommand.SectorLength, diskWriteCommand.SectorSize, diskWriteCommand.Buffer),
                 true);
         }
 
@@ -809,7 +809,7 @@ namespace Replay.Common.Implementation.Virtualization.Vhd
         {
             if (changedCapacity > MaxVhdSize)
             {
-                var message = SafeFormatter.Format(CultureInfo.CurrentCulture, VirtualizationLocalization.MaximumVhdSizeViolated, ByteCount.Format(changedCapacity));
+                var message = SafeFormatter.Format(CultureInfo.CurrentCulture, VirtualizationLocalization.MaximumVhdSizeViolated, BytesFormatter.Format((long)changedCapacity));
                 throw new VhdException(message);
             }
         }

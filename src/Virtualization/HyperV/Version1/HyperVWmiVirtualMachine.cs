@@ -336,7 +336,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.Version1
                         // of them before the object is serialized.
                         networkAdapterSetting = this.HyperVWmiConnection.Wmi.GetResourceAllocationSettingDataDefault(
                             (ushort)SyntheticDeviceResourceType.NetworkAdapter,
-                            "Microsoft Synthetic Ethernet Port", null);
+                            "Microsoft Synthetic Ethernet Port");
                         if (!string.IsNullOrWhiteSpace(networkName))
                         {
                             virtualSwitch = this.HyperVHelper.GetVirtualSwitch(this.HyperVWmiConnection, networkName);
@@ -501,7 +501,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.Version1
                         syntheticDisk =
                             this.HyperVWmiConnection.Wmi.GetResourceAllocationSettingDataDefault(
                                 (ushort)SyntheticDeviceResourceType.DvdDrive,
-                                "Microsoft Synthetic DVD Drive", null);
+                                "Microsoft Synthetic DVD Drive");
                         // Address is the first free slot on the controller, found as a string, for
                         // example "0" or "1" on IDE.
                         syntheticDisk["Address"] = this.FindDiskLocation(storageController);
@@ -607,7 +607,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.Version1
                         // file path as its only Connection entry.
                         image = this.HyperVWmiConnection.Wmi.GetResourceAllocationSettingDataDefault(
                             (ushort)SyntheticDeviceResourceType.IsoImage,
-                            "Microsoft Virtual CD/DVD Disk", null);
+                            "Microsoft Virtual CD/DVD Disk");
                         image["Parent"] = dvdDrive.Path;
                         var isoConnection = new[] { isoPath };
                         image["Connection"] = isoConnection;
@@ -882,7 +882,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.Version1
                                                       };
                         syntheticDisk = this.HyperVWmiConnection.Wmi.GetResourceAllocationSettingDataDefault(
                             (ushort)SyntheticDeviceResourceType.Disk, 
-                            "Microsoft Synthetic Disk Drive", null);
+                            "Microsoft Synthetic Disk Drive");
                         syntheticDisk["Address"] = this.FindDiskLocation(controller);
                         syntheticDisk["Parent"] = controller.Path;
                         resourceSettingData[0] = this.HyperVWmiConnection.Wmi.GetText(
@@ -899,7 +899,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.Version1
                         string[] results = (string[])outParams["NewResources"];
                         hardDisk = this.HyperVWmiConnection.Wmi.GetResourceAllocationSettingDataDefault(
                             (ushort)SyntheticDeviceResourceType.IsoImage,
-                            "Microsoft Virtual Hard Disk", null);
+                            "Microsoft Virtual Hard Disk");
                         hardDisk["Parent"] = results[0];
                         var connection = new[] { diskPath };
                         hardDisk["Connection"] = connection;
@@ -1114,7 +1114,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.Version1
                     {
                         scsiController = this.HyperVWmiConnection.Wmi.GetResourceAllocationSettingDataDefault(
                             (ushort)SyntheticDeviceResourceType.Controller,
-                            "Microsoft Synthetic SCSI Controller", null);
+                            "Microsoft Synthetic SCSI Controller");
                         parameters = this.HyperVWmiConnection.Wmi.GetMethodParameters(
                             this.VirtualSystemManagementService,
                             "AddVirtualSystemResources");

@@ -1150,7 +1150,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.Version2
         {
             // The checkpoint type is applied only when it is not Disabled and the WMI protocol is
             // version 4 or newer. Otherwise the imported value stays.
-            if (configurationSnapshotsType == UserSnapshotType.Disabled || HyperVWmiConnection.Version < HyperVVersion.Version4)
+            if (configurationSnapshotsType == UserSnapshotType.Disabled || HyperVWmiConnection.Version < HyperVWmiProtocolVersion.Version4)
             {
                 return;
             }
