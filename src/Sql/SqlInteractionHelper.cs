@@ -385,7 +385,7 @@ namespace Replay.Common.Implementation.Sql
                     // calling thread, so Databases.Add is single-threaded. Without AsOrdered the
                     // database order is not preserved.
                     var databases = _sqlMetadataRetriever.GetDatabases(_sqlInstance.Value)
-                        .AsParallel().WithDegreeOfParallelism(Environment.ProcessorCount*2)
+                        .AsParallel(new ParallelLinqOptions {MaxDegreeOfParallelism = Environment.ProcessorCount*2})
                         .Select(db => GetDatabaseMetadata(instanceMetadata, db)).Where(databaseMetadata => databaseMetadata != null);
 
                     foreach (var databaseMetadata in databases)

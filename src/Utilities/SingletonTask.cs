@@ -36,7 +36,7 @@ namespace Replay.Common.Implementation.Utilities
 
             // The task is created but not started, so a caller that loses the race below never
             // runs its own copy of the function.
-            var taskInstance = new Task<TResult>(() => function.Invoke());
+            var taskInstance = Task.Factory.Create(() => function.Invoke());
             // Only the first caller stores its task; everyone else gets back the task already
             // stored and waits on that one instead.
             var currentTask = Interlocked.CompareExchange(ref this._taskInstance, taskInstance, null);
