@@ -779,8 +779,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.Version1
                     CultureInfo.InvariantCulture,
                     "SELECT * FROM Msvm_VirtualSystemSettingData WHERE SystemName = '{0}' AND SettingType = 5",
                     this.VirtualMachine["Name"]);
-            // The flatten flag is passed through to the connection's object count. Its exact
-            // effect belongs to the helper.
+            // The connection's object count enumerates the query's results and counts them.
             return this.HyperVWmiConnection.Wmi.CountObjects(query);
         }
 
