@@ -1,5 +1,6 @@
 // Stands in for the product's WCF client (Replay.Common.Client), see CommonClientFactory: a client
-// whose disk library management answers in this process; it serves no other service contract.
+// whose disk library management (the VMware proxy) and virtual disk and Hyper-V agent management
+// (the Hyper-V agent) answer in this process.
 using System;
 using System.Net;
 
@@ -7,10 +8,12 @@ namespace Replay.Common.Client
 {
     public class CommonClient : ICommonClient
     {
-        public CommonClient(Uri address, IVddkApiManagementCommonClient vddkApiManagement)
+        public CommonClient(Uri address, IVddkApiManagementCommonClient vddkApiManagement, IVirtualDiskManagementClient virtualDiskManagement, IHyperVAgentManagementClient hyperVAgentManagement)
         {
             Address = address;
             VddkApiManagement = vddkApiManagement;
+            VirtualDiskManagement = virtualDiskManagement;
+            HyperVAgentManagement = hyperVAgentManagement;
         }
 
         public Uri Address { get; }
@@ -23,9 +26,9 @@ namespace Replay.Common.Client
 
         public IVddkApiManagementCommonClient VddkApiManagement { get; }
 
-        public IVirtualDiskManagementClient VirtualDiskManagement => null;
+        public IVirtualDiskManagementClient VirtualDiskManagement { get; }
 
-        public IHyperVAgentManagementClient HyperVAgentManagement => null;
+        public IHyperVAgentManagementClient HyperVAgentManagement { get; }
 
         public void UseSpecificCredentials(NetworkCredential credential)
         {

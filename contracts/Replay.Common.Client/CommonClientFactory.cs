@@ -1,7 +1,8 @@
-// Stands in for the product's WCF client factory (Replay.Common.Client) and for the service it
-// reaches here, the VMware proxy process (VMwareProxy.Service.exe) with VMware's disk library
-// (VDDK) inside, which can't be had: each client's VddkApiManagement is a disk library in this
-// process that keeps disks as files (see VddkApiManagementCommonClient).
+// Stands in for the product's WCF client factory (Replay.Common.Client) and for the services it
+// reaches here, which can't be had: the VMware proxy process (VMwareProxy.Service.exe) with VMware's
+// disk library (VDDK) inside, whose disks are files (see VddkApiManagementCommonClient), and the
+// Hyper-V agent (HyperVAgent.exe) on a Hyper-V host (see HyperVAgentHost,
+// HyperVAgentManagementClient and VirtualDiskManagementClient).
 using System;
 
 namespace Replay.Common.Client
@@ -15,18 +16,32 @@ namespace Replay.Common.Client
         /// "[datastore1] vm/disk.vmdk" on a connection to a server is the file
         /// datastore1/vm/disk.vmdk in it.
         /// </param>
-        public CommonClientFactory(string datastoresFolder)
+        /// <param name="hyperVHostFolder">
+        /// The folder that holds the Hyper-V host's files (the datastores folder when none is
+        /// given): the host path "C:\VMs\disk0.vhd" is the file C/VMs/disk0.vhd in it.
+        /// </param>
+        public CommonClientFactory(string datastoresFolder, string hyperVHostFolder = null)
         {
             _datastoresFolder = datastoresFolder;
+            HyperVHost = new HyperVAgentHost(hyperVHostFolder ?? datastoresFolder);
         }
 
         /// <summary>
-        /// A client of the proxy process at the address; each client stands for a new process, so
-        /// the handles of an earlier one are unknown to it.
+        /// The Hyper-V host that every client's agent runs on.
+        /// </summary>
+        public HyperVAgentHost HyperVHost { get; }
+
+        /// <summary>
+        /// A client of the proxy process or agent at the address; each client stands for a new
+        /// process, so the handles, disk ids and sessions of an earlier one are unknown to it.
         /// </summary>
         public ICommonClient Create(Uri address)
         {
-            return new CommonClient(address, new VddkApiManagementCommonClient(_datastoresFolder));
+            return new CommonClient(
+                address,
+                new VddkApiManagementCommonClient(_datastoresFolder),
+                new VirtualDiskManagementClient(HyperVHost),
+                new HyperVAgentManagementClient(address, HyperVHost));
         }
     }
 }
