@@ -124,5 +124,58 @@ namespace Replay.Common.Implementation.Tests.HyperV
             var error = Assert.Throws<ClientServerErrorException>(() => new RemoteHyperVWmiVirtualMachine(Agent(), "hv01", _parameters, CancellationToken.None).Attach(serialNumber));
             Assert.IsType<InvalidOperationException>(error.InnerException);
         }
+
+        [Fact]
+        public void ReadsWritesAndLayersARemoteDisk()
+        {
+            Directory.CreateDirectory(Path.Combine(_folder, "hv01", "vms", "d"));
+            using (var agent = Agent())
+            {
+                using (var disk = (IVhdVirtualDisk)agent.CreateVirtualDisk("/vms/d/disk0.vhd", 4 * 1024 * 1024, 512, false, false, CancellationToken.None))
+                {
+                    Assert.Equal(new object[] { "/vms/d/disk0.vhd", 8192UL, 512UL }, new object[] { disk.BaseFileName, disk.TotalSectorCapacity, disk.SectorSize });
+
+                    // Sectors written from a window of a larger array are read back into that window.
+                    var written = new byte[3 * 512];
+                    Array.Copy(Pattern(1024, 5), 0, written, 512, 1024);
+                    disk.Write(VirtualDiskTarget.Base, 10, 2, 512, new SubsetBuffer<byte>(new AdHocBuffer<byte>(written), 512, 1024, false));
+                    var read = new byte[3 * 512];
+                    disk.Read(VirtualDiskTarget.Base, 10, 2, 512, new SubsetBuffer<byte>(new AdHocBuffer<byte>(read), 512, 1024, false));
+                    Assert.Equal(written, read);
+
+                    disk.WriteCustomMetadata(VirtualDiskTarget.Base, "volume", "C:");
+                    Assert.Equal(Tuple.Create((ushort)0, (ushort)0, (ushort)11), disk.TranslateSectorOffsetToChsTuple(10));
+                    disk.TakeSnapshot(null, null);
+                    Assert.Equal(new object[] { true, "/vms/d/disk0-snapshot.vhd" }, new object[] { disk.HasSnapshot, disk.SnapshotFileName });
+                }
+
+                using (var disk = agent.OpenVirtualDisk("/vms/d/disk0.vhd", CancellationToken.None))
+                {
+                    Assert.Equal("C:", disk.ReadCustomMetadata(VirtualDiskTarget.Snapshot, "volume"));
+                    Assert.Equal(Pattern(1024, 5), Read(disk, VirtualDiskTarget.Snapshot, 10, 2));
+                    disk.Delete(VirtualDiskTarget.Base);
+                }
+
+                Assert.False(agent.ExistFile("/vms/d/disk0-snapshot.vhd", CancellationToken.None));
+                Assert.True(agent.GetFreeSpace("/vms/d", CancellationToken.None) > 0);
+
+                // A disk file uploaded in chunks opens on the host.
+                string local = Path.Combine(_folder, "up.vhd");
+                using (var disk = new VhdVirtualDiskFactory().Create(local, 4 * 1024 * 1024, 512, false, false))
+                {
+                    disk.Write(VirtualDiskTarget.Base, 3, 1, 512, new AdHocBuffer<byte>(Pattern(512, 9)));
+                }
+
+                new RemoteHyperVWmiVirtualMachine(agent, "hv01", _parameters, CancellationToken.None).UploadVirtualDisk(local, "/vms/d/up.vhd", CancellationToken.None);
+                using (var disk = agent.OpenVirtualDisk("/vms/d/up.vhd", CancellationToken.None))
+                {
+                    Assert.Equal(Pattern(512, 9), Read(disk, VirtualDiskTarget.Base, 3, 1));
+                }
+
+                // A disk that is not there fails as the agent answers.
+                var error = Assert.Throws<ClientServerErrorException>(() => agent.OpenVirtualDisk("/vms/d/disk0.vhd", CancellationToken.None));
+                Assert.IsType<VhdException>(error.InnerException);
+            }
+        }
     }
 }

@@ -112,11 +112,11 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.HyperVAgent
             using (var stream = _generatedClient.VirtualDiskManagement.Read(_id, target.ToString(), sectorOffset.ToString(CultureInfo.InvariantCulture), sectorLength.ToString(CultureInfo.InvariantCulture)))
             {
                 // The byte count is sectors times bytes per sector, cast to int; for example 8
-                // sectors of 512 bytes gives 4096. The buffer is filled from index zero, not from
-                // its starting offset.
+                // sectors of 512 bytes gives 4096. The buffer is filled from its starting offset,
+                // as Write sends it.
                 var residual = (int)(sectorLength * bytesPerSector);
                 int bytesRead;
-                int offset = 0;
+                int offset = (int)buffer.StartingOffset;
 
                 // A network stream may return fewer bytes than asked, so reading repeats until the
                 // count is met or the stream ends; an early end leaves the rest of the buffer
