@@ -267,7 +267,7 @@ namespace Replay.Common.Implementation.Virtualization.Vhd
                 {
                     var content = GetContent(target, VirtualizationLocalization.CannotReadDataFromSSSinceVDiskHavntSS, VirtualizationLocalization.VirtualDiskTargetUnknownCouldntOperateRead);
                     var byteLength = SeekToRange(content, sectorOffset, sectorLength, bytesPerSector, buffer);
-                    var bytesRead = StreamUtilities.ReadMaximum(content, buffer.Block, 0, byteLength);
+                    var bytesRead = StreamUtilities.ReadMaximum(content, buffer.Block, (int)buffer.StartingOffset, byteLength);
                     if (bytesRead != byteLength)
                     {
                         throw new InvalidOperationException(SafeFormatter.Format(VirtualizationLocalization.Culture, VirtualizationLocalization.ByteLenIsntEqualActualNumbOfBytesReadFromDisk, byteLength, bytesRead));
@@ -283,7 +283,7 @@ namespace Replay.Common.Implementation.Virtualization.Vhd
                 lock (_operationLock)
                 {
                     var content = GetContent(target, VirtualizationLocalization.VirtDiskDoesntHaveAnySSSoCannotWrite, VirtualizationLocalization.VirtualDiskTargetUnknownCouldntOperateWrite);
-                    content.Write(buffer.Block, 0, SeekToRange(content, sectorOffset, sectorLength, bytesPerSector, buffer));
+                    content.Write(buffer.Block, (int)buffer.StartingOffset, SeekToRange(content, sectorOffset, sectorLength, bytesPerSector, buffer));
                 }
             });
         }

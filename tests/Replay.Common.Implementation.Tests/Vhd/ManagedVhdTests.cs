@@ -50,6 +50,10 @@ namespace Replay.Common.Implementation.Tests.Vhd
                 Assert.False(disk.HasSnapshot);
                 Assert.Equal(Pattern(8 * 512, 3), Read(disk, VirtualDiskTarget.Base, 1000, 8));
                 Assert.Equal(new byte[512], Read(disk, VirtualDiskTarget.Base, 999, 1));
+                // A buffer that is part of a larger block is filled from its own start.
+                var block = new byte[3 * 512];
+                disk.Read(VirtualDiskTarget.Base, 1000, 1, 512, new SubsetBuffer<byte>(new AdHocBuffer<byte>(block), 512, 1024, false));
+                Assert.Equal(new byte[512].Concat(Pattern(8 * 512, 3).Take(512)).Concat(new byte[512]), block);
                 Assert.Throws<VhdException>(() => Read(disk, VirtualDiskTarget.Snapshot, 0, 1));
             }
         }
