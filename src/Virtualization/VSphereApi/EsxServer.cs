@@ -1738,7 +1738,7 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
                           type = "ClusterComputeResource",
                           all = false,
                           allSpecified = true,
-                          pathSet = new[] { "name", "parent", "resourcePool", "datastore", "effectiveRole" }
+                          pathSet = new[] { "name", "parent", "resourcePool", "datastore", "environmentBrowser", "effectiveRole" }
                       });
             propertySpecs.Add(new PropertySpec
                       {

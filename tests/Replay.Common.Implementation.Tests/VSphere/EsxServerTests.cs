@@ -100,6 +100,32 @@ namespace Replay.Common.Implementation.Tests.VSphere
         }
 
         [Fact]
+        public void CreatesAVirtualMachineOnAHostInACluster()
+        {
+            using (var lab = new VSphereLab())
+            {
+                ManagedObjectReference host = lab.Inventory.AddHost(lab.Datacenter, "esx02.lab.local", "10.0.0.6", cluster: true);
+                var cluster = (ManagedObjectReference)lab.Inventory.Get(host, "parent");
+                ManagedObjectReference datastore = lab.Inventory.AddDatastore(lab.Datacenter, "ds2", 100 * VSphereLab.GiB, 50 * VSphereLab.GiB, host);
+                IEsxServerInternal server = lab.Connect();
+                var location = new EsxVirtualMachineLocation
+                {
+                    Name = "app01",
+                    DatacenterId = lab.Datacenter.Value,
+                    ComputeResourceId = cluster.Value,
+                    ResourcePoolId = ((ManagedObjectReference)lab.Inventory.Get(cluster, "resourcePool")).Value,
+                    DatastoreId = datastore.Value
+                };
+
+                IEsxVirtualMachine machine = server.CreateVM(location, new VirtualMachineParameters { RamMegabytes = 1024, ProcessorCount = 1, CoresPerProcessor = 1, EthernetAdapterCount = 1 }, CancellationToken.None);
+
+                Assert.Equal(host.Value, ((VirtualMachineSummary)lab.Inventory.Get(machine.Mor, "summary")).runtime.host.Value);
+                var config = (VirtualMachineConfigInfo)lab.Inventory.Get(machine.Mor, "config");
+                Assert.Equal("VM Network", ((VirtualEthernetCardNetworkBackingInfo)config.hardware.device.OfType<VirtualEthernetCard>().Single().backing).deviceName);
+            }
+        }
+
+        [Fact]
         public void CreatesFromTheSpecWhenTheConfigurationFilesCannotBeUploaded()
         {
             using (var lab = new VSphereLab())
