@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -2594,24 +2594,24 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
             [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "Stop should not throw")]
             public void Stop()
             {
+                Task task;
                 lock (_lock)
                 {
                     _token.Cancel();
+                    task = _task;
+                    _task = null;
+                }
 
-                    if (_task != null)
+                // The worker takes _lock to end its round, so it is waited for outside the lock.
+                if (task != null)
+                {
+                    try
                     {
-                        try
-                        {
-                            _task.Wait();
-                        }
-                        catch (Exception exception)
-                        {
-                            _logger.ErrorException(exception, "Failed to wait task");
-                        }
-                        finally
-                        {
-                            _task = null;
-                        }
+                        task.Wait();
+                    }
+                    catch (Exception exception)
+                    {
+                        _logger.ErrorException(exception, "Failed to wait task");
                     }
                 }
             }

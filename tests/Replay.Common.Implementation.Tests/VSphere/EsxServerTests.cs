@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Storage.Pbm;
@@ -122,6 +123,21 @@ namespace Replay.Common.Implementation.Tests.VSphere
                 Assert.Equal(host.Value, ((VirtualMachineSummary)lab.Inventory.Get(machine.Mor, "summary")).runtime.host.Value);
                 var config = (VirtualMachineConfigInfo)lab.Inventory.Get(machine.Mor, "config");
                 Assert.Equal("VM Network", ((VirtualEthernetCardNetworkBackingInfo)config.hardware.device.OfType<VirtualEthernetCard>().Single().backing).deviceName);
+            }
+        }
+
+        [Fact]
+        public void StopsPollingForUpdatesAtProcessExitAfterARefresh()
+        {
+            using (var lab = new VSphereLab())
+            {
+                lab.Connect();
+                object container = typeof(EsxServer).GetField("_waitingForUpdatesContainer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+
+                // What the process exit hook runs: it waits for the worker's current round (its 10 s sleep included) only.
+                Task stop = Task.Run(() => container.GetType().GetMethod("Stop").Invoke(container, null));
+
+                Assert.True(stop.Wait(TimeSpan.FromSeconds(30)));
             }
         }
 
