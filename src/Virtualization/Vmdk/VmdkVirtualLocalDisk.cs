@@ -12,13 +12,13 @@ namespace Replay.Common.Implementation.Virtualization.Vmdk
 
     /// <summary>
     /// A virtual disk (VMDK) in this machine's file system. Its snapshot is a child disk beside it,
-    /// named as the base with "-snapshot" before the extension.
+    /// named as the base with "-snapshot" in place of the extension (the ending by which
+    /// VmdkVirtualDiskFactory.IsSnapshot tells a local snapshot).
     /// </summary>
     public class VmdkVirtualLocalDisk : VmdkVirtualDisk
     {
         /// <summary>
-        /// Local snapshot disk names end with this suffix (before the extension); IsSnapshot uses it
-        /// for local paths.
+        /// Local snapshot disk names end with this suffix; IsSnapshot uses it for local paths.
         /// </summary>
         internal const string SnapshotSuffix = "-snapshot";
 
@@ -121,9 +121,7 @@ namespace Replay.Common.Implementation.Virtualization.Vmdk
 
         private static string GetChildDiskPath(string basePath)
         {
-            return Path.Combine(
-                Path.GetDirectoryName(basePath) ?? string.Empty,
-                Path.GetFileNameWithoutExtension(basePath) + SnapshotSuffix + Path.GetExtension(basePath));
+            return Path.ChangeExtension(basePath, null) + SnapshotSuffix;
         }
     }
 }

@@ -97,8 +97,8 @@ namespace Replay.Common.Implementation.Tests.Vddk
                     Guid image = disk.ImageUuid;
 
                     disk.TakeSnapshot(null, null);
-                    Assert.Equal(new object[] { true, image, disk.GetChildDiskPath(), "file" },
-                        new object[] { disk.HasSnapshot, disk.ParentUuid, disk.SnapshotFileName, disk.GetTransportMode() });
+                    Assert.Equal(new object[] { true, image, disk.GetChildDiskPath(), "file", true },
+                        new object[] { disk.HasSnapshot, disk.ParentUuid, disk.SnapshotFileName, disk.GetTransportMode(), factory.IsSnapshot(connection, disk.SnapshotFileName) });
                     disk.Write(VirtualDiskTarget.Snapshot, 2, 1, 512, new AdHocBuffer<byte>(new byte[512]));
                     disk.Read(VirtualDiskTarget.Base, 2, 1, 512, buffer);
                     Assert.Equal(7, buffer.Block[0]);
