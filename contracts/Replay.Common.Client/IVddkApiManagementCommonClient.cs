@@ -60,6 +60,21 @@ namespace Replay.Common.Client
 
         void CancelCloneDisk(string id);
 
+        /// <summary>Opens the open disks as one set (VixMntapi); the set's handle.</summary>
+        long OpenDiskSet(long[] diskHandles, bool openReadOnly);
+
+        void CloseDiskSet(string diskSetHandle);
+
+        /// <summary>One handle per volume of the set's disks; they are freed with the set.</summary>
+        long[] GetVolumeHandles(long diskSetHandle);
+
+        void MountVolume(long volumeHandle, bool readOnly);
+
+        void DismountVolume(long volumeHandle, bool force);
+
+        /// <summary>Where the volume is mounted; null while it is not.</summary>
+        string GetVolumeMountPoint(long volumeHandle);
+
         /// <summary>Asks the process to end.</summary>
         void ExitApplication();
     }

@@ -6,15 +6,20 @@
 // "[datastore] folder/disk.vmdk" is a file under the datastores folder. A child disk starts as a
 // copy of its parent's data and metadata. An open disk is locked: its folder "<path>.lck" holds a
 // lock file "<handle>.lck" with the lines hostname=<this machine> and process=<this process>; a
-// disk whose lock folder holds any lock file can't be deleted. Failures come back as the client
-// reports them: WCFClientBase.ClientServerErrorException around VddkApiOperationFailedException
-// (or VddkApiDeleteFailedException) around VddkApiException with the VixError code.
+// disk whose lock folder holds any lock file can't be deleted. A disk set is a set of open disks;
+// its volumes are the partitions in the disks' partition tables (MBR or GPT, as DiscUtils reads
+// them), one handle each, freed with the set; mounting only marks a volume mounted, at the mount
+// point "<disk file>#<partition number>". Failures come back as the client reports them:
+// WCFClientBase.ClientServerErrorException around VddkApiOperationFailedException (or
+// VddkApiDeleteFailedException) around VddkApiException with the VixError code.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using DiscUtils.Partitions;
+using DiscUtils.Streams;
 using Replay.Common.Contracts.Virtualization.VddkApi;
 using Replay.Common.VddkApi.Contracts.Exceptions;
 using Replay.Common.VddkApi.Contracts.NativeTypes;
@@ -32,6 +37,8 @@ namespace Replay.Common.Client
         private readonly string _datastoresFolder;
         private readonly Dictionary<long, Connection> _connections = new Dictionary<long, Connection>();
         private readonly Dictionary<long, Disk> _disks = new Dictionary<long, Disk>();
+        private readonly Dictionary<long, long[]> _diskSets = new Dictionary<long, long[]>();
+        private readonly Dictionary<long, Volume> _volumes = new Dictionary<long, Volume>();
         private readonly Dictionary<string, CloneDiskResponse> _clones = new Dictionary<string, CloneDiskResponse>();
         private long _nextHandle = 1;
 
@@ -314,6 +321,80 @@ namespace Replay.Common.Client
         {
         }
 
+        public long OpenDiskSet(long[] diskHandles, bool openReadOnly)
+        {
+            lock (_lock)
+            {
+                Array.ForEach(diskHandles, diskHandle => GetDisk(diskHandle));
+                long handle = _nextHandle++;
+                _diskSets[handle] = diskHandles;
+                return handle;
+            }
+        }
+
+        public void CloseDiskSet(string diskSetHandle)
+        {
+            lock (_lock)
+            {
+                long handle = ParseHandle(diskSetHandle);
+                Find(_diskSets, handle, "disk set");
+                _diskSets.Remove(handle);
+                foreach (long volume in _volumes.Where(volume => volume.Value.DiskSet == handle).Select(volume => volume.Key).ToList())
+                {
+                    _volumes.Remove(volume);
+                }
+            }
+        }
+
+        public long[] GetVolumeHandles(long diskSetHandle)
+        {
+            lock (_lock)
+            {
+                var handles = new List<long>();
+                foreach (long diskHandle in Find(_diskSets, diskSetHandle, "disk set"))
+                {
+                    string file = GetDisk(diskHandle).File;
+                    using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    using (var disk = new DiscUtils.Raw.Disk(stream, Ownership.None))
+                    {
+                        PartitionTable table = disk.Partitions;
+                        for (int partition = 1; table != null && partition <= table.Count; partition++)
+                        {
+                            _volumes[_nextHandle] = new Volume { DiskSet = diskSetHandle, Name = file + "#" + partition.ToString(CultureInfo.InvariantCulture) };
+                            handles.Add(_nextHandle++);
+                        }
+                    }
+                }
+
+                return handles.ToArray();
+            }
+        }
+
+        public void MountVolume(long volumeHandle, bool readOnly)
+        {
+            lock (_lock)
+            {
+                Find(_volumes, volumeHandle, "volume").IsMounted = true;
+            }
+        }
+
+        public void DismountVolume(long volumeHandle, bool force)
+        {
+            lock (_lock)
+            {
+                Find(_volumes, volumeHandle, "volume").IsMounted = false;
+            }
+        }
+
+        public string GetVolumeMountPoint(long volumeHandle)
+        {
+            lock (_lock)
+            {
+                Volume volume = Find(_volumes, volumeHandle, "volume");
+                return volume.IsMounted ? volume.Name : null;
+            }
+        }
+
         /// <summary>
         /// The process ends: its disks are closed (their locks removed) and its handles forgotten.
         /// </summary>
@@ -328,6 +409,8 @@ namespace Replay.Common.Client
 
                 _disks.Clear();
                 _connections.Clear();
+                _diskSets.Clear();
+                _volumes.Clear();
             }
         }
 
@@ -352,26 +435,25 @@ namespace Replay.Common.Client
             return GetConnection(ParseHandle(handle));
         }
 
-        private Connection GetConnection(long handle)
+        private static T Find<T>(Dictionary<long, T> items, long handle, string kind)
         {
-            Connection connection;
-            if (!_connections.TryGetValue(handle, out connection))
+            T item;
+            if (!items.TryGetValue(handle, out item))
             {
-                throw Failure(VixError.InvalidArgument, "Unknown connection handle " + handle);
+                throw Failure(VixError.InvalidArgument, "Unknown " + kind + " handle " + handle);
             }
 
-            return connection;
+            return item;
+        }
+
+        private Connection GetConnection(long handle)
+        {
+            return Find(_connections, handle, "connection");
         }
 
         private Disk GetDisk(long handle)
         {
-            Disk disk;
-            if (!_disks.TryGetValue(handle, out disk))
-            {
-                throw Failure(VixError.InvalidArgument, "Unknown disk handle " + handle);
-            }
-
-            return disk;
+            return Find(_disks, handle, "disk");
         }
 
         private string GetFile(Connection connection, string path)
@@ -445,6 +527,15 @@ namespace Replay.Common.Client
             public string File { get; set; }
 
             public string LockFile { get; set; }
+        }
+
+        private class Volume
+        {
+            public long DiskSet { get; set; }
+
+            public string Name { get; set; }
+
+            public bool IsMounted { get; set; }
         }
     }
 }

@@ -1429,15 +1429,6 @@ namespace Replay.Common.Implementation.Virtualization {
 		}
 		
 		/// <summary>
-		///   Looks up a localized string similar to Disk sets and their volumes can&apos;t be opened through the VDDK API Proxy service..
-		/// </summary>
-		public static string VddkApiProxyDiskSetsNotSupported {
-			get {
-				return ResourceManager.GetString("VddkApiProxyDiskSetsNotSupported", resourceCulture);
-			}
-		}
-		
-		/// <summary>
 		///   Looks up a localized string similar to The VDDK API Proxy service has reported that an error has occured..
 		/// </summary>
 		public static string VddkApiProxyFailedMessage {

@@ -5,6 +5,7 @@ namespace Replay.Common.Implementation.Virtualization.VddkApi
     using System.Diagnostics.CodeAnalysis;
     using System.Globalization;
     using System.IO;
+    using System.Linq;
     using System.Runtime.ExceptionServices;
     using System.Security.Cryptography.X509Certificates;
     using System.Threading;
@@ -272,18 +273,27 @@ namespace Replay.Common.Implementation.Virtualization.VddkApi
             Query(() => VddkApiClient.Write(((VddkDiskHandle) diskHandle).RawHandle.ToInt64(), startSector, numberOfSectors, buffer));
         }
 
-        /// <summary>
-        /// The proxy process serves no mount API, so disk sets are opened only by an in-process
-        /// library.
-        /// </summary>
         public IVddkDiskSetHandle OpenDiskSet(IList<IVddkDiskHandle> diskHandles, bool openReadOnly)
         {
-            throw new NotSupportedException(VirtualizationLocalization.VddkApiProxyDiskSetsNotSupported);
+            var handle = Query(() => VddkApiClient.OpenDiskSet(
+                diskHandles.Select(diskHandle => ((VddkDiskHandle) diskHandle).RawHandle.ToInt64()).ToArray(),
+                openReadOnly));
+
+            return new VddkDiskSetHandle(new IntPtr(handle), ptr => Query(() => VddkApiClient.CloseDiskSet(ptr.ToString())));
         }
 
+        /// <summary>
+        /// Each volume handle asks the process for its mount point, and mounts and dismounts
+        /// through it, with the same restart and single retry as every other call.
+        /// </summary>
         public IVddkVolumeHandlesCollection GetVolumeHandles(IVddkDiskSetHandle diskSetHandle)
         {
-            throw new NotSupportedException(VirtualizationLocalization.VddkApiProxyDiskSetsNotSupported);
+            var handles = Query(() => VddkApiClient.GetVolumeHandles(((VddkDiskSetHandle) diskSetHandle).RawHandle.ToInt64()));
+
+            return new VddkVolumeHandlesCollection(handles.Select(handle => new VddkVolumeHandle(
+                () => Query(() => VddkApiClient.GetVolumeMountPoint(handle)),
+                readOnly => Query(() => VddkApiClient.MountVolume(handle, readOnly)),
+                force => Query(() => VddkApiClient.DismountVolume(handle, force)))));
         }
 
         public bool TryPrepareForAccess(ConnectParameters connectParameters, string machineName)

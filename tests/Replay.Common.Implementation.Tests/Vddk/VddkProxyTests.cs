@@ -223,7 +223,52 @@ namespace Replay.Common.Implementation.Tests.Vddk
             _signalStart = false;
             var api = Proxy(new CommonClientFactory(_folder));
             Assert.Throws<VddkApiProxyFailedException>(() => api.Connect(new ConnectParameters()));
-            Assert.Throws<NotSupportedException>(() => api.OpenDiskSet(new List<IVddkDiskHandle>(), true));
+        }
+
+        [Fact]
+        public void OpensTwoDisksAsASetAndMountsAVolumeOfTheirPartitions()
+        {
+            const ulong Sectors = 16384;
+            var api = Proxy(new CommonClientFactory(Path.Combine(_folder, "datastores")));
+            IVmdkVirtualDiskFactory factory = new VmdkVirtualDiskFactory(Mock.Of<IWin32>());
+            using (IVddkConnection connection = api.Connect(new ConnectParameters()))
+            {
+                // An MBR disk with two partitions, then a GPT disk with one.
+                List<IVmdkVirtualDisk> disks = new[] { "mbr", "gpt" }.Select(name =>
+                {
+                    IVmdkVirtualDisk disk = factory.CreateNew(connection, HardwareVersion.VirtualHardwareVersion10, Path.Combine(_folder, name + ".vmdk"), Sectors, false, null, null);
+                    var image = new MemoryStream(new byte[Sectors * 512]);
+                    using (var raw = new DiscUtils.Raw.Disk(image, DiscUtils.Streams.Ownership.None))
+                    {
+                        if (name == "gpt")
+                        {
+                            DiscUtils.Partitions.GuidPartitionTable.Initialize(raw).Create(DiscUtils.Partitions.WellKnownPartitionType.WindowsNtfs, false);
+                        }
+                        else
+                        {
+                            DiscUtils.Partitions.BiosPartitionTable table = DiscUtils.Partitions.BiosPartitionTable.Initialize(raw);
+                            table.Create(2 << 20, DiscUtils.Partitions.WellKnownPartitionType.WindowsNtfs, true);
+                            table.Create(2 << 20, DiscUtils.Partitions.WellKnownPartitionType.WindowsFat, false);
+                        }
+                    }
+
+                    disk.Write(VirtualDiskTarget.Data, 0, Sectors, 512, new AdHocBuffer<byte>(image.ToArray()));
+                    return disk;
+                }).ToList();
+
+                using (var set = new VmdkVirtualDiskSet(api, disks, false))
+                {
+                    IVirtualDiskVolume[] volumes = set.GetVolumes().ToArray();
+                    Assert.Equal(new uint[] { 0, 1, 2 }, volumes.Select(volume => volume.Ordinal));
+                    volumes[2].Mount(true);
+                    Assert.Equal(new object[] { true, Path.Combine(_folder, "gpt.vmdk") + "#1", false },
+                        new object[] { volumes[2].IsMounted, volumes[2].MountPoint, volumes[1].IsMounted });
+                    volumes[2].Dismount(false);
+                    Assert.Null(volumes[2].MountPoint);
+                }
+
+                disks.ForEach(disk => disk.Dispose());
+            }
         }
 
         private VddkApiProxy Proxy(ICommonClientFactory clientFactory)
