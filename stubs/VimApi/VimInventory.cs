@@ -1,10 +1,12 @@
 // The vSphere stand-in's own in-memory server (no part of VMware's SDK): one ESXi host or vCenter
 // with its managed objects (folders, datacenters, compute resources, hosts, resource pools,
 // datastores and their files, virtual machines, snapshots, tasks), which a test fills. VimService
-// finds it by the host (and port) of its Url and answers its calls from it.
+// finds it by the host (and port) of its Url and answers its calls from it. The datastores' files
+// are real files in a folder (see DatastoreFiles); a snapshot gives each disk a delta disk.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -20,9 +22,13 @@ namespace VimApi
         private readonly HashSet<string> _sessions = new HashSet<string>();
         private int _nextId = 1;
 
-        /// <summary>An ESXi host ("HostAgent", "embeddedEsx") or, with isVcenter, a vCenter ("VirtualCenter", "vpx").</summary>
-        public VimInventory(bool isVcenter = false, string version = "7.0.3", string build = "19193900")
+        /// <summary>
+        /// An ESXi host ("HostAgent", "embeddedEsx") or, with isVcenter, a vCenter ("VirtualCenter", "vpx"),
+        /// whose datastores are folders in datastoresFolder (by default a new folder in the temp folder).
+        /// </summary>
+        public VimInventory(bool isVcenter = false, string version = "7.0.3", string build = "19193900", string datastoresFolder = null)
         {
+            Files = new DatastoreFiles(datastoresFolder ?? Path.Combine(Path.GetTempPath(), "vim-" + Guid.NewGuid().ToString("N")));
             Content = new ServiceContent
             {
                 about = new AboutInfo
@@ -56,8 +62,8 @@ namespace VimApi
 
         public string Password { get; set; } = "password";
 
-        /// <summary>Datastore files and folders ("[ds1] vm1/vm1.vmx", folders end with '/') with their sizes.</summary>
-        public IDictionary<string, long> Files { get; } = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Datastore files and folders ("[ds1] vm1/vm1.vmx", folders end with '/') with their sizes, as files in Files.Folder.</summary>
+        public DatastoreFiles Files { get; }
 
         /// <summary>The calls made, "Method target" (e.g. "ReconfigVM_Task vm-3").</summary>
         public IList<string> Calls { get; } = new List<string>();
@@ -336,6 +342,65 @@ namespace VimApi
             return match.Success ? "[" + match.Groups[1].Value + "] " + match.Groups[2].Value : datastorePath;
         }
 
+        /// <summary>
+        /// Gives each disk that snapshots cover (not an independent one) a delta disk
+        /// "<disk>-00000N.vmdk" (the first N free), a copy of its backing, which becomes its parent.
+        /// </summary>
+        internal void AddDeltaDisks(ManagedObjectReference vm)
+        {
+            foreach (VirtualDisk disk in SnapshotDisks(vm))
+            {
+                var backing = (VirtualDiskFlatVer2BackingInfo)disk.backing;
+                var delta = (VirtualDiskFlatVer2BackingInfo)Copy(backing);
+                string name = Regex.Replace(backing.fileName, @"(-\d{6})?\.vmdk$", string.Empty);
+                delta.fileName = Enumerable.Range(1, 999999).Select(n => name + "-" + n.ToString("D6", CultureInfo.InvariantCulture) + ".vmdk").First(f => !Files.ContainsKey(f));
+                delta.parent = backing;
+                Files.CopyDisk(backing.fileName, delta.fileName, true);
+                disk.backing = delta;
+            }
+        }
+
+        /// <summary>Each delta disk starts again as a copy of the disk the snapshot holds.</summary>
+        internal void RevertDisks(ManagedObjectReference vm, ManagedObjectReference snapshot)
+        {
+            VirtualDevice[] taken = ((VirtualMachineConfigInfo)Get(snapshot, "config")).hardware.device;
+            foreach (VirtualDisk disk in SnapshotDisks(vm))
+            {
+                var backing = (VirtualDiskFlatVer2BackingInfo)disk.backing;
+                if (backing.parent != null && taken.FirstOrDefault(d => d.key == disk.key)?.backing is VirtualDiskFlatVer2BackingInfo then)
+                {
+                    backing.parent = (VirtualDiskFlatVer2BackingInfo)Copy(then);
+                    Files.CopyDisk(then.fileName, backing.fileName, true);
+                }
+            }
+        }
+
+        /// <summary>Writes each disk's data over its base disk, deletes its delta disks and attaches the base again.</summary>
+        internal void ConsolidateDisks(ManagedObjectReference vm)
+        {
+            foreach (VirtualDisk disk in SnapshotDisks(vm))
+            {
+                var backing = (VirtualDiskFlatVer2BackingInfo)disk.backing;
+                var root = backing;
+                while (root.parent != null)
+                {
+                    root = root.parent;
+                }
+
+                if (root != backing)
+                {
+                    Files.CopyDisk(backing.fileName, root.fileName, false);
+                }
+
+                for (; backing.parent != null; backing = backing.parent)
+                {
+                    Files.Remove(backing.fileName);
+                }
+
+                disk.backing = root;
+            }
+        }
+
         internal ManagedObjectReference CreateVirtualMachine(ManagedObjectReference folder, ManagedObjectReference pool, VirtualMachineConfigSpec spec)
         {
             ManagedObjectReference vm = Add("VirtualMachine", null, folder, spec.name);
@@ -491,6 +556,12 @@ namespace VimApi
             }
 
             return clone;
+        }
+
+        private IEnumerable<VirtualDisk> SnapshotDisks(ManagedObjectReference vm)
+        {
+            return ((VirtualMachineConfigInfo)Get(vm, "config")).hardware.device.OfType<VirtualDisk>()
+                .Where(d => d.backing is VirtualDiskFlatVer2BackingInfo backing && !(backing.diskMode ?? string.Empty).StartsWith("independent", StringComparison.Ordinal));
         }
 
         private static object Navigate(object value, string segment)

@@ -206,6 +206,7 @@ namespace VimApi
             {
                 var vm = (ManagedObjectReference)server.Get(_this, "vm");
                 ((VirtualMachineSnapshotInfo)server.Get(vm, "snapshot")).currentSnapshot = _this;
+                server.RevertDisks(vm, _this);
                 return null;
             });
         }
@@ -219,6 +220,11 @@ namespace VimApi
                 info.rootSnapshotList = RemoveNode(info.rootSnapshotList, _this.Value, null, info, removeChildren);
                 server.Remove(_this);
                 server.Set(vm, "snapshot", info.rootSnapshotList.Length == 0 ? null : info);
+                if (info.rootSnapshotList.Length == 0)
+                {
+                    server.ConsolidateDisks(vm);
+                }
+
                 return null;
             });
         }
@@ -228,6 +234,7 @@ namespace VimApi
             return Task("RemoveAllSnapshots_Task", _this, server =>
             {
                 server.Set(_this, "snapshot", null);
+                server.ConsolidateDisks(_this);
                 return null;
             });
         }
@@ -355,6 +362,7 @@ namespace VimApi
 
             info.currentSnapshot = snapshot;
             server.Set(vm, "snapshot", info);
+            server.AddDeltaDisks(vm);
             return snapshot;
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -13,7 +14,8 @@ namespace Replay.Common.Implementation.Tests.VSphere
 {
     /// <summary>
     /// An in-memory ESXi host or vCenter at localhost:port (a free port nothing answers on): one
-    /// datacenter "DC1", host "esx01.lab.local" (10.0.0.5) with its root pool, datastore "ds1".
+    /// datacenter "DC1", host "esx01.lab.local" (10.0.0.5) with its root pool, datastore "ds1" (a folder
+    /// in a new temp folder, deleted with the lab).
     /// </summary>
     internal sealed class VSphereLab : IDisposable
     {
@@ -102,6 +104,10 @@ namespace Replay.Common.Implementation.Tests.VSphere
             }
 
             VimInventory.Unregister("localhost:" + Port);
+            if (Directory.Exists(Inventory.Files.Folder))
+            {
+                Directory.Delete(Inventory.Files.Folder, true);
+            }
         }
     }
 }
