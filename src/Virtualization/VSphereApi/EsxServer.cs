@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -1738,7 +1738,7 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
                           type = "ClusterComputeResource",
                           all = false,
                           allSpecified = true,
-                          pathSet = new[] { "name", "parent", "resourcePool", "datastore", "effectiveRole" }
+                          pathSet = new[] { "name", "parent", "resourcePool", "datastore", "environmentBrowser", "effectiveRole" }
                       });
             propertySpecs.Add(new PropertySpec
                       {
@@ -2594,24 +2594,24 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
             [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "Stop should not throw")]
             public void Stop()
             {
+                Task task;
                 lock (_lock)
                 {
                     _token.Cancel();
+                    task = _task;
+                    _task = null;
+                }
 
-                    if (_task != null)
+                // The worker takes _lock to end its round, so it is waited for outside the lock.
+                if (task != null)
+                {
+                    try
                     {
-                        try
-                        {
-                            _task.Wait();
-                        }
-                        catch (Exception exception)
-                        {
-                            _logger.ErrorException(exception, "Failed to wait task");
-                        }
-                        finally
-                        {
-                            _task = null;
-                        }
+                        task.Wait();
+                    }
+                    catch (Exception exception)
+                    {
+                        _logger.ErrorException(exception, "Failed to wait task");
                     }
                 }
             }

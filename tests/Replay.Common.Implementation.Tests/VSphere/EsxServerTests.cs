@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.Storage.Pbm;
@@ -96,6 +97,47 @@ namespace Replay.Common.Implementation.Tests.VSphere
                 Assert.Null(lab.Inventory.Get(machine.Mor, "name"));
                 licensed.StopUpdating();
                 licensed.Dispose();
+            }
+        }
+
+        [Fact]
+        public void CreatesAVirtualMachineOnAHostInACluster()
+        {
+            using (var lab = new VSphereLab())
+            {
+                ManagedObjectReference host = lab.Inventory.AddHost(lab.Datacenter, "esx02.lab.local", "10.0.0.6", cluster: true);
+                var cluster = (ManagedObjectReference)lab.Inventory.Get(host, "parent");
+                ManagedObjectReference datastore = lab.Inventory.AddDatastore(lab.Datacenter, "ds2", 100 * VSphereLab.GiB, 50 * VSphereLab.GiB, host);
+                IEsxServerInternal server = lab.Connect();
+                var location = new EsxVirtualMachineLocation
+                {
+                    Name = "app01",
+                    DatacenterId = lab.Datacenter.Value,
+                    ComputeResourceId = cluster.Value,
+                    ResourcePoolId = ((ManagedObjectReference)lab.Inventory.Get(cluster, "resourcePool")).Value,
+                    DatastoreId = datastore.Value
+                };
+
+                IEsxVirtualMachine machine = server.CreateVM(location, new VirtualMachineParameters { RamMegabytes = 1024, ProcessorCount = 1, CoresPerProcessor = 1, EthernetAdapterCount = 1 }, CancellationToken.None);
+
+                Assert.Equal(host.Value, ((VirtualMachineSummary)lab.Inventory.Get(machine.Mor, "summary")).runtime.host.Value);
+                var config = (VirtualMachineConfigInfo)lab.Inventory.Get(machine.Mor, "config");
+                Assert.Equal("VM Network", ((VirtualEthernetCardNetworkBackingInfo)config.hardware.device.OfType<VirtualEthernetCard>().Single().backing).deviceName);
+            }
+        }
+
+        [Fact]
+        public void StopsPollingForUpdatesAtProcessExitAfterARefresh()
+        {
+            using (var lab = new VSphereLab())
+            {
+                lab.Connect();
+                object container = typeof(EsxServer).GetField("_waitingForUpdatesContainer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+
+                // What the process exit hook runs: it waits for the worker's current round (its 10 s sleep included) only.
+                Task stop = Task.Run(() => container.GetType().GetMethod("Stop").Invoke(container, null));
+
+                Assert.True(stop.Wait(TimeSpan.FromSeconds(30)));
             }
         }
 

@@ -38,7 +38,7 @@ namespace Replay.Common.Implementation.Tests.Vddk
 
         public string Folder { get; } = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
 
-        public IVddkApiFactory VddkApis()
+        public IVddkApiFactory VddkApis(string datastoresFolder = null)
         {
             var configuration = new ConfigurationService(Path.Combine(Folder, "settings"));
             configuration.WriteSingleSetting("VMProxy", new VMwareProxyServiceConfiguration
@@ -62,7 +62,7 @@ namespace Replay.Common.Implementation.Tests.Vddk
                     runner.Setup(r => r.ProcessId).Returns(() => _processes.Last().Id);
                     return runner.Object;
                 });
-            return new VddkApiFactory(configuration, Mock.Of<ICertificateService>(), new CommonClientFactory(Folder), runners.Object,
+            return new VddkApiFactory(configuration, Mock.Of<ICertificateService>(), new CommonClientFactory(datastoresFolder ?? Folder), runners.Object,
                 statusWriters.Object, Mock.Of<IServicesContainer>(s => s.ShutdownCancellationToken == CancellationToken.None));
         }
 
