@@ -133,6 +133,12 @@ namespace Replay.Common.Implementation.Virtualization.Vhd
         {
             return WrapException(() =>
             {
+                // The file streams create what they don't find, so a missing disk is turned away first.
+                if (!FileExists(diskPath))
+                {
+                    throw new FileNotFoundException(null, diskPath);
+                }
+
                 var layers = new List<string> { diskPath };
                 var files = new List<DiskImageFile> { new DiskImageFile(CreateDiskFileStream(diskPath, false), Ownership.Dispose) };
                 var snapshotDiskPath = GetSnapshotDiskPath(diskPath);

@@ -56,6 +56,9 @@ namespace Replay.Common.Implementation.Tests.Vhd
                 Assert.Equal(new byte[512].Concat(Pattern(8 * 512, 3).Take(512)).Concat(new byte[512]), block);
                 Assert.Throws<VhdException>(() => Read(disk, VirtualDiskTarget.Snapshot, 0, 1));
             }
+
+            Assert.IsType<FileNotFoundException>(Assert.Throws<VhdException>(() => _factory.Open(path + ".missing")).InnerException);
+            Assert.False(File.Exists(path + ".missing"));
         }
 
         [Fact]
