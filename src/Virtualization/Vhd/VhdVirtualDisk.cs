@@ -179,7 +179,7 @@ namespace Replay.Common.Implementation.Virtualization.Vhd
                     DiskImageFile snapshotFile;
                     try
                     {
-                        snapshotFile = DiskImageFile.InitializeDifferencing(snapshotStream, Ownership.Dispose, baseFile, BaseFileName, BaseFileName.Substring(BaseFileName.LastIndexOf(PathSeparator) + 1), DateTime.UtcNow);
+                        snapshotFile = DiskImageFile.InitializeDifferencing(snapshotStream, Ownership.Dispose, baseFile, BaseFileName, GetFileName(BaseFileName), DateTime.UtcNow);
                     }
                     catch (ArgumentNullException)
                     {
@@ -429,9 +429,14 @@ namespace Replay.Common.Implementation.Virtualization.Vhd
             return disk;
         }
 
+        private string GetFileName(string path)
+        {
+            return path.Substring(path.LastIndexOf(PathSeparator) + 1);
+        }
+
         private string GetPathWithoutExtension(string path)
         {
-            var fileName = path.Substring(path.LastIndexOf(PathSeparator) + 1);
+            var fileName = GetFileName(path);
             var extension = fileName.LastIndexOf('.');
             var name = extension > 0 ? fileName.Substring(0, extension) : fileName;
             return fileName.Length == path.Length ? name : GetDirectoryName(path) + PathSeparator + name;
