@@ -99,6 +99,8 @@ namespace Replay.Common.Implementation.Tests.Vddk
                     disk.TakeSnapshot(null, null);
                     Assert.Equal(new object[] { true, image, disk.GetChildDiskPath(), "file" },
                         new object[] { disk.HasSnapshot, disk.ParentUuid, disk.SnapshotFileName, disk.GetTransportMode() });
+                    // The factory's rule reads a disk's name without its extension, as its remote "-000001" branch must.
+                    Assert.True(factory.IsSnapshot(connection, Path.ChangeExtension(disk.SnapshotFileName, null)));
                     disk.Write(VirtualDiskTarget.Snapshot, 2, 1, 512, new AdHocBuffer<byte>(new byte[512]));
                     disk.Read(VirtualDiskTarget.Base, 2, 1, 512, buffer);
                     Assert.Equal(7, buffer.Block[0]);
