@@ -49,7 +49,7 @@ namespace Replay.Common.Implementation.Tests.Appliance
             // Stand-ins for omreport.exe and omconfig.exe (Mono maps the '\' of oma\bin\*.exe to '/').
             File.WriteAllText(Path.Combine(bin, "omreport.exe"), "#!/bin/sh\ncase \"$*\" in\n\"storage controller -fmt xml\") cat " + _dir + "/controllers.xml;;\n\"system cmdlog\") exit 1;;\n*) echo \"log of $*\";;\nesac\n");
             File.WriteAllText(Path.Combine(bin, "omconfig.exe"), "#!/bin/sh\necho \"$*\" > " + _dir + "/omconfig.args\n");
-            Process.Start("chmod", "+x " + bin + "/omreport.exe " + bin + "/omconfig.exe").WaitForExit();
+            Process.Start("chmod", "+x " + bin + "/omreport.exe " + bin + "/omconfig.exe").WaitForExit(30000);
             var logs = Path.Combine(_dir, "logs");
             Directory.CreateDirectory(logs);
 

@@ -73,7 +73,7 @@ namespace Replay.Common.Implementation.Tests.Cloud
                 _process.Kill();
             }
 
-            _process.WaitForExit();
+            _process.WaitForExit(10000);
         }
     }
 }

@@ -81,7 +81,7 @@ namespace Replay.Common.Implementation.Tests.Cloud
                 _process.Kill();
             }
 
-            _process.WaitForExit();
+            _process.WaitForExit(10000);
             Directory.Delete(_directory, true);
         }
 

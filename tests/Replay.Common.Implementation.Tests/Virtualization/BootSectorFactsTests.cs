@@ -74,7 +74,7 @@ namespace Replay.Common.Implementation.Tests.Virtualization
 
                 var tool = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/bin/sh", "-c \"PATH=$PATH:/sbin:/usr/sbin " + format + " " + image + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
                 tool.StandardOutput.ReadToEnd();
-                tool.WaitForExit();
+                Assert.True(tool.WaitForExit(60000));
                 Assert.Equal(0, tool.ExitCode);
 
                 // The volume goes into the one partition of a disk, as a volume is found.
