@@ -8,8 +8,8 @@ using DiscUtils;
 using DiscUtils.Streams;
 using DiscUtils.Vhd;
 using Replay.Common.Containers.Contracts.Buffers;
-using Replay.Common.Containers.Implementation.Buffers;
 using Replay.Common.Contracts.Virtualization;
+using Replay.Common.Implementation.Utilities;
 using Replay.Localization.Base.Contracts;
 using Replay.Logging;
 
@@ -114,7 +114,7 @@ namespace Replay.Common.Implementation.Virtualization.Vhd
                 capacity = AdjustSizeToWholeNumberOfMegabytes(capacity);
                 if (capacity > MaxDiskSizeInBytes)
                 {
-                    throw new VhdException(SafeFormatter.Format(CultureInfo.CurrentCulture, VirtualizationLocalization.MaximumVhdSizeViolated, ByteCount.Format(capacity)));
+                    throw new VhdException(SafeFormatter.Format(CultureInfo.CurrentCulture, VirtualizationLocalization.MaximumVhdSizeViolated, BytesFormatter.Format((long)capacity)));
                 }
 
                 _logger.Debug("Creating {0} vhd disk '{1}' of {2} bytes", preallocate ? "fixed" : "dynamic", diskPath, capacity);
