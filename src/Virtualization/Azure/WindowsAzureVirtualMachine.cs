@@ -27,18 +27,14 @@ namespace Replay.Common.Implementation.Virtualization.Azure
 
         private readonly CloudBlobContainer _blobContainer;
         private readonly IWindowsAzureVirtualMachineLocation _location;
-        private readonly VirtualMachineParameters _parameters;
         private readonly IVhdVirtualDiskFactory _vhdVirtualDiskFactory;
-        private readonly ICommonMetadata _metadata;
         private IVirtualMachineDisksHandle _currentDisksHandle;
 
         public WindowsAzureVirtualMachine(CloudBlobContainer blobContainer, IWindowsAzureVirtualMachineLocation location, VirtualMachineParameters parameters, IVhdVirtualDiskFactory vhdVirtualDiskFactory, ICommonMetadata metadata, bool attached)
         {
             _blobContainer = blobContainer;
             _location = location;
-            _parameters = parameters;
             _vhdVirtualDiskFactory = vhdVirtualDiskFactory;
-            _metadata = metadata;
             _logger.Debug("{0} Azure virtual machine in container '{1}'", attached ? "Attached to" : "Created", blobContainer.Name);
         }
 
@@ -179,21 +175,21 @@ namespace Replay.Common.Implementation.Virtualization.Azure
             throw new NotSupportedException();
         }
 
+        /// <summary>
+        /// A snapshot left from before is cleared first, in the same pass over the disks.
+        /// </summary>
         public void TakeSnapshot()
         {
-            ClearSnapshot();
-            ForEachDisk(disk => disk.TakeSnapshot());
+            ForEachDisk(disk =>
+            {
+                ClearSnapshot(disk);
+                disk.TakeSnapshot();
+            });
         }
 
         public void ClearSnapshot(CancellationToken cancellationToken = default(CancellationToken))
         {
-            ForEachDisk(disk =>
-            {
-                if (disk.HasSnapshot)
-                {
-                    disk.Delete(VirtualDiskTarget.Snapshot);
-                }
-            });
+            ForEachDisk(ClearSnapshot);
         }
 
         /// <summary>
@@ -213,6 +209,14 @@ namespace Replay.Common.Implementation.Virtualization.Azure
         private IVirtualDisk OpenDisk(string diskName)
         {
             return _vhdVirtualDiskFactory.OpenWindowsAzure(_blobContainer, diskName + VhdExtension);
+        }
+
+        private static void ClearSnapshot(IVirtualDisk disk)
+        {
+            if (disk.HasSnapshot)
+            {
+                disk.Delete(VirtualDiskTarget.Snapshot);
+            }
         }
 
         private void ForEachDisk(Action<IVirtualDisk> action)
