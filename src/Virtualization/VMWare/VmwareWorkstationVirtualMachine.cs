@@ -11,6 +11,7 @@ namespace Replay.Common.Implementation.Virtualization.VMWare
 
     using Replay.Common.Contracts.Export;
     using Replay.Common.Contracts.Metadata.Storage;
+    using Replay.Common.Contracts.Metadata.System;
     using Replay.Common.Contracts.Virtualization;
     using Replay.Common.Contracts.Virtualization.ESXi;
     using Replay.Common.Contracts.Virtualization.VddkApi;
@@ -26,7 +27,8 @@ namespace Replay.Common.Implementation.Virtualization.VMWare
 
     /// <summary>
     /// A VMware Workstation machine in a folder of this machine (the location's FullTargetPath):
-    /// "&lt;Name&gt;.vmx" holds its name, memory, processors and its disks on their controllers, and
+    /// "&lt;Name&gt;.vmx" holds its name, memory, processors, firmware, network adapters and its disks on their
+    /// controllers, and
     /// each disk is a local VMDK "&lt;disk name&gt;.vmdk" beside it, reached through the disk library
     /// over a connection with no server. A snapshot is a child disk of each disk; clearing it
     /// deletes the children, so the disks hold again what they held when it was taken.
@@ -35,7 +37,11 @@ namespace Replay.Common.Implementation.Virtualization.VMWare
     {
         private const string SettingsTemplate =
             ".encoding = \"UTF-8\"\r\nconfig.version = \"8\"\r\nvirtualHW.version = \"10\"\r\n" +
-            "memsize = \"{0}\"\r\nnumvcpus = \"{1}\"\r\ncpuid.coresPerSocket = \"{2}\"\r\n";
+            "memsize = \"{0}\"\r\nnumvcpus = \"{1}\"\r\ncpuid.coresPerSocket = \"{2}\"\r\nfirmware = \"{3}\"\r\n";
+
+        private const string EthernetTemplate =
+            "ethernet{0}.present = \"TRUE\"\r\nethernet{0}.connectionType = \"nat\"\r\nethernet{0}.virtualDev = \"e1000\"\r\n" +
+            "ethernet{0}.addressType = \"generated\"\r\n";
 
         private static readonly ILogger _logger = LoggerFactory.Instance.GetCurrentClassLogger();
 
@@ -350,14 +356,20 @@ namespace Replay.Common.Implementation.Virtualization.VMWare
         }
 
         /// <summary>
-        /// Writes the name, memory (in whole 4 MB, as VMware takes it), processors and the disks,
-        /// each kind of controller handing out its units in the disks' order; other entries of an
+        /// Writes the name, memory (in whole 4 MB, as VMware takes it), processors, firmware (UEFI is
+        /// "efi", every other type "bios"), the network adapters and the disks, each kind of controller handing out its units in the disks' order; other entries of an
         /// existing .vmx stay.
         /// </summary>
         private void WriteVmx()
         {
             var entries = new StringBuilder(string.Format(CultureInfo.InvariantCulture, SettingsTemplate,
-                (_parameters.RamMegabytes + 3) / 4 * 4, _parameters.ProcessorCount * _parameters.CoresPerProcessor, _parameters.CoresPerProcessor));
+                (_parameters.RamMegabytes + 3) / 4 * 4, _parameters.ProcessorCount * _parameters.CoresPerProcessor, _parameters.CoresPerProcessor,
+                _parameters.SystemBiosType == BiosType.UEFI ? "efi" : "bios"));
+            for (int index = 0; index < _parameters.EthernetAdapterCount; index++)
+            {
+                entries.AppendFormat(CultureInfo.InvariantCulture, EthernetTemplate, index);
+            }
+
             foreach (var controller in Controllers)
             {
                 var units = Units(controller);

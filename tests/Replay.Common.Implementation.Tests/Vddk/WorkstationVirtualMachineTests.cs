@@ -7,6 +7,7 @@ using Replay.Common.Containers.Implementation.Buffers;
 using Replay.Common.Contracts.Export;
 using Replay.Common.Contracts.Metadata;
 using Replay.Common.Contracts.Metadata.Storage;
+using Replay.Common.Contracts.Metadata.System;
 using Replay.Common.Contracts.Virtualization;
 using Replay.Common.Contracts.Win32Api;
 using Replay.Common.Implementation.Virtualization;
@@ -55,12 +56,20 @@ namespace Replay.Common.Implementation.Tests.Vddk
 
                 string vmx = File.ReadAllText(Path.Combine(machineFolder, "Web01.vmx"));
                 Assert.All(new[] { "displayName = \"Web01\"", "memsize = \"1024\"", "numvcpus = \"2\"", "scsi0.virtualDev = \"lsilogic\"",
-                    "scsi0:0.fileName = \"disk0.vmdk\"", "sata0:0.fileName = \"disk1.vmdk\"" }, entry => Assert.Contains(entry, vmx));
+                    "scsi0:0.fileName = \"disk0.vmdk\"", "sata0:0.fileName = \"disk1.vmdk\"", "firmware = \"bios\"" }, entry => Assert.Contains(entry, vmx));
+                Assert.DoesNotContain("ethernet", vmx);
                 Assert.Equal(new[] { "disk0.vmdk", "disk1.vmdk" }, Directory.GetFiles(machineFolder, "*.vmdk").Select(Path.GetFileName).OrderBy(f => f));
 
+                // Attaching writes the .vmx again: a UEFI machine with two adapters, each entry once.
+                parameters = new VirtualMachineParameters { RamMegabytes = 1022, ProcessorCount = 1, CoresPerProcessor = 2, SystemBiosType = BiosType.UEFI, EthernetAdapterCount = 2 };
                 using (IVirtualMachine vm = factory.Attach(location, parameters, Mock.Of<ICommonMetadata>(), null, CancellationToken.None))
                 {
                     Assert.Equal(new[] { "disk0", "disk1" }, vm.DiskNames);
+                    vmx = File.ReadAllText(Path.Combine(machineFolder, "Web01.vmx"));
+                    Assert.Single(vmx.Split('\n'), line => line.StartsWith("firmware ", StringComparison.Ordinal));
+                    Assert.Contains("firmware = \"efi\"", vmx);
+                    Assert.All(new[] { "ethernet0.present = \"TRUE\"", "ethernet1.present = \"TRUE\"" }, entry => Assert.Contains(entry, vmx));
+                    Assert.DoesNotContain("ethernet2", vmx);
                     var read = new AdHocBuffer<byte>(new byte[512]);
                     using (IVirtualMachineDisksHandle handle = vm.OpenDisks())
                     {
