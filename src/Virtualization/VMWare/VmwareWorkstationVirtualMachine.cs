@@ -27,11 +27,11 @@ namespace Replay.Common.Implementation.Virtualization.VMWare
 
     /// <summary>
     /// A VMware Workstation machine in a folder of this machine (the location's FullTargetPath):
-    /// "&lt;Name&gt;.vmx" holds its name, memory, processors, firmware, network adapters and its disks on their
-    /// controllers, and
-    /// each disk is a local VMDK "&lt;disk name&gt;.vmdk" beside it, reached through the disk library
-    /// over a connection with no server. A snapshot is a child disk of each disk; clearing it
-    /// deletes the children, so the disks hold again what they held when it was taken.
+    /// "&lt;Name&gt;.vmx" holds its name, memory, processors, firmware, network adapters and its
+    /// disks on their controllers, and each disk is a local VMDK "&lt;disk name&gt;.vmdk" beside it,
+    /// reached through the disk library over a connection with no server. A snapshot is a child disk
+    /// of each disk; clearing it deletes the children, so the disks hold again what they held when
+    /// it was taken.
     /// </summary>
     public sealed class VmwareWorkstationVirtualMachine : IVddkApiVirtualMachine
     {
@@ -357,8 +357,8 @@ namespace Replay.Common.Implementation.Virtualization.VMWare
 
         /// <summary>
         /// Writes the name, memory (in whole 4 MB, as VMware takes it), processors, firmware (UEFI is
-        /// "efi", every other type "bios"), the network adapters and the disks, each kind of controller handing out its units in the disks' order; other entries of an
-        /// existing .vmx stay.
+        /// "efi", every other type "bios"), the network adapters and the disks, each kind of controller
+        /// handing out its units in the disks' order; other entries of an existing .vmx stay.
         /// </summary>
         private void WriteVmx()
         {

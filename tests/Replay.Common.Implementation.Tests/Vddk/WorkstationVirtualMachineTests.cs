@@ -60,7 +60,7 @@ namespace Replay.Common.Implementation.Tests.Vddk
                 Assert.DoesNotContain("ethernet", vmx);
                 Assert.Equal(new[] { "disk0.vmdk", "disk1.vmdk" }, Directory.GetFiles(machineFolder, "*.vmdk").Select(Path.GetFileName).OrderBy(f => f));
 
-                // Attaching writes the .vmx again: a UEFI machine with two adapters, each entry once.
+                // Attaching writes the .vmx again: a UEFI machine with two adapters; the firmware line is replaced, not added.
                 parameters = new VirtualMachineParameters { RamMegabytes = 1022, ProcessorCount = 1, CoresPerProcessor = 2, SystemBiosType = BiosType.UEFI, EthernetAdapterCount = 2 };
                 using (IVirtualMachine vm = factory.Attach(location, parameters, Mock.Of<ICommonMetadata>(), null, CancellationToken.None))
                 {
