@@ -100,7 +100,7 @@ namespace Replay.Common.Implementation.Buffers
                 _positionRefersToTheTail = false;
             }
 
-            if (!_positionRefersToTheTail)
+            if (!_positionRefersToTheTail || _fileStream.Position != Position)
             {
                 _fileStream.Seek(Position, SeekOrigin.Begin);
                 _positionRefersToTheTail = true;
@@ -114,10 +114,10 @@ namespace Replay.Common.Implementation.Buffers
         
         public Stream GetReadStream()
         {
-            // Returns the live write stream rather than a copy. Rewinding it moves the tail, but
-            // the flag stays set, so appends after this call land at the stream's current
-            // position.
+            // Returns the live write stream rather than a copy. Rewinding it moves the seek
+            // position, so the flag is cleared and the next append seeks back to Position first.
             _fileStream.Position = 0;
+            _positionRefersToTheTail = false;
             return _fileStream;
         }
 
