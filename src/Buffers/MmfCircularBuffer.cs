@@ -38,9 +38,9 @@ namespace Replay.Common.Implementation.Buffers
         }
 
         /// <summary>
-        /// Growing throws away the mapping and creates a new one. With a named file, CreateNew
-        /// fails if the file is still on disk, and the old contents and Position are not carried
-        /// over.
+        /// Growing throws away the mapping and creates a new one. With a named file, the file on
+        /// disk is reopened and extended, so its contents are kept; a memory-only mapping does not
+        /// carry its old contents over.
         /// </summary>
         public bool Resize(long newSize)
         {
@@ -49,7 +49,7 @@ namespace Replay.Common.Implementation.Buffers
             {
                 Size = newSize;//increase the size
                 Cleanup();
-                InitMmf();
+                InitMmf(FileMode.OpenOrCreate);
                 resized = true;
             }
 
@@ -121,18 +121,26 @@ namespace Replay.Common.Implementation.Buffers
             Cleanup();
         }
 
-        private void InitMmf()
+        private void InitMmf(FileMode mode = FileMode.CreateNew)
         {
             Cleanup();
 
             var directoryPath = Path.GetDirectoryName(_fileName);
-            // When the directory exists, the mapping is backed by a new file on disk and fails if
-            // that file already exists. Otherwise the path string is used as the name of a
-            // memory-only mapping.
+            // When the directory exists, the mapping is backed by a file on disk opened with the
+            // given mode; by default it is new and fails if that file already exists. Otherwise
+            // the path string is used as the name of a memory-only mapping.
             _mmf = directoryPath != null && Directory.Exists(directoryPath)
-                ? MemoryMappedFile.CreateFromFile(_fileName, FileMode.CreateNew, Path.GetFileName(_fileName), Size, MemoryMappedFileAccess.ReadWrite)
+                ? MemoryMappedFile.CreateFromFile(_fileName, mode, Path.GetFileName(_fileName), Size, MemoryMappedFileAccess.ReadWrite)
                 : MemoryMappedFile.CreateNew(_fileName, Size);
-            _fileView = _mmf.CreateViewAccessor(0, Size);
+            try
+            {
+                _fileView = _mmf.CreateViewAccessor(0, Size);
+            }
+            catch
+            {
+                Cleanup();
+                throw;
+            }
         }
 
         /// <summary>
