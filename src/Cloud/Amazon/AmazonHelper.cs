@@ -166,7 +166,7 @@ namespace Replay.Common.Implementation.Cloud.Amazon
             }
             else
             {
-                var classAttribute = Attribute.GetCustomAttribute(propertyValue.GetType(), typeof(ManifestClassAttribute))
+                var classAttribute = propertyValue == null ? null : Attribute.GetCustomAttribute(propertyValue.GetType(), typeof(ManifestClassAttribute))
                     as ManifestClassAttribute;
                 if (classAttribute == null)
                 {
