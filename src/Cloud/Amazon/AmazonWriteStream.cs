@@ -254,7 +254,7 @@ namespace Replay.Common.Implementation.Cloud.Amazon
                 catch (Exception) { _task.IgnoreExceptions(); }
 
                 // Completion needs at least one ETag and no recorded error; otherwise the upload
-                // is left incomplete.
+                // is aborted.
                 if (_partEtags.Any() && !_exceptions.Any())
                 {
                     var request = new CompleteMultipartUploadRequest
@@ -265,6 +265,17 @@ namespace Replay.Common.Implementation.Cloud.Amazon
                         PartETags = _partEtags.ToList(),
                     };
                     _client.CompleteMultipartUpload(request);
+                }
+                else
+                {
+                    // An upload that cannot be completed is aborted so its stored parts are released.
+                    var abortRequest = new AbortMultipartUploadRequest
+                    {
+                        BucketName = _bucketName,
+                        Key = _key,
+                        UploadId = _uploadId,
+                    };
+                    _client.AbortMultipartUpload(abortRequest);
                 }
             }
             catch (Exception e)
