@@ -5,11 +5,14 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
+using System.Threading.Tasks;
 using Google;
 using Google.Apis.Auth.OAuth2;
+using Google.Apis.Download;
 using Google.Apis.Services;
 using Google.Apis.Storage.v1;
 using Google.Apis.Storage.v1.Data;
+using Google.Apis.Upload;
 using Replay.Common.Contracts.Cloud;
 using Replay.Common.Contracts.Cloud.Credentials;
 using Replay.Common.Contracts.Cloud.Google;
@@ -126,8 +129,20 @@ namespace Replay.Common.Implementation.Cloud.Google
 
 		protected override IEnumerable<string> ListContainersInternal()
 		{
-			// Only the first page of buckets is returned; no page token is followed.
-			return _client.Buckets.List(_projectId).Execute().Items.Select(x => x.Name).ToArray();
+			// Every page of buckets is returned by following the page token.
+			BucketsResource.ListRequest request = _client.Buckets.List(_projectId);
+			List<string> list = new List<string>();
+			Buckets response;
+			do
+			{
+				response = request.Execute();
+				if (response.Items != null)
+				{
+					list.AddRange(response.Items.Select(x => x.Name));
+				}
+				request.PageToken = response.NextPageToken;
+			} while (response.NextPageToken != null);
+			return list.ToArray();
 		}
 
 		protected override IEnumerable<string> ListFoldersInternal(string containerName, string path)
@@ -205,14 +220,24 @@ namespace Replay.Common.Implementation.Cloud.Google
 			ObjectsResource.InsertMediaUpload request = _client.Objects.Insert(body, containerName, inputStream, ContentType);
 			// The chunk size sets how much is sent per request of the resumable upload.
 			request.ChunkSize = _configuration.WriteBufferSize;
-			request.UploadAsync(token).Wait(token);
+			Task<IUploadProgress> uploadTask = request.UploadAsync(token);
+			uploadTask.Wait(token);
+			if (uploadTask.Result.Status == UploadStatus.Failed)
+			{
+				throw uploadTask.Result.Exception;
+			}
 		}
 
 		protected override void DownloadFileInternal(string containerName, string sourcePath, Stream outputStream, FileLoadOption fileLoadOption, CancellationToken token, Action<ulong> progressCallback)
 		{
 			ObjectsResource.GetRequest request = _client.Objects.Get(containerName, sourcePath);
 			request.MediaDownloader.ChunkSize = _configuration.ReadBufferSize;
-			request.DownloadAsync(outputStream, token).Wait(token);
+			Task<IDownloadProgress> downloadTask = request.DownloadAsync(outputStream, token);
+			downloadTask.Wait(token);
+			if (downloadTask.Result.Status == DownloadStatus.Failed)
+			{
+				throw downloadTask.Result.Exception;
+			}
 		}
 
 		protected override void DeleteContainerInternal(string name)
