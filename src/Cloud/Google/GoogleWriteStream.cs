@@ -279,9 +279,17 @@ namespace Replay.Common.Implementation.Cloud.Google
 		private void FlushBuffer(bool force = false)
 		{
 			IsValid();
+			if (force && _currentDataItem == null)
+			{
+				_currentDataItem = new DataItem(PartSize, _position);
+			}
 			if (_currentDataItem == null || (_currentDataItem.DataSize < PartSize && !force))
 			{
 				return;
+			}
+			if (force)
+			{
+				_currentDataItem.IsLastPart = true;
 			}
 			_dataCollection.Add(_currentDataItem, _cancellationToken);
 			_currentDataItem = null;
