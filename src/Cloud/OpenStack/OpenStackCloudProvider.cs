@@ -285,7 +285,6 @@ namespace Replay.Common.Implementation.Cloud.OpenStack
             var jsonRestServices = new JsonRestServices();
             _filesProvider = new CloudFilesProvider(identity, defaultRegion, _identityProvider, jsonRestServices)
             {
-                StreamingTimeout = _configuration.StreamingTimeout,
                 LargeFileBatchThreshold = _configuration.LargeObjectSegmentSize
             };
 
