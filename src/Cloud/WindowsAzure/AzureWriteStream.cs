@@ -280,7 +280,7 @@ namespace Replay.Common.Implementation.Cloud.WindowsAzure
                 try
                 {
                     // wait here for the ending
-                    _task.Wait(_cancellationToken);
+                    _task.Wait();
                 }
                 catch (Exception)
                 {
