@@ -141,6 +141,11 @@ namespace Replay.Common.Implementation.Cloud.WindowsAzure.PageBlob
         /// </summary>
         public override int Read(byte[] buffer, int offset, int count)
         {
+            return ReadPages(buffer, offset, (int)Math.Min(count, Math.Max(0L, Length - Position)));
+        }
+
+        private int ReadPages(byte[] buffer, int offset, int count)
+        {
             try
             {
                 using (var blobStream = _pageBlob.OpenRead())
@@ -198,7 +203,7 @@ namespace Replay.Common.Implementation.Cloud.WindowsAzure.PageBlob
                     {
                         // It is less than 512 so we should read the amount that we have left to write and pad the buffer
                         var initialPosition = Position;
-                        var numberOfBytesRead = Read(tempBuffer, 0, tempBuffer.Length);
+                        var numberOfBytesRead = ReadPages(tempBuffer, 0, tempBuffer.Length);
                         if (numberOfBytesRead != tempBuffer.Length)
                         {
                             throw new InvalidOperationException(
@@ -220,7 +225,7 @@ namespace Replay.Common.Implementation.Cloud.WindowsAzure.PageBlob
                     {
                         Position = prevPageRangeStart;
                         var previousBytes = new byte[rangeDelta];
-                        int bytesRead = Read(previousBytes, 0, (int)rangeDelta);
+                        int bytesRead = ReadPages(previousBytes, 0, (int)rangeDelta);
                         if (bytesRead != rangeDelta)
                         {
                             throw new InvalidOperationException(
@@ -255,8 +260,10 @@ namespace Replay.Common.Implementation.Cloud.WindowsAzure.PageBlob
                     if (rangeDelta != 0)
                     {
                         numberOfBytesToWriteToStorage -= (int)rangeDelta;
+                        Position = Position + rangeDelta;
                     }
 
+                    numberOfBytesToWriteToStorage = Math.Min(numberOfBytesToWriteToStorage, amountLeftToCopy);
                     Position = Position + numberOfBytesToWriteToStorage;
                     position += numberOfBytesToWriteToStorage;
                     amountLeftToCopy -= numberOfBytesToWriteToStorage;
@@ -291,6 +298,11 @@ namespace Replay.Common.Implementation.Cloud.WindowsAzure.PageBlob
         /// </summary>
         protected override void Dispose(bool disposing)
         {
+            if (_pageBlob == null)
+            {
+                return;
+            }
+
             var currentStorageLength = GetCurrentCapacity();
             if (Length < currentStorageLength)
             {
