@@ -10,9 +10,10 @@ namespace Replay.Common.Implementation.Cloud.WindowsAzure.PageBlob
 	{
 		public static WindowsAzureStorageException CreateWindowsAzureStorageException(string message, StorageException exception)
 		{
-            // Appends the service's extended error text to the caller's message; this expects the
-            // storage exception to carry request information with extended error details.
-            message += Localization.Base.Contracts.SafeFormatter.Format(CloudLocalization.Culture, CloudLocalization.WindowsAzureErrorDetails, exception.RequestInformation.ExtendedErrorInformation.ErrorMessage);
+            // Appends the service's extended error text to the caller's message when the
+            // storage exception carries request information with extended error details.
+            if (exception.RequestInformation != null && exception.RequestInformation.ExtendedErrorInformation != null)
+                message += Localization.Base.Contracts.SafeFormatter.Format(CloudLocalization.Culture, CloudLocalization.WindowsAzureErrorDetails, exception.RequestInformation.ExtendedErrorInformation.ErrorMessage);
             return new WindowsAzureStorageException(message, exception);
 		}
 	}
