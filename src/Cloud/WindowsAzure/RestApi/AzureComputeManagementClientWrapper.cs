@@ -127,7 +127,7 @@ namespace Replay.Common.Implementation.Cloud.WindowsAzure.RestApi
             foreach (HostedServiceListResponse.HostedService service in
                 response.Where(s => (s.Properties.ExtendedProperties.ContainsKey(ResourceGroupKey) ?
                     s.Properties.ExtendedProperties[ResourceGroupKey] : null) == storageAccountResourceGroup &&
-                    s.Properties.Location == resourceLocation))
+                    s.Properties.Location == resourceLocation && s.ComputeCapabilities != null))
             {
                 WindowsAzureCloudServiceMetadata cloudService = new WindowsAzureCloudServiceMetadata
                 {
