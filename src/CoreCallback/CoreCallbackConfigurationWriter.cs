@@ -23,9 +23,9 @@ namespace Replay.Common.Implementation.CoreCallback
          ProcessorArchitecture processorArchitecture, string operatingSystemPath)
       {
          // This takes the last path segment, for example C:\Windows gives Windows. A path with a
-         // trailing separator gives an empty string rather than null, and the fallback here is the
-         // enum member's name, not a resolved path.
-         string windowsFolderName = Path.GetFileName(operatingSystemPath) ?? Environment.SpecialFolder.Windows.ToString();
+         // trailing separator has the separator trimmed first so it still gives its last folder name,
+         // and the fallback here is the enum member's name, not a resolved path.
+         string windowsFolderName = Path.GetFileName(operatingSystemPath?.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)) ?? Environment.SpecialFolder.Windows.ToString();
 
          // The hive path is relative to the restored volume, for example
          // Windows\System32\config\SOFTWARE, and is resolved against basePath.
