@@ -223,7 +223,7 @@ namespace Replay.Common.Implementation.Diagnostics
             _logger.Debug("Compiling executable that will perform method call");
             CompilerResults results = compilerProvider.CompileAssemblyFromSource(compilerSettings, programCode);
 
-            if (results.Errors.Count > 0)
+            if (results.Errors.HasErrors)
             {
                _logger.Error("Compilation failed!");
                foreach (CompilerError error in results.Errors)
