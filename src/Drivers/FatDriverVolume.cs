@@ -182,13 +182,13 @@ namespace Replay.Common.Implementation.Drivers
                 }
 
                 var currentSnapshot = this.BuildFileSystemStateSnapshot();
-                // Files are matched by the hash of their full path, so two paths with equal hashes
-                // make SingleOrDefault throw. The hash comes from string.GetHashCode, so a
+                // Files are matched by the hash of their full path and by the path itself, so two
+                // paths with equal hashes are told apart. The hash comes from string.GetHashCode, so a
                 // snapshot compared across processes or runtimes may match nothing. In that case
                 // no clusters are removed and every allocated block is reported.
                 foreach (var fileState in currentSnapshot.FileStates)
                 {
-                    var existingFileState = snapshot.FileStates.SingleOrDefault(x => x.FileNameHash == fileState.FileNameHash);
+                    var existingFileState = snapshot.FileStates.FirstOrDefault(x => x.FileNameHash == fileState.FileNameHash && string.Equals(x.FilePath, fileState.FilePath, StringComparison.Ordinal));
                     if (existingFileState != null &&
                         existingFileState.LastModificationTimestamp == fileState.LastModificationTimestamp &&
                         existingFileState.CreationTimestamp == fileState.CreationTimestamp)
@@ -382,9 +382,12 @@ namespace Replay.Common.Implementation.Drivers
         {
             lock (_fileSystemStateSnapshotAccessLock)
             {
-                // Stays null on a parse failure. Opening a missing file is not caught here, so
-                // that error reaches the caller.
+                // Stays null on a parse failure or when the snapshot file is missing.
                 FatFileSystemStateSnapshot result = null;
+                if (!File.Exists(this.FileSystemStateSnapshotFilePath))
+                {
+                    return result;
+                }
                 using (var fileStream = new NativeFileStream(this._win32.CreateOrOpenFileForReadWrite(this.FileSystemStateSnapshotFilePath, 0, CreationDisposition.OpenExisting)))
                 {
                     var serializer = new DataContractSerializer(typeof(FatFileSystemStateSnapshot));
