@@ -18,8 +18,8 @@ namespace Replay.Common.Implementation.FileTransferring {
 		        _logger.Debug("Destination file already exists. Deleting.");
                 File.Delete(destinationFile);
 		    }
-		    // Both streams are opened read/write, with the default sharing for FileMode.Open.
-		    using (FileStream sourceStream = new FileStream(sourceFile, FileMode.Open))
+		    // The source is opened read-only and the destination read/write, with the default sharing.
+		    using (FileStream sourceStream = new FileStream(sourceFile, FileMode.Open, FileAccess.Read))
 		    using (FileStream destinationStream = new FileStream(destinationFile, FileMode.OpenOrCreate)) {
                 BlockCopyFile(sourceStream, destinationStream, numberOfRetries);
             }
@@ -49,7 +49,8 @@ namespace Replay.Common.Implementation.FileTransferring {
 				// Reading and writing both seek to bytesProcessed, so a retry repeats exactly the
 				// failed range.
 				sourceStream.Seek(bytesProcessed, SeekOrigin.Begin);
-                sourceStream.Read(buffer, 0, blockSize);
+                int read = 0, n;
+                while (read < blockSize && (n = sourceStream.Read(buffer, read, blockSize - read)) > 0) read += n;
                 destinationStream.Seek(bytesProcessed, SeekOrigin.Begin);
 				destinationStream.Write(buffer, 0, blockSize);
 			}
