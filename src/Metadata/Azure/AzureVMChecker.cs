@@ -146,7 +146,8 @@ namespace Replay.Common.Implementation.Metadata.Azure
 
                         if (errorCode != 0)
                         {
-                            throw new Win32Exception((int)errorCode);
+                            // The request failed for this adapter, so it has no usable value.
+                            return null;
                         }
 
                         // The native call writes Data and nBytesData into the unmanaged struct, so
