@@ -299,6 +299,7 @@ namespace Replay.Common.Implementation.Metadata
             using (var storageMetadata = _storageService.GetMetadata(false, includeNonSnapableVolumes, true, false))
             {
                 GetDiskInformation(metadata, storageMetadata);
+                SetDeduplicationSupport(metadata, shouldWaitForDeduplicationTask);
                 GetVolumeInformation(metadata, storageMetadata);
             }
 
@@ -306,7 +307,6 @@ namespace Replay.Common.Implementation.Metadata
             GetStoragePoolSupport(metadata);
 
             metadata.VirtualMachineType = _commonMetadataWmi.Value.VirtualMachineType;
-            SetDeduplicationSupport(metadata, shouldWaitForDeduplicationTask);
             metadata.IsSingleInstanceStorageSupported = IsSingleInstanceStorageSupported();
             metadata.IsRefsSupported = _isRefsSupported.Value;
         }
@@ -1514,12 +1514,13 @@ namespace Replay.Common.Implementation.Metadata
                         result = false;
                     }
                 }
-                else if ((osVersionInfo.dwBuildNumber >= MinRefs34Support && osVersionInfo.dwBuildNumber < MinRefs34Support) ||
+                else if ((osVersionInfo.dwBuildNumber > MinRefs34Support && osVersionInfo.dwBuildNumber < MaxRefs34SupportForCheckUbr) ||
                          (osVersionInfo.wProductType == ProductType.VER_NT_WORKSTATION &&
                           ((osVersionInfo.wSuiteMask & VerSuiteEnterprise) != 0)))
                 {
-                    // Outside WinPE, a workstation whose suite mask has the enterprise bit set
-                    // reports no support on any 10.0 build.
+                    // Outside WinPE, builds after 17134 and before 17763 report no support, and so
+                    // does a workstation whose suite mask has the enterprise bit set on any 10.0
+                    // build.
                     result = false;
                 }
                 else if ((osVersionInfo.dwBuildNumber == MinRefs34Support && osVersionInfo.wProductType != ProductType.VER_NT_WORKSTATION ||
