@@ -339,8 +339,7 @@ public class RemoteExchangeMetadataService : IRemoteExchangeMetadataService
             }
             else
             {
-                // Since the helper returns an empty server instead of null, this branch is reached
-                // only if that contract changes.
+                // The helper returns null when no supported server matches the machine name.
                 _logger.Warn("Failed to get Active Directory Exchange metadata for {1}@{0}.", host, exchangeCredentials.UserName);
             }
         }
@@ -627,14 +626,14 @@ public class RemoteExchangeMetadataService : IRemoteExchangeMetadataService
                 else
                 {
                     // Servers older than the supported versions are dropped, and the method then
-                    // returns an empty ExchangeServer rather than null.
+                    // returns null.
                     exchangeServer = null;
                 }
             });
 
-        // When no directory object matches, or the last match is unsupported, the result is an
-        // empty ExchangeServer, never null. With several matches, the last one read wins.
-        return exchangeServer ?? new ExchangeServer();
+        // When no directory object matches, or the last match is unsupported, the result is
+        // null. With several matches, the last one read wins.
+        return exchangeServer;
     }
 
     /// <summary>
@@ -736,14 +735,16 @@ public class RemoteExchangeMetadataService : IRemoteExchangeMetadataService
     {
         BaseCredentials exchangeCredentials = SelectCredentials(metadataCredentials);
 
-        IWmiWrapper wmiWrapper = _wmiWrapperFactory.Create(host, metadataCredentials.DefaultCredentials.UserName, metadataCredentials.DefaultCredentials.PasswordDecrypted, true);
-        ExchangeMetadata result = DetectExchange(wmiWrapper);
         if (exchangeCredentials == null)
         {
+            var missingResult = new ExchangeMetadata();
             string errorMessage = MetadataLocalization.MissingCredentialsForExchangeServer;
-            result.ErrorDetails = new ServerError(new ArgumentException(errorMessage));
-            return result;
+            missingResult.ErrorDetails = new ServerError(new ArgumentException(errorMessage));
+            return missingResult;
         }
+
+        IWmiWrapper wmiWrapper = _wmiWrapperFactory.Create(host, metadataCredentials.DefaultCredentials.UserName, metadataCredentials.DefaultCredentials.PasswordDecrypted, true);
+        ExchangeMetadata result = DetectExchange(wmiWrapper);
 
         if (result.IsExchangeInstalled)
         {
