@@ -84,6 +84,7 @@ namespace Replay.Common.Implementation.Metadata.Exchange
             // callers must treat null as "no single virtual server known".
             try
             {
+                _clusterHelper.Connect();
                 var virtualServers = GetExchangeVirtualServers().ToList();
                 int count = virtualServers.Count();
 
