@@ -91,9 +91,12 @@ namespace Replay.Common.Implementation.Cloud.WindowsAzure.RestApi
             catch (WebException ex)
             {
                 // ex.Response is null when no reply was received, as on a timeout or a name lookup
-                // failure. In that case the next line throws a NullReferenceException in place of
-                // the WebException.
+                // failure. In that case the WebException is passed on to the caller.
                 webResponse = ex.Response;
+                if (webResponse == null)
+                {
+                    throw;
+                }
                 response.Error = GetResponseMessage(webResponse);
             }
 
