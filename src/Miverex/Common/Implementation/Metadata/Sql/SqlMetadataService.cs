@@ -404,7 +404,7 @@ namespace Miverex.Common.Implementation.Metadata.Sql
             // not just this instance.
             if (sqlClusterMetadata != null && sqlClusterMetadata.HasVirtualInstances)
             {
-                var virtualInstance = sqlClusterMetadata.VirtualInstances.SingleOrDefault(x => x.LocalInstanceName.Equals(instance.Name, StringComparison.OrdinalIgnoreCase));
+                var virtualInstance = sqlClusterMetadata.VirtualInstances.SingleOrDefault(x => string.Equals(x.LocalInstanceName, instance.Name, StringComparison.OrdinalIgnoreCase));
                 if (virtualInstance != null)
                 {
                     connectionInfo.ServerName = virtualInstance.VirtualServerName;
