@@ -123,6 +123,7 @@ namespace Miverex.Common.Implementation.Sockets
                     else
                     {
                         Logger.DebugException(exc, "Dumping socket exception for diagnosis.");
+                        TaskCompletionSource.TrySetException(exc);
                         // Other socket errors are rethrown, which faults the task running this
                         // read.
                         throw;
@@ -142,6 +143,7 @@ namespace Miverex.Common.Implementation.Sockets
                 catch (Exception exc)
                 {
                     Logger.DebugException(exc, "Dumping generic exception for diagnosis.");
+                    TaskCompletionSource.TrySetException(exc);
                     throw;
                 }
             }
