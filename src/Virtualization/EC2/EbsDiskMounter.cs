@@ -263,6 +263,10 @@ namespace Replay.Common.Implementation.Virtualization.EC2
             {
                 _logger.WarnException(ex, "Could not stop {0}, perhaps because it does not exist, will attempt export anyway", ShellHardwareDetectionServiceName);
             }
+            catch (InvalidOperationException ex)
+            {
+                _logger.WarnException(ex, "Could not stop {0}, perhaps because it does not exist, will attempt export anyway", ShellHardwareDetectionServiceName);
+            }
         }
 
         private void StartShellHardwareDetectionService()
