@@ -74,7 +74,13 @@ namespace Replay.Common.Implementation.NetVaultClient.Core
                                   node.ParentNode.Type != containerTypeCode;
             // Parents are set before children recurse, so ParentNode.FullPath is already built;
             // for example "C:" then "Data" gives "C:\Data".
-            node.FullPath = hasValidParent ? System.IO.Path.Combine(node.ParentNode.FullPath, node.Path) : node.Path;
+            node.FullPath = hasValidParent
+                ? System.IO.Path.Combine(
+                    node.ParentNode.FullPath.EndsWith(":", System.StringComparison.Ordinal)
+                        ? node.ParentNode.FullPath + System.IO.Path.DirectorySeparatorChar
+                        : node.ParentNode.FullPath,
+                    node.Path)
+                : node.Path;
 
             if (node.Children != null)
             {

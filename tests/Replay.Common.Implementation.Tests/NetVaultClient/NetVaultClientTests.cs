@@ -146,7 +146,7 @@ namespace Replay.Common.Implementation.Tests.NetVaultClient
                 tree.TreeData.BuildPaths();
                 var data = tree.TreeData.Flatten().Last();
                 Assert.Equal("C:", data.ParentNode.Path);
-                Assert.Equal(Path.Combine("C:", "Data"), data.FullPath);
+                Assert.Equal(Path.Combine("C:" + Path.DirectorySeparatorChar, "Data"), data.FullPath);
 
                 var error = Assert.Throws<NetVaultException>(() => client.AbortJob(42, 7));
                 Assert.Equal(ResultCodes.MethodNotFound, error.Code);
