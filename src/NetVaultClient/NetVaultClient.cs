@@ -29,10 +29,10 @@ namespace Replay.Common.Implementation.NetVaultClient
             _client = new HttpClient(Uri);
             _client.DefaultHeaders.Add("Content-Type", "application/json-rpc; charset=utf-8");
             _client.DefaultHeaders.AcceptLanguage.AddString("en-US");
-            // Adds to the process-wide Json.NET default settings rather than this client's own
+            // Sets the process-wide Json.NET default settings rather than this client's own
             // serializer, so it affects every JsonConvert call in the process, and each new
-            // instance appends another handler. Nulls are omitted from serialized requests.
-            JsonConvert.DefaultSettings += delegate
+            // instance replaces the previous handler. Nulls are omitted from serialized requests.
+            JsonConvert.DefaultSettings = delegate
                 { return new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }; };
         }
 
