@@ -65,14 +65,13 @@ namespace Replay.Common.Implementation.NetVaultClient
 		{
 			var tapeDevice = device.ToTapeDrive();
 			// Each bay gets at most one drive; bays with no matching drive are skipped.
-			// SingleOrDefault throws if two drives match one bay, for example a standalone and a
-			// same-named library drive.
+			// SingleOrDefault throws if two drives of the same kind match one bay.
 			foreach (var bay in device.Bays)
 			{
 				//Find the drive. NetVault "physical removables" will have non-library devices with same bay as library devices. It is distinguished by having "LibDrive" set to "false".
 				var firstDrive = driveInfo.SingleOrDefault(d =>
-					(d.Bay == bay && d.LibDrive == false)
-					|| (d.Bay == bay && d.LibDrive == true && d.LibraryName == device.LibraryName));
+					(tapeDevice.DeviceClass == TapeDeviceClass.Standalone && d.Bay == bay && d.LibDrive == false)
+					|| (tapeDevice.DeviceClass != TapeDeviceClass.Standalone && d.Bay == bay && d.LibDrive == true && d.LibraryName == device.LibraryName));
 				if (firstDrive != null)
 				{
 					//Add to the tape device drive collection
