@@ -111,10 +111,17 @@ namespace Replay.Common.Implementation.NetworkScanner
 
             // Result blocks the calling thread and rethrows a failed scan as an
             // AggregateException.
-            var networkScanningCacheEntry = new NetworkScanningCacheEntry {ComputersInfo = _scanningTask.Result};
-            // The field is cleared so the next call starts a fresh scan rather than returning this
-            // finished result again.
-            _scanningTask = null;
+            NetworkScanningCacheEntry networkScanningCacheEntry;
+            try
+            {
+                networkScanningCacheEntry = new NetworkScanningCacheEntry {ComputersInfo = _scanningTask.Result};
+            }
+            finally
+            {
+                // The field is cleared so the next call starts a fresh scan rather than returning this
+                // finished result again.
+                _scanningTask = null;
+            }
             UpdateNetworkScanningCache(networkScanningCacheEntry);
 
             return networkScanningCacheEntry;
