@@ -90,8 +90,8 @@ namespace Replay.Common.Implementation.NetworkScanner
                     if (!TurnOnNetworkDiscovery())
                     {
                         // If discovery cannot be enabled, an empty result is returned.
-                        // wasDiscoveryTurnOnHere is still false, so nothing is restored, even
-                        // though TurnOnNetworkDiscovery may have partly changed the settings.
+                        // wasDiscoveryTurnOnHere is still false; TurnOnNetworkDiscovery has already
+                        // restored any settings it partly changed.
                         return new ComputerInfoCollection();
                     }
 
@@ -254,17 +254,19 @@ namespace Replay.Common.Implementation.NetworkScanner
                 .Select(name => new ServiceInfo { ServiceName = name, StartType = WindowsServiceStartType.Manual, Status = ServiceControllerStatus.Running })
                 .ToList();
 
+            var settingsCached = false;
             try
             {
+                _cachedWindowsFirewallState = _operatingSystemService.GetWindowsFirewallState();
                 _cachedNetworkDiscoveryRule = IsNetworkDiscoveryRuleEnabled(); 
+                settingsCached = true;
                 if(!_cachedNetworkDiscoveryRule)
                 {
                     SetNetworkDiscoveryRuleEnable(true);
                 }
 
-                if (_operatingSystemService.GetWindowsFirewallState() == WindowsFirewallState.Blocked)
+                if (_cachedWindowsFirewallState == WindowsFirewallState.Blocked)
                 {
-                    _cachedWindowsFirewallState = WindowsFirewallState.Blocked;
                     // A Blocked firewall is cached and switched to Unchanged for the duration of
                     // the scan.
                     _operatingSystemService.SetWindowsFirewallState(WindowsFirewallState.Unchanged);
@@ -275,11 +277,19 @@ namespace Replay.Common.Implementation.NetworkScanner
             catch (WindowsServiceException servicesException)
             {
                 _logger.WarnException(servicesException, "Network Discovery might not be turned on.");
+                if (settingsCached)
+                {
+                    RestorePreviousSettings();
+                }
                 return false;
             }
             catch (InvalidOperationException exception)
             {
                 _logger.WarnException(exception, "Network Discovery might not be turned on.");
+                if (settingsCached)
+                {
+                    RestorePreviousSettings();
+                }
                 return false;
             }
 
@@ -505,6 +515,7 @@ namespace Replay.Common.Implementation.NetworkScanner
                 // The count starts at 1 so it cannot reach zero while pings are still being
                 // queued; the extra count is released just before Wait below.
                 _countdown = new CountdownEvent(1);
+                _pingingDevicesDictionary.Clear();
 
                 foreach (var device in devicesList)
                 {
@@ -602,7 +613,7 @@ namespace Replay.Common.Implementation.NetworkScanner
                 }
 
                 // TryAdd keeps the first name recorded for an address. The dictionary is a field
-                // and is never cleared, so results from earlier scans stay in it.
+                // and is cleared at the start of each scan.
                 _pingingDevicesDictionary.TryAdd(e.Reply.Address, hostName);
             }
 
