@@ -204,7 +204,7 @@ namespace Replay.Common.Implementation.OfflineRegistry
         /// The index of the subkey to retrieve.
         /// </param>
         /// <param name="lpName">
-        /// An out buffer that receives the name of the subkey, as a null-terminated string.
+        /// A buffer that receives the name of the subkey, as a null-terminated string.
         /// </param>
         /// <param name="lpcName">
         /// A pointer to a variable that specifies the size of the buffer specified by the lpName parameter, in characters.
@@ -228,7 +228,7 @@ namespace Replay.Common.Implementation.OfflineRegistry
         public static extern int RegEnumKeyEx(
             UIntPtr hkey,
             uint index,
-            out StringBuilder lpName,
+            StringBuilder lpName,
             ref uint lpcName,
             int reserved,
             ref IntPtr lpClass,
