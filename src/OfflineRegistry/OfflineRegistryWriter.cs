@@ -137,8 +137,9 @@ namespace Replay.Common.Implementation.OfflineRegistry
       [SuppressMessage("Microsoft.Performance", "CA1800:DoNotCastUnnecessarily", Justification = "Ok")]
       private static void WriteObjectData(IntPtr parentKeyHandle, string objectName, object instance)
       {
-         // Instance must not be null: GetType throws on null, so a null DataMember property or
-         // list element fails here.
+         // A null DataMember property or list element writes no value.
+         if (instance == null)
+            return;
          Type instanceType = instance.GetType();
          if (instanceType.IsArray)
          {
@@ -165,9 +166,13 @@ namespace Replay.Common.Implementation.OfflineRegistry
             // REG_SZ string.
             if (instanceType == typeof(bool))
                WriteInt(parentKeyHandle, objectName, (bool)instance ? 1 : 0);
-            else if (instanceType == typeof(int) || instanceType == typeof(uint) || instanceType == typeof(byte) || instanceType == typeof(short) || instanceType == typeof(ushort))
+            else if (instanceType == typeof(uint))
+               WriteInt(parentKeyHandle, objectName, unchecked((int)(uint)instance));
+            else if (instanceType == typeof(ulong))
+               WriteLong(parentKeyHandle, objectName, unchecked((long)(ulong)instance));
+            else if (instanceType == typeof(int) || instanceType == typeof(byte) || instanceType == typeof(short) || instanceType == typeof(ushort))
                WriteInt(parentKeyHandle, objectName, Convert.ToInt32(instance, CultureInfo.InvariantCulture));
-            else if (instanceType == typeof(long) || instanceType == typeof(ulong))
+            else if (instanceType == typeof(long))
                WriteLong(parentKeyHandle, objectName, Convert.ToInt64(instance, CultureInfo.InvariantCulture));
             else 
                WriteString(parentKeyHandle, objectName, instance.ToString());               
