@@ -229,8 +229,8 @@ namespace Replay.Common.Implementation.OperatingSystem.Provisioning.RaidObjects
             objectsContainer.DiskFirmwareVersions.AddRange(GetDiskFirmwareVersions());
             objectsContainer.DiskDrives.AddRange(GetDiskDrives());
 
-            // ToList is needed. FunctionWithDispose disposes the management objects as soon as it
-            // returns, so the lazy sequence must be fully read first.
+            // ToList gives a list that the padding below can add to. The sequence is already
+            // fully read before FunctionWithDispose disposes the management objects.
             var disks = GetStorageObjects<IPhysicalDisk>(
                 query: query,
                 parent: enclosure,
@@ -357,12 +357,20 @@ namespace Replay.Common.Implementation.OperatingSystem.Provisioning.RaidObjects
                     var MO = new ManagementObject(jobId);
                     try
                     {
-                        // Polls every 250 ms with no time limit. A job that ends in any state
-                        // other than 7 (failed, killed) keeps this loop running forever.
-                        while ((ushort)MO["JobState"] != 7) // Completed
+                        // Polls every 250 ms with no time limit until the job reaches a final
+                        // state (7 completed; 8, 9 or 10 terminated, killed or exception). Any
+                        // final state other than 7 throws.
+                        var jobState = (ushort)MO["JobState"];
+                        while (jobState != 7 && jobState != 8 && jobState != 9 && jobState != 10) // Completed
                         {
                             Thread.Sleep(250);
                             MO.Get();
+                            jobState = (ushort)MO["JobState"];
+                        }
+
+                        if (jobState != 7)
+                        {
+                            throw new RaidException(SafeFormatter.Format(OperatingSystemServiceLocalization.Culture, OperatingSystemServiceLocalization.WmiMethodExecutionError, "CreateOrModifyElementFromStoragePool", jobState));
                         }
                     }
                     finally
@@ -1303,19 +1311,17 @@ namespace Replay.Common.Implementation.OperatingSystem.Provisioning.RaidObjects
         private static IEnumerable<T> GetStorageObjects<T>(string query, IStorageObject parent, Func<string, IList<ManagementObject>> sourceObjectsProvider,
             Func<ManagementObject, IStorageObject, bool> isObjectValid, Func<ManagementObject, IStorageObject, T> objectFactoryMethod) where T : IStorageObject
         {
-            // This overload runs the factories in parallel. It returns a lazy query whose source
-            // objects are disposed when FunctionWithDispose returns, so callers must read it at
-            // once or the factories run on disposed objects.
-            return FunctionWithDispose(query, sourceObjectsProvider, (mos) => mos.Where(m => isObjectValid(m, parent)).AsParallel().Select(m => objectFactoryMethod(m, parent)));
+            // This overload runs the factories in parallel. The result is fully read before
+            // FunctionWithDispose disposes the source objects.
+            return FunctionWithDispose(query, sourceObjectsProvider, (mos) => mos.Where(m => isObjectValid(m, parent)).AsParallel().Select(m => objectFactoryMethod(m, parent)).ToList());
         }
 
         /// <param name="container">An container for objects which depend on other operating system - specific objects.</param>
         private static IEnumerable<T> GetStorageObjects<T>(string query, IStorageObject parent, Func<string, IList<ManagementObject>> sourceObjectsProvider,
             Func<ManagementObject, IStorageObject, bool> isObjectValid, Func<ManagementObject, IStorageObject, LsiObjectsContainer, T> objectFactoryMethod, LsiObjectsContainer container = null) where T : IStorageObject
         {
-            // Same lazy-read hazard, but the factories run one at a time. GetDisks reads the
-            // result with ToList.
-            return FunctionWithDispose(query, sourceObjectsProvider, (mos) => mos.Where(m => isObjectValid(m, parent)).Select(m => objectFactoryMethod(m, parent, container)));
+            // Same full read before disposal, but the factories run one at a time.
+            return FunctionWithDispose(query, sourceObjectsProvider, (mos) => mos.Where(m => isObjectValid(m, parent)).Select(m => objectFactoryMethod(m, parent, container)).ToList());
         }
 
         /// <summary>
