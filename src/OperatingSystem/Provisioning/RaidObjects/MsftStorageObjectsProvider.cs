@@ -535,8 +535,8 @@ namespace Replay.Common.Implementation.OperatingSystem.Provisioning.RaidObjects
             long size = long.Parse(managementObject["Size"].ToString(), CultureInfo.InvariantCulture);
             var driveType = (VolumeDriveType)(uint)managementObject["DriveType"];
             string objectId = managementObject["ObjectId"].ToString();
-            // ToString is called on FileSystemLabel as it comes from the provider.
-            string fileSystemLabel = managementObject["FileSystemLabel"].ToString();
+            // A null FileSystemLabel from the provider becomes an empty string.
+            string fileSystemLabel = Convert.ToString(managementObject["FileSystemLabel"], CultureInfo.InvariantCulture);
 
             return new MsftVolume(this, partition, remainingSize, size, driveType, objectId, fileSystemLabel);
         }
