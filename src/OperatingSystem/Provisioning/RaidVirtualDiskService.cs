@@ -341,7 +341,7 @@ namespace Replay.Common.Implementation.OperatingSystem.Provisioning
         /// </summary>
         public ProvisioningVolumesConfiguration ReadProvisioningConfiguration()
         {
-            // Every partition without a volume GUID path is mounted first, so the metadata lookups
+            // Every partition without a drive letter or folder path is mounted first, so the metadata lookups
             // can see it. The finally block removes these paths even when reading throws.
             IDictionary<IMsftPartition, string> partitionWithAssignedAccessPaths = this.AssignAccessPathToAllPartitions();
 
@@ -873,9 +873,9 @@ namespace Replay.Common.Implementation.OperatingSystem.Provisioning
 
             foreach (IMsftPartition partition in this._msftStorageObjectsProvider.GetAllOnlinePartitions())
             {
-                // Partitions whose paths include a \\ path are left alone; the rest get a
+                // Partitions that have a path other than a \\ path are left alone; the rest get a
                 // temporary GUID folder. The loop retries until the folder name is unused.
-                if (!partition.AccessPaths.Any(x => x.StartsWith(@"\\", StringComparison.OrdinalIgnoreCase)))
+                if (!partition.AccessPaths.Any(x => !x.StartsWith(@"\\", StringComparison.OrdinalIgnoreCase)))
                 {
                     string mountPoint = Path.Combine(mountPointRoot, Guid.NewGuid().ToString());
 
