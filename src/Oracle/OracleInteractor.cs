@@ -182,8 +182,8 @@ namespace Replay.Common.Implementation.Oracle
 
             try
             {
-                // Only a Win32Exception is caught here. A TimeoutException from WaitForStatus
-                // reaches the caller.
+                // Only a Win32Exception or an InvalidOperationException is caught here. A
+                // TimeoutException from WaitForStatus reaches the caller.
                 service.Stop();
                 service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
                 // Refresh is needed so that Status reflects the state after the wait, not the
@@ -193,6 +193,13 @@ namespace Replay.Common.Implementation.Oracle
                 _logger.Trace(service.Status == ServiceControllerStatus.Stopped ? "Stopped {0} successfully" : "{0} was not stopped successfully", service.DisplayName);
             }
             catch (System.ComponentModel.Win32Exception exception)
+            {
+                var errorMsg = OracleLocalization.Culture.SafeFormat(OracleLocalization.ServiceFailedToStop, service.DisplayName);
+                _logger.ErrorException(exception, errorMsg);
+
+                oracleInteractionResult.Error = new WCFClientBase.ServerError(exception);
+            }
+            catch (InvalidOperationException exception)
             {
                 var errorMsg = OracleLocalization.Culture.SafeFormat(OracleLocalization.ServiceFailedToStop, service.DisplayName);
                 _logger.ErrorException(exception, errorMsg);
@@ -214,10 +221,10 @@ namespace Replay.Common.Implementation.Oracle
             // because First throws on an empty sequence.
             var interactionResults = serviceNames.Select(serviceName => StartService(serviceName, timeout)).ToList();
 
-            var firstErrorResult = interactionResults.FirstOrDefault(x => x.Error != null);
+            var firstErrorResult = interactionResults.FirstOrDefault(x => x.Error != null || x.InteractionAction != OracleInteractionAction.Start);
 
-            // The first error wins. With no errors, the result of the first service stands for all
-            // of them.
+            // The first error or failed start wins. With none, the result of the first service
+            // stands for all of them.
             return firstErrorResult ?? interactionResults.First();
         }
 
