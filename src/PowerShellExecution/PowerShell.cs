@@ -43,8 +43,8 @@ namespace Replay.Common.Implementation.PowerShellExecution
 
             var output = RunSingleCmdletForExchangeInternal(cmdletName, parameters);
 
-            // When several objects are returned, a property name seen twice makes Dictionary.Add
-            // throw ArgumentException, which the catch below does not handle.
+            // When several objects are returned, a property name seen twice keeps the value of
+            // the last object that has it.
             foreach (var property in output.SelectMany(psobject => psobject.Properties))
             {
                 try
@@ -52,14 +52,14 @@ namespace Replay.Common.Implementation.PowerShellExecution
                     // A null propertiesToGet returns an empty dictionary, not every property.
                     if (propertiesToGet != null && propertiesToGet.Contains(property.Name))
                     {
-                        resultCollection.Add(property.Name, property.Value);
+                        resultCollection[property.Name] = property.Value;
                     }
                 }
                 catch (GetValueException getValueException)
                 {
                     // A property whose getter fails is returned with the exception as its value
                     // instead of aborting the whole call.
-                    resultCollection.Add(property.Name, getValueException);
+                    resultCollection[property.Name] = getValueException;
                 }
             }
 
@@ -171,9 +171,10 @@ namespace Replay.Common.Implementation.PowerShellExecution
 
                     var output = pipeline.Invoke();
 
-                    // Cast is lazy, but the underlying output was already gathered by Invoke;
-                    // elements not of type T throw InvalidCastException while enumerating.
-                    return output.Cast<T>();
+                    // Select is lazy, but the underlying output was already gathered by Invoke;
+                    // wrappers are unwrapped unless T accepts them, and base objects not of type T
+                    // throw InvalidCastException while enumerating.
+                    return output.Select(o => o == null || o is T ? (T)(object)o : (T)o.BaseObject);
                 }
             }
         }
