@@ -63,6 +63,7 @@ namespace Replay.Common.Implementation.Settings
             // Full mode writes every property; this writes to the executable's config, not to a
             // user file.
             config.Save(ConfigurationSaveMode.Full);
+            ConfigurationManager.RefreshSection(FeatureTogglesAppSettingsSectionName);
            
         }
     }
