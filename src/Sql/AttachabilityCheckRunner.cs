@@ -78,10 +78,14 @@ namespace Replay.Common.Implementation.Sql
 		[SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "Shouldn't throw provide exception information to caller")]
 		protected void CheckInstanceDatabases(InstanceBase instance, InstanceCredentials credentials, SqlServerVersion version, CancellationToken cancellationToken)
 		{
-			// This lookup and the state writes below happen outside _statusLocker. They rely on
+			// The state write in the finally block happens outside _statusLocker. It relies on
 			// each instance being checked by one thread at a time.
-			InstanceCheckStatus instanceCheckStatus = GetOrCreateInstanceCheckStatus(instance);
-			instanceCheckStatus.State = AttachabilityCheckState.Running;
+			InstanceCheckStatus instanceCheckStatus;
+			lock (_statusLocker)
+			{
+				instanceCheckStatus = GetOrCreateInstanceCheckStatus(instance);
+				instanceCheckStatus.State = AttachabilityCheckState.Running;
+			}
 			try
 			{
 				ConnectionInfo connectionInfo = ServerConnectionHelper.ToConnectionInfo(credentials);
@@ -179,12 +183,13 @@ namespace Replay.Common.Implementation.Sql
 			IEnumerable<InstanceBase> instances = SelectInstances();
 			foreach (InstanceBase instance in instances)
 			{
-				// This runs outside _statusLocker, while the per-database calls below do take the
-				// lock.
-				InstanceCheckStatus instanceCheckStatus = GetOrCreateInstanceCheckStatus(instance);
-				instanceCheckStatus.State = AttachabilityCheckState.Finished;
-				instanceCheckStatus.FailureReason = exception.Message;
-				instanceCheckStatus.FailureException = new ServerError(exception);
+				lock (_statusLocker)
+				{
+					InstanceCheckStatus instanceCheckStatus = GetOrCreateInstanceCheckStatus(instance);
+					instanceCheckStatus.State = AttachabilityCheckState.Finished;
+					instanceCheckStatus.FailureReason = exception.Message;
+					instanceCheckStatus.FailureException = new ServerError(exception);
+				}
 
 				IEnumerable<DatabaseBase> databases = SelectDatabases(instance);
 				foreach (DatabaseBase database in databases)
@@ -381,11 +386,13 @@ namespace Replay.Common.Implementation.Sql
 
 		private void SetDatabaseAttachabilitySkipped(string instanceName, string databaseName, string skipReason)
 		{
-			// Called from CheckDatabase without taking _statusLocker.
-			DatabaseCheckStatus databaseCheckStatus = SelectDatabaseStatus(instanceName, databaseName);
-			if (databaseCheckStatus != null)
+			lock (_statusLocker)
 			{
-				databaseCheckStatus.SkipReason = skipReason;
+				DatabaseCheckStatus databaseCheckStatus = SelectDatabaseStatus(instanceName, databaseName);
+				if (databaseCheckStatus != null)
+				{
+					databaseCheckStatus.SkipReason = skipReason;
+				}
 			}
 		}
 	}
