@@ -229,8 +229,7 @@ namespace Replay.Common.Implementation.Sql
             {
                 service.Stop();
                 // WaitForStatus throws System.ServiceProcess.TimeoutException when the timeout
-                // elapses; only Win32Exception is caught here, so a timeout leaves this method as
-                // an exception.
+                // elapses; it is caught below and reported as a failed stop.
                 service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
                 // Refresh is needed because Status is cached; without it the final status check
                 // below would see the value from before Stop.
@@ -238,6 +237,18 @@ namespace Replay.Common.Implementation.Sql
                 _logger.Trace(service.Status == ServiceControllerStatus.Stopped ? "Stopped {0} successfully" : "{0} was not stopped successfully", service.DisplayName);
             }
             catch (Win32Exception ex)
+            {
+                var strError = SafeFormatter.Format(SqlLocalization.Culture, SqlLocalization.ServiceFailedToStop, service.DisplayName);
+                _logger.ErrorException(ex, strError);
+                interactionResult.Error = new ServerError(ex);
+            }
+            catch (InvalidOperationException ex)
+            {
+                var strError = SafeFormatter.Format(SqlLocalization.Culture, SqlLocalization.ServiceFailedToStop, service.DisplayName);
+                _logger.ErrorException(ex, strError);
+                interactionResult.Error = new ServerError(ex);
+            }
+            catch (System.ServiceProcess.TimeoutException ex)
             {
                 var strError = SafeFormatter.Format(SqlLocalization.Culture, SqlLocalization.ServiceFailedToStop, service.DisplayName);
                 _logger.ErrorException(ex, strError);
