@@ -286,7 +286,7 @@ namespace Replay.Common.Implementation.Sql
                                 serverConnectionCopy.Connect();
                                 return new Server(serverConnectionCopy);
                             }
-                        });
+                        }, true);
 
                 try
                 {
@@ -561,11 +561,16 @@ namespace Replay.Common.Implementation.Sql
             {
                 if (disposing)
                 {
-                    // IsValueCreated and Value refer to the thread that calls Dispose.
-                    if (_sqlInstance != null && _sqlInstance.IsValueCreated &&
-                        _sqlInstance.Value.ConnectionContext != null)
+                    // Values holds the Server of every thread that created one.
+                    if (_sqlInstance != null)
                     {
-                        _sqlInstance.Value.ConnectionContext.Disconnect();
+                        foreach (var server in _sqlInstance.Values)
+                        {
+                            if (server != null && server.ConnectionContext != null)
+                            {
+                                server.ConnectionContext.Disconnect();
+                            }
+                        }
                         _sqlInstance.Dispose();
                         _sqlInstance = null;
                     }
@@ -593,7 +598,7 @@ namespace Replay.Common.Implementation.Sql
                  @"It couldn't come from user")]
         private void ExecuteQuery(string query, Action<SqlDataReader> queryParser, IEnumerable<SqlParameter> queryParameters = null)
         {
-            using (var connection = _sqlInstance.Value.ConnectionContext.SqlConnectionObject)
+            var connection = _sqlInstance.Value.ConnectionContext.SqlConnectionObject;
             {
                 try
                 {
@@ -980,7 +985,7 @@ namespace Replay.Common.Implementation.Sql
 
             if (triggers != null)
             {
-                for (var i = 0; i < triggers.Count; i++)
+                for (var i = triggers.Count - 1; i >= 0; i--)
                 {
                     triggers[i].Drop();
                 }
