@@ -629,9 +629,9 @@ namespace Replay.Common.Implementation.Storage
             }
 
             // On failure, the message carries how many bytes the area is short.
-            if (partitionLength > targetDiskArea.Size)
+            if (partitionOffset + partitionLength > targetDiskArea.Offset + targetDiskArea.Size)
             {
-                var sizeTooBig = partitionLength - targetDiskArea.Size;
+                var sizeTooBig = (partitionOffset + partitionLength) - (targetDiskArea.Offset + targetDiskArea.Size);
                 _logger.Error("Partition offset/length 0x{0:x}/0x{1:x} won't fit in target disk area offset/length 0x{2:x}/0x{3:x}.  Target area is {4} too small", partitionOffset, partitionLength, targetDiskArea.Offset, targetDiskArea.Size, ByteCount.Format(sizeTooBig));
                 throw new InvalidOperationException(SafeFormatter.Format(StorageLocalization.Culture, StorageLocalization.TheTargetAreaCannotAccommodateTheSpecifiedPartitionSizeItIsTooSmall, ByteCount.Format(sizeTooBig)));
             }
