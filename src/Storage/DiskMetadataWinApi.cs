@@ -176,7 +176,7 @@ namespace Replay.Common.Implementation.Storage
                         }
 
                         //set the next ebr location
-                        nextEbrOffset = (long)(endOffsetOfDataPartition * BytesPerSector) + extendedPartitionStartingOffset;
+                        nextEbrOffset = (long)((ulong)ebr.NextExtendedPartitionEntry.StartSectorOffset * BytesPerSector) + extendedPartitionStartingOffset;
                     }
                     finally
                     {
