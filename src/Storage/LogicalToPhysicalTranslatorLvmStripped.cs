@@ -50,9 +50,10 @@ namespace Replay.Common.Implementation.Storage
 
             var offset = clusterOffset * _volume.AllocationUnitSize; // in bytes
             var length = clusterLength * _volume.AllocationUnitSize; // in bytes
-            // The piece count comes from the byte length alone, as a ceiling taken in double. For
-            // example, 8 clusters of 4096 bytes with a 65536-byte stride give 1 piece.
-            var rangeCount = (ulong)Math.Ceiling(((double)length / stripeSize)); // need to split into stripeSize chunks
+            // The piece count comes from the start's remainder within its stride plus the byte length,
+            // as a ceiling taken in double. For example, 8 clusters of 4096 bytes from a stride
+            // boundary with a 65536-byte stride give 1 piece.
+            var rangeCount = (ulong)Math.Ceiling(((double)(offset % stripeSize + length) / stripeSize)); // need to split into stripeSize chunks
 
             for (var i = 0u; i < rangeCount; i++)
             {
