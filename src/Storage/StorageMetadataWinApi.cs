@@ -104,9 +104,10 @@ namespace Replay.Common.Implementation.Storage
 			{
 				try
 				{
-					var diskMetadata = diskMetadataCollection.ElementAt((int)i) as DiskMetadataWinApi;
+					var diskMetadata = diskMetadataCollection.FirstOrDefault(x => x.Number == i) as DiskMetadataWinApi;
 
-					beginPartition += diskMetadata.Partitions.Count();
+					if (diskMetadata != null)
+						beginPartition += diskMetadata.Partitions.Count();
 				}
 				catch (ArgumentOutOfRangeException)
 				{
