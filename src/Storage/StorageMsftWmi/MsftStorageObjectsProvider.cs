@@ -1145,6 +1145,11 @@ namespace Replay.Common.Implementation.Storage.StorageMsftWmi
 
             ActionWithDispose(() => GetWin32DiskDriveManagementObject(diskNumber), diskDrive =>
             {
+                if (diskDrive == null)
+                {
+                    return;
+                }
+
                 scsiDevice.Bus = (uint)diskDrive["SCSIBus"];
                 // SCSITargetId arrives as a ushort and is widened to uint.
                 scsiDevice.TargetId = (ushort)diskDrive["SCSITargetId"];
@@ -1166,7 +1171,7 @@ namespace Replay.Common.Implementation.Storage.StorageMsftWmi
             }
             finally
             {
-                mo.Dispose();
+                mo?.Dispose();
             }
         }
 
