@@ -8,6 +8,7 @@ namespace Replay.Common.Implementation.Threading
 	{
 		private ManualResetEvent _riseEvent;
 		private long _usage;
+		private readonly object _usageSync = new object();
 
 		public UseCountEvent()
 		{
@@ -53,9 +54,12 @@ namespace Replay.Common.Implementation.Threading
 			{
 				_event = @event;
 				// Only the first holder, taking the count from 0 to 1, clears the event.
-				if (Interlocked.Increment(ref _event._usage) == 1)
+				lock (_event._usageSync)
 				{
-					_event._riseEvent.Reset();
+					if (Interlocked.Increment(ref _event._usage) == 1)
+					{
+						_event._riseEvent.Reset();
+					}
 				}
 			}
 
@@ -78,9 +82,12 @@ namespace Replay.Common.Implementation.Threading
 				if (_event != null)
 				{
 					// Only the last release signals the event.
-					if (Interlocked.Decrement(ref _event._usage) == 0)
+					lock (_event._usageSync)
 					{
-						_event._riseEvent.Set();
+						if (Interlocked.Decrement(ref _event._usage) == 0)
+						{
+							_event._riseEvent.Set();
+						}
 					}
 					_event = null;
 				}
