@@ -38,7 +38,7 @@ namespace Replay.Common.Implementation.Utilities.DataTransferManager
                 }
 
                 var session = Guid.NewGuid();
-                FileStream stream = new FileStream(target, FileMode.OpenOrCreate, FileAccess.Write);
+                FileStream stream = new FileStream(target, FileMode.Create, FileAccess.Write);
                 _openSessions.Add(session, stream);
                 _logger.Debug("Opened new data transfer session {0} to target {1}", session, target);
                 return session;
