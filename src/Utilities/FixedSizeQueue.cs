@@ -81,7 +81,7 @@ namespace Replay.Common.Implementation.Utilities
         {
             lock (_lock)
             {
-                return _internalQueue.GetEnumerator();
+                return new List<T>(_internalQueue).GetEnumerator();
             }
         }
 
