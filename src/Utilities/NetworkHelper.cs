@@ -693,10 +693,13 @@ namespace Replay.Common.Implementation.Utilities
         public static NetworkInfo GetNetworkInfo(Uri hostUri, string fullyQualifiedDomainName)
         {
             string hostName = hostUri == null ? null : hostUri.Host;
-            IPAddress[] ips;
-            string dnsHostName;
-            // A null Uri reaches ParseAddress with a null host.
-            ParseAddress(hostName, out ips, out dnsHostName);
+            IPAddress[] ips = new IPAddress[0];
+            string dnsHostName = null;
+            // A null Uri skips ParseAddress and leaves no host name and no IPs.
+            if (hostName != null)
+            {
+                ParseAddress(hostName, out ips, out dnsHostName);
+            }
 
             return new NetworkInfo(hostUri, fullyQualifiedDomainName, dnsHostName, ips);
         }
