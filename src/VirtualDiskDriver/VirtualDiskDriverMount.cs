@@ -163,7 +163,7 @@ namespace Replay.Common.Implementation.VirtualDiskDriver
         /// </summary>
         string GetMountPoint()
         {
-            if (!string.IsNullOrEmpty(_mountPoint))
+            if (!string.IsNullOrEmpty(_mountPoint) || _win32 == null)
                 return _mountPoint;
 
             try
