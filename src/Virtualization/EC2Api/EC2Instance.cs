@@ -138,8 +138,12 @@ namespace Replay.Common.Implementation.Virtualization.EC2Api
         {
             _logger.Debug("Detaching volume {0} from instance {1}", volumeId, InstanceId);
 
-            // SingleOrDefault throws if the same id appears twice in Volumes.
-            var volume = Volumes.SingleOrDefault(v => v.VolumeId == volumeId);
+            IEC2Volume volume;
+            lock (_diskLock)
+            {
+                // SingleOrDefault throws if the same id appears twice in Volumes.
+                volume = Volumes.SingleOrDefault(v => v.VolumeId == volumeId);
+            }
 
             if (volume == null)
             {
@@ -182,9 +186,12 @@ namespace Replay.Common.Implementation.Virtualization.EC2Api
                 }
             }
 
-            // Cleared so the device name counts as free for the next data attach.
-            volume.Device = string.Empty;
-            Volumes.Remove(volume);
+            lock (_diskLock)
+            {
+                // Cleared so the device name counts as free for the next data attach.
+                volume.Device = string.Empty;
+                Volumes.Remove(volume);
+            }
             _logger.Debug("Detaching volume {0} from instance {1} was completed successfully", volumeId, InstanceId);
         }
 
