@@ -635,13 +635,15 @@ namespace Replay.Common.Implementation.Virtualization.ESXi
                 }
             }
 
+            ResetAdvancedMode();
+
             if (_vddkConnection != null)
             {
                 _esxServer.DetachRemainingVirtualDisksFromCurrentVirtualMachine(_cancellationToken);
                 _vddkConnection.Dispose();
+                _vddkConnection = null;
             }
 
-            ResetAdvancedMode();
             ReleaseEsxServer();
 
             if (_vddkApi != null)
@@ -858,7 +860,7 @@ namespace Replay.Common.Implementation.Virtualization.ESXi
                         BytesFormatter.Format((long)datastore.MaxFileSize)));
             }
 
-            datastoreTempFreeSpace[datastore] -= bytesToExport;
+            datastoreTempFreeSpace[datastore] -= requiredBytes;
             return diskdatastore;
         }
 
