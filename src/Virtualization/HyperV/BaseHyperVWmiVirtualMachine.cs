@@ -289,7 +289,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV
                     // CheckIfAttached and would throw otherwise.
                     this.Attached = true;
                     this.BiosSerialNumber = biosSerialNumber;
-                    this.Name = (string)this.VirtualMachine["Name"];
+                    this.Name = (string)this.VirtualMachine["ElementName"];
 
                     // Location is taken from the folder of the first disk. With no disks, Location
                     // keeps its previous value, which is empty on a fresh instance.
