@@ -260,6 +260,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.HyperVAgent
         {
             CheckIfAttached();
             _remoteHyperVAgent.RenameVirtualMachine(newVirtualMachineName, _cancellationToken);
+            _actualRemoteName = newVirtualMachineName;
         }
 
         public string GetVirtualMachineName()
