@@ -129,6 +129,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.HyperVAgent
       private void CopyDirectory(string sourceDir, string destinationDir)
       {
          // Recursively copy directory
+         Directory.CreateDirectory(destinationDir);
          CopyDirectoryInternal(sourceDir, destinationDir);
       }
 
