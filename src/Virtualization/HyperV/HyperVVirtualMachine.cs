@@ -354,7 +354,7 @@ namespace Replay.Common.Implementation.Virtualization.HyperV
 
         public void VerifyConnect()
         {
-            _remoteHyperVWmiVirtualMachine.GetSnapshotsCount();
+            _hyperVWmiVirtualMachine.GetSnapshotsCount();
         }
 
         [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "That's OK")]
