@@ -616,9 +616,16 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.Version1
                         // serialized image instead of the old image path.
                         resourceSettingData[0] = this.HyperVWmiConnection.Wmi.GetText(image, TextFormat.CimDtd20);
                         nameValueParameters["ResourcesettingData"] = resourceSettingData;
-                        // After a removal, parameters still holds the RemoveVirtualSystemResources
-                        // parameter set, yet the invoke below calls AddVirtualSystemResources with
-                        // it.
+                        // After a removal, parameters holds the RemoveVirtualSystemResources
+                        // parameter set, so an AddVirtualSystemResources parameter set is taken
+                        // again before the invoke below.
+                        if (existingIsoDriveOnDvdDrive != null)
+                        {
+                            parameters = this.HyperVWmiConnection.Wmi.GetMethodParameters(
+                                this.VirtualSystemManagementService, 
+                                "AddVirtualSystemResources");
+                        }
+
                         this.HyperVWmiConnection.Wmi.FillInvocationParameters(parameters, nameValueParameters);
                         invokeObject = this.HyperVWmiConnection.Wmi.InvokeObject(
                             this.VirtualSystemManagementService, 
@@ -797,9 +804,8 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.Version1
                     {
                         settingData = this.GetVirtualMachineSettingData();
                         // The notes are read from the machine object, not from the setting data
-                        // being written back. A null Notes value would fail on Replace or
-                        // Contains.
-                        var notes = (string)this.VirtualMachine["Notes"];
+                        // being written back. A null Notes value is treated as empty text.
+                        var notes = (string)this.VirtualMachine["Notes"] ?? string.Empty;
 
                         if (!isExportActive)
                         {
