@@ -436,14 +436,14 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
 
         private Uri GetFileUri(string datacenter, string dataStore, string fileName)
         {
-            // Every part is URL-encoded, including fileName. Any '/' in a nested path is therefore
-            // sent as %2F.
+            // Every part is URL-encoded. fileName is escaped per path segment, so any '/' in a
+            // nested path is kept as a separator.
             var uri = new Uri(
                 string.Format(
                     CultureInfo.InvariantCulture,
                     FileAccessTemplate,
                     HttpUtility.UrlEncode(_hostName),
-                    HttpUtility.UrlEncode(fileName),
+                    string.Join("/", Array.ConvertAll(fileName.Split('/'), Uri.EscapeDataString)),
                     HttpUtility.UrlEncode(datacenter),
                     HttpUtility.UrlEncode(dataStore)));
 
