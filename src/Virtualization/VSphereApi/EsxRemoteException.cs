@@ -24,6 +24,7 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
         protected EsxRemoteException(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
+            MethodFault = (MethodFault)info.GetValue("MethodFault", typeof(MethodFault));
         }
 
         public MethodFault MethodFault { get; private set; }
