@@ -32,9 +32,9 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
             {
                 var result = this.Name;
                 var parent = this.Parent;
-                // A "ClusterComputeResource" ancestor does not stop the walk, so its name and
-                // those above it become part of the path.
-                while (parent != null && parent.EsxType != "ComputeResource")
+                // A "ClusterComputeResource" ancestor also stops the walk, so neither its name
+                // nor those above it become part of the path.
+                while (parent != null && parent.EsxType != "ComputeResource" && parent.EsxType != "ClusterComputeResource")
                 {
                     result = System.IO.Path.Combine(parent.Name, result);
                     parent = parent.Parent;
