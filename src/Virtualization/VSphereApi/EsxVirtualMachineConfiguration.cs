@@ -336,7 +336,7 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
 
             // The first accessible network from the host, or an empty string if there is none. It
             // is used as the default backing for created NICs.
-            string networkName = GetNetworkName(configTarget);
+            string networkName = configTarget != null ? GetNetworkName(configTarget) : String.Empty;
             //The network file name may have changed if this is a managed machine duplicate
             if (parameters.NetworkAdapters != null && parameters.NetworkAdapters.Any())
             {
