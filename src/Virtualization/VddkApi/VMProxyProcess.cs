@@ -351,9 +351,9 @@ namespace Replay.Common.Implementation.Virtualization.VddkApi
 
             int id = 1;
             template += "_{3}";
-            // This loop has no upper bound and ends only when a copy succeeds under some numbered
-            // name.
-            while (true)
+            // This loop tries at most _retryCountProcessRun numbered names and ends early when a
+            // copy succeeds.
+            while (id <= _retryCountProcessRun)
             {
                 filePath = CreateProcessFile(template, "VMProxy", proxyProcessDescription.ProcessJobType, idFirstSegment, id++);
                 if (!String.IsNullOrEmpty(filePath))
@@ -361,6 +361,8 @@ namespace Replay.Common.Implementation.Virtualization.VddkApi
                     return filePath;
                 }
             }
+
+            throw new VddkApiProxyFailedException(VirtualizationLocalization.VMProxyFailedToStart);
         }
 
         /// <summary>
