@@ -43,8 +43,8 @@ namespace Replay.Common.Implementation.Virtualization.Vhd
 
                         // Merge this snapshot extent into target base disk.
                         long remainingSnapshotLength = snapshotExtent.Length;
-                        // An int offset caps a single extent at 2 GB.
-                        int totalBytesRead = 0;
+                        // A long offset lets a single extent exceed 2 GB.
+                        long totalBytesRead = 0;
                         while (remainingSnapshotLength > 0)
                         {
                             // Check for cancellation
