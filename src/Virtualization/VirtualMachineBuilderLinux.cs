@@ -125,7 +125,7 @@ namespace Replay.Common.Implementation.Virtualization
 					{
 						// Each changed block causes a read-modify-write of one whole sector.
 						driverChangeLogFileVirtualDisk.Read(VirtualDiskTarget.Both, physicalDiskSectorBitmapOffset.Item1, 1, driverChangeLogFileSectorSize, buffer);
-						SetBitInByte(buffer.Block[physicalDiskSectorBitmapOffset.Item2], blockBitmapFilePosition.Item2);
+						buffer.Block[physicalDiskSectorBitmapOffset.Item2] = SetBitInByte(buffer.Block[physicalDiskSectorBitmapOffset.Item2], blockBitmapFilePosition.Item2);
 								
 						driverChangeLogFileVirtualDisk.Write(VirtualDiskTarget.Both, physicalDiskSectorBitmapOffset.Item1, 1, driverChangeLogFileSectorSize, buffer);
 					}
@@ -150,14 +150,14 @@ namespace Replay.Common.Implementation.Virtualization
 			ulong offsetInDriverChangeLogFileExtents = 0;
 			foreach (var driverChangeLogFileLogicalExtent in driverChangeLogFileLogicalExtents)
 			{
-				offsetInDriverChangeLogFileExtents += driverChangeLogFileLogicalExtent.Item2;
-				// The running total is increased before the test, so the range checked starts
-				// after the end of this extent.
+				// The running total is increased after the test, so the range checked starts
+				// at the start of this extent.
 				if (bitmapFileOffset.Item1 >= offsetInDriverChangeLogFileExtents && bitmapFileOffset.Item1 < offsetInDriverChangeLogFileExtents + driverChangeLogFileLogicalExtent.Item2)
 				{
 					volumeOffset = driverChangeLogFileLogicalExtent.Item1 + (bitmapFileOffset.Item1 - offsetInDriverChangeLogFileExtents);
 					break;
 				}
+				offsetInDriverChangeLogFileExtents += driverChangeLogFileLogicalExtent.Item2;
 			}
 			// Returns 0 when no extent contains the offset.
 			return volumeOffset;
