@@ -112,7 +112,8 @@ namespace Replay.Common.Implementation.Win32Api
         {
             Logger.Trace("Registering the WIM messages callback");
 
-            var registeringResult = NativeMethods.WimRegisterMessageCallback(WimFile.Handle, Callback, null);
+            WimMessageCallback callback = Callback;
+            var registeringResult = NativeMethods.WimRegisterMessageCallback(WimFile.Handle, callback, null);
             if ((uint)registeringResult == INVALID_CALLBACK_VALUE)
             {
                 var errorCode = Marshal.GetLastWin32Error();
@@ -141,6 +142,7 @@ namespace Replay.Common.Implementation.Win32Api
             {
                 Logger.Trace("Unregistering the WIM messages callback");
                 NativeMethods.WimUnregisterMessageCallback(WimFile.Handle, null);
+                GC.KeepAlive(callback);
             }
         }
 
