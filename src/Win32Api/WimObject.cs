@@ -70,7 +70,7 @@ namespace Replay.Common.Implementation.Win32Api
         /// </param>
         protected virtual void Dispose(bool disposing)
         {
-            if (!disposing)
+            if (!disposing && this.Handle == IntPtr.Zero)
             {
                 return;
             }
