@@ -102,6 +102,18 @@ namespace Replay.Common.Implementation.WmiApi.Services
                 if (serviceInfo != null && serviceInfo.Started)
                 {
                     StopService(serviceName, withRetries);
+
+                    DateTime stopRequested = DateTime.UtcNow;
+                    while (DateTime.UtcNow - stopRequested < ServiceCallRetryTimout)
+                    {
+                        ServiceInfo currentInfo = GetServiceInfo(serviceName);
+                        if (currentInfo == null || currentInfo.State == State.Stopped || (currentInfo.State == State.Unknown && !currentInfo.Started))
+                        {
+                            break;
+                        }
+
+                        Thread.Sleep(_waitProcessTime);
+                    }
                 }
             }
             catch (WmiException exception)
@@ -499,7 +511,7 @@ namespace Replay.Common.Implementation.WmiApi.Services
                                     {
                                         if (baseEvent != null && (uint)baseEvent["ProcessID"] == processId)
                                         {
-                                            exitCode = Convert.ToInt32(baseEvent["ExitStatus"].ToString(), CultureInfo.InvariantCulture);
+                                            exitCode = unchecked((int)Convert.ToUInt32(baseEvent["ExitStatus"].ToString(), CultureInfo.InvariantCulture));
                                             _logger.Debug("Process {0} finished. Exit code: {1}.", processId, exitCode);
 
                                             // Calling CompleteAdding here ends
@@ -534,6 +546,15 @@ namespace Replay.Common.Implementation.WmiApi.Services
                         int retryCount = 5;
                         while (!processExitedEvent.WaitOne(_waitProcessTime) && retryCount > 0)
                         {
+                            if (cancellationToken.IsCancellationRequested)
+                            {
+                                cancellationTokenSource.Cancel();
+                                events.CompleteAdding();
+                                Task.WaitAll(eventProcessing, receiverTask);
+                                events.ForEach(x => x.Dispose());
+                                cancellationToken.ThrowIfCancellationRequested();
+                            }
+
                             if (!IsProcessRunning(processId))
                             {
                                 retryCount--;
