@@ -213,7 +213,7 @@ namespace Replay.Common.Implementation.WmiApi.Share
 		{
 			return new ShareConnection
 			{
-				ShareName = Convert.ToString(shareConnection["Name"], CultureInfo.InvariantCulture),
+				ShareName = Convert.ToString(shareConnection["ShareName"], CultureInfo.InvariantCulture),
 				UserName = Convert.ToString(shareConnection["UserName"], CultureInfo.InvariantCulture),
 			};
 		}
