@@ -164,7 +164,8 @@ namespace Replay.Common.Implementation.WmiApi.UserAccounts
         }
 
         /// <summary>
-        /// Returns null for a workgroup machine or when either query yields no result set.
+        /// Returns null for a workgroup machine, when either query yields no result set, or when
+        /// no Win32_NTDomain row matches the computer's Domain.
         /// </summary>
         private DomainInfo GetDomainInfo()
         {
@@ -197,6 +198,8 @@ namespace Replay.Common.Implementation.WmiApi.UserAccounts
                         || string.Equals(x.GetSafeValueOrDefault<string>("DomainName"),
                             domainName, StringComparison.OrdinalIgnoreCase))
                     ;
+            if (ntDomain == null)
+                return null;
 
             var domainInfo =
                 new DomainInfo
