@@ -1471,13 +1471,13 @@ namespace Replay.Common.Implementation.WmiApi
                         }
 
                         bool isReconnectTimeout = false;
-                        // A remote "RPC server unavailable" keeps retrying once the stopwatch has
-                        // passed _timeoutInSeconds. With the default of 0 this never retries. For
-                        // example, with a timeout of 30 the retries start only after more than 30
-                        // seconds have passed since the first call.
+                        // A remote "RPC server unavailable" keeps retrying until the stopwatch has
+                        // reached _timeoutInSeconds. With the default of 0 this never retries. For
+                        // example, with a timeout of 30 the retries stop once 30 seconds have
+                        // passed since the first call.
                         if (isLocalhost && _timeoutInSeconds > 0)
                         {
-                            if (sw.Elapsed.TotalSeconds > _timeoutInSeconds)
+                            if (sw.Elapsed.TotalSeconds < _timeoutInSeconds)
                             {
                                 isReconnectTimeout = true;
                             }
