@@ -247,7 +247,7 @@ namespace Replay.Common.Implementation.Metadata.Exchange
 				var exchangeServer = GetExchangeMetadata(credentials);
 
 				// A server without clustering leaves the metadata as DetectExchange produced it.
-				if (exchangeServer.ClusterType == ExchangeClusterType.DatabaseAvailabilityGroupMember
+				if (exchangeServer != null && exchangeServer.ClusterType == ExchangeClusterType.DatabaseAvailabilityGroupMember
 					&& !string.IsNullOrWhiteSpace(exchangeServer.DagLink))
 				{
 					// The availability group is merged in place of the server, so the result
@@ -398,7 +398,7 @@ namespace Replay.Common.Implementation.Metadata.Exchange
 
 				// A server without an availability group link returns null. Errors instead return
 				// an instance with ErrorDetails set.
-				if (string.IsNullOrWhiteSpace(exchangeServer.DagLink))
+				if (exchangeServer == null || string.IsNullOrWhiteSpace(exchangeServer.DagLink))
 				{
 					return null;
 				}
@@ -506,7 +506,7 @@ namespace Replay.Common.Implementation.Metadata.Exchange
 					}
 					// The negated test passes exactly for Version2010, Version2013, Version2016
 					// and Version2019. Any other version sets the server to null, so the caller
-					// gets an empty ExchangeServer with no mail stores.
+					// gets null.
 					if (!(exchangeServer.Version != ExchangeServerVersion.Version2010 &&
 								exchangeServer.Version != ExchangeServerVersion.Version2013 &&
 								exchangeServer.Version != ExchangeServerVersion.Version2016) ||
@@ -520,10 +520,9 @@ namespace Replay.Common.Implementation.Metadata.Exchange
 					}
 				});
 
-			// This never returns null. If no directory object matched, or the version was filtered
-			// out, an empty ExchangeServer is returned. When several objects match, the last one
-			// read wins.
-			return exchangeServer ?? new ExchangeServer();
+			// If no directory object matched, or the version was filtered out, null is returned.
+			// When several objects match, the last one read wins.
+			return exchangeServer;
 		}
 
 		private static ServerError TryReadExchangeDatabaseConfiguration(IActiveDirectory adsi, ExchangeServer exchangeServer)
