@@ -377,7 +377,7 @@ namespace Replay.Common.Implementation.Metadata.Sql
                 // SingleOrDefault throws if two virtual instances map to the same local instance
                 // name.
                 var virtualInstance = sqlClusterMetadata.VirtualInstances.SingleOrDefault(x =>
-                    x.LocalInstanceName.Equals(instance.Name, StringComparison.OrdinalIgnoreCase));
+                    string.Equals(x.LocalInstanceName, instance.Name, StringComparison.OrdinalIgnoreCase));
                
                 if (virtualInstance != null)
                 {
