@@ -29,9 +29,9 @@ namespace Replay.Common.Implementation.PowerShellExecution
             ProcessorArchitecture processorArchitecture,
             string operatingSystemPath)
         {
-            // Path.GetFileName returns null only for a null path; a path ending in a separator
-            // gives an empty string, not the fallback. The fallback is the enum name "Windows".
-            var operatingSystemFolderName = Path.GetFileName(operatingSystemPath) ??
+            // Path.GetFileName returns null only for a null path; a path ending in a separator has
+            // the separator trimmed first. The fallback is the enum name "Windows".
+            var operatingSystemFolderName = Path.GetFileName(operatingSystemPath?.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)) ??
                 System.Environment.SpecialFolder.Windows.ToString();
 
             _postprocessor.WriteRestoredAgentRegistrySettings(
