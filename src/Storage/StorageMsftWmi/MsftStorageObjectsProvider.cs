@@ -665,7 +665,7 @@ namespace Replay.Common.Implementation.Storage.StorageMsftWmi
             long size = long.Parse(managementObject["Size"].ToString(), CultureInfo.InvariantCulture);
             var driveType = (VolumeDriveType)(uint)managementObject["DriveType"];
             string objectId = managementObject["ObjectId"].ToString();
-            string volumeLabel = managementObject["FileSystemLabel"].ToString();
+            string volumeLabel = Convert.ToString(managementObject["FileSystemLabel"], CultureInfo.InvariantCulture);
             string path = managementObject["Path"].ToString();
 
             return new MsftVolume(this, managementObject.Path.Path, partition, sizeRemaining, size, driveType, objectId, volumeLabel, path);
