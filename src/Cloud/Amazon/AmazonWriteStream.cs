@@ -249,7 +249,7 @@ namespace Replay.Common.Implementation.Cloud.Amazon
                 // task should be completed before complete upload request.
                 try
                 {
-                    _task.Wait(_cancellationToken);
+                    _task.Wait();
                 }
                 catch (Exception) { _task.IgnoreExceptions(); }
 

@@ -260,9 +260,9 @@ namespace Replay.Common.Implementation.Cloud.Google
 			{
 				try
 				{
-					// Waits with the stream's own token, so a cancelled upload stops the wait
-					// instead of blocking dispose.
-					_task.Wait(_cancellationToken);
+					// Waits for the consumer to finish, also after a cancel, so dispose never frees
+					// what it still uses.
+					_task.Wait();
 				}
 				catch (Exception)
 				{

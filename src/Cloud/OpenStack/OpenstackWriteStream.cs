@@ -294,7 +294,7 @@ namespace Replay.Common.Implementation.Cloud.OpenStack
             {
                 try
                 {
-                    _task.Wait(_cancellationToken);
+                    _task.Wait();
                 }
                 catch (Exception)
                 {
