@@ -623,8 +623,13 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.Version2
                 settingData = GetVirtualMachineSettingData();
 
                 // Only the first Notes entry carries the export tag. Adding is idempotent, and
-                // removing strips every occurrence. An empty Notes array makes the index throw.
+                // removing strips every occurrence. A missing or empty Notes array is taken as one
+                // empty entry.
                 var notes = (string[])settingData[WmiDefinitions.WmiProperty.Notes];
+                if (notes == null || notes.Length == 0)
+                {
+                    notes = new[] { string.Empty };
+                }
 
                 if (!isExportActive)
                 {
