@@ -182,8 +182,8 @@ namespace Replay.Common.Implementation.Oracle
 
             try
             {
-                // Only a Win32Exception or an InvalidOperationException is caught here. A
-                // TimeoutException from WaitForStatus reaches the caller.
+                // A Win32Exception, an InvalidOperationException from Stop or a TimeoutException
+                // from WaitForStatus is caught here and reported as a failed stop.
                 service.Stop();
                 service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
                 // Refresh is needed so that Status reflects the state after the wait, not the
@@ -199,7 +199,7 @@ namespace Replay.Common.Implementation.Oracle
 
                 oracleInteractionResult.Error = new WCFClientBase.ServerError(exception);
             }
-            catch (InvalidOperationException exception)
+            catch (Exception exception) when (exception is InvalidOperationException || exception is System.ServiceProcess.TimeoutException)
             {
                 var errorMsg = OracleLocalization.Culture.SafeFormat(OracleLocalization.ServiceFailedToStop, service.DisplayName);
                 _logger.ErrorException(exception, errorMsg);
