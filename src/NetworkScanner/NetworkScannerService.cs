@@ -298,10 +298,10 @@ namespace Replay.Common.Implementation.NetworkScanner
 
         private static bool IsNetworkDiscoveryRuleEnabled()
         {
-            var sommeType = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
-            var sommeObject = (INetFwPolicy2)Activator.CreateInstance(sommeType);
+            var policyType = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
+            var firewallPolicy = (INetFwPolicy2)Activator.CreateInstance(policyType);
 
-            return sommeObject.IsRuleGroupEnabled(sommeObject.CurrentProfileTypes, "Network Discovery");
+            return firewallPolicy.IsRuleGroupEnabled(firewallPolicy.CurrentProfileTypes, "Network Discovery");
         }
 
         /// <summary>

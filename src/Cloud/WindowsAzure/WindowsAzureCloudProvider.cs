@@ -352,7 +352,7 @@ namespace Replay.Common.Implementation.Cloud.WindowsAzure
             {
                 // Listing every container forces an authenticated round trip; the count is only
                 // there to run the enumeration.
-                var dummy = _blobClient.ListContainers().Count();
+                _blobClient.ListContainers().Count();
             }
             catch (Microsoft.WindowsAzure.Storage.StorageException storageException)
             {
