@@ -80,6 +80,34 @@ namespace Replay.Common.Implementation.Tests.Buffers
         }
 
         [Fact]
+        public void FileBackedMappingKeepsItsRecordsWhenResized()
+        {
+            using (var buffer = new MmfCircularBuffer(Path.Combine(_dir, "grow"), 8))
+            {
+                buffer.Write(Record(5, 4), 4);
+                Assert.True(buffer.Resize(16));
+                var read = new byte[4];
+                buffer.Read(read, 4, 0);
+                Assert.Equal(Record(5, 4), read);
+            }
+        }
+
+        [Fact]
+        public void FileBufferAppendsAtTheTailAfterItsReadStreamWasUsed()
+        {
+            using (var buffer = new CircularBufferFactory().CreateFileCircularBuffer(() => { }, Path.Combine(_dir, "tail"), 16))
+            {
+                buffer.Write(Record(1, 4), 4);
+                buffer.GetReadStream().Read(new byte[2], 0, 2);
+                buffer.Write(Record(2, 4), 4);
+
+                var read = new byte[8];
+                buffer.Read(read, 8, 0);
+                Assert.Equal(new byte[] { 1, 1, 1, 1, 2, 2, 2, 2 }, read);
+            }
+        }
+
+        [Fact]
         public void FileBufferCallsItsReleaseCallbackOnce()
         {
             int released = 0;

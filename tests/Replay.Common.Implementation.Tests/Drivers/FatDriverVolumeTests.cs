@@ -89,6 +89,7 @@ namespace Replay.Common.Implementation.Tests.Drivers
 
                 volume.SetDirty();
                 Assert.False(volume.IsClean);
+                Assert.Equal(Extents(volume.GetAllocatedBlocks()), Extents(volume.GetChangedBlocks(CancellationToken.None)));
                 volume.Disable();
                 Assert.False(volume.IsEnabled);
                 volume.GenerateNewDriverVolumeId();

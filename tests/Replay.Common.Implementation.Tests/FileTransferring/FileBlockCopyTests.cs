@@ -35,6 +35,22 @@ namespace Replay.Common.Implementation.Tests.FileTransferring
             Assert.Throws<IOException>(() => FileBlockCopyExtension.BlockCopyFile(new FailingStream(3), new MemoryStream(), 2));
         }
 
+        [Fact]
+        public void CopiesASourceThatReturnsShortReads()
+        {
+            var data = new byte[20000];
+            new Random(5).NextBytes(data);
+            var target = new MemoryStream();
+            FileBlockCopyExtension.BlockCopyFile(new TrickleStream(data), target);
+            Assert.Equal(data, target.ToArray());
+        }
+
+        sealed class TrickleStream : MemoryStream
+        {
+            public TrickleStream(byte[] data) : base(data) { }
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1000));
+        }
+
         sealed class FailingStream : MemoryStream
         {
             int _failures;

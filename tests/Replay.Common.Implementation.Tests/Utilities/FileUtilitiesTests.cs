@@ -56,6 +56,7 @@ namespace Replay.Common.Implementation.Tests.Utilities
         {
             var target = Path.Combine(_dir, "queue.bin");
             var other = Path.Combine(_dir, "other.bin");
+            File.WriteAllText(target, "stale old contents");
             using (IDataTransferManager manager = new DataTransferManager())
             {
                 var id = manager.InitializeDataTransferSession(target).ToString();
