@@ -38,6 +38,8 @@ namespace Replay.Common.Implementation.Tests.Cloud
             var data = AmazonCloudProviderTests.Data(3 * 1024 * 1024 + 7);
             using (var provider = new GoogleCloudProvider(credentials, configuration, false))
             {
+                // A project without buckets gets a list with no items.
+                Assert.Empty(provider.ListContainers());
                 provider.CreateContainer("gcs");
                 Assert.Equal(new[] { "gcs" }, provider.ListContainers());
                 Assert.True(provider.IsContainerExists("gcs"));
@@ -50,6 +52,21 @@ namespace Replay.Common.Implementation.Tests.Cloud
                 }
 
                 Assert.Equal(data.Length, Interlocked.Read(ref written));
+
+                // Two whole parts (GoogleWriteStream.PartSize), both sent before the close: the close still finishes the upload.
+                var parts = AmazonCloudProviderTests.Data(2 * 1310720);
+                long sent = 0;
+                using (var writer = provider.GetWriter("gcs", "parts.bin", CancellationToken.None, n => Interlocked.Add(ref sent, (long)n)))
+                {
+                    writer.Write(parts, 0, parts.Length);
+                    SpinWait.SpinUntil(() => Interlocked.Read(ref sent) == parts.Length, 30000);
+                }
+
+                var downloaded = new MemoryStream();
+                provider.DownloadFile("gcs", "parts.bin", downloaded, FileLoadOption.Create, CancellationToken.None, null);
+                Assert.Equal(parts, downloaded.ToArray());
+                provider.DeleteFile("gcs", "parts.bin");
+                Assert.Throws<GoogleCloudProviderException>(() => provider.DownloadFile("gcs", "parts.bin", new MemoryStream(), FileLoadOption.Create, CancellationToken.None, null));
                 provider.UploadFile("gcs", new MemoryStream(new byte[10]), "dir/b.bin", FileLoadOption.Create, CancellationToken.None, null);
                 Assert.Equal(new[] { "dir/b.bin", "dir/sub/a.bin" }, provider.ListFiles("gcs", "dir"));
                 Assert.Equal(new[] { "dir/sub/" }, provider.ListFolders("gcs", "dir"));

@@ -50,6 +50,25 @@ namespace Replay.Common.Implementation.Tests.Cloud
         }
 
         [Fact]
+        public void ShortWritesFollowEachOther()
+        {
+            byte[] a = Enumerable.Repeat((byte)1, 100).ToArray(), b = Enumerable.Repeat((byte)2, 100).ToArray();
+            var container = Container("short");
+            using (var stream = new WindowsAzureCloudPageBlobStream(container.GetPageBlobReference("short.bin")))
+            {
+                stream.Write(a, 0, a.Length);
+                stream.Write(b, 0, b.Length);
+                Assert.Equal(200, stream.Length);
+                stream.Position = 0;
+                var read = new byte[1024];
+                Assert.Equal(200, stream.Read(read, 0, read.Length));
+                Assert.Equal(a.Concat(b), read.Take(200));
+            }
+
+            container.Delete();
+        }
+
+        [Fact]
         public void ListDownloadCopyMergeDelete()
         {
             var content = new byte[16 * 1024];
