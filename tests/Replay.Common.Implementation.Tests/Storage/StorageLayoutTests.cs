@@ -48,6 +48,8 @@ namespace Replay.Common.Implementation.Tests.Storage
             var striped = new LogicalToPhysicalTranslatorFactory(agent).Create(volume, disks, one, 4096);
             Assert.IsType<LogicalToPhysicalTranslatorLvmStripped>(striped);
             Assert.Equal(new ulong[] { 1, 16, 16, 4096, 0, 32, 16, 4096 + 8192 + 128 }, Flat(striped.TranslateLogicalRangeToPhysical(16, 32)));
+            // A range starting mid-stride that runs into the next stride maps its tail there too.
+            Assert.Equal(new ulong[] { 0, 8, 8, 4096 + 8192 + 64, 1, 16, 16, 4096 }, Flat(striped.TranslateLogicalRangeToPhysical(8, 16)));
         }
 
         [Fact]

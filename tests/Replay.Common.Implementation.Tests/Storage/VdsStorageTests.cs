@@ -221,6 +221,8 @@ namespace Replay.Common.Implementation.Tests.Storage
 
                 DiskMetadataVds.ComputePartitionDimensions(new VdsUnusedDiskArea(mbr, null, 0x100200, 32 * MiB), 0x180000, 0x100000, out offset, out length);
                 Assert.Equal(new ulong[] { 0x200000, 0x200000 }, new[] { offset, length });
+                // The aligned offset moves the partition's end past the area's end.
+                Assert.Throws<InvalidOperationException>(() => DiskMetadataVds.ComputePartitionDimensions(new VdsUnusedDiskArea(mbr, null, 0x100200, 0x200000), 0x180000, 0x100000, out offset, out length));
 
                 var error = Assert.Throws<InvalidOperationException>(() => DiskMetadataVds.ComputePartitionDimensions(new VdsUnusedDiskArea(mbr, null, 2 * MiB, 8 * MiB), 9 * MiB, 0, out offset, out length));
                 Assert.Contains("1 MB too small", error.Message);

@@ -118,6 +118,24 @@ namespace Replay.Common.Implementation.Tests.Storage
         }
 
         [Fact]
+        public void EbrChainIsFollowedPastAGapAfterALogicalPartition()
+        {
+            // A gap after the first logical drive; the third EBR directly follows the second's data.
+            using (var gap = new DiskImage(64 * MiB)
+                .Mbr(0xCAFE, (0x07, 2048, 16384, true), (0x27, 18432, 8192, false), (0x05, 27648, 65536, false))
+                .Logicals(27648, (27648, 29696, 14336), (45056, 47104, 14336), (61440, 63488, 14336)))
+            {
+                Disk(0, gap);
+                using (var storage = new StorageServiceWinApi(_win32.Object, Mock.Of<ITevoLibWrapper>(), Mock.Of<IWmiWrapperFactory>()))
+                {
+                    // Read along the chain, the second EBR's metadata runs up to its logical drive.
+                    var sectors = storage.GetMetadata().Disks.First().MetadataSectors;
+                    Assert.True(sectors.GetAt(45056) && sectors.GetAt(47103) && !sectors.GetAt(47104));
+                }
+            }
+        }
+
+        [Fact]
         public void RawReadsOfDiskAndVolumeSkipBadClusters()
         {
             var data = new byte[3 * 4096];

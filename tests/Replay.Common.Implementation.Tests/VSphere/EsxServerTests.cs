@@ -254,6 +254,18 @@ namespace Replay.Common.Implementation.Tests.VSphere
         }
 
         [Fact]
+        public void AddressesANestedDatastoreFileSegmentBySegment()
+        {
+            using (var lab = new VSphereLab())
+            {
+                IEsxConnection connection = lab.Connect().Connection;
+                var uri = (Uri)connection.GetType().GetMethod("GetFileUri", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(connection, new object[] { "DC1", "ds1", "web01/web 01.vmx" });
+                Assert.Equal("/folder/web01/web%2001.vmx", uri.AbsolutePath);
+            }
+        }
+
+        [Fact]
         public void LogsInAgainWhenTheSessionHasExpired()
         {
             using (var lab = new VSphereLab())

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Moq;
 using Replay.Common.Client;
 using Replay.Common.Containers.Implementation.Buffers;
@@ -225,6 +226,22 @@ namespace Replay.Common.Implementation.Tests.Vddk
             _signalStart = false;
             var api = Proxy(new CommonClientFactory(_folder));
             Assert.Throws<VddkApiProxyFailedException>(() => api.Connect(new ConnectParameters()));
+        }
+
+        [Fact]
+        public void FailsToStartWhenTheProxyExecutableCannotBeCopied()
+        {
+            var api = Proxy(new CommonClientFactory(_folder));
+            File.Delete(_proxyExe);
+            try
+            {
+                Task connect = Task.Run(() => api.Connect(new ConnectParameters()));
+                Assert.IsType<VddkApiProxyFailedException>(Assert.Throws<AggregateException>(() => connect.Wait(TimeSpan.FromSeconds(60))).InnerException);
+            }
+            finally
+            {
+                File.WriteAllText(_proxyExe, "stand-in");
+            }
         }
 
         [Fact]
