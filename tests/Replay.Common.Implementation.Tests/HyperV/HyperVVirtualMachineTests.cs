@@ -63,6 +63,10 @@ namespace Replay.Common.Implementation.Tests.HyperV
             var factory = new HyperVVirtualMachineFactory(_wmiFactory.Object, _vhd.Object);
             using (IVirtualMachine machine = factory.Create(Location(), Parameters(), _metadata.Object, null, CancellationToken.None))
             {
+                // A local machine: the connection check asks its WMI machine.
+                machine.VerifyConnect();
+                _wmi.Verify(v => v.GetSnapshotsCount());
+
                 // 2 x 4 cores clamped to the host's 4; only exact network names get an adapter.
                 _wmi.Verify(v => v.SetProcessorCount(4));
                 _wmi.Verify(v => v.SetRamMegabytes(2048));

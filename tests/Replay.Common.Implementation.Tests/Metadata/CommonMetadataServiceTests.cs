@@ -119,6 +119,7 @@ namespace Replay.Common.Implementation.Tests.Metadata
             Assert.Throws<NotImplementedException>(() => service.GetCommonSummaryMetadata(summary));
             Assert.True(summary.IsStoragePoolEnabled);
             Assert.Equal(new[] { false, true }, summary.Volumes.Select(v => v.IsStorageSpaces));
+            Assert.Equal(new[] { false, true }, summary.Volumes.Select(v => v.IsDeduplicationEnabled));
 
             var basic = new AgentMetadata();
             service.GetCommonBasicMetadata(basic);

@@ -198,6 +198,25 @@ namespace Replay.Common.Implementation.Tests.Metadata
         }
 
         [Fact]
+        public void RemoteServerMissingFromTheDirectoryKeepsTheDetectedOne()
+        {
+            var directories = new Mock<IActiveDirectoryFactory>();
+            directories.Setup(f => f.Create("exch-vip")).Returns(FakeDirectory.Over(Server("MBX2", "Version 15.1 (Build 30225.42)")).Object);
+
+            var metadata = Remote(RemoteHost(new Version(15, 1, 2507, 6)), directories).GetExchangeMetadata("exch-vip", new[] { "10.0.0.5" }, Credentials);
+
+            Assert.Equal(new object[] { true, ExchangeServerVersion.E2K16, true }, new object[] { metadata.IsExchangeInstalled, metadata.ExchangeServer.Version, metadata.ExchangeServer.IsServiceRunning });
+        }
+
+        [Fact]
+        public void RemoteSummaryWithoutCredentialsIsAnError()
+        {
+            var metadata = Remote(RemoteHost(new Version(15, 1, 2507, 6)), new Mock<IActiveDirectoryFactory>()).GetExchangeSummaryMetadata("exch-vip", new MetadataCredentials());
+
+            Assert.Equal(typeof(ArgumentException).FullName, metadata.ErrorDetails.ExceptionType);
+        }
+
+        [Fact]
         public void RemoteSummaryTellsTheReleaseFromTheProductVersion()
         {
             var directory = new Mock<IActiveDirectory>();

@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.Caching;
 using System.Threading;
 using Moq;
@@ -28,6 +29,27 @@ namespace Replay.Common.Implementation.Tests.NetworkScanner
                     Assert.Same(result, cache.CachedNetworkScanningResult);
                     Assert.Same(result, cache.CachedNetworkScanningResult);
                     scanner.Verify(s => s.ScanNetwork(), Times.Once);
+                }
+            }
+            finally
+            {
+                MemoryCache.Default.Remove(Key);
+            }
+        }
+
+        [Fact]
+        public void AFailedScanIsNotRethrownByTheNextCall()
+        {
+            MemoryCache.Default.Remove(Key);
+            var result = new ComputerInfoCollection { new ComputerInfo { HostName = "srv3" } };
+            var scanner = new Mock<INetworkScannerService>();
+            scanner.SetupSequence(s => s.ScanNetwork()).Throws(new InvalidOperationException("scan failed")).Returns(result);
+            try
+            {
+                using (var cache = new NetworkScannerCacheService(scanner.Object, new PolicyFactory()))
+                {
+                    Assert.Throws<AggregateException>(() => cache.CachedNetworkScanningResult);
+                    Assert.Same(result, cache.CachedNetworkScanningResult);
                 }
             }
             finally

@@ -30,6 +30,13 @@ namespace Replay.Common.Implementation.Tests.OfflineRegistry
             public string NotWritten { get; set; } = "x";
         }
 
+        [DataContract]
+        private class Limits
+        {
+            [DataMember] public string Note { get; set; }
+            [DataMember] public uint Max { get; set; }
+        }
+
         private static string Dump(AgentSettings settings, string endpoints)
         {
             var nl = Environment.NewLine;
@@ -67,6 +74,24 @@ namespace Replay.Common.Implementation.Tests.OfflineRegistry
                 writer.WriteObject(hive, @"AppRecovery\Agent", "Settings", settings);
                 Assert.Equal(Dump(settings, EndpointKey(0, "b", 8009)), File.ReadAllText(hive));
                 Assert.False(File.Exists(hive + "_new"));
+            }
+            finally
+            {
+                File.Delete(hive);
+            }
+        }
+
+        [Fact]
+        public void NullMemberIsSkippedAndALargeUintIsADword()
+        {
+            var hive = Path.GetTempFileName();
+            try
+            {
+                new OfflineRegistryWriterFactory().Create(6, 1).WriteObject(hive, "Agent", "Limits", new Limits { Max = 3000000000 });
+                // The null Note is not written; the stand-in shows the DWORD's bits as an int.
+                var nl = Environment.NewLine;
+                Assert.Equal("offreg-standin 6.1" + nl + "[Agent]" + nl + @"[Agent\Limits]" + nl + "\"@\"=sz:" + typeof(Limits).FullName + nl
+                    + "\"Max\"=dword:" + unchecked((int)3000000000u) + nl, File.ReadAllText(hive));
             }
             finally
             {

@@ -127,5 +127,17 @@ namespace Replay.Common.Implementation.Tests.Sockets
                 Assert.IsType<InvalidOperationException>(failure.InnerException);
             }
         }
+
+        [Fact]
+        public void FailsWhenReadingARequestThrowsUnexpectedly()
+        {
+            var socket = new Mock<ISocket>();
+            socket.Setup(s => s.Receive(It.IsAny<byte[]>(), It.IsAny<int>(), It.IsAny<int>())).Throws(new InvalidOperationException("broken"));
+            var handler = new AddHandler(socket.Object);
+            handler.StartHandlingConnection();
+
+            var failure = Assert.Throws<AggregateException>(() => handler.Completion.Wait(10000));
+            Assert.IsType<InvalidOperationException>(failure.InnerException);
+        }
     }
 }
