@@ -31,8 +31,8 @@ namespace Replay.Common.Implementation.AD
 
         /// <summary>
         /// Creates active directory with by setting user object name.
-        /// The search will be started from domain root to the objects belonging to object's class.
-        /// This method is intended for searching all users, computers, domainControllers.
+        /// The search will be started from the Configuration naming context, where the Exchange
+        /// server and database copy objects its callers look for are kept.
         /// </summary>
         /// <param name="domain">The domain.</param>
         public IActiveDirectory Create(string domain)
