@@ -18,12 +18,6 @@ namespace Replay.Common.Implementation.Buffers
         Action _releaseCallback;
         int _refCount = 0;
 
-        /// <summary>
-        /// False after any offset read or write, so the next append must seek back to Position
-        /// first.
-        /// </summary>
-        bool _positionRefersToTheTail = true;
-
         public FileBasedCircularBuffer(Action releaseCallback, string fileName, long maxSize)
             : this(fileName, maxSize)
         {
@@ -73,7 +67,6 @@ namespace Replay.Common.Implementation.Buffers
         public void Read(byte[] buffer, int count, long offset)
         {
             _fileStream.Seek(offset, SeekOrigin.Begin);
-            _positionRefersToTheTail = false;
             _fileStream.Read(buffer, 0, count);
         }
 
@@ -85,7 +78,6 @@ namespace Replay.Common.Implementation.Buffers
         public void Write(byte[] buffer, int count, long offset)
         {
             _fileStream.Seek(offset, SeekOrigin.Begin);
-            _positionRefersToTheTail = false;
             _fileStream.Write(buffer, 0, count);
         }
 
@@ -97,13 +89,13 @@ namespace Replay.Common.Implementation.Buffers
             if (Position >= Size)
             {
                 Position = 0;
-                _positionRefersToTheTail = false;
             }
 
-            if (!_positionRefersToTheTail || _fileStream.Position != Position)
+            // An offset read or write, the read stream or a wrap may have moved the stream away
+            // from the tail, so the append seeks back to Position first.
+            if (_fileStream.Position != Position)
             {
                 _fileStream.Seek(Position, SeekOrigin.Begin);
-                _positionRefersToTheTail = true;
             }
 
             _fileStream.Write(buffer, offset, count);
@@ -114,10 +106,9 @@ namespace Replay.Common.Implementation.Buffers
         
         public Stream GetReadStream()
         {
-            // Returns the live write stream rather than a copy. Rewinding it moves the seek
-            // position, so the flag is cleared and the next append seeks back to Position first.
+            // Returns the live write stream rather than a copy. Rewinding or reading it moves the
+            // seek position, so the next append seeks back to Position first.
             _fileStream.Position = 0;
-            _positionRefersToTheTail = false;
             return _fileStream;
         }
 
