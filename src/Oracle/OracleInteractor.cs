@@ -192,14 +192,7 @@ namespace Replay.Common.Implementation.Oracle
 
                 _logger.Trace(service.Status == ServiceControllerStatus.Stopped ? "Stopped {0} successfully" : "{0} was not stopped successfully", service.DisplayName);
             }
-            catch (System.ComponentModel.Win32Exception exception)
-            {
-                var errorMsg = OracleLocalization.Culture.SafeFormat(OracleLocalization.ServiceFailedToStop, service.DisplayName);
-                _logger.ErrorException(exception, errorMsg);
-
-                oracleInteractionResult.Error = new WCFClientBase.ServerError(exception);
-            }
-            catch (Exception exception) when (exception is InvalidOperationException || exception is System.ServiceProcess.TimeoutException)
+            catch (Exception exception) when (exception is System.ComponentModel.Win32Exception || exception is InvalidOperationException || exception is System.ServiceProcess.TimeoutException)
             {
                 var errorMsg = OracleLocalization.Culture.SafeFormat(OracleLocalization.ServiceFailedToStop, service.DisplayName);
                 _logger.ErrorException(exception, errorMsg);

@@ -236,26 +236,14 @@ namespace Replay.Common.Implementation.Sql
                 service.Refresh();
                 _logger.Trace(service.Status == ServiceControllerStatus.Stopped ? "Stopped {0} successfully" : "{0} was not stopped successfully", service.DisplayName);
             }
-            catch (Win32Exception ex)
-            {
-                var strError = SafeFormatter.Format(SqlLocalization.Culture, SqlLocalization.ServiceFailedToStop, service.DisplayName);
-                _logger.ErrorException(ex, strError);
-                interactionResult.Error = new ServerError(ex);
-            }
-            catch (InvalidOperationException ex)
-            {
-                var strError = SafeFormatter.Format(SqlLocalization.Culture, SqlLocalization.ServiceFailedToStop, service.DisplayName);
-                _logger.ErrorException(ex, strError);
-                interactionResult.Error = new ServerError(ex);
-            }
-            catch (System.ServiceProcess.TimeoutException ex)
+            catch (Exception ex) when (ex is Win32Exception || ex is InvalidOperationException || ex is System.ServiceProcess.TimeoutException)
             {
                 var strError = SafeFormatter.Format(SqlLocalization.Culture, SqlLocalization.ServiceFailedToStop, service.DisplayName);
                 _logger.ErrorException(ex, strError);
                 interactionResult.Error = new ServerError(ex);
             }
 
-            // The outcome is decided from the refreshed status, so after a caught Win32Exception
+            // The outcome is decided from the refreshed status, so after a caught exception
             // the action can still be ServiceStopped if the service did stop, with Error set as
             // well.
             interactionResult.InteractionAction = service.Status == ServiceControllerStatus.Stopped ? SqlInteractionAction.ServiceStopped : SqlInteractionAction.ServiceStoppingFailed;

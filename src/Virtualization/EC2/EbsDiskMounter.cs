@@ -259,11 +259,7 @@ namespace Replay.Common.Implementation.Virtualization.EC2
                     }
                 }
             }
-            catch (Win32Exception ex)
-            {
-                _logger.WarnException(ex, "Could not stop {0}, perhaps because it does not exist, will attempt export anyway", ShellHardwareDetectionServiceName);
-            }
-            catch (InvalidOperationException ex)
+            catch (Exception ex) when (ex is Win32Exception || ex is InvalidOperationException)
             {
                 _logger.WarnException(ex, "Could not stop {0}, perhaps because it does not exist, will attempt export anyway", ShellHardwareDetectionServiceName);
             }
