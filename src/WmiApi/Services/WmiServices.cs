@@ -538,6 +538,17 @@ namespace Replay.Common.Implementation.WmiApi.Services
                             processId = CreateProcess(commandLine, dataToNotLog, startFolder);
                         }
 
+                        // Stops and joins both tasks before the collection is disposed. Events
+                        // that were added but never consumed still hold WMI resources, so each
+                        // one is disposed explicitly.
+                        void StopWatching()
+                        {
+                            cancellationTokenSource.Cancel();
+                            events.CompleteAdding();
+                            Task.WaitAll(eventProcessing, receiverTask);
+                            events.ForEach(x => x.Dispose());
+                        }
+
                         // Up to five polls that find the process gone are allowed before giving
                         // up, each after a wait of _waitProcessTime without an exit event. With
                         // the 5 second wait that is at least 25 seconds after the process
@@ -548,10 +559,7 @@ namespace Replay.Common.Implementation.WmiApi.Services
                         {
                             if (cancellationToken.IsCancellationRequested)
                             {
-                                cancellationTokenSource.Cancel();
-                                events.CompleteAdding();
-                                Task.WaitAll(eventProcessing, receiverTask);
-                                events.ForEach(x => x.Dispose());
+                                StopWatching();
                                 cancellationToken.ThrowIfCancellationRequested();
                             }
 
@@ -569,13 +577,7 @@ namespace Replay.Common.Implementation.WmiApi.Services
                         {
                             _logger.Error("Didn't get exit status for process {0}, though it's not running.", processId);
 
-                            cancellationTokenSource.Cancel();
-                            events.CompleteAdding();
-                            Task.WaitAll(eventProcessing, receiverTask);
-                            // These are events that were added but never consumed. They still hold
-                            // WMI resources, so each one is disposed explicitly.
-                            events.ForEach(x => x.Dispose());
-
+                            StopWatching();
                             throw new TimeoutException();
                         }
 
