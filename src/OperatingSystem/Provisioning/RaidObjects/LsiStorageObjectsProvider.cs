@@ -361,7 +361,7 @@ namespace Replay.Common.Implementation.OperatingSystem.Provisioning.RaidObjects
                         // state (7 completed; 8, 9 or 10 terminated, killed or exception). Any
                         // final state other than 7 throws.
                         var jobState = (ushort)MO["JobState"];
-                        while (jobState != 7 && jobState != 8 && jobState != 9 && jobState != 10) // Completed
+                        while (jobState != 7 && jobState != 8 && jobState != 9 && jobState != 10)
                         {
                             Thread.Sleep(250);
                             MO.Get();
