@@ -73,15 +73,17 @@ namespace Replay.Common.Implementation.Buffers
         
         public void Write(byte[] buffer, int offset, int count)
         {
-            // WriteArray throws when Position + count is greater than Size, so each record has to
-            // fit before the wrap point.
-            _fileView.WriteArray(Position,buffer,offset, count);
+            // A record that runs past Size goes on at offset 0: with Size 100, Position 90 and
+            // count 20, the bytes go to 90-99 and 0-9, and the next append starts at 10.
+            int head = (int)Math.Min(count, Size - Position);
+            _fileView.WriteArray(Position,buffer,offset, head);
+            _fileView.WriteArray(0, buffer, offset + head, count - head);
 
             Position += count;
             // The wrap check runs after the write, so Position is always less than Size between
             // calls.
             if (Position >= Size)
-                Position = 0;
+                Position -= Size;
 
             Count++;            
         }

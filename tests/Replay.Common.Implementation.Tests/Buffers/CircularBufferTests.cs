@@ -53,6 +53,12 @@ namespace Replay.Common.Implementation.Tests.Buffers
                 Assert.Equal(3, head[0]);
             }
 
+            // A record that runs past the end goes on at offset 0.
+            buffer.Write(Record(4, 7), 7);
+            Assert.Equal(1, buffer.Position);
+            buffer.Read(read, 8, 0);
+            Assert.Equal(new byte[] { 4, 3, 4, 4, 4, 4, 4, 4 }, read);
+
             buffer.Release();
             Assert.Equal(0, buffer.RefCount);
             buffer.Dispose();
