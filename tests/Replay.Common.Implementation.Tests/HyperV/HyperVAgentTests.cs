@@ -66,6 +66,12 @@ namespace Replay.Common.Implementation.Tests.HyperV
                 manager.RemoveVirtualMachinesWithExpiredPing(TimeSpan.FromMilliseconds(250));
                 b.Verify(m => m.Dispose());
                 Assert.Equal("vm-SN-C", manager.GetVirtualMachineName(third.SessionId));
+
+                // A machine whose initialization fails leaves no session behind.
+                var d = Machine(factory, "/vms/d", "SN-D");
+                d.Setup(m => m.InitializeAndAttach(It.IsAny<string>(), It.IsAny<string>(), "/vms/d")).Throws(new InvalidOperationException());
+                Assert.Throws<InvalidOperationException>(() => manager.GetOrCreateVirtualMachineAndAttach(new HyperVVirtualMachineRequest { Name = "d", Location = "/vms/d" }, "hv", "u", "p", 8006, CancellationToken.None));
+                d.Verify(m => m.Dispose());
             }
 
             c.Verify(m => m.Dispose());

@@ -398,17 +398,27 @@ namespace Replay.Common.Implementation.Virtualization.HyperV.HyperVAgent
             // The configuration overload is used only when a configuration with at least one
             // configuration file is supplied. Otherwise the machine is initialized from name,
             // description and location alone. The returned flag tells whether a new machine was
-            // created.
-            bool newlyCreated = hyperVVirtualMachineRequest.VirtualMachineConfiguration != null && !hyperVVirtualMachineRequest.VirtualMachineConfiguration.ConfigurationFiles.IsNullOrEmpty() ?
-                virtualMachine.InitializeAndAttach(
-                    hyperVVirtualMachineRequest.Name,
-                    hyperVVirtualMachineRequest.Description,
-                    hyperVVirtualMachineRequest.Location,
-                    hyperVVirtualMachineRequest.VirtualMachineConfiguration) :
-                virtualMachine.InitializeAndAttach(
-                    hyperVVirtualMachineRequest.Name,
-                    hyperVVirtualMachineRequest.Description,
-                    hyperVVirtualMachineRequest.Location);
+            // created. When initialization throws, the session registered above is removed and its
+            // host connection disposed.
+            bool newlyCreated;
+            try
+            {
+                newlyCreated = hyperVVirtualMachineRequest.VirtualMachineConfiguration != null && !hyperVVirtualMachineRequest.VirtualMachineConfiguration.ConfigurationFiles.IsNullOrEmpty() ?
+                    virtualMachine.InitializeAndAttach(
+                        hyperVVirtualMachineRequest.Name,
+                        hyperVVirtualMachineRequest.Description,
+                        hyperVVirtualMachineRequest.Location,
+                        hyperVVirtualMachineRequest.VirtualMachineConfiguration) :
+                    virtualMachine.InitializeAndAttach(
+                        hyperVVirtualMachineRequest.Name,
+                        hyperVVirtualMachineRequest.Description,
+                        hyperVVirtualMachineRequest.Location);
+            }
+            catch
+            {
+                RemoveVirtualMachine(virtualMachineId);
+                throw;
+            }
 
             var logMessage = newlyCreated ? "Created and added VM name '{0}' session id '{1}'" : "Attached to existent VM name '{0}' session id '{1}'";
             _logger.Debug(logMessage, hyperVVirtualMachineRequest.Name, virtualMachineId);
