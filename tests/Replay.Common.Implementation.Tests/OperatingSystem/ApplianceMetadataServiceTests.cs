@@ -63,5 +63,18 @@ namespace Replay.Common.Implementation.Tests.OperatingSystem
 
             Assert.Null(MemoryCache.Default.Get("MsftDiskMetadata"));
         }
+
+        [Fact]
+        public void AnUnreadableSettingFailsTheReadsButNotTheDisposal()
+        {
+            var directory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(directory);
+            File.WriteAllText(Path.Combine(directory, ApplianceMetadataService.ApplianceMetadataConfigurationName + ".xml"), "not xml");
+            var service = new ApplianceMetadataService(Mock.Of<IStorageObjectsProviderFactory>(), new ConfigurationService(directory), new PolicyFactory(), new MonitorFactory());
+
+            Assert.Throws<AggregateException>(() => service.GetAllControllersSummary());
+            service.Dispose();
+            Directory.Delete(directory, true);
+        }
     }
 }

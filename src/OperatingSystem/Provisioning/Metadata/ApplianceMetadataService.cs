@@ -109,7 +109,8 @@ namespace Replay.Common.Implementation.OperatingSystem.Provisioning.Metadata
         {
             // If the background refresh failed, this wait still returns, because
             // InitializeInternal logs the exception and does not rethrow it. The read below then
-            // fills the cache itself.
+            // fills the cache itself. A configuration that fails to load faults the task instead,
+            // and the wait rethrows that failure.
             this.InitializationTask.Wait();
 
             RaidControllerSummaryCollection metadata;
@@ -203,10 +204,19 @@ namespace Replay.Common.Implementation.OperatingSystem.Provisioning.Metadata
                 SafeRemoveMetadataFromCache(MsftDiskMetadataCacheKey);
 
                 // Waits for the initialization task before disposing it. Disposing a Task that is
-                // still running throws.
+                // still running throws. A failed configuration load is logged, not rethrown, so
+                // the base class is still disposed.
                 if (_initializationTask != null)
                 {
-                    _initializationTask.Wait();
+                    try
+                    {
+                        _initializationTask.Wait();
+                    }
+                    catch (AggregateException ex)
+                    {
+                        Logger.ErrorException(ex, "Initialization of the Appliance cache has failed");
+                    }
+
                     _initializationTask.Dispose();
                     _initializationTask = null;
                 }
