@@ -1640,9 +1640,10 @@ namespace Replay.Common.Implementation.Virtualization.VSphereApi
 
         private void RebuildEsxObjectsTree(IEnumerable<ObjectContent> objects)
         {
-            // Storage is cleared first. If any object fails to convert, the exception propagates
-            // and the storage keeps only the objects added before it.
+            // Storage and the host list are cleared first. If any object fails to convert, the
+            // exception propagates and the storage keeps only the objects added before it.
             ObjectsStorage.Clear();
+            HostSystems.Clear();
             foreach (ObjectContent objectContent in objects)
             {
                 try

@@ -30,6 +30,8 @@ namespace Replay.Common.Implementation.Tests.VSphere
                 Assert.False(summary.IsVcenter);
                 Assert.Equal(new[] { 6, 6 }, summary.Processors.Select(p => (int)p.NumberOfCores));
                 Assert.Equal(2400, summary.Processors[0].ClockSpeed);
+                server.Refresh();
+                Assert.Equal(2, server.GetSummary().Processors.Count);
                 EsxComputeResourceSummary host = Assert.Single(Assert.Single(summary.Datacenters).ComputeResources);
                 Assert.Equal("ds1", Assert.Single(host.Datastores).Name);
                 Assert.Equal("web01", Assert.Single(Assert.Single(host.ResourcePools).VirtualMachines).Name);
