@@ -538,9 +538,10 @@ namespace Replay.Common.Implementation.Drivers
                     }
                     else if (volumeMetadata.FileSystem == FileSystemType.ExFat)
                     {
-                        // exFAT: this result stays in sectors and is not divided by sectors per
-                        // cluster.
-                        result = (ulong)(packedBootSector.ReservedSectors + packedBootSector.SectorsPerFat * packedBootSector.Fats);
+                        // exFAT keeps no FAT boot parameters: the cluster heap offset in sectors
+                        // (offset 0x58) is converted to clusters by the sectors-per-cluster shift
+                        // (offset 0x6D).
+                        result = BitConverter.ToUInt32(buffer, 0x58) >> buffer[0x6D];
                     }
                 }
                 finally

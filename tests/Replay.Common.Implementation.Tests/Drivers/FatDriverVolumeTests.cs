@@ -99,6 +99,22 @@ namespace Replay.Common.Implementation.Tests.Drivers
         }
 
         [Fact]
+        public void AnExFatVolumeShiftsItsClustersPastTheClusterHeap()
+        {
+            // 8 sectors per cluster (shift 3) and the cluster heap 2032 sectors in: 254 clusters, as in the FAT32 layout.
+            var bootSector = new byte[4096];
+            BitConverter.GetBytes(2032u).CopyTo(bootSector, 0x58);
+            bootSector[0x6D] = 3;
+            File.WriteAllBytes(Path.Combine(_dir, "boot"), bootSector);
+            var exFat = Mock.Of<IVolumeMetadata>(v => v.Name == _name && v.AllocationUnitSize == 4096 && v.FileSystem == FileSystemType.ExFat);
+            var storage = Mock.Of<IStorageService>(s => s.GetMetadata(false, false, false, false) == Mock.Of<IStorageMetadata>(m => m.Volumes == new[] { exFat }));
+            using (var volume = new FatDriverVolume(_name, storage, _win32.Object))
+            {
+                Assert.Equal(new[] { (0ul, 127ul), (132ul, 1ul), (137ul, 2ul) }, Extents(volume.GetAllocatedBlocks()));
+            }
+        }
+
+        [Fact]
         public void AnUnreadableRecordIsReplacedByANewOne()
         {
             File.WriteAllText(Path.Combine(_dir, "FatVolumeMetadata.xml"), "not xml");
