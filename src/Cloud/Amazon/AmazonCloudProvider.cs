@@ -163,8 +163,10 @@ namespace Replay.Common.Implementation.Cloud.Amazon
                 ByteRange = new ByteRange(downloadBytes, fileSize - 1),
                 Key = sourcePath
             };
-            var stream = _client.GetObject(request).ResponseStream;
-            stream.ProcessData(outputStream, _configuration.ReadBufferSize, token, progressCallback);
+            using (var response = _client.GetObject(request))
+            {
+                response.ResponseStream.ProcessData(outputStream, _configuration.ReadBufferSize, token, progressCallback);
+            }
         }
 
         protected override void UploadFileInternal(string containerName, Stream inputStream, string targetPath,
