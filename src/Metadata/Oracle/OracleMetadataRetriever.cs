@@ -40,7 +40,7 @@ namespace Replay.Common.Implementation.Metadata.Oracle
         /// </summary>
         private const string PluggubleDatabasesQueryFor12cRelease1Early = @"SELECT a.PDB_ID, a.PDB_NAME, a.DBID, a.CON_UID, CAST(a.GUID AS VARCHAR(50)), a.STATUS, b.OPEN_MODE FROM DBA_PDBS a INNER JOIN v$pdbs b ON a.DBID = b.DBID";
 
-        private const string PluggableDatabaseDataFileIdsQuery = @"SELECT d.FILE_ID FROM DBA_PDBS p, CDB_DATA_FILES d WHERE p.PDB_ID = :databaseId";
+        private const string PluggableDatabaseDataFileIdsQuery = @"SELECT d.FILE_ID FROM DBA_PDBS p, CDB_DATA_FILES d WHERE p.PDB_ID = :databaseId AND d.CON_ID = p.PDB_ID";
 
         /// <summary>
         /// Result is in megabytes: allocated datafile bytes minus free space, divided by 1024
