@@ -196,7 +196,7 @@ namespace Replay.Common.Implementation.OfflineRegistry
         /// Zero if the function is successful; otherwise, a non-zero value is returned.
         /// </returns>
         [DllImport("offreg.dll", CharSet = CharSet.Unicode)]
-        public static extern uint ORQueryInfoKey(System.IntPtr Handle, System.Text.StringBuilder lpClass, ref uint lpcClass, ref uint lpcSubKeys, ref uint lpcMaxSubKeyLen, ref uint lpcMaxClassLen, ref uint lpcValues, ref uint lpcMaxValueNameLen, ref uint lpcMaxValueLen, ref uint lpcbSecurityDescriptor, ref System.IntPtr lpftLastWriteTime);
+        public static extern uint ORQueryInfoKey(System.IntPtr Handle, System.Text.StringBuilder lpClass, ref uint lpcClass, ref uint lpcSubKeys, ref uint lpcMaxSubKeyLen, ref uint lpcMaxClassLen, ref uint lpcValues, ref uint lpcMaxValueNameLen, ref uint lpcMaxValueLen, ref uint lpcbSecurityDescriptor, ref System.Runtime.InteropServices.ComTypes.FILETIME lpftLastWriteTime);
 
         /// <summary>
         /// This API enumerates the subkeys of the specified open key. The function retrieves information about one subkey each time it is called.
@@ -212,7 +212,7 @@ namespace Replay.Common.Implementation.OfflineRegistry
         /// Zero if the function is successful; otherwise, a non-zero value is returned.
         /// </returns>
         [DllImport("offreg.dll", CharSet = CharSet.Unicode)]
-        public static extern uint OREnumKey(System.IntPtr Handle, uint dwIndex, System.Text.StringBuilder lpName, ref uint lpcName, System.Text.StringBuilder lpClass, ref uint lpcClass, ref System.IntPtr lpftLastWriteTime);
+        public static extern uint OREnumKey(System.IntPtr Handle, uint dwIndex, System.Text.StringBuilder lpName, ref uint lpcName, System.Text.StringBuilder lpClass, ref uint lpcClass, ref System.Runtime.InteropServices.ComTypes.FILETIME lpftLastWriteTime);
 
         /// <summary>
         /// This API provides read access to the security descriptor that is associated with the given key for which the current user possesses the sufficient permission. If the buffer passed in is not big enough for the security descriptor, this function fails with E_INSUFFICIENT_BUFFER. The required buffer size will be stored in lpcbSecurityDescriptor.
@@ -225,7 +225,7 @@ namespace Replay.Common.Implementation.OfflineRegistry
         /// Zero if the function is successful; otherwise, a non-zero value is returned.
         /// </returns>
         [DllImport("offreg.dll", CharSet = CharSet.Unicode)]
-        public static extern uint ORGetKeySecurity(System.IntPtr Handle, System.IntPtr SecurityInformation, ref System.IntPtr pSecurityDescriptor, ref uint lpcbSecurityDescriptor);
+        public static extern uint ORGetKeySecurity(System.IntPtr Handle, System.IntPtr SecurityInformation, System.IntPtr pSecurityDescriptor, ref uint lpcbSecurityDescriptor);
 
         /// <summary>
         /// This API set the security of a key.
@@ -237,7 +237,7 @@ namespace Replay.Common.Implementation.OfflineRegistry
         /// Zero if the function is successful; otherwise, a non-zero value is returned.
         /// </returns>
         [DllImport("offreg.dll", CharSet = CharSet.Unicode)]
-        public static extern uint ORSetKeySecurity(System.IntPtr Handle, System.IntPtr SecurityInformation, ref System.IntPtr pSecurityDescriptor);
+        public static extern uint ORSetKeySecurity(System.IntPtr Handle, System.IntPtr SecurityInformation, System.IntPtr pSecurityDescriptor);
 
         /// <summary>
         /// This API retrieves the virtual state flags for a given registry tree.

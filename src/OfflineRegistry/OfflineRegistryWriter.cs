@@ -324,7 +324,7 @@ namespace Replay.Common.Implementation.OfflineRegistry
                // index 0 always returns the next remaining subkey.
                uint dwIndex = 0;
                uint cchClass = 0;
-               IntPtr pftLastWritten = IntPtr.Zero;
+               var pftLastWritten = new System.Runtime.InteropServices.ComTypes.FILETIME();
                result = NativeMethods.OREnumKey(keyHandle, dwIndex++, subKeyBuffer, ref cchName, null, ref cchClass, ref pftLastWritten);
 
                if (result != ErrorSuccess && result != ErrorNoMoreItems)
