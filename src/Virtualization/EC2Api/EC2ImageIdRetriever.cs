@@ -163,17 +163,14 @@ namespace Replay.Common.Implementation.Virtualization.EC2Api
                 Architecture = architecture,
             };
 
-            // Checked once outside the lock to skip locking in the common case, then again inside
-            // so two threads can't both add the same key. The first image cached for a key wins;
-            // later ids for that key are returned but not stored.
-            if (!Images.Any(img => img.OperatingSystem == operatingSystem && img.Region == region && img.Architecture == architecture))
+            // Checked and added under the lock, so two threads can't both add the same key and no
+            // check reads the list while another thread adds to it. The first image cached for a
+            // key wins; later ids for that key are returned but not stored.
+            lock (_syncRoot)
             {
-                lock (_syncRoot)
+                if (!Images.Any(img => img.OperatingSystem == operatingSystem && img.Region == region && img.Architecture == architecture))
                 {
-                    if (!Images.Any(img => img.OperatingSystem == operatingSystem && img.Region == region && img.Architecture == architecture))
-                    {
-                        Images.Add(image);
-                    }
+                    Images.Add(image);
                 }
             }
 
