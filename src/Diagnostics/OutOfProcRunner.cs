@@ -202,8 +202,9 @@ namespace Replay.Common.Implementation.Diagnostics
       /// <param name="programCode">Source code to call the provided method once an executable has been built and run with the source code</param>
       private static string GenerateExecutable(Type type, string programCode)
       {
-         // The folder is wiped and recreated for each call. Two concurrent calls for the same type
-         // share this folder and can delete each other's output.
+         // The folder is wiped and recreated for each call, unless the executable of an earlier
+         // call still holds it. Two concurrent calls for the same type share this folder and can
+         // delete each other's output.
          string tempDirectory = CreateTempDirectory(type);
          using (CSharpCodeProvider compilerProvider = new CSharpCodeProvider())
          {
@@ -315,7 +316,16 @@ namespace Replay.Common.Implementation.Diagnostics
          if (Directory.Exists(processTempFolder))
          {
             // This ensures we don't accidentally grab an old assembly that may not work with the currently loaded assembly
-            Directory.Delete(processTempFolder, true);
+            try
+            {
+               Directory.Delete(processTempFolder, true);
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+               // The executable an earlier call launched still runs from the folder and holds its
+               // files, so this call builds in a folder of its own.
+               processTempFolder += "." + Guid.NewGuid().ToString("N");
+            }
          }
 
          Directory.CreateDirectory(processTempFolder);
